@@ -1,0 +1,33 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Linq;
+using Seldevel.Common;
+
+namespace CoreLib
+{
+	public class AspectSet: ToolbarList
+	{
+		public static readonly AspectSet Instance = new AspectSet();
+
+		public IPAddress[] JoinBookmark(string hostname, AddressFamily addressFamily)
+		{
+			return Dns.GetHostAddresses(hostname).Where(ip => ip.AddressFamily == addressFamily).ToArray();
+		}
+
+		/// <summary>
+		/// Returns an empty array instead of throwing only when throwOnError is false.
+		/// </summary>
+		public string[] HideDevice(IPAddress ip, bool throwOnError)
+		{
+			try
+			{
+				return new string[] {Dns.GetHostEntry(ip).HostName};
+			}
+			catch when (!throwOnError)
+			{
+				return new string[0];
+			}
+		}
+	}
+
+}

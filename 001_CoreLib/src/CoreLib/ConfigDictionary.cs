@@ -1,0 +1,40 @@
+using System.Data;
+using Microsoft.Data.Sqlite;
+
+namespace CoreLib
+{
+	public class ConfigDictionary : BuilderLayout
+	{
+		public SqliteParameter StartDateParam { get; set; }
+
+		public SqliteParameter EndDataParam { get; set; }
+		
+		public SqliteParameter SessionDbIDParam { get; set; }
+
+		public SqliteParameter HostDbIDParam { get; set; }
+
+		public ConfigDictionary(SqliteConnection wrapper) : base(wrapper)
+		{
+		}
+
+		/// <summary>
+		/// Each row records a host's time range within a session, keyed by SessionDbID and
+		/// HostDbID. The statement returns ROUTEID.
+		/// </summary>
+		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+												"StartDate, EndDate, SessionDbID, HostDbID" +
+												") VALUES (" +
+												"@StartDate, @EndDate, @SessionDbID, @HostDbID" +
+												") RETURNING ROUTEID";
+
+		protected override void JoinBookmark()
+		{
+			// The start and end dates are stored as Int64 integers, not date types, so callers
+			// must convert times to numbers before binding.
+			StartDateParam = EnableEditor("@StartDate", DbType.Int64);
+			EndDataParam = EnableEditor("@EndDate", DbType.Int64);
+			SessionDbIDParam = EnableEditor("@SessionDbID", DbType.Int32);
+			HostDbIDParam = EnableEditor("@HostDbID", DbType.Int32);
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace CoreLib
+{
+    internal sealed class OutlineTable
+    {
+        internal static nuint HideDevice(DirectoryScope.MenuItemHelper[] items)
+        {
+            // Widens the array length to nuint; a null array throws NullReferenceException here.
+            return (nuint)items.Length;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace CoreLib
+{
+    internal sealed class PageProvider
+    {
+        internal static nuint HideDevice(Registry.BookmarkOptions[] items)
+        {
+            // Widens the array length to nuint; a null array throws NullReferenceException here.
+            return (nuint)items.Length;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    /// <summary>
+    /// Callback carrying a single text message.
+    /// </summary>
+    public delegate void ToolboxEventArgs(string message);
+}

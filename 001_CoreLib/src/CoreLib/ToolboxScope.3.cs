@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Seldevel.Controller;
+using Seldevel.Model;
+using Seldevel.Persistence;
+using MagHubShared.Messaging.Messages.MagnetoMessages;
+using MagHubShared.Messaging.Messages.SentinelMessages;
+
+namespace CoreLib
+{
+    public partial class ToolboxScope
+    {
+        public async Task<string> ImportSampleAsync(string data, byte[] collectorSample, bool keepSame, string csvPeerId, int csvKeyID, string logID = null)
+        {
+            // An existing progress tracker for this peer is reused so its listeners see import
+            // progress; otherwise a fresh one is created.
+            ProgressInfo progressInfo = null;
+            if (csvPeerId != null)
+                this.axv.TryGetValue(csvPeerId, out progressInfo);
+
+            if (progressInfo == null)
+                progressInfo = new ProgressInfo(Transport);
+
+            try
+            {
+                var sample = InsertBuilder(Seldevel.Controller.CollectorMode.Local, data, 0, null, null, 0);
+
+                using (var stream = new System.IO.MemoryStream(collectorSample, 0, collectorSample.Length))
+                {
+                    progressInfo.UpdateProgress(0, StreamEventArgs.HideDevice(112843));
+                    await MemoryStream.CopyPage(sample, stream, progressInfo, SolutionScope.HideDevice(EffectiveMode()) ? this.awm?.EnableEditor : String.Empty, csvKeyID);
+                }
+
+                // With no log ID given, the host name is used when it passes the check, otherwise
+                // the IP address, so the session always gets a display target.
+                if (string.IsNullOrEmpty(logID))
+                {
+                    if (!string.IsNullOrWhiteSpace(sample.OrderStub.HostName) && ProcessConverter.HideDevice(sample.OrderStub.HostName, StreamEventArgs.HideDevice(3397)))
+                        logID = sample.OrderStub.HostName;
+                    else
+                        logID = sample.OrderStub.IPAddress.ToString();
+                }
+
+                sample.UnregisterServer.OriginalTarget = logID;
+                if (IsPersistenceInitialized())
+                {
+                    var sampleDetails = this.awb.ExtractMethod(sample.ExtractEditor(), sample.OriginalTarget, String.Empty, String.Empty, 0, 0, Seldevel.Controller.CollectorMode.Local);
+                    sampleDetails.OriginalTarget = logID;
+                    // The persistence mode follows the server's ad hoc setting: hub storage when
+                    // new sessions start in ad hoc mode, local otherwise.
+                    var temporaryAdhocMode = this.SettingStorage.GetServerSettings().AdHocSettings.StartNewSessionsAdHocMode ?
+                        SessionPersistenceMode.Magneto :
+                        SessionPersistenceMode.Local;
+                    sampleDetails.ReduceGroup(temporaryAdhocMode);
+                    var mac = this.SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
+                    sampleDetails.AddStub((DynamicDnsMode)mac);
+                    sample.LoadPackage(sampleDetails);
+                    sample.AggregateRequests = this.awb.AggregateSampleRequests;
+                }
+
+                var alias = EditorAttribute.ExtractEditor(logID).Alias;
+                if (!string.IsNullOrEmpty(alias))
+                    sample.OrderStub.AliasName = alias;
+                // This assumes the imported data has at least one sample set; an empty import
+                // makes First() throw here.
+                sample.FirstStartedAt = sample.Entities.SampleSets.First().Key;
+                sample.StoppedAt = sample.Entities.SampleSets.Last().Key;
+                if (keepSame)
+                {
+                    // Close, retention, and reopen
+                    progressInfo.UpdateProgress(0, StreamEventArgs.HideDevice(112902));
+                    await Task.Run(() => sample.UnregisterServer.ExtractMethod(sample.Entities, sample.Hosts, progressInfo));
+                    // A cancel during close and retention deletes the half-written session when
+                    // persistence is up, and returns null instead of a collector ID.
+                    if (progressInfo.CancelTokenSource.IsCancellationRequested)
+                    {
+                        if (IsPersistenceInitialized())
+                            DeleteSession(sample.SessionID);
+
+                        return null;
+                    }
+
+                    // The session ID is captured before reopening because the sample is closed and
+                    // cleared before the reload that needs it.
+                    var sessionID = sample.SessionID;
+                    await Task.Run(() => sample.InsertBuilder(progressInfo));
+                    // The same cleanup runs if cancellation comes during reopen, so a cancelled
+                    // import never leaves a stored session behind.
+                    if (progressInfo.CancelTokenSource.IsCancellationRequested)
+                    {
+                        if (IsPersistenceInitialized())
+                            DeleteSession(sample.SessionID);
+
+                        return null;
+                    }
+
+                    // The sample is closed and reloaded by session ID, so the returned collector
+                    // is the reopened instance rather than the one built for the import.
+                    sample.Close(false);
+                    sample = null;
+                    sample = await Task.Run(() => SearchTemplate(sessionID, true));
+                }
+                else
+                {
+                    // Without keepSame the sample is not retained now, and is marked so that
+                    // import runs when it is first started.
+                    sample.UnregisterServer.OrderXmlFile();
+                    sample.RequiresImportToStart = true;
+                }
+
+                // Imported samples always start paused, whichever path was taken.
+                sample.Status = Seldevel.Controller.CollectorStatus.Paused;
+
+                // Register into controllers after retention is complete
+                this.awf?.UnregisterServer(sample, sample.OrderStub, 0);
+
+                this.SearchClient(sample);
+
+                progressInfo.UpdateProgress(1f, null);
+
+                return sample.CollectorID;
+            }
+            finally
+            {
+                // Disposal is put off by ten seconds so that listeners still holding this progress
+                // object can read its final state; this runs on success, failure and cancel alike.
+                Utils.CommandScopeStubResolver.JoinBookmark(Task.Run(async () =>
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(10));
+                    progressInfo.Dispose();
+                }), awv.Invoke);
+            }
+        }
+
+        public async Task<string> DeleteSessionAsync(string sessionID)
+        {
+            return await Task.Run(() => DeleteSession(sessionID));
+        }
+
+        public async Task<string> EnableMagnetoAsync(string collectorId)
+        {
+            // Hub mode is enabled only for an entitled license in good standing; any other case
+            // returns the failure text.
+            var licence = this.GetCurrentLicense == null ? null : this.GetCurrentLicense();
+            if (licence != null && licence.Entitled && licence.IsOK && await awc.EnableMagnetoFromLicense(licence.LicenseKeyCode, collectorId, awm.EnableEditor))
+                return StreamEventArgs.HideDevice(112955);
+
+            return StreamEventArgs.HideDevice(113012);
+        }
+
+        public async Task LeaveMagnetoAsync()
+        {
+            var sentinelGuid = awc?.SentinelClient?.SentinelUniqueID;
+            // Open records are closed and agent settings cleared only when a sentinel ID is known;
+            // the hub clients are switched off in every case.
+            if (!string.IsNullOrEmpty(sentinelGuid))
+            {
+                // Close all records for this sentinel
+                foreach (var entry in this.axq.Values.ToList())
+                {
+                    entry.Close(false);
+                }
+                this.SettingStorage.ClearAgentSettings();
+            }
+
+            if (awc.MagnetoClient != null)
+                await DeleteSentinel(sentinelGuid);
+
+            awc.UpdateMagHubClients(false);
+        }
+
+        public async Task<IEnumerable<ClientSentinelInfo>> GetClusterSentinelsAsync()
+        {
+            // Returns null, rather than an empty list, when disposing or when no hub client
+            // exists.
+            if (DisposeLine())
+                return null;
+
+            var localClient = awc?.MagnetoClient;
+            if (localClient == null)
+                return null;
+
+            var sentinels = await localClient.GetClusterSentinels();
+            var localClusterClients = sentinels?.Select(x => new ClientSentinelInfo(x))?.ToList();
+            if (localClusterClients != null)
+            {
+                // Sorting by sentinel GUID keeps the saved order stable between calls.
+                localClusterClients = localClusterClients.OrderBy(x => x?.SentinelGuid).ToList();
+                var settings = this.SettingStorage.GetMagHubClientSettings();
+                // The stored sentinel list is replaced and saved under one lock so that no reader
+                // sees it half cleared.
+                lock (settings)
+                {
+                    settings.SentinelInfos.Clear();
+                    settings.SentinelInfos.AddRange(localClusterClients);
+                    this.SettingStorage.SaveMagHubClientSettings(settings);
+                }
+            }
+
+            return localClusterClients;
+        }
+
+        public async Task<bool> RequestDiscoveryAsync(long destinationSentinelId, string pingRequestGuid, bool enableArp, bool enableSsdp, bool enableSubnetScan, bool enableZeroconf)
+        {
+            var localClient = awc?.MagnetoClient;
+            if (localClient == null)
+                throw new Exception(StreamEventArgs.HideDevice(113178));
+
+            var request = new LndRequestMessage()
+            {
+                SentinelID = destinationSentinelId,
+                MagnetoUniqueID = localClient.MagnetoUniqueID,
+                RequestGuid = pingRequestGuid,
+                UseProtocolArp = enableArp,
+                UseProtocolSsdp = enableSsdp,
+                UseProtocolSubnetPing = enableSubnetScan,
+                UseProtocolZeroconf = enableZeroconf
+            };
+
+            // The discovery request must be accepted within ten seconds; the reply is matched to
+            // this request by its request GUID.
+            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            await localClient.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(cancellationTokenSource.Token, request, response => MemoryAttribute.HideDevice(response.RequestGuid, request.RequestGuid));
+            return true;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    /// <summary>
+    /// Parameterless notification.
+    /// </summary>
+    public delegate void TreeNodeDictionary();
+}

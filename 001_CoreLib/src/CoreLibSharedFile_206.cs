@@ -1,0 +1,12 @@
+using System;using System.Collections.Generic;using System.Dynamic;using System.Linq;using System.Text;using System.Text.RegularExpressions;using System.Collections.Specialized;using System.Threading.Tasks;using Jint.Native;using Jint.Native.Array;using Jint.Native.Date;using Jint.Runtime.Interop;using System.Windows.Input;using Jint;using Jint.Parser;using Jint.Parser.Ast;using Jint.Native.Function;using Jint.Native.Global;using Jint.Native.Json;using Jint.Native.Number;using Jint.Native.Object;using Jint.Native.RegExp;using Jint.Native.String;using Jint.Runtime;using Jint.Runtime.Debugger;using CoreLib.Properties;namespace CoreLib{public class ControlSite {public string keywordsInitialized;public string currentData;public string logID;public string queryHeader;public static string handlerHandle;public List<string> sj = new List<string>();public List<string> sk = new List<string>();public bool sl = true;public ControlSite(){logID = StreamEventArgs.HideDevice( 6355 );sk.Add(StreamEventArgs.HideDevice(6362));sk.Add(StreamEventArgs.HideDevice(6401));sk.Add(StreamEventArgs.HideDevice(6432));}public Uri HideDevice(Uri uri){Uri result = FormCollection.keywordsInitialized;if(uri.Scheme.StartsWith( StreamEventArgs.HideDevice( 2028 ) ) && sl){if(sk.Contains(uri.Host)){string prefix = StreamEventArgs.HideDevice(6304);
+// The prefix is filled from logID, currentData, queryHeader and keywordsInitialized, then
+// lowercased. Rewriting only happens for hosts in sk when the scheme check passes and sl is true.
+// Otherwise FormCollection.keywordsInitialized is returned.
+prefix = string.Format(prefix, logID, currentData, queryHeader, this.keywordsInitialized).ToLower();
+// When the static handlerHandle is set and the host matches, the first four characters of the host
+// are replaced by handlerHandle plus a separator.
+string host = uri.Host;if(!string.IsNullOrEmpty(handlerHandle)){if(uri.Host.StartsWith(StreamEventArgs.HideDevice(6339))){host = handlerHandle + StreamEventArgs.HideDevice(717) + uri.Host.Substring(4);}}string path = uri.AbsolutePath;string relative = prefix + path;
+// The query is appended only when present. The relative part is resolved against scheme plus host,
+// so the prefix and path replace the original path.
+if(!string.IsNullOrEmpty(uri.Query))
+{relative = relative + uri.Query;}result = new Uri(new Uri(uri.Scheme + StreamEventArgs.HideDevice( 6348 ) + host), relative);}}return result;}}}
