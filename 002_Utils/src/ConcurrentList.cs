@@ -62,7 +62,7 @@ namespace Utils
             locker.EnterWriteLock();
             try
             {
-                var machIn = Items.Where(match);
+                var machIn = Items.Where(match).ToList();
 
                 if (!machIn.Any())
                 {

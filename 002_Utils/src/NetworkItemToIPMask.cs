@@ -125,8 +125,10 @@ namespace Utils
         {
             var bits = new BitArray(mask.GetAddressBytes());
 
+            // BitArray numbers bits from the low bit of the first byte, so the address's last
+            // bits are the low bits of its last bytes.
             for (int current = 1; current <= hexCount; current++) // The last bits are cleared
-                bits[bits.Length - current] = false;
+                bits[bits.Length - 8 * ((current + 7) / 8) + (current - 1) % 8] = false;
 
             // For example, hexCount 8 gives 256 addresses.
             var mathPower = Math.Pow(2, hexCount); // Number of addresses to be generated

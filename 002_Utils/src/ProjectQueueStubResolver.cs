@@ -109,7 +109,7 @@ namespace Utils
 		/// </summary>
 		void ProcessQueue()
 		{
-			PaneTypeStubResolver.HideDevice(string.Format(AssemblyManagerStubResolver.HideDevice(1081), name));
+			SetCurrentThreadName.Set(string.Format(AssemblyManagerStubResolver.HideDevice(1081), name));
 			AutoResetEvent delay = new AutoResetEvent(false);
 			while (!cancellation.IsCancellationRequested)
 			{
@@ -139,7 +139,7 @@ namespace Utils
 		/// </summary>
 		void RunWorker(int slot, Task firstTask)
 		{
-			PaneTypeStubResolver.HideDevice(string.Format(AssemblyManagerStubResolver.HideDevice(1114), name, slot));
+			SetCurrentThreadName.Set(string.Format(AssemblyManagerStubResolver.HideDevice(1114), name, slot));
 			// -1 makes TryTake wait with no limit, so a zero idleTimeout keeps workers alive
 			// forever. Otherwise, 30 seconds becomes 30000 ms. A negative timeout other than -1 ms
 			// makes TryTake throw.
@@ -657,7 +657,7 @@ namespace Utils
 	{
 		internal static RuntimeTypeHandle HideDevice()
 		{
-			return typeof(CommandScopeStubResolver).TypeHandle;
+			return typeof(ProcessQueueList).TypeHandle;
 		}
 	}
 
@@ -804,9 +804,9 @@ namespace Utils
 
 	internal sealed class PackageDesignerStubResolver
 	{
-		internal static QueueStreamStubResolver HideDevice(object value)
+		internal static IpMask HideDevice(object value)
 		{
-			return value as QueueStreamStubResolver;
+			return value as IpMask;
 		}
 	}
 

@@ -16,7 +16,7 @@ namespace Utils
         public static string FormatBytes(long bytes, int decimalPlaces = 2, string separator = " ")
         {
             double output = bytes;
-            string[] units = { "b", "kb", "mb", "MB", "GB" };
+            string[] units = { "b", "kb", "mb", "gb", "tb" };
 
             var unitIndex = 0;
             while (output >= 1024 && unitIndex < units.Length - 1)

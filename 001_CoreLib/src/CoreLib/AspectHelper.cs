@@ -916,7 +916,7 @@ internal sealed class QueueTable
 }
 internal sealed class ReferenceList
 {
-	internal static QueueStreamStubResolver keywordsInitialized;
+	internal static IpMask keywordsInitialized;
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
 public delegate void ReferenceSerializer(Action action);

@@ -500,7 +500,7 @@ namespace CoreLib
 
         private void RefreshLoop()
         {
-            Utils.PaneTypeStubResolver.HideDevice(nameof(global::CoreLib.Properties.Resources._54_0___avatarclient_Switch_For));
+            Utils.SetCurrentThreadName.Set(nameof(global::CoreLib.Properties.Resources._54_0___avatarclient_Switch_For));
 
             try
             {

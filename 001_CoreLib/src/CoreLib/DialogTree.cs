@@ -605,7 +605,7 @@ namespace CoreLib
         /// </summary>
         private void RebuildDockingPane(CancellationTokenSource cancellation)
         {
-            Utils.PaneTypeStubResolver.HideDevice($"Starting {nameof(RebuildDockingPane)}");
+            Utils.SetCurrentThreadName.Set($"Starting {nameof(RebuildDockingPane)}");
             // Never set, so the wait below always runs for the full debounce time.
             ManualResetEvent debounceEvent = new ManualResetEvent(false);
 

@@ -65,7 +65,7 @@ namespace CoreLib
                         var maskBitsArr = maskBits.ToArray();
                         var networkIPSegment = maskBitsArr.TakeWhile(isSet => isSet).Count();
                         var subnetSegment = maskBitsArr.Length - networkIPSegment;
-                        foreach (var nextIP in QueueStreamStubResolver.JoinBookmark(interfaceIp, subnetSegment))
+                        foreach (var nextIP in IpMask.ToEnumerable(interfaceIp, subnetSegment))
                         {
                             yield return Tuple.Create(nextIP, interfaceIp);
                         }

@@ -75,7 +75,7 @@ namespace CoreLib
 
         private void UnregisterServer()
         {
-            Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(47094));
+            Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(47094));
             // Each cycle posts a call to the UI, waits for it to run, then pauses up to 5 seconds
             // before the next check. Stopping sets wakeUp, which ends that pause early.
             while (!this.cancellation.IsCancellationRequested)

@@ -195,7 +195,7 @@ namespace CoreLib
         /// </summary>
         private void EnableEditor()
         {
-            Utils.PaneTypeStubResolver.HideDevice($"Icmp Sender listening for responses on {keywordsInitialized}");
+            Utils.SetCurrentThreadName.Set($"Icmp Sender listening for responses on {keywordsInitialized}");
             ManualResetEventSlim manualReset = new ManualResetEventSlim();
             while (!cancellationToken.IsCancellationRequested)
             {
@@ -265,7 +265,7 @@ namespace CoreLib
         /// </summary>
         private void ExtractEditor()
         {
-            Utils.PaneTypeStubResolver.HideDevice($"Icmp Responses listening for responses on {keywordsInitialized}");
+            Utils.SetCurrentThreadName.Set($"Icmp Responses listening for responses on {keywordsInitialized}");
 
             // Stop reading loop if cancellation requested
             while (!cancellationToken.IsCancellationRequested)
@@ -313,7 +313,7 @@ namespace CoreLib
         /// </summary>
         private void OrderXmlFile()
         {
-            Utils.PaneTypeStubResolver.HideDevice($"Icmp Responses listening for responses on {keywordsInitialized}");
+            Utils.SetCurrentThreadName.Set($"Icmp Responses listening for responses on {keywordsInitialized}");
 
             // Stop reading loop if cancellation requested
             while (!cancellationToken.IsCancellationRequested)
@@ -353,7 +353,7 @@ namespace CoreLib
         /// </summary>
         private void ReplaceDisk()
         {
-            Utils.PaneTypeStubResolver.HideDevice($"Icmp Sender listening for responses on {keywordsInitialized}");
+            Utils.SetCurrentThreadName.Set($"Icmp Sender listening for responses on {keywordsInitialized}");
 
             short ipOffset = 0;
             UInt16 requestId = 0;
@@ -550,7 +550,7 @@ namespace CoreLib
         /// </summary>
         private void LoadPackage()
         {
-            Utils.PaneTypeStubResolver.HideDevice($"Icmp Sender processing requests on {keywordsInitialized}");
+            Utils.SetCurrentThreadName.Set($"Icmp Sender processing requests on {keywordsInitialized}");
             try
             {
                 int packetResult = 0;

@@ -1589,7 +1589,7 @@ namespace CoreLib
 		/// </summary>
 		void ProcessCompletedTokens()
 		{
-			Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(24994));
+			Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(24994));
 			mPendingConnCommit?.Invoke();
 
 			var batches = new List<SessionCompletedToken>();

@@ -902,7 +902,7 @@ public partial class PaneSettings : ProcessProvider{
     /// </summary>
     private void ReduceControl()
     {
-        Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(3291));
+        Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(3291));
         // The event is never set, so WaitOne here acts only as a timed sleep of
         // StatUpdateDebounceWait.
         ManualResetEvent manualResetEvent = new ManualResetEvent(false);

@@ -116,7 +116,7 @@ namespace CoreLib
 
         private void Process()
         {
-            Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(46309));
+            Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(46309));
 
             try
             {

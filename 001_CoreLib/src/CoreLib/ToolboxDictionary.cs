@@ -58,7 +58,7 @@ namespace CoreLib
 
         private void Run()
         {
-            PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(66629));
+            SetCurrentThreadName.Set(StreamEventArgs.HideDevice(66629));
             while (!cancellation.IsCancellationRequested)
             {
                 trimSignal.WaitOne(TimeSpan.FromSeconds(WaitIntervalSeconds));

@@ -105,7 +105,7 @@ namespace CoreLib
         /// </summary>
         private void EnableEditor()
         {
-            Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(36575));
+            Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(36575));
 
             while (!cancellationSource.IsCancellationRequested)
             {
@@ -265,7 +265,7 @@ namespace CoreLib
 
         private void CopyPage()
         {
-            Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(36624));
+            Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(36624));
 
             try
             {
@@ -393,7 +393,7 @@ namespace CoreLib
         /// </summary>
         private void UpdateAction()
         {
-            Utils.PaneTypeStubResolver.HideDevice(StreamEventArgs.HideDevice(36962));
+            Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(36962));
 
             updateThreadStarted?.Invoke();
 

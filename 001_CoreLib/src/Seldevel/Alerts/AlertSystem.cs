@@ -1020,7 +1020,7 @@ namespace Seldevel.Alerts
                 HostMaskAlertBinding hostMask = new HostMaskAlertBinding
                 {
                     AlertID = alertId,
-                    IPMask = IPAddressMask.Parse(ipMask),
+                    IPMask = IpMask.Parse(ipMask),
                     Port = port
                 };
 
@@ -1055,7 +1055,7 @@ namespace Seldevel.Alerts
                 });
                 ModifyConfigsLocked((a, runningAlerts) => { runningAlerts.Remove(oldAlert); });
 
-                targetMask.IPMask = IPAddressMask.Parse(ipMask);
+                targetMask.IPMask = IpMask.Parse(ipMask);
                 targetMask.Port = port;
 
                 _storage.UpsertPage(targetMask);

@@ -11,6 +11,6 @@ namespace Seldevel.Alerts
 
         public int AlertID { get; set; }
 
-        public QueueStreamStubResolver IPMask { get; set; }
+        public IpMask IPMask { get; set; }
     }
 }
