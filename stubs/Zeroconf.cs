@@ -65,7 +65,9 @@ namespace Zeroconf
 				}
 				callback?.Invoke(host);
 			};
-			await Scan(mdns, () => types.ForEach(t => discovery.QueryServiceInstances(t)), () => hosts.Count > 0, scanTime, retries, retryDelayMilliseconds, cancellationToken);
+			// QueryServiceInstances adds the ".local" domain itself.
+			var query = types.Select(t => t.ToString()).Select(t => t.EndsWith(".local") ? t.Substring(0, t.Length - 6) : t).ToList();
+			await Scan(mdns, () => query.ForEach(t => discovery.QueryServiceInstances(t)), () => hosts.Count > 0, scanTime, retries, retryDelayMilliseconds, cancellationToken);
 			lock (hosts) return hosts.Values.ToList();
 		}
 
