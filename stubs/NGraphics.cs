@@ -31,7 +31,7 @@ namespace NGraphics
 		/// <summary>Grows the rectangle by dx on the left and right and dy on the top and bottom (shrinks when negative).</summary>
 		public void Inflate(double dx, double dy) { X -= dx; Y -= dy; Width += 2 * dx; Height += 2 * dy; }
 
-		internal SKRect ToSK() => SKRect.Create((float)X, (float)Y, (float)Width, (float)Height);
+		internal SKRect ToSK() => SKRect.Create((float)X, (float)Y, (float)Width, (float)Height).Standardized;
 	}
 
 	public struct Color
