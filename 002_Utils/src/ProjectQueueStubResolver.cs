@@ -303,6 +303,17 @@ namespace Utils
 	public static class OptionsTableStubResolver
 	{
 		/// <summary>
+		/// Enumerates the list from last to first, lazily.
+		/// </summary>
+		public static IEnumerable<T> HideDevice<T>(IList<T> list)
+		{
+			return new ReverseListIterator<T>(-2) { source = list };
+		}
+		public static IEnumerable<T> HideDevice<T>(T[] array)
+		{
+			return new ReverseArrayIterator<T>(-2) { source = array };
+		}
+		/// <summary>
 		/// Yields list items from last to first. Count is read once, at the first MoveNext.
 		/// </summary>
 		sealed class ReverseListIterator<T0> : IEnumerable<T0>, IEnumerable, IEnumerator<T0>, IDisposable, IEnumerator
@@ -478,6 +489,18 @@ namespace Utils
 
 	public static class MemoryTableStubResolver
 	{
+		/// <summary>
+		/// Like SplitList, but the task is also cancelled once the timeout has passed, so awaiting
+		/// it throws OperationCanceledException on timeout as on cancellation.
+		/// </summary>
+		public static Task<TResult> HideDevice<TResult>(Func<TResult> function, TimeSpan timeout, CancellationToken cancellationToken)
+		{
+			CancellationTokenSource source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+			source.CancelAfter(timeout);
+			Task<TResult> task = function.SplitList(source.Token);
+			task.ContinueWith(t => source.Dispose());
+			return task;
+		}
 		/// <summary>
 		/// Runs the function on its own background thread. Cancelling the token aborts that thread
 		/// and cancels the task.

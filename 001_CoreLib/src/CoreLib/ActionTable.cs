@@ -60,12 +60,12 @@ namespace CoreLib
 		/// </summary>
 		public bool EnableEditor(ActionTable other)
 		{
-			return WindowEventArgsStubResolver.LoadPackage(IPAddress, other.IPAddress);
+			return IpAddressExtension.Equals(IPAddress, other.IPAddress);
 		}
 
 		public bool EnableEditor(IPAddress address)
 		{
-			return WindowEventArgsStubResolver.LoadPackage(IPAddress, address);
+			return IpAddressExtension.Equals(IPAddress, address);
 		}
 	}
 }

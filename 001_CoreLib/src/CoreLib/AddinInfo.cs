@@ -213,7 +213,7 @@ namespace CoreLib
 				string name = string.Format(Strings.GetString("CollectorServerTargetName"), legTarget.IP, legTarget.TargetName);
 				string query = string.Format(Strings.GetString("CollectorTargetNameAndQuery"), defaultBookmarkText ?? string.Empty, legTarget.WorkspaceDataFile ?? string.Empty);
 
-				if (this.includeQueryHeaders && Utils.ResourceFactoryStubResolver.HideProcess(query, out byte[] queryBytes))
+				if (this.includeQueryHeaders && Utils.FileHelper.TryReadAllBytes(query, out byte[] queryBytes))
 				{
 					// start a PP2 task
 

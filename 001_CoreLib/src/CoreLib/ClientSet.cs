@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Utils;
-using Utils.Threading;
 using Seldevel.Controller;
 using Seldevel.Hosting;
 using Seldevel.Licensing;
@@ -123,7 +122,7 @@ namespace CoreLib
             get
             {
                 if (Host != null && Host.PreferredName != null && Host.HostName != nameof(global::CoreLib.Properties.Resources._0_0_MagicClass_Resources_Unexecute_Leave_Start)) return Host.PreferredName;
-                return Host == null || Utils.WindowEventArgsStubResolver.HideDevice(Host.IPAddress) ? nameof(global::CoreLib.Properties.Resources._0_0_Index_Break_End) : Utils.WindowEventArgsStubResolver.ExtractEditor(Host.IPAddress);
+                return Host == null || Utils.IpAddressExtension.IsNull(Host.IPAddress) ? nameof(global::CoreLib.Properties.Resources._0_0_Index_Break_End) : Utils.IpAddressExtension.ToStringSafe(Host.IPAddress);
             }
         }
         public int HopNumber

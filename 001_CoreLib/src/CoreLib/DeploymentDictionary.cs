@@ -13,7 +13,7 @@ public string Name{get{return name;}set{name=value;}}
 /// <summary>
 /// The type code is fixed by T0, so any assignment throws.
 /// </summary>
-public TypeCode TypeCode{get{return Utils.BookmarkServiceStubResolver.HideDevice(typeof(T0));}set{throw new InvalidOperationException();}}
+public TypeCode TypeCode{get{return Utils.SerializationHelper.GetTypeCode(typeof(T0));}set{throw new InvalidOperationException();}}
 public int RelativePosition{get{return relativePosition;}set{relativePosition=value;}}
 /// <summary>
 /// A null default becomes default(T0); a non-null value of another type fails the cast.

@@ -158,7 +158,7 @@ namespace CoreLib
         /// </summary>
         private static ClientFactory ImportLegacyWorkspace(Seldevel.Controller.IPingServer pingServer, string path, bool logEnabled, Action<Exception> onError)
         {
-            var text = Utils.ResourceFactoryStubResolver.HideDevice(path);
+            var text = Utils.FileHelper.ReadAllTextShared(path);
             Seldevel.Persistence.ISquad squad = pingServer.StartNewSquad(Path.GetFileNameWithoutExtension(path));
             var workspace = TemplateInvoker.HideDevice(text);
 

@@ -198,7 +198,7 @@ namespace CoreLib
                 !float.IsNaN(s.Minimum) ? s.Minimum.ToString(StreamEventArgs.HideDevice(76294)) : StreamEventArgs.HideDevice(1751),
                 !float.IsNaN(s.Maximum) ? s.Maximum.ToString(StreamEventArgs.HideDevice(76294)) : StreamEventArgs.HideDevice(1751),
                 !float.IsNaN(s.Average) ? s.Average.ToString(StreamEventArgs.HideDevice(76294)) : StreamEventArgs.HideDevice(1751),
-                string.Format(StreamEventArgs.HideDevice(76303), s.Host.PreferredName, Utils.WindowEventArgsStubResolver.ExtractEditor(s.Host.IPAddress)),
+                string.Format(StreamEventArgs.HideDevice(76303), s.Host.PreferredName, Utils.IpAddressExtension.ToStringSafe(s.Host.IPAddress)),
             }));
 
             // Evaluated lazily, so every ElementAt call scans all rows again.

@@ -39,7 +39,7 @@ namespace CoreLib
                 hostLatencies[i] = float.NaN;
             }
 
-            IDictionary<ushort, float> sorted = new AssemblyConverterStubResolver.GroupQueueStubResolver<ushort, float>(hops, hostLatencies);
+            IDictionary<ushort, float> sorted = new KeySortedList.GroupingQueue<ushort, float>(hops, hostLatencies);
             return new DirectoryManager(sorted);
         }
 

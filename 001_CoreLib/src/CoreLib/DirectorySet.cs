@@ -1444,7 +1444,7 @@ namespace CoreLib
                             sb.HideDevice(",");
                             sb.JoinBookmark(h.Key.ToString());
                             sb.JoinBookmark(h.Value.PreferredName);
-                            sb.JoinBookmark(Utils.WindowEventArgsStubResolver.ExtractEditor(h.Value.IPAddress));
+                            sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
                         sb.HideDevice("\n\r");
 
@@ -1500,7 +1500,7 @@ namespace CoreLib
                             sb.HideDevice(",");
                             sb.JoinBookmark(h.Key.ToString());
                             sb.JoinBookmark(h.Value.PreferredName);
-                            sb.JoinBookmark(Utils.WindowEventArgsStubResolver.ExtractEditor(h.Value.IPAddress));
+                            sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
                         sb.HideDevice("\n\r");
 

@@ -18,7 +18,7 @@ namespace CoreLib
                 return null;
             }
 
-            return Utils.BuilderSetStubResolver.JoinBookmark(self.GenericPacketType);
+            return Utils.EnumExtensions.GetDisplayName(self.GenericPacketType);
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace CoreLib
         /// </summary>
         public static string GetGeneratorId(this List<PacketGenInfo> generators, string typeName)
         {
-            var self = generators.FirstOrDefault(info => MemoryAttribute.HideDevice(Utils.BuilderSetStubResolver.JoinBookmark(info.GenericPacketType), typeName));
+            var self = generators.FirstOrDefault(info => MemoryAttribute.HideDevice(Utils.EnumExtensions.GetDisplayName(info.GenericPacketType), typeName));
             if (self == null)
             {
                 self = generators.First();

@@ -605,7 +605,7 @@ namespace CoreLib
 					byte[] payload = Convert.FromBase64String(rawValues[StreamEventArgs.HideDevice(42855)]);
 					string payloadText = Encoding.UTF8.GetString(payload);
 					byte[] signature = Convert.FromBase64String(rawValues[StreamEventArgs.HideDevice(42862)]);
-					ValidSignature = DirectoryFactoryStubResolver.EnableEditor(payload, signature, verificationKey);
+					ValidSignature = DirectoryFactory.Verify(payload, signature, verificationKey);
 					lines = payloadText.Split(new char[]
 					{
 						'\n'

@@ -853,7 +853,7 @@ namespace CoreLib
                     }
                     if (!endSession)
                     {
-                        Dictionary<string, string> values = Utils.StubStackStubResolver.HideDevice(reply);
+                        Dictionary<string, string> values = Utils.ParseByteParams.MakeDict(reply);
                         string status;
                         if (values.TryGetValue("LicenseStatus", out status))
                         {

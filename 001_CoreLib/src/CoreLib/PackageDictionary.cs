@@ -342,7 +342,7 @@ namespace CoreLib
                 // IP and any unknown column share one branch, so a new column type sorts by
                 // address until it gets its own case.
                 default:
-                    return WindowEventArgsStubResolver.EnableEditor(IP);
+                    return IpAddressExtension.ToBigInteger(IP);
             }
         }
 

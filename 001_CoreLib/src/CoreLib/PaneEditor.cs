@@ -394,26 +394,26 @@ namespace CoreLib
         {
             // LoadPackage always runs, whatever the protocol settings. The four calls below run
             // only for enabled protocols.
-            Utils.CommandScopeStubResolver.EnableEditor(DeviceDiscoveryEngine.LoadPackage(listener, token), OnException);
+            Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.LoadPackage(listener, token), OnException);
 
             if (SubnetScanningProtocol.HideDevice)
             {
-                Utils.CommandScopeStubResolver.EnableEditor(DeviceDiscoveryEngine.HideProcess(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.HideProcess(listener, token), OnException);
             }
 
             if (MdnsProtocol.HideDevice)
             {
-                Utils.CommandScopeStubResolver.EnableEditor(DeviceDiscoveryEngine.OrderXmlFile(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.OrderXmlFile(listener, token), OnException);
             }
 
             if (SsdpProtocol.HideDevice)
             {
-                Utils.CommandScopeStubResolver.EnableEditor(DeviceDiscoveryEngine.ExtractEditor(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ExtractEditor(listener, token), OnException);
             }
 
             if (ArpProtocol.HideDevice)
             {
-                Utils.CommandScopeStubResolver.EnableEditor(DeviceDiscoveryEngine.UnregisterServer(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.UnregisterServer(listener, token), OnException);
             }
         }
 

@@ -22,29 +22,29 @@ public partial class PaneSettings : ProcessProvider{
 
     // Variables
     // Variable Definitions
-    private Utils.AssemblyTokenStubResolver<StreamSet> items = new Utils.AssemblyTokenStubResolver<StreamSet>();
+    private Utils.ConcurrentList<StreamSet> items = new Utils.ConcurrentList<StreamSet>();
     public ReadOnlyCollection<StreamSet> OrderStub()
     {
-        return this.items.HideDevice().AsReadOnly();
+        return this.items.GetItems().AsReadOnly();
     }
 
     public bool DeployConfig(out int count)
     {
-        return this.items.LoadPackage(list => list.Count, out count);
+        return this.items.TryScan(list => list.Count, out count);
     }
 
     public bool HasItems
     {
         get
         {
-            return this.items.HideProcess(new Func<StreamSet, bool>(this.JoinBookmark)) != null;
+            return this.items.SingleOrDefault(new Func<StreamSet, bool>(this.JoinBookmark)) != null;
         }
     }
     public bool HasSentinelRows
     {
         get
         {
-            return this.items.OrderStub(item => !string.IsNullOrEmpty(item != null ? item.kq.SentinelName : null));
+            return this.items.Any(item => !string.IsNullOrEmpty(item != null ? item.kq.SentinelName : null));
         }
     }
     public bool SearchStore()
@@ -237,7 +237,7 @@ public partial class PaneSettings : ProcessProvider{
         summaryItemChange.Change = SummaryChangeType.HostIPChanged;
         // Row match by collector and host. The IP change goes through the render queue and is
         // applied there, and the ReduceFunction event fires whether or not a row was found.
-        StreamSet streamSet = this.items.HideProcess(channel => 
+        StreamSet streamSet = this.items.SingleOrDefault(channel => 
         MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && channel.kr.HostID == args.HostID);
         if (streamSet != null)
         {
@@ -372,7 +372,7 @@ public partial class PaneSettings : ProcessProvider{
     }
     private void ViewConfig(IConfigurationChangedArgs args)
     {
-        foreach (StreamSet item in this.items.SearchStore(channel => 
+        foreach (StreamSet item in this.items.Where(channel => 
         MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && ProcessConverter.HideDevice(channel.kq.ConfigName, args.ConfigurationName)))
         {
             item.kq.ConfigName = args.ConfigurationName;
@@ -386,7 +386,7 @@ public partial class PaneSettings : ProcessProvider{
     }
     private void ShowConfig(ICollectorStatusEventArgs args)
     {
-        foreach (StreamSet item in this.items.SearchStore(channel => 
+        foreach (StreamSet item in this.items.Where(channel => 
         MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && !(channel.kq.CollectorStatus == args.NewStatus)))
         {
             item.kq.CollectorStatus = args.NewStatus;
@@ -427,7 +427,7 @@ public partial class PaneSettings : ProcessProvider{
             }
             else if (args.ChangeType == SummaryChangeType.HostRemoved)
             {
-                this.items.HideDevice().ForEach(item =>
+                this.items.GetItems().ForEach(item =>
                 {
                     if (item.kr.HostID == args.HostID && MemoryAttribute.HideDevice(item.CollectorID, args.CollectorID))
                     {
@@ -438,7 +438,7 @@ public partial class PaneSettings : ProcessProvider{
             }
             else if (args.HostID > 0)
             {
-                StreamSet match = this.items.HideProcess(item => item.kr.HostID == args.HostID && MemoryAttribute.HideDevice(item.CollectorID, args.CollectorID));
+                StreamSet match = this.items.SingleOrDefault(item => item.kr.HostID == args.HostID && MemoryAttribute.HideDevice(item.CollectorID, args.CollectorID));
                 if (match != null)
                 {
                     changedItems.Add(match);
@@ -448,7 +448,7 @@ public partial class PaneSettings : ProcessProvider{
             {
                 // When both the host ID and the collector ID are missing, the list stays empty and
                 // nothing is reported.
-                changedItems = this.items.SearchStore(item => MemoryAttribute.HideDevice(item.CollectorID, args.CollectorID));
+                changedItems = this.items.Where(item => MemoryAttribute.HideDevice(item.CollectorID, args.CollectorID));
             }
             if (this.QuoteNode != null)
             {
@@ -492,7 +492,7 @@ public partial class PaneSettings : ProcessProvider{
         {
             item.Collector.Close(false);
         }
-        this.items.OrderXmlFile(item);
+        this.items.Remove(item);
     }
     private void CleanMemory()
     {
@@ -626,7 +626,7 @@ public partial class PaneSettings : ProcessProvider{
 
             // Rows are matched by SessionID and HostID here, while the other lookups match by
             // CollectorID and HostID.
-            result = items.EnableEditor(sn => MemoryAttribute.HideDevice(sn.SessionID, collector.SessionID) && sn.kr.HostID == host.HostID, () => new[] {
+            result = items.EnsureSingle(sn => MemoryAttribute.HideDevice(sn.SessionID, collector.SessionID) && sn.kr.HostID == host.HostID, () => new[] {
                 new StreamSet(host, collector, nowUpdateStats, name, status, sentinelName)
 
             }).FirstOrDefault();
@@ -662,7 +662,7 @@ public partial class PaneSettings : ProcessProvider{
     /// </summary>
     public bool UpdateServer(string collectorID)
     {
-        return this.items.OrderStub((StreamSet psng) => MemoryAttribute.HideDevice(psng.CollectorID, collectorID));
+        return this.items.Any((StreamSet psng) => MemoryAttribute.HideDevice(psng.CollectorID, collectorID));
     }
 
     public ClientSet AllocateFile(int hostID, string collectorID)
@@ -719,7 +719,7 @@ public partial class PaneSettings : ProcessProvider{
         }
         try
         {
-            return this.items.HideProcess(channel => MemoryAttribute.HideDevice(channel.CollectorID, collectorID) && channel.kr.HostID == hostID);
+            return this.items.SingleOrDefault(channel => MemoryAttribute.HideDevice(channel.CollectorID, collectorID) && channel.kr.HostID == hostID);
         }
         catch (InvalidOperationException ex)
         {
@@ -757,14 +757,14 @@ public partial class PaneSettings : ProcessProvider{
         // that has none yet.
         if (this.IsAllTargets)
         {
-            this.items.SearchStore(channel => channel.kq.CollectorStatus == CollectorStatus.Closed).ForEach(new Action<StreamSet>(this.UpdateBitmap));
+            this.items.Where(channel => channel.kq.CollectorStatus == CollectorStatus.Closed).ForEach(new Action<StreamSet>(this.UpdateBitmap));
             string[] runningIDs = ho.GetRunningCollectorsIDs();
             int i = 0;
             while (i < PcitureContext.HideDevice(runningIDs))
             {
 
                 var collectorID = runningIDs[i];
-                StreamSet existing = this.items.HideProcess(channel => MemoryAttribute.HideDevice(channel.Collector.CollectorID, collectorID));
+                StreamSet existing = this.items.SingleOrDefault(channel => MemoryAttribute.HideDevice(channel.Collector.CollectorID, collectorID));
                 if (existing == null)
                 {
                     var collector = ho.GetCollectorByID(collectorID);
@@ -807,7 +807,7 @@ public partial class PaneSettings : ProcessProvider{
                 // entry, so one added mid-scan still turns the pass into a full refresh.
                 if (this.pendingUpdates.TryRemove(this.refreshAllKey, out streamSet))
                 {
-                    matchingStreams = this.items.HideDevice();
+                    matchingStreams = this.items.GetItems();
                     this.pendingUpdates.Clear();
                     break;
                 }
@@ -875,12 +875,12 @@ public partial class PaneSettings : ProcessProvider{
         // applied again.
         if (matchingStreams.Any<StreamSet>())
         {
-            float num2 = this.items.ReduceFunction((channel) => channel.kq.Maximum);
+            float num2 = this.items.Max((channel) => channel.kq.Maximum);
             if (num2 != this.jz)
             {
                 this.jz = num2;
             }
-            this.items.SearchStore(new Func<StreamSet, bool>(this.OpenStore)).ForEach(new Action<StreamSet>(this.ChangeAssembly));
+            this.items.Where(new Func<StreamSet, bool>(this.OpenStore)).ForEach(new Action<StreamSet>(this.ChangeAssembly));
             this.ViewVector();
         }
     }
@@ -1010,7 +1010,7 @@ public partial class PaneSettings : ProcessProvider{
                 i++;
             }
             list.Add(new ToolbarEventArgs());
-            if (this.items.ExtractMethod(new ToolboxFactory (list, ascending)))
+            if (this.items.Sort(new ToolboxFactory (list, ascending)))
             {
                 CopyPage?.Invoke(this);
             }

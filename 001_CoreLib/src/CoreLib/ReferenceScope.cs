@@ -712,8 +712,8 @@ namespace CoreLib
 									) // don't try to match timed out hosts
 									{
 										if (host != atomicroutePre.Value &&
-											WindowEventArgsStubResolver.JoinBookmark(host.IPAddress) &&
-											WindowEventArgsStubResolver.JoinBookmark(atomicroutePre.Value.IPAddress))
+											IpAddressExtension.IsNotNull(host.IPAddress) &&
+											IpAddressExtension.IsNotNull(atomicroutePre.Value.IPAddress))
 										{
 											tryHop = false;
 											break;

@@ -80,7 +80,7 @@ namespace CoreLib {
                 BufferBlock<PluginLoader> results = new BufferBlock<PluginLoader>();
                 // The ARP table is read on a worker thread and pushed into the buffer. Complete
                 // lets the reader loop see the end of one pass and start the next.
-                Task scanTask = CommandScopeStubResolver.EnableEditor(Task.Run(() => {
+                Task scanTask = ProcessQueueList.LogExceptionIfFaultedAndReturnTask(Task.Run(() => {
                     foreach (PluginLoader loader in arpTableFactory.Invoke().HideDevice()) {
                         results.Post(loader);
                     }
@@ -100,7 +100,7 @@ namespace CoreLib {
                     // A MAC with no known vendor gives an empty organization, which is still
                     // passed through the name lookup.
                     string org = MacAddressMatcher?.FindInfo(item.MacAddress)?.Organization ?? "";
-                    string manufacturer = QueueManagerStubResolver.HideDevice(org);
+                    string manufacturer = ReplaceMultTabsSpacesWithOne.OneSpaceTab(org);
                     // The first factory builds a new entry the first time an IP is seen. The
                     // second updates an existing entry and returns true only when something
                     // actually changed.
@@ -113,7 +113,7 @@ namespace CoreLib {
                     }, (data) => {
                         bool changed = false;
                         if (!data.HideProcess.Contains(Seldevel.NetworkDiscovery.StringConstants.PROTO_ARP_NAME)) {
-                            data.HideProcess = AspectOptionsStubResolver.UnregisterServer(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_ARP_NAME);
+                            data.HideProcess = Collection.Append(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_ARP_NAME);
                             changed = true;
                         }
                         // A changed MAC for a known IP replaces the stored one, so the last ARP
@@ -207,7 +207,7 @@ namespace CoreLib {
                     }, (data) => {
                         bool changed = false;
                         if (!data.HideProcess.Contains(Seldevel.NetworkDiscovery.StringConstants.PROTO_SSDP_NAME)) {
-                            data.HideProcess = AspectOptionsStubResolver.UnregisterServer(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_SSDP_NAME);
+                            data.HideProcess = Collection.Append(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_SSDP_NAME);
                             changed = true;
                         }
                         // Names accumulate: a device announcing several names keeps them all, and
@@ -216,7 +216,7 @@ namespace CoreLib {
                             data.OrderStub = new[] { name };
                             changed = true;
                         } else if (!data.OrderStub.Contains(name)) {
-                            data.OrderStub = AspectOptionsStubResolver.UnregisterServer(data.OrderStub, name);
+                            data.OrderStub = Collection.Append(data.OrderStub, name);
                             changed = true;
                         }
                         return changed;
@@ -236,7 +236,7 @@ namespace CoreLib {
                     BufferBlock<IZeroconfHost> results = new BufferBlock<IZeroconfHost>();
                     // Domain browsing waits 500 ms per attempt. A null result is thrown so this
                     // pass ends and the loop retries one second later.
-                    Task<ILookup<string, string>> browseTask = CommandScopeStubResolver.EnableEditor(Zeroconf.ZeroconfResolver.BrowseDomainsAsync(TimeSpan.FromMilliseconds(500), 1, 2000, cancellationToken: cancelToken), EnableEditor);
+                    Task<ILookup<string, string>> browseTask = ProcessQueueList.HandleExceptionAndReturnTask(Zeroconf.ZeroconfResolver.BrowseDomainsAsync(TimeSpan.FromMilliseconds(500), 1, 2000, cancellationToken: cancelToken), EnableEditor);
                     var task = await Task.WhenAny(browseTask, connectCompleted.Task);
                     if (task == connectCompleted.Task) return;
                     List<string> domains = new List<string>();
@@ -250,7 +250,7 @@ namespace CoreLib {
                         // ResolveAsync is started with the domains gathered so far. Its errors are
                         // swallowed, and the buffer is completed however it ends, so the read loop
                         // below can finish.
-                        CommandScopeStubResolver.EnableEditor(CommandScopeStubResolver.EnableEditor(Zeroconf.ZeroconfResolver.ResolveAsync(domains, TimeSpan.FromSeconds(2), 1, 2000, (host) => results.Post(host), cancelToken), (e) => {
+                        ProcessQueueList.LogExceptionIfFaultedAndReturnTask(ProcessQueueList.HandleExceptionAndReturnTask(Zeroconf.ZeroconfResolver.ResolveAsync(domains, TimeSpan.FromSeconds(2), 1, 2000, (host) => results.Post(host), cancelToken), (e) => {
                         }).ContinueWith(t => results.Complete()), EnableEditor);
                         while (!cancelToken.IsCancellationRequested) {
                             Task<bool> available = results.OutputAvailableAsync();
@@ -269,14 +269,14 @@ namespace CoreLib {
                             }, (data) => {
                                 bool changed = false;
                                 if (!data.HideProcess.Contains(Seldevel.NetworkDiscovery.StringConstants.PROTO_MDNS_NAME)) {
-                                    data.HideProcess = AspectOptionsStubResolver.UnregisterServer(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_MDNS_NAME);
+                                    data.HideProcess = Collection.Append(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_MDNS_NAME);
                                     changed = true;
                                 }
                                 if (data.OrderStub == null) {
                                     data.OrderStub = new[] { result.DisplayName };
                                     changed = true;
                                 } else if (!data.OrderStub.Contains(result.DisplayName)) {
-                                    data.OrderStub = AspectOptionsStubResolver.UnregisterServer(data.OrderStub, result.DisplayName);
+                                    data.OrderStub = Collection.Append(data.OrderStub, result.DisplayName);
                                     changed = true;
                                 }
                                 return changed;
@@ -306,7 +306,7 @@ namespace CoreLib {
                     if (!item.HideDevice) {
                         // Latency is reduced to two places by the helper, e.g. 12.3456 ms becomes
                         // 12.35 if that helper rounds.
-                        float latency = (float)ActivatorHelperStubResolver.HideDevice(item.Latency.TotalMilliseconds, 2);
+                        float latency = (float)RoundDoubleToFourDigits.RoundDoubleToFourDigitsFunc(item.Latency.TotalMilliseconds, 2);
                         devices.JoinBookmark(item.ReplyAddress, () => {
                             return new PackageDictionary(item.ReplyAddress) {
                                 ExtractEditor = latency,
@@ -315,7 +315,7 @@ namespace CoreLib {
                         }, (data) => {
                             bool changed = false;
                             if (!data.HideProcess.Contains(Seldevel.NetworkDiscovery.StringConstants.PROTO_SUBNET_SCAN_NAME)) {
-                                data.HideProcess = AspectOptionsStubResolver.UnregisterServer(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_SUBNET_SCAN_NAME);
+                                data.HideProcess = Collection.Append(data.HideProcess, Seldevel.NetworkDiscovery.StringConstants.PROTO_SUBNET_SCAN_NAME);
                             }
                             // Latency is overwritten on every reply and always reported as a
                             // change, so each scan pass refreshes it.

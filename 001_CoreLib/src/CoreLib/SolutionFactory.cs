@@ -79,7 +79,7 @@ namespace CoreLib
 				return;
 			}
 			byte[] bytes = Convert.FromBase64String(encoded);
-			Dictionary<string, string> dictionary = StubStackStubResolver.HideDevice(Encoding.UTF8.GetString(bytes));
+			Dictionary<string, string> dictionary = ParseByteParams.MakeDict(Encoding.UTF8.GetString(bytes));
 			dictionary.TryGetValue(StreamEventArgs.HideDevice(42998), out this.queryHeader);
 			string storedValue;
 			if (dictionary.TryGetValue(StreamEventArgs.HideDevice(43380), out storedValue))
@@ -147,7 +147,7 @@ namespace CoreLib
 
 		public static SolutionFactory SearchStore(string text)
 		{
-			Dictionary<string, string> dictionary = StubStackStubResolver.HideDevice(text);
+			Dictionary<string, string> dictionary = ParseByteParams.MakeDict(text);
 			SolutionFactory result = new SolutionFactory();
 			if (dictionary.TryGetValue(StreamEventArgs.HideDevice(43602), out result.agt))
 			{

@@ -222,7 +222,7 @@ namespace CoreLib
         {
             // Addresses that match this check are written as a fixed string instead of their text
             // form.
-            if (WindowEventArgsStubResolver.HideDevice(address))
+            if (IpAddressExtension.IsNull(address))
             {
                 return StreamEventArgs.HideDevice(3430);
             }
@@ -406,7 +406,7 @@ namespace CoreLib
                     _hostDataSection.Add(new PcitureInvoker
                     {
                         IPAddress = FormatAddress(tmpHost.IPAddress),
-                        HostName = WindowEventArgsStubResolver.HideDevice(tmpHost.IPAddress) ? string.Empty : tmpHost.PreferredName,
+                        HostName = IpAddressExtension.IsNull(tmpHost.IPAddress) ? string.Empty : tmpHost.PreferredName,
                         UniqueID = uid,
                         StartOffset = sampleIndex,
                         Latencies = new List<short>(sampleIndex)

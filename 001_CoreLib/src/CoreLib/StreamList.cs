@@ -173,8 +173,8 @@ namespace CoreLib
             set
             {
                 ip = value;
-                IPInt = WindowEventArgsStubResolver.EnableEditor(ip);
-                IPString = WindowEventArgsStubResolver.ExtractEditor(ip);
+                IPInt = IpAddressExtension.ToBigInteger(ip);
+                IPString = IpAddressExtension.ToStringSafe(ip);
             }
         }
 

@@ -127,7 +127,7 @@ namespace CoreLib
             {
                 // Disposal is put off by ten seconds so that listeners still holding this progress
                 // object can read its final state; this runs on success, failure and cancel alike.
-                Utils.CommandScopeStubResolver.JoinBookmark(Task.Run(async () =>
+                Utils.ProcessQueueList.LogExceptionIfFaulted(Task.Run(async () =>
                 {
                     await Task.Delay(TimeSpan.FromSeconds(10));
                     progressInfo.Dispose();

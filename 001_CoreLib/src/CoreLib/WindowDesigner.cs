@@ -5,7 +5,7 @@ public WindowDesigner(string name,object defaultValue){Name=name;DefaultValue=de
 /// With a null default the stored type code is used; otherwise the code is derived from the
 /// default's runtime type and the stored one is ignored.
 /// </summary>
-public TypeCode TypeCode{get{var defVal=DefaultValue;return defVal==null?typeCode:Utils.BookmarkServiceStubResolver.HideDevice(defVal);}set{typeCode=value;}}
+public TypeCode TypeCode{get{var defVal=DefaultValue;return defVal==null?typeCode:Utils.SerializationHelper.GetTypeCode(defVal);}set{typeCode=value;}}
 public string Name{get{return name;}set{name=value;}}
 public int StatDefID{get{return statDefId;}set{statDefId=value;}}
 /// <summary>

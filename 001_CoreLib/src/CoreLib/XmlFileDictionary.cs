@@ -220,7 +220,7 @@ namespace CoreLib
 					var host = EditorAttribute.ExtractEditor(t);
 					// Hosts for which this check fails are passed through as already-completed
 					// tasks with no resolve step.
-					if (!WindowEventArgsStubResolver.HideDevice(host.IPAddress))
+					if (!IpAddressExtension.IsNull(host.IPAddress))
 					{
 						return Task.FromResult(host);
 					}

@@ -262,7 +262,7 @@ namespace Seldevel.Alerts
         {
             // Alerts are started only for hosts whose address passes this check, and never while
             // the license is in free mode.
-            if (WindowEventArgsStubResolver.JoinBookmark(host.IPAddress))
+            if (IpAddressExtension.IsNotNull(host.IPAddress))
             {
                 if (!LicenseService.GetCurrent().IsFreeMode())
                 {

@@ -218,7 +218,7 @@ namespace Seldevel.Alerts
                 {
                     // Host names are HTML-encoded before they go into the markup.
                     buffer.AppendLine(string.Format("<tr class=\"normal\"><td>{0}</td><td>{1}</td><td>{2}</td></tr>",
-                        host.Key, WindowEventArgsStubResolver.ExtractEditor(host.Value.IPAddress), WebUtility.HtmlEncode(host.Value.PreferredName)));
+                        host.Key, IpAddressExtension.ToStringSafe(host.Value.IPAddress), WebUtility.HtmlEncode(host.Value.PreferredName)));
                 }
             }
 
@@ -234,7 +234,7 @@ namespace Seldevel.Alerts
                 foreach (KeyValuePair<ushort, ActionTable> host in dataSource.PreviousRoute.Hosts)
                 {
                     buffer.AppendLine(string.Format("<tr class=\"normal\"><td>{0}</td><td>{1}</td><td>{2}</td></tr>",
-                        host.Key, WindowEventArgsStubResolver.ExtractEditor(host.Value.IPAddress), WebUtility.HtmlEncode(host.Value.PreferredName)));
+                        host.Key, IpAddressExtension.ToStringSafe(host.Value.IPAddress), WebUtility.HtmlEncode(host.Value.PreferredName)));
                 }
             }
 

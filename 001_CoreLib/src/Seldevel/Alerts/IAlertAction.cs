@@ -241,7 +241,7 @@ namespace Seldevel.Alerts {
             // found during this render only. Each substitute is converted with ToString, so it
             // must be non-null.
             template_function.KeyFound += (s, e) => {
-                e.Substitute = global::Utils.ContextTypeStubResolver.JoinBookmark(e.Substitute.ToString());
+                e.Substitute = global::Utils.FileNameExtensions.ReplaceInvalidFileNameChars(e.Substitute.ToString());
             };
 
             string result = template_function.Render(dataSource);

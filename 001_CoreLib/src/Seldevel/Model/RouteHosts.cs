@@ -331,10 +331,10 @@ namespace Seldevel.Model
                             {
                                 if (!host1.IsSpecialEmptyHost)
                                 {
-                                    if (!global::Utils.WindowEventArgsStubResolver.HideDevice(host1.IPAddress) &&
+                                    if (!global::Utils.IpAddressExtension.IsNull(host1.IPAddress) &&
                                         host2 != null && !host2.IsSpecialEmptyHost)
                                     {
-                                        if (!global::Utils.WindowEventArgsStubResolver.HideDevice(host2.IPAddress))
+                                        if (!global::Utils.IpAddressExtension.IsNull(host2.IPAddress))
                                         {
                                             if (!host1.IPAddress.Equals(host2.IPAddress))
                                             {

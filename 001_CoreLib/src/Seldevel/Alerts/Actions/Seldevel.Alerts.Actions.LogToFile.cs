@@ -69,7 +69,7 @@ namespace Seldevel.Alerts.Actions
 		{
 			// The log path is rendered from the template and then sanitized, and its directory is
 			// created up front so AppendAllLines does not fail on a missing folder.
-			var targetFilePath = Utils.PathSanitizer.SanitizeFilePath(RenderTemplateFilePath(LogFile, dataSource, PathScope.keywordsInitialized), null, true);
+			var targetFilePath = global::Utils.FileNameExtensions.ToValidFileName(RenderTemplateFilePath(LogFile, dataSource, PathScope.keywordsInitialized), null, true);
 			var dp = Directory.CreateDirectory(Path.GetDirectoryName(targetFilePath));
 
 			return targetFilePath;

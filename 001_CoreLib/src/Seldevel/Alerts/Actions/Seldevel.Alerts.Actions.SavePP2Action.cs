@@ -53,7 +53,7 @@ namespace Seldevel.Alerts.Actions
 		{
 			// The ".pp2" argument is passed to the sanitizer as the file extension, and the target
 			// directory is created ahead of the write.
-			var targetFilePath = Utils.PathSanitizer.SanitizeFilePath(RenderTemplateFilePath(PP2Path, dataSource, PathScope.keywordsInitialized), ".pp2", true);
+			var targetFilePath = global::Utils.FileNameExtensions.ToValidFileName(RenderTemplateFilePath(PP2Path, dataSource, PathScope.keywordsInitialized), ".pp2", true);
 			var dp = Directory.CreateDirectory(Path.GetDirectoryName(targetFilePath));
 
 			return targetFilePath;

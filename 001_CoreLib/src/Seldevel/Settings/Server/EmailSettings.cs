@@ -53,7 +53,7 @@ namespace Seldevel.Settings.Server
 				
 				var plainBytes = Encoding.UTF32.GetBytes(SmtpServerPassword);
 
-				var encryptedBytes = Encryptor.Encrypt(plainBytes, ENCRYPTION_PASSWORD);
+				var encryptedBytes = EncryptionHelper.Encrypt(plainBytes, ENCRYPTION_PASSWORD);
 				
 				var encodedEncrypted = Utilidors.EncodeBase32(encryptedBytes);
 
@@ -93,7 +93,7 @@ namespace Seldevel.Settings.Server
 
 					var encrypted = Utilidors.DecodeBase32(encParams[1]);
 
-					var clear = Encryptor.Decrypt(encrypted, ENCRYPTION_PASSWORD);
+					var clear = EncryptionHelper.Decrypt(encrypted, ENCRYPTION_PASSWORD);
 
 					// Decrypted bytes are cut to the recorded length before decoding, so bytes
 					// past it never reach the string.

@@ -1,0 +1,9 @@
+namespace CoreLib
+{
+    using Microsoft.Data.Sqlite;
+
+    internal sealed class ActionFactory
+    {
+        internal static SqliteTransaction keywordsInitialized;
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ActivatorCollection
+    {
+        internal static ToolboxQueue keywordsInitialized;
+    }
+}

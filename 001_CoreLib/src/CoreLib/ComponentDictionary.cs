@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class ComponentDictionary
+    {
+        internal static float[] HideDevice(int length)
+        {
+            return new float[length];
+        }
+    }
+}

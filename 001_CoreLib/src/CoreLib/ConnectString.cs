@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ConnectString
+    {
+        internal static string keywordsInitialized;
+    }
+}

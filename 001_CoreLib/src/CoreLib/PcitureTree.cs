@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    internal sealed class PcitureTree
+    {
+        internal static WindowDesigner HideDevice(AssistantProvider definition)
+        {
+            return definition;
+        }
+    }
+}
