@@ -27,10 +27,10 @@ namespace CoreLib
 		private readonly IPingServer pingServer;
 		private readonly bool includeQueryHeaders;
 
-		public event ToolboxEventArgs UnregisterServer;
-		public event FunctionInfo EnableEditor;
-		public event ViewProvider HideDevice;
-		public event DeploymentEditor JoinBookmark;
+		public event ToolboxEventArgs BatchFinished;
+		public event FunctionInfo BatchError;
+		public event ViewProvider StatusUpdated;
+		public event DeploymentEditor BatchStarted;
 
 		public AddinInfo(string defaultBookmarkText, TemplateInvoker migrantData, IPingServer pingServer, bool includeQueryHeaders)
 		{
@@ -68,10 +68,10 @@ namespace CoreLib
 			if (displayMessage != null)
 			{
 				LastStatusMessage = displayMessage;
-				JoinBookmark?.Invoke(displayMessage);
+				BatchStarted?.Invoke(displayMessage);
 			}
 
-			HideDevice?.Invoke(new ProgressChangedEventArgs() { StatusMessage = displayMessage, ProgressPercent = pc.ProgressPercent });
+			StatusUpdated?.Invoke(new ProgressChangedEventArgs() { StatusMessage = displayMessage, ProgressPercent = pc.ProgressPercent });
 		}
 
 		/// <summary>
@@ -87,7 +87,7 @@ namespace CoreLib
 				// A cancel seen here ends the loop quietly and returns what was imported so far.
 				if (CancelToken.IsCancellationRequested)
 				{
-					UnregisterServer?.Invoke(Strings.GetString("Cancelled"));
+					BatchFinished?.Invoke(Strings.GetString("Cancelled"));
 					return legWorkspaceResult;
 				}
 
@@ -111,7 +111,7 @@ namespace CoreLib
 			{
 				if (CancelToken.IsCancellationRequested)
 				{
-					UnregisterServer?.Invoke(Strings.GetString("Cancelled"));
+					BatchFinished?.Invoke(Strings.GetString("Cancelled"));
 					return legWorkspaceResult;
 				}
 
@@ -186,7 +186,7 @@ namespace CoreLib
 				res.Collector.Start();
 			}
 
-			UnregisterServer?.Invoke(Strings.GetString("ImportFinished"));
+			BatchFinished?.Invoke(Strings.GetString("ImportFinished"));
 
 			return legWorkspaceResult;
 		}

@@ -531,10 +531,10 @@ public interface FunctionFactory
 	Task BatchTask { get; }
 	CancellationTokenSource CancelToken { get; }
 	string LastStatusMessage { get; }
-	event ViewProvider HideDevice;
-	event DeploymentEditor JoinBookmark;
-	event FunctionInfo EnableEditor;
-	event ToolboxEventArgs UnregisterServer;
+	event ViewProvider StatusUpdated;
+	event DeploymentEditor BatchStarted;
+	event FunctionInfo BatchError;
+	event ToolboxEventArgs BatchFinished;
 }
 public delegate void FunctionInfo(string message, Exception e);
 public delegate void FunctionStack(ISummaryChangedEventArgs args);
@@ -657,10 +657,10 @@ public enum MemoryList
 /// </summary>
 public struct MemoryProvider
 {
-	public double keywordsInitialized;
-	public double currentData;
-	public double logID;
-	public double queryHeader;
+	public double ExportButton;
+	public double FunctionType;
+	public double LoginMode;
+	public double keyEvent;
 }
 public delegate void MemorySettings(IClientAlertActionEventArgs args);
 public delegate void Menu(string sessionID);

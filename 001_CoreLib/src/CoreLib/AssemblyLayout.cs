@@ -25,13 +25,13 @@ namespace CoreLib
 		/// The statement ends with RETURNING ID, so one execution both inserts the host row and
 		/// yields its generated key for the caller to read.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO HOSTS (" +
+		protected override string SqlCommandText => "INSERT INTO HOSTS (" +
 												"SessionID, IP, DNS, Description, TimeStart, TimeLastUpdated, UpdateNumber, HopNumber" +
 												") VALUES (" +
 												"@SessionID, @IP, @DNS, @Description, @TimeStart, @TimeLastUpdated, @UpdateNumber, @HopNumber" +
 												") RETURNING ID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			IDParam = EnableEditor("@ID", DbType.Int32);
 			IPParam = EnableEditor("@IP", DbType.String);

@@ -2,7 +2,7 @@ namespace CoreLib
 {
 	public static class AssistantSet
 	{
-		public static void HideDevice(this AngleSharp.Dom.Html.IHtmlElement element, int value)
+		public static void HideDevice(this AngleSharp.Html.Dom.IHtmlElement element, int value)
 		{
 			element.SetAttribute(StreamEventArgs.HideDevice(8285), value.ToString());
 		}
@@ -10,7 +10,7 @@ namespace CoreLib
 		/// <summary>
 		/// int.Parse throws when the attribute is absent or does not hold an integer.
 		/// </summary>
-		public static int JoinBookmark(this AngleSharp.Dom.Html.IHtmlElement element)
+		public static int JoinBookmark(this AngleSharp.Html.Dom.IHtmlElement element)
 		{
 			return int.Parse(element.GetAttribute(StreamEventArgs.HideDevice(8285)));
 		}

@@ -35,41 +35,41 @@ namespace CoreLib
                 }
             }
 
-            DateTime dtFocusLeft = currentData.hn.FocusLeftTime;  // initially the full report focus values
-            DateTime dtFocusRight = currentData.hn.FocusRightTime;
+            DateTime dtFocusLeft = currentData.WorkingSetSource.FocusLeftTime;  // initially the full report focus values
+            DateTime dtFocusRight = currentData.WorkingSetSource.FocusRightTime;
 
             IRouteHostStat testStat = currentData.AllocateBuilder(new[] { currentData.TargetHost.HostID },
-                      currentData.hn.OldestTrace, currentData.hn.MostRecentTrace).Stats[0];
+                      currentData.WorkingSetSource.OldestTrace, currentData.WorkingSetSource.MostRecentTrace).Stats[0];
 
             IRouteHostStat realStat = currentData.AllocateBuilder(new[] { currentData.TargetHost.HostID },
-                      currentData.hn.FocusLeftTime, currentData.hn.FocusRightTime).Stats[0];
+                      currentData.WorkingSetSource.FocusLeftTime, currentData.WorkingSetSource.FocusRightTime).Stats[0];
 
             int pktCount = realStat.StatDefs.TotalPacketCount[realStat, 0];
             if (testStat.StatDefs.TotalPacketCount[testStat, 0] <= 10000)
             {
                 // The whole report is small enough- let's allow a bigger upload:
                 pktCount = 10000;
-                dtFocusLeft = currentData.hn.OldestTrace;
-                dtFocusRight = currentData.hn.MostRecentTrace;
+                dtFocusLeft = currentData.WorkingSetSource.OldestTrace;
+                dtFocusRight = currentData.WorkingSetSource.MostRecentTrace;
             }
 
             while (pktCount < 10000 || pktCount > 50000)
             {
                 if (pktCount < 10000)
                 {
-                    if (LineLoader.HideDevice(dtFocusLeft, currentData.hn.OldestTrace))
+                    if (LineLoader.HideDevice(dtFocusLeft, currentData.WorkingSetSource.OldestTrace))
                     {
                         dtFocusLeft = PartitionStream.HideDevice(dtFocusLeft, new TimeSpan(dtFocusRight.Ticks - dtFocusLeft.Ticks));
                     }
                     else
-                        dtFocusLeft = currentData.hn.OldestTrace;
+                        dtFocusLeft = currentData.WorkingSetSource.OldestTrace;
 
-                    if (DiskInfo.HideDevice(dtFocusRight, currentData.hn.MostRecentTrace))
+                    if (DiskInfo.HideDevice(dtFocusRight, currentData.WorkingSetSource.MostRecentTrace))
                     {
                         dtFocusRight = OutlineSite.HideDevice(dtFocusRight, new TimeSpan(dtFocusRight.Ticks - dtFocusLeft.Ticks));
                     }
                     else
-                        dtFocusRight = currentData.hn.MostRecentTrace;
+                        dtFocusRight = currentData.WorkingSetSource.MostRecentTrace;
                 }
                 else if (pktCount > 50000)
                 {
@@ -83,7 +83,7 @@ namespace CoreLib
                         dtFocusRight).Stats[0];
                 pktCount = capStat.GetValue<Int32>(capStat.StatDefs.TotalPacketCount, 0);
 
-                if (PluginConverter.HideDevice(dtFocusRight, currentData.hn.MostRecentTrace) && PluginConverter.HideDevice(dtFocusLeft, currentData.hn.OldestTrace))
+                if (PluginConverter.HideDevice(dtFocusRight, currentData.WorkingSetSource.MostRecentTrace) && PluginConverter.HideDevice(dtFocusLeft, currentData.WorkingSetSource.OldestTrace))
                     break;
             }
 

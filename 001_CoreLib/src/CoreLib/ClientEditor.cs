@@ -662,8 +662,8 @@ namespace CoreLib
         protected virtual void QuoteNode(ClientSet alertHops, ICanvas graphics, Size size)
         {
             // The focus range is highlighted only in the interaction mode that equals
-            // ProcessTree.PathOptions.queryHeader.
-            if (alertHops.GraphTemporals.InteractionMode != ProcessTree.PathOptions.queryHeader)
+            // ProcessTree.PathOptions.Change.
+            if (alertHops.GraphTemporals.InteractionMode != ProcessTree.PathOptions.Change)
                 return;
             // show view range start ticks as proportion of total view period
             double startTicksAsProportion = (double)((alertHops.ViewRightTime - alertHops.GraphTemporals.FocusLeftTime).Ticks) / (double)(alertHops.ViewPeriod.Ticks);

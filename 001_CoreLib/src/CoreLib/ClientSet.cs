@@ -245,9 +245,9 @@ namespace CoreLib
         {
             // Leaves the queryHeader mode entered by DeleteWindow before the view returns to live
             // scrolling.
-            if (GraphTemporals.InteractionMode == ProcessTree.PathOptions.queryHeader)
+            if (GraphTemporals.InteractionMode == ProcessTree.PathOptions.Change)
             {
-                GraphTemporals.InteractionMode = ProcessTree.PathOptions.logID;
+                GraphTemporals.InteractionMode = ProcessTree.PathOptions.Labeling;
             }
             GraphTemporals.IsLiveScrolling = true;
             ReduceFunction();
@@ -961,7 +961,7 @@ namespace CoreLib
 
         public void DeleteWindow(DateTime focusTime)
         {
-            GraphTemporals.InteractionMode = ProcessTree.PathOptions.queryHeader;
+            GraphTemporals.InteractionMode = ProcessTree.PathOptions.Change;
             GraphTemporals.FocusRightTime = focusTime;
         }
 

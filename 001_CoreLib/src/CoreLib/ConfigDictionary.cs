@@ -21,13 +21,13 @@ namespace CoreLib
 		/// Each row records a host's time range within a session, keyed by SessionDbID and
 		/// HostDbID. The statement returns ROUTEID.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+		protected override string SqlCommandText => "INSERT INTO POPULARITY (" +
 												"StartDate, EndDate, SessionDbID, HostDbID" +
 												") VALUES (" +
 												"@StartDate, @EndDate, @SessionDbID, @HostDbID" +
 												") RETURNING ROUTEID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// The start and end dates are stored as Int64 integers, not date types, so callers
 			// must convert times to numbers before binding.

@@ -43,7 +43,7 @@ namespace CoreLib
         public ConfigStack(IPingServer pingServer, ILicenseService licenseService, DisplaySettings displaySettings, GeneralSettings generalSettings, AssemblySettings assemblySettings, MenuAttribute uiThreadRunner) : base(pingServer, displaySettings, generalSettings)
         {
             UIThreadRunner = uiThreadRunner;
-          ho = pingServer;
+          _pingServer = pingServer;
             keywordsInitialized = licenseService;
             ColDefs = assemblySettings.EnableEditor();
             DefaultColDefs = assemblySettings;
@@ -51,16 +51,16 @@ namespace CoreLib
             TraceGraphViewModel.GetTargetHost = Order;
             TraceGraphViewModel.HostHasTimegraph = ExitFile;
             TraceGraphViewModel.EnableEditor += Tgvm_StreamEnded;
-            TgvmCollection = new DiskContext(ho, this, false, keywordsInitialized.GetCurrent().EffectiveMode);
-            TgvmCollection.UnregisterServer += AggregationController_StreamEnded;
-            TgvmCollection.JoinBookmark += AggregationController_Prepared;
-            TgvmCollection.ky = GetNodeCount;
-            hn.CopyPage += DisplaySettings_TimeGraphModeChanged;
-            _curTraceInterval = ho.GetDefaultTraceInterval ();
+            DriveGroup = new DiskContext(_pingServer, this, false, keywordsInitialized.GetCurrent().EffectiveMode);
+            DriveGroup.UnregisterServer += AggregationController_StreamEnded;
+            DriveGroup.JoinBookmark += AggregationController_Prepared;
+            DriveGroup.ky = GetNodeCount;
+            WorkingSetSource.CopyPage += DisplaySettings_TimeGraphModeChanged;
+            _curTraceInterval = _pingServer.GetDefaultTraceInterval ();
 
         }
 
-        public override DiskContext TgvmCollection { get; protected set; }
+        public override DiskContext DriveGroup { get; protected set; }
 
         private bool _isVisible = true;
         private bool _wasLiveScrolling;
@@ -80,10 +80,10 @@ namespace CoreLib
                 if (_isVisible)
                 {
                     if (_wasLiveScrolling)
-                        hn.IsLiveScrolling = true;
+                        WorkingSetSource.IsLiveScrolling = true;
                 }
                 else
-                    _wasLiveScrolling = hn.IsLiveScrolling;
+                    _wasLiveScrolling = WorkingSetSource.IsLiveScrolling;
 
                 IncreaseClient?.Invoke(_isVisible);
             }
@@ -143,7 +143,7 @@ namespace CoreLib
         /// </summary>
         private string _configID; // per configuration, not per trace!
 
-        public override void JoinBookmark(string configurationID)
+        public override void RecurseTree(string configurationID)
         {
             _configID = configurationID;
 
@@ -153,12 +153,12 @@ namespace CoreLib
 
         private TimeSpan _curTraceInterval;
 
-        public override TimeSpan EnableEditor()
+        public override TimeSpan GetCurrentPollPeriod()
         {
             return _curTraceInterval;
         }
 
-        public override void UnregisterServer(TimeSpan traceInterval)
+        public override void SetCurrentPollPeriod(TimeSpan traceInterval)
         {
            _curTraceInterval = traceInterval;
 
@@ -201,7 +201,7 @@ namespace CoreLib
 
         public SessionPersistenceMode? CachedPersistentMode { get; private set; }
 
-        public override string HideDevice()
+        public override string ProcessTree()
         {
             return _configID;
         }
@@ -242,11 +242,11 @@ namespace CoreLib
             // The graph is refreshed to the focus right time in the first two modes always, and in
             // the default or logID mode only when live scrolling is off or the collector is not
             // running, so a live running graph is not pulled back to the focus time.
-            if (hn.InteractionMode == ProcessTree.PathOptions.currentData
-                || hn.InteractionMode == ProcessTree.PathOptions.queryHeader
-                || ((hn.InteractionMode == default(ProcessTree.PathOptions) || hn.InteractionMode == ProcessTree.PathOptions.logID) && (!hn.IsLiveScrolling || !IsRunning)))
+            if (WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Docking
+                || WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change
+                || ((WorkingSetSource.InteractionMode == default(ProcessTree.PathOptions) || WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Labeling) && (!WorkingSetSource.IsLiveScrolling || !IsRunning)))
             {
-                TraceGraphViewModel.PrintIcon(hn.FocusRightTime);
+                TraceGraphViewModel.PrintIcon(WorkingSetSource.FocusRightTime);
             }
         }
 
@@ -275,10 +275,10 @@ namespace CoreLib
 
             // IsVisible is passed along so a hidden session can treat the event differently from a
             // visible one.
-            TgvmCollection.DisposeLine(eventArgs, IsVisible);
+            DriveGroup.DisposeLine(eventArgs, IsVisible);
 
             // MostRecentTrace only moves forward; older or equal trace dates leave it unchanged.
-            if (hn.MostRecentTrace < eventArgs.TraceDate)
+            if (WorkingSetSource.MostRecentTrace < eventArgs.TraceDate)
             {
                 // move MostRecentTrace forward
                 try
@@ -288,13 +288,13 @@ namespace CoreLib
                     // moves it forward.
                     UIThreadRunner.Invoke(delegate
                      {
-                         hn.MostRecentTrace = eventArgs.TraceDate;
+                         WorkingSetSource.MostRecentTrace = eventArgs.TraceDate;
                      }, TimeSpan.FromMilliseconds(500));
                 }
                 catch (OperationCanceledException) { }
                 catch (TimeoutException) { }
             }
-            if (hn.InstantTraceGraphHostUpdates)
+            if (WorkingSetSource.InstantTraceGraphHostUpdates)
                 TraceGraphViewModel.ConnectOutline(eventArgs.HostID, eventArgs.TraceDate, eventArgs.RouteHosts);
         }
 
@@ -316,7 +316,7 @@ namespace CoreLib
         }
         public void FreeBitmap()
         {
-            TgvmCollection.NavigateTreeNode(TargetHost, CollectorID);
+            DriveGroup.NavigateTreeNode(TargetHost, CollectorID);
         }
 
 
@@ -342,9 +342,9 @@ namespace CoreLib
             // window, overriding the current view settings.
             if (_collector.RequiresEntireDataAggregation())
             {
-                hn.InteractionMode = ProcessTree.PathOptions.keywordsInitialized;
-                hn.TimeGraphPeriod = TimeSpan.FromMinutes(5);
-                hn.IsLiveScrolling = true;
+                WorkingSetSource.InteractionMode = CoreLib.ProcessTree.PathOptions.Shell;
+                WorkingSetSource.TimeGraphPeriod = TimeSpan.FromMinutes(5);
+                WorkingSetSource.IsLiveScrolling = true;
             }
 
             // A mode stored by SaveSolution before any collector was attached is applied once
@@ -363,10 +363,10 @@ namespace CoreLib
             var dataTemporals = coll.GetDataTemporals();
 
             var lt = dataTemporals.End.ToLocalTime();
-            hn.OldestTrace = dataTemporals.Start;
-            hn.MostRecentTrace = dataTemporals.End;
+            WorkingSetSource.OldestTrace = dataTemporals.Start;
+            WorkingSetSource.MostRecentTrace = dataTemporals.End;
 
-            var rt = hn.TimeGraphRightTime.ToLocalTime();
+            var rt = WorkingSetSource.TimeGraphRightTime.ToLocalTime();
 
 
             // Handlers are attached only when setAbsTemporals is true; DisposeMethod detaches the
@@ -440,9 +440,9 @@ namespace CoreLib
         public async Task ProcessToolbar(string target, string name, TimeSpan traceInterval, long lastAgentHubID)
         {
 
-            var collectorID = await ho.CreateNewTraceOnSentinel(target, name, traceInterval, lastAgentHubID, true);
+            var collectorID = await _pingServer.CreateNewTraceOnSentinel(target, name, traceInterval, lastAgentHubID, true);
 
-            var newCollector = ho.GetCollectorByID(collectorID);
+            var newCollector = _pingServer.GetCollectorByID(collectorID);
 
             if (newCollector != null)
                 JoinWindow(newCollector);
@@ -452,9 +452,9 @@ namespace CoreLib
         {
 
 
-            var collectorID = await ho.CreateNewTraceAsync(targetNameOrAddress, targetAddress, configurationName, configurationID, traceInterval, null, keepOldCollector);
+            var collectorID = await _pingServer.CreateNewTraceAsync(targetNameOrAddress, targetAddress, configurationName, configurationID, traceInterval, null, keepOldCollector);
 
-            var newCollector = await ho.GetCollectorByIDAsync(collectorID);
+            var newCollector = await _pingServer.GetCollectorByIDAsync(collectorID);
 
             if (newCollector != null)
                 JoinWindow(newCollector);
@@ -470,24 +470,24 @@ namespace CoreLib
             {
                 if (endTime == default)
                 {
-                    startTime = hn.FocusLeftTime;
-                    endTime = hn.FocusRightTime;
+                    startTime = WorkingSetSource.FocusLeftTime;
+                    endTime = WorkingSetSource.FocusRightTime;
                 }
             }
 
-            if (endTime > hn.MostRecentTrace)
-                endTime = hn.MostRecentTrace;
+            if (endTime > WorkingSetSource.MostRecentTrace)
+                endTime = WorkingSetSource.MostRecentTrace;
 
-            if (startTime < hn.OldestTrace)
-                startTime = hn.OldestTrace;
+            if (startTime < WorkingSetSource.OldestTrace)
+                startTime = WorkingSetSource.OldestTrace;
 
-            byte[] tgram = await ho.SavePP2(CollectorID, startTime, endTime, numHosts, keywordsInitialized.GetCurrent());
+            byte[] tgram = await _pingServer.SavePP2(CollectorID, startTime, endTime, numHosts, keywordsInitialized.GetCurrent());
             s.Write(tgram, 0, tgram.Length);
         }
         public async Task UnregisterDatabase(Stream s)
         {
             // Default times and -1 hosts export the whole trace, with no clamping.
-            byte[] tgram = await ho.SavePP2(CollectorID, default, default, -1, keywordsInitialized.GetCurrent());
+            byte[] tgram = await _pingServer.SavePP2(CollectorID, default, default, -1, keywordsInitialized.GetCurrent());
             s.Write(tgram, 0, tgram.Length);
         }
         public void SearchSolution(Stream s, bool extended, string separator, long timeFormat, long backfillFormat)
@@ -502,13 +502,13 @@ namespace CoreLib
 
         public ClientSet DisableDevice(IHost host)
         {
-            return TgvmCollection.NavigateTreeNode(host, CollectorID);
+            return DriveGroup.NavigateTreeNode(host, CollectorID);
         }
 
         public float EditReference(out TimeSpan period)
         {
-            period = hn.TimeGraphPeriod;
-            return _collector.GetTargetHostAverageLatency(hn.TimeGraphLeftTime, hn.TimeGraphRightTime);
+            period = WorkingSetSource.TimeGraphPeriod;
+            return _collector.GetTargetHostAverageLatency(WorkingSetSource.TimeGraphLeftTime, WorkingSetSource.TimeGraphRightTime);
         }
 
         public IRouteHostStats AllocateBuilder(int[] hostIds, DateTime leftTime, DateTime rightTime)
@@ -540,7 +540,7 @@ namespace CoreLib
 
         private void CloneBookmark()
         {
-            TgvmCollection.OrderXmlFile();
+            DriveGroup.OrderXmlFile();
         }
 
         public IHost OpenMemory(int hostID)
@@ -559,13 +559,13 @@ namespace CoreLib
         public void DisposeMethod(bool forceDispose)
         {
             TraceGraphViewModel.LoadPackage();
-            TgvmCollection.CopyPage();
+            DriveGroup.CopyPage();
 
             if (HasCollector)
             {
                 // The collector is looked up again by ID so handlers are removed from the instance
                 // the server holds; if it is not found, no handlers are removed.
-                var coll = ho.GetCollectorByID(CollectorID);
+                var coll = _pingServer.GetCollectorByID(CollectorID);
 
                 // unregister from events
                 if (coll != null)
@@ -596,8 +596,8 @@ namespace CoreLib
             base.Dispose();
             TraceGraphViewModel.LoadPackage();
             TraceGraphViewModel.CheckDirectory();
-            TgvmCollection.UnregisterServer -= AggregationController_StreamEnded;
-            TgvmCollection.HideProcess();
+            DriveGroup.UnregisterServer -= AggregationController_StreamEnded;
+            DriveGroup.HideProcess();
         }
 
         public IDateTimeRange FreeToolbox()
@@ -619,22 +619,22 @@ namespace CoreLib
             // already running gives its own settings to this session instead.
             if (coll.GetStatus() == CollectorStatus.Uninitialized)
             {
-                coll.SetConfiguration(HideDevice());
-                coll.SetTraceInterval(EnableEditor());
+                coll.SetConfiguration(ProcessTree());
+                coll.SetTraceInterval(GetCurrentPollPeriod());
             }
             else
             {
-                JoinBookmark(coll.GetConfigurationID());
-                UnregisterServer(coll.GetTraceInterval());
+                RecurseTree(coll.GetConfigurationID());
+                SetCurrentPollPeriod(coll.GetTraceInterval());
                 ConnectStream(coll.HubSentinelID);
             }
 
-            hn.IsLiveScrolling = true;
-            hn.InteractionMode = ProcessTree.PathOptions.keywordsInitialized;
+            WorkingSetSource.IsLiveScrolling = true;
+            WorkingSetSource.InteractionMode = CoreLib.ProcessTree.PathOptions.Shell;
 
             // Handlers are always attached here because setAbsTemporals is true.
             JoinWindow(coll, true);
-            TraceGraphViewModel.PrintIcon(hn.FocusRightTime);
+            TraceGraphViewModel.PrintIcon(WorkingSetSource.FocusRightTime);
             TraceGraphViewModel.UnregisterServer();
 
         }
@@ -656,17 +656,17 @@ namespace CoreLib
 
         private bool ExitFile(IHost host)
         {
-            return TgvmCollection.ReduceGroup(host);
+            return DriveGroup.ReduceGroup(host);
         }
 
         void Tgvm_StreamEnded(Exception ex)
         {
-            HideProcess(ex);
+            FireEngineException(ex);
         }
 
         void AggregationController_StreamEnded(Exception ex)
         {
-            HideProcess(ex);
+            FireEngineException(ex);
         }
 
         void AggregationController_Prepared(ActivityType viewMode)
@@ -675,12 +675,12 @@ namespace CoreLib
 
             // Without time graphs, the queryHeader mode falls back to logID and the default mode
             // switches to live scrolling.
-            if (!TgvmCollection.HasTimeGraphs)
+            if (!DriveGroup.HasTimeGraphs)
             {
-                if (hn.InteractionMode == ProcessTree.PathOptions.queryHeader)
-                    hn.InteractionMode = ProcessTree.PathOptions.logID;
-                else if (hn.InteractionMode == default(ProcessTree.PathOptions))
-                    hn.IsLiveScrolling = true;
+                if (WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change)
+                    WorkingSetSource.InteractionMode = CoreLib.ProcessTree.PathOptions.Labeling;
+                else if (WorkingSetSource.InteractionMode == default(ProcessTree.PathOptions))
+                    WorkingSetSource.IsLiveScrolling = true;
             }
         }
     }

@@ -17,13 +17,13 @@ namespace CoreLib
 		/// The session ID is supplied by the caller rather than generated. RETURNING ID hands the
 		/// same value back.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO SESSIONS (" +
+		protected override string SqlCommandText => "INSERT INTO SESSIONS (" +
 												"ID, LastHubSampleSetID" +
 												") VALUES (" +
 												"@ID, @LastHubSampleSetID" +
 												") RETURNING ID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// Both values are Int64, so session IDs may exceed the Int32 range.
 			IDParam = EnableEditor("@ID", DbType.Int64);

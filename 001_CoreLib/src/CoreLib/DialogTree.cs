@@ -30,7 +30,7 @@ namespace CoreLib
         {
             get
             {
-                return simulationData.DateController;
+                return simulationData.WorkingSetSource;
             }
         }
 
@@ -566,8 +566,8 @@ namespace CoreLib
                 }
             }
 
-            var endTime = this.simulationData.DateController.FocusRightTime;
-            var startTime = this.simulationData.DateController.FocusLeftTime;
+            var endTime = this.simulationData.WorkingSetSource.FocusRightTime;
+            var startTime = this.simulationData.WorkingSetSource.FocusLeftTime;
 
             IRouteHostStats stats = null;
             if (needFullUpdate)

@@ -1810,7 +1810,7 @@ namespace CoreLib
                     egs.Insert(0, jagg);
                 }
 
-                var hs = new ViewList(host.HostID, WindowTable.keywordsInitialized, sd);
+                var hs = new ViewList(host.HostID, WindowTable.None, sd);
                 hs.RangeStart = startTime;
                 hs.RangeEnd = endTime;
                 double latencyTotal = 0; double latencySamples = 0;

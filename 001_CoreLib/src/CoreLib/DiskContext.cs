@@ -293,8 +293,8 @@ namespace CoreLib
 			// Evaluated on each call, so jitter visibility follows the current pane height and
 			// graph count; Count + 1 counts the graph being created, e.g. a height of 600 with two
 			// graphs gives 200 pixels per graph.
-			timegraph.IsJitterEnabled = () => EffectiveMode == LicenseStatusMode.Professional && processProvider.hk.ShowJitterGraphs
-				&& (GetControlHeight.Invoke() / (timegraphs.Count + 1)) >= processProvider.hk.JitterHideHeight;
+			timegraph.IsJitterEnabled = () => EffectiveMode == LicenseStatusMode.Professional && processProvider.DisplaySettings.ShowJitterGraphs
+				&& (GetControlHeight.Invoke() / (timegraphs.Count + 1)) >= processProvider.DisplaySettings.JitterHideHeight;
 			// Every graph asks this context for its scale, which is what lets all graphs share one
 			// latency scale.
 			timegraph.mo = DeployConfig;
@@ -307,7 +307,7 @@ namespace CoreLib
 				return null;
 			}
 
-			timegraph.ReduceGroup(collector, host, timeSeriesCache, processProvider.hn, EffectiveMode);
+			timegraph.ReduceGroup(collector, host, timeSeriesCache, processProvider.WorkingSetSource, EffectiveMode);
 			// Zero is used when no hop lookup is set.
 			int hop_number = ky == null ? 0 : ky.Invoke(host, collector_id);
 			timegraph.HideDevice += OnUnhandledException;
@@ -374,7 +374,7 @@ namespace CoreLib
 			// latency of the farthest hop that has one as the latency (scale)
 			// of all the timegraphs so that graphs don't resize as ping times
 			// change.
-			if (processProvider != null && processProvider.hk.ScaleSampleTimesMS == -2)
+			if (processProvider != null && processProvider.DisplaySettings.ScaleSampleTimesMS == -2)
 			{
 				// Shared scaling applies only outside the summary page; the summary page goes on
 				// to the fixed or per-graph scale below.
@@ -417,9 +417,9 @@ namespace CoreLib
 
 			// In summary page (ForSummary == true) we come here.
 			// The provider might be null in summary page.
-			if (processProvider != null && processProvider.hk.ScaleSampleTimesMS > 0)
+			if (processProvider != null && processProvider.DisplaySettings.ScaleSampleTimesMS > 0)
 			{
-				return processProvider.hk.ScaleSampleTimesMS;
+				return processProvider.DisplaySettings.ScaleSampleTimesMS;
 			}
 
 			// If using dynamic mode then use the latency of this timegraph.
@@ -500,17 +500,17 @@ namespace CoreLib
 
 			// While scrolling live, the stored right edge is not changed, so the view keeps
 			// following the newest data.
-			if (!processProvider.hn.IsLiveScrolling)
+			if (!processProvider.WorkingSetSource.IsLiveScrolling)
 			{
-				processProvider.hn.TimeGraphRightTime = right;
+				processProvider.WorkingSetSource.TimeGraphRightTime = right;
 			}
-			processProvider.hn.TimeGraphPeriod = period;
+			processProvider.WorkingSetSource.TimeGraphPeriod = period;
 
 			try
 			{
 				foreach (var item in timegraphs)
 				{
-					if (processProvider.hn.IsLiveScrolling)
+					if (processProvider.WorkingSetSource.IsLiveScrolling)
 					{
 						if ((item.Value.MostRecentTime > DateTime.MinValue))
 						{
@@ -573,7 +573,7 @@ namespace CoreLib
 			{
 				if ((timegraph.ViewRightTime > DateTime.MinValue))
 				{
-					processProvider.hn.IsLiveScrolling = timegraph.ViewRightTime >= timegraph.MostRecentTime;
+					processProvider.WorkingSetSource.IsLiveScrolling = timegraph.ViewRightTime >= timegraph.MostRecentTime;
 				}
 			}
 			// A change of period clears the time-series cache before the ranges are updated.
@@ -823,7 +823,7 @@ namespace CoreLib
 
 			// Graph updates and the live edge move only while scrolling live; otherwise only the
 			// newest time is tracked.
-			if (hasEvents && processProvider.hn.IsLiveScrolling)
+			if (hasEvents && processProvider.WorkingSetSource.IsLiveScrolling)
 			{
 				// A hop number of zero means it was never set, so it is taken from the event.
 				if (timegraph.HopNumber == 0)

@@ -18,7 +18,7 @@ namespace CoreLib
             // same caption.
             switch (mode)
             {
-                case TextFileOptions.currentData:
+                case TextFileOptions.Comments:
                     str = "AggregateLog";
                     break;
                 default:
@@ -26,8 +26,8 @@ namespace CoreLib
                     break;
             }
             Caption = str;
-            MenuCaption = mode == TextFileOptions.currentData ? "AggregateLog" : "AggregatedLog";
-            Hint = mode == TextFileOptions.currentData ? "Alternative log that combines all log data by timestamp" : "Aggregated Log combines all log data by timestamp";
+            MenuCaption = mode == TextFileOptions.Comments ? "AggregateLog" : "AggregatedLog";
+            Hint = mode == TextFileOptions.Comments ? "Alternative log that combines all log data by timestamp" : "Aggregated Log combines all log data by timestamp";
             // Fixed column: the user cannot hide it, and a SizeAbility of 0 gives it no share of
             // extra width.
             CanChangeVisible = false;
@@ -37,7 +37,7 @@ namespace CoreLib
             // CaughtDates.
             switch (mode)
             {
-                case TextFileOptions.currentData:
+                case TextFileOptions.Comments:
                     statsNeeded = new[]
                     {
                         "Log",
@@ -57,7 +57,7 @@ namespace CoreLib
             Visible = true;
             // Sort position is 55 in the currentData view and 60 otherwise, so this column stays
             // ahead of the IP column at 135.
-            EnableEditor = (mode == TextFileOptions.currentData ? 55 : 60);
+            EnableEditor = (mode == TextFileOptions.Comments ? 55 : 60);
         }
 
         /// <summary>

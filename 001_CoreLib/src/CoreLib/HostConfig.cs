@@ -19,7 +19,7 @@ namespace CoreLib
         private string _Caption;
         private string _menuCaption;
         private StreamType _textMeasurer;
-        private TextFileOptions _GridType = TextFileOptions.currentData | TextFileOptions.logID;
+        private TextFileOptions _GridType = TextFileOptions.Comments | TextFileOptions.LogID;
         private DockingPaneToken _align;
         private bool _canChangeVisible;
         private float _sizeAbility;
@@ -382,7 +382,7 @@ namespace CoreLib
             this.Visible = true;
             this.EnableEditor = 120f;
             // Text columns override the default grid type set on the base field.
-            this.GridType = TextFileOptions.logID;
+            this.GridType = TextFileOptions.LogID;
         }
 
         public override string JoinBookmark(StreamList host) => host == null ? string.Empty : host.ConfigName;
@@ -406,7 +406,7 @@ namespace CoreLib
             };
             this.Visible = false;
             this.EnableEditor = 75f;
-            this.GridType = TextFileOptions.logID;
+            this.GridType = TextFileOptions.LogID;
         }
 
         public override string JoinBookmark(StreamList host)

@@ -110,7 +110,7 @@ namespace CoreLib
                 // make the next line throw.
                 if (settings == null)
                     settings = instances.JoinBookmark();
-                return settings.OrderButtonBar;
+                return settings.agu;
             }
         }
 
@@ -182,7 +182,7 @@ namespace CoreLib
         {
             // This assumes settings was already loaded, for example by HideProcess, OrderStub or
             // ApplyLicense.
-            settings.OrderButtonBar = mode;
+            settings.agu = mode;
             instances.HideDevice(settings);
         }
 
@@ -228,7 +228,7 @@ namespace CoreLib
             // used. HideProcess loads or creates settings, so settings is non-null when saved
             // below.
             if (mode == LicenseStatusMode.NotSetYet)
-                mode = this.HideProcess.OrderButtonBar;
+                mode = this.HideProcess.agu;
 
             license.ShowConfig(mode);
             this.license = license;

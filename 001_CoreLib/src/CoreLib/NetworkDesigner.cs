@@ -15,12 +15,12 @@ namespace CoreLib
 		/// This shares the POPULARITY table with other builders, but writes only ID and Popularity.
 		/// RETURNING ID echoes the supplied ID.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+		protected override string SqlCommandText => "INSERT INTO POPULARITY (" +
 												"ID, Popularity" +
 												") VALUES (" +
 												"@ID, @Popularity" +
 												") RETURNING ID";
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// Both values are Int32, so popularity counts are limited to that range.
 			IDParam = EnableEditor("@ID", DbType.Int32);

@@ -53,7 +53,7 @@ public partial class PaneSettings : ProcessProvider{
     }
 
     private string configurationID;
-    public override string HideDevice()
+    public override string ProcessTree()
     {
         return this.configurationID;
     }
@@ -90,10 +90,10 @@ public partial class PaneSettings : ProcessProvider{
     private TimeSpan storedTimeSpan;
     public float jz;
     /// <summary>
-    /// async void: failures go to HideProcess. Cancellation is ignored, and the local ID is already
+    /// async void: failures go to FireEngineException. Cancellation is ignored, and the local ID is already
     /// set by then.
     /// </summary>
-    public override async void JoinBookmark(string newConfigurationID)
+    public override async void RecurseTree(string newConfigurationID)
     {
         try
         {
@@ -105,15 +105,15 @@ public partial class PaneSettings : ProcessProvider{
         }
         catch (Exception ex)
         {
-            this.HideProcess(ex);
+            this.FireEngineException(ex);
         }
         
     }
-    public override TimeSpan EnableEditor()
+    public override TimeSpan GetCurrentPollPeriod()
     {
         return this.storedTimeSpan;
     }
-    public override void UnregisterServer(TimeSpan value)
+    public override void SetCurrentPollPeriod(TimeSpan value)
     {
         this.storedTimeSpan = value;
     }
@@ -139,7 +139,7 @@ public partial class PaneSettings : ProcessProvider{
     // End Variable Definitions
     // Properties
     private DiskContext tgvmCollection;
-    public override DiskContext TgvmCollection
+    public override DiskContext DriveGroup
     {
         get
         {
@@ -320,7 +320,7 @@ public partial class PaneSettings : ProcessProvider{
         }
         catch (Exception ex)
         {
-            this.HideProcess(ex);
+            this.FireEngineException(ex);
         }
         
     }
@@ -357,16 +357,16 @@ public partial class PaneSettings : ProcessProvider{
     }
     private void ReduceGroup(ActivityType activity)
     {
-        bool noTimeGraphs = !this.TgvmCollection.HasTimeGraphs;
+        bool noTimeGraphs = !this.DriveGroup.HasTimeGraphs;
         if (noTimeGraphs)
         {
-            if (this.hn.InteractionMode == ProcessTree.PathOptions.queryHeader)
+            if (this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change)
             {
-                this.hn.InteractionMode = ProcessTree.PathOptions.logID;
+                this.WorkingSetSource.InteractionMode = CoreLib.ProcessTree.PathOptions.Labeling;
             }
-            else if (this.hn.InteractionMode == default(ProcessTree.PathOptions))
+            else if (this.WorkingSetSource.InteractionMode == default(ProcessTree.PathOptions))
             {
-                this.hn.IsLiveScrolling = true;
+                this.WorkingSetSource.IsLiveScrolling = true;
             }
         }
     }
@@ -464,7 +464,7 @@ public partial class PaneSettings : ProcessProvider{
         }
         catch (Exception ex)
         {
-            this.HideProcess(ex);
+            this.FireEngineException(ex);
         }
         
     }
@@ -499,7 +499,7 @@ public partial class PaneSettings : ProcessProvider{
         // A full refresh is queued only in modes whose visible window does not follow live data on
         // its own. It happens in currentData or queryHeader, or in the default or logID mode with
         // live scrolling off.
-        if (this.hn.InteractionMode == ProcessTree.PathOptions.currentData || this.hn.InteractionMode == ProcessTree.PathOptions.queryHeader || ((this.hn.InteractionMode == default(ProcessTree.PathOptions) || this.hn.InteractionMode == ProcessTree.PathOptions.logID) && this.hn.IsLiveScrolling == false))
+        if (this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Docking || this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change || ((this.WorkingSetSource.InteractionMode == default(ProcessTree.PathOptions) || this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Labeling) && this.WorkingSetSource.IsLiveScrolling == false))
         {
             this.pendingUpdates.TryAdd(this.refreshAllKey, null);
             this.updateSignal.Set();
@@ -512,7 +512,7 @@ public partial class PaneSettings : ProcessProvider{
     }
     private void SearchClient()
     {
-        if (this.hn.IsLiveScrolling)
+        if (this.WorkingSetSource.IsLiveScrolling)
         {
             this.pendingUpdates.TryAdd(this.refreshAllKey, null);
             this.updateSignal.Set();
@@ -529,30 +529,30 @@ public partial class PaneSettings : ProcessProvider{
             StreamSet streamSet = this.NavigateRegistry(args.CollectorID, args.HostID);
             if (streamSet != null)
             {
-                if (DiskInfo.HideDevice(this.hn.MostRecentTrace, args.TraceDate))
+                if (DiskInfo.HideDevice(this.WorkingSetSource.MostRecentTrace, args.TraceDate))
                 {
-                    this.hn.MostRecentTrace = args.TraceDate;
+                    this.WorkingSetSource.MostRecentTrace = args.TraceDate;
                 }
-                if (this.hn.InstantTraceGraphHostUpdates)
+                if (this.WorkingSetSource.InstantTraceGraphHostUpdates)
                 {
                     this.pendingUpdates.TryAdd(streamSet.UniqueID, streamSet);
                     this.updateSignal.Set();
                 }
-                this.TgvmCollection.DisposeLine(args, true);
+                this.DriveGroup.DisposeLine(args, true);
             }
         }
     }
     async public Task<ICollector> FreeEmulator(string sentinelName, string target, TimeSpan interval, long option)
     {
-        var name = await this.ho.CreateNewTraceOnSentinel(sentinelName, target, interval, option, false).ConfigureAwait(false);
-        var collector = await this.ho.GetCollectorByIDAsync(name).ConfigureAwait(false);
+        var name = await this._pingServer.CreateNewTraceOnSentinel(sentinelName, target, interval, option, false).ConfigureAwait(false);
+        var collector = await this._pingServer.GetCollectorByIDAsync(name).ConfigureAwait(false);
         await this.UncheckDevice(collector.CollectorID, collector.TargetHost.HostID).ConfigureAwait(false);
         return collector;
     }
     async public Task<ICollector> SearchTemplate(string target, string hostName, IPAddress address, string configuration, TimeSpan interval, bool startNow = true)
     {
-        var name = await this.ho.CreateNewTraceAsync(target, address, hostName, configuration, interval, null, startNow).ConfigureAwait(false);
-        var collector = await this.ho.GetCollectorByIDAsync(name).ConfigureAwait(false);
+        var name = await this._pingServer.CreateNewTraceAsync(target, address, hostName, configuration, interval, null, startNow).ConfigureAwait(false);
+        var collector = await this._pingServer.GetCollectorByIDAsync(name).ConfigureAwait(false);
         await this.UncheckDevice(collector.CollectorID, collector.TargetHost.HostID).ConfigureAwait(false);
         return collector;
     }
@@ -574,7 +574,7 @@ public partial class PaneSettings : ProcessProvider{
     async private Task<StreamSet> DisconnectBuilder(string collectorID, int hostID)
     {
         StreamSet streamSet = null;
-        var collector = await this.ho.GetCollectorByIDAsync(collectorID).ConfigureAwait(false);
+        var collector = await this._pingServer.GetCollectorByIDAsync(collectorID).ConfigureAwait(false);
         if (collector != null)
         {
             var host = collector.GetHost(hostID);
@@ -631,9 +631,9 @@ public partial class PaneSettings : ProcessProvider{
 
             }).FirstOrDefault();
 
-            if (DiskInfo.HideDevice(hn.MostRecentTrace, collector.GetDataTemporals().End))
+            if (DiskInfo.HideDevice(WorkingSetSource.MostRecentTrace, collector.GetDataTemporals().End))
             {
-                hn.MostRecentTrace = collector.GetDataTemporals().End;
+                WorkingSetSource.MostRecentTrace = collector.GetDataTemporals().End;
             }
         }
 
@@ -655,7 +655,7 @@ public partial class PaneSettings : ProcessProvider{
     {
         item.Collector.Close(false);
 
-        TgvmCollection.AddStub( item.kr );
+        DriveGroup.AddStub( item.kr );
     }
     /// <summary>
     /// True when any row belongs to the given collector.
@@ -696,7 +696,7 @@ public partial class PaneSettings : ProcessProvider{
     }
     public ClientSet AllocateFile(ICollector collector, IHost host)
     {
-        var model = this.TgvmCollection.NavigateTreeNode(host, collector.CollectorID);
+        var model = this.DriveGroup.NavigateTreeNode(host, collector.CollectorID);
         var dataTemporals = model.Collector.GetDataTemporals();
         model.MostRecentTime = dataTemporals.End;
         model.OldestPossibleTime = dataTemporals.Start;
@@ -758,7 +758,7 @@ public partial class PaneSettings : ProcessProvider{
         if (this.IsAllTargets)
         {
             this.items.Where(channel => channel.kq.CollectorStatus == CollectorStatus.Closed).ForEach(new Action<StreamSet>(this.UpdateBitmap));
-            string[] runningIDs = ho.GetRunningCollectorsIDs();
+            string[] runningIDs = _pingServer.GetRunningCollectorsIDs();
             int i = 0;
             while (i < PcitureContext.HideDevice(runningIDs))
             {
@@ -767,7 +767,7 @@ public partial class PaneSettings : ProcessProvider{
                 StreamSet existing = this.items.SingleOrDefault(channel => MemoryAttribute.HideDevice(channel.Collector.CollectorID, collectorID));
                 if (existing == null)
                 {
-                    var collector = ho.GetCollectorByID(collectorID);
+                    var collector = _pingServer.GetCollectorByID(collectorID);
                     if (collector != null)
                     {
                         DisconnectBuilder(collector, collector.TargetHost);
@@ -819,11 +819,11 @@ public partial class PaneSettings : ProcessProvider{
         }
         foreach (StreamSet channel in matchingStreams)
         {
-            DateTime dateTime = this.hn.FocusLeftTime;
-            DateTime dateTime2 = this.hn.FocusRightTime;
+            DateTime dateTime = this.WorkingSetSource.FocusLeftTime;
+            DateTime dateTime2 = this.WorkingSetSource.FocusRightTime;
             // In currentData mode the window starts at DateTime.MinValue, so stats cover all data
             // up to the right focus edge.
-            if (this.hn.InteractionMode == ProcessTree.PathOptions.currentData)
+            if (this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Docking)
             {
                 dateTime = DateTime.MinValue;
             }
@@ -913,7 +913,7 @@ public partial class PaneSettings : ProcessProvider{
             // host updates, skips the pause.
             if (this.StatUpdateDebounceWait.Ticks > 0L)
             {
-                if (this.hn.InstantTraceGraphHostUpdates == false)
+                if (this.WorkingSetSource.InstantTraceGraphHostUpdates == false)
                 {
                     manualResetEvent.WaitOne(this.StatUpdateDebounceWait);
                 }
@@ -1052,7 +1052,7 @@ public partial class PaneSettings : ProcessProvider{
     public PaneSettings(IPingServer pingServer, ISummary summary, DisplaySettings displaySettings, GeneralSettings generalSettings, AssemblySettings columnSettings, LicenseStatusMode licenseMode, bool loadHosts = false)
         : base(pingServer, displaySettings, generalSettings)
     {
-        this.ho = pingServer;
+        this._pingServer = pingServer;
 
         this.summary = summary;
         this.EffectiveMode = licenseMode;
@@ -1060,15 +1060,15 @@ public partial class PaneSettings : ProcessProvider{
         this.ColDefs = columnSettings.EnableEditor();
         this.DefaultColDefs = columnSettings;
         // Starts loading hosts without awaiting it, so this can still be running after the
-        // constructor returns. Errors go to HideProcess.
+        // constructor returns. Errors go to FireEngineException.
         if (loadHosts)
         {
             RebuildDockingPane();
         }
-        this.TgvmCollection = new DiskContext(pingServer, this, true, this.EffectiveMode);
-        this.TgvmCollection.ky = new DiskContext.BookmarkAttribute(this.CheckDirectory);
-        this.TgvmCollection.UnregisterServer += new PaneEventArgs(this.HideProcess);
-        this.TgvmCollection.JoinBookmark += new Action<ActivityType>(this.ReduceGroup);
+        this.DriveGroup = new DiskContext(pingServer, this, true, this.EffectiveMode);
+        this.DriveGroup.ky = new DiskContext.BookmarkAttribute(this.CheckDirectory);
+        this.DriveGroup.UnregisterServer += new PaneEventArgs(this.FireEngineException);
+        this.DriveGroup.JoinBookmark += new Action<ActivityType>(this.ReduceGroup);
         this.summary.TraceHopEvent += new PcitureFactory(this.ReplaceDockingPane);
         this.summary.HostNameResolved += new AssemblyType(this.CheckSymbol);
         this.summary.TargetHostChanged += new XmlFileList(this.ConnectOutline);
@@ -1077,9 +1077,9 @@ public partial class PaneSettings : ProcessProvider{
         this.summary.CollectorConfigurationChanged += new BitmapDesigner(this.ViewConfig);
         this.summary.CollectorStatusChanged += new ConfigSerializer(this.ShowConfig);
 
-        this.hn.CopyPage += new Action(this.CleanMemory);
-        this.hn.EnableEditor += new Action(this.SplitResource);
-        this.hn.OrderXmlFile += new Action(this.SearchClient);
+        this.WorkingSetSource.CopyPage += new Action(this.CleanMemory);
+        this.WorkingSetSource.EnableEditor += new Action(this.SplitResource);
+        this.WorkingSetSource.OrderXmlFile += new Action(this.SearchClient);
     }
     // End Constructor
 

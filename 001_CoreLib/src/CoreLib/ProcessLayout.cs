@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace CoreLib
 {
 	/// <summary>
-	/// This builder uses the same HOSTS insert as AssemblyLayout. It overrides no JoinBookmark, so
+	/// This builder uses the same HOSTS insert as AssemblyLayout. It overrides no FillParameters, so
 	/// it creates none of its parameters itself.
 	/// </summary>
 	internal class ProcessLayout : BuilderLayout
@@ -16,7 +16,7 @@ namespace CoreLib
 		{
 		}
 
-		protected override string HideDevice => "INSERT INTO HOSTS (" +
+		protected override string SqlCommandText => "INSERT INTO HOSTS (" +
 												"SessionID, IP, DNS, Description, TimeStart, TimeLastUpdated, UpdateNumber, HopNumber" +
 												") VALUES (" +
 												"@SessionID, @IP, @DNS, @Description, @TimeStart, @TimeLastUpdated, @UpdateNumber, @HopNumber" +

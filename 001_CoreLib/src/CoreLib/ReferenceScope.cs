@@ -119,13 +119,13 @@ namespace CoreLib
 							}
 
 						if (firstHop == 0)
-							firstHop = Registry.keywordsInitialized + 1;
+							firstHop = Registry.MaxTtl + 1;
 					}
 
 					// The starting count never goes above the limit plus one; reaching that value
 					// means every hop is being traced.
-					firstHop = Math.Min(firstHop, Registry.keywordsInitialized + 1); // protection
-					tracingAllHops = firstHop == Registry.keywordsInitialized + 1;
+					firstHop = Math.Min(firstHop, Registry.MaxTtl + 1); // protection
+					tracingAllHops = firstHop == Registry.MaxTtl + 1;
 
 					// With no complete route, the newest sample set's route is still used as the
 					// reference, even if it is incomplete.
@@ -199,7 +199,7 @@ namespace CoreLib
 				Callback = new ActivatorStack(ExtractEditor),
 				CollectorID = collectorId,
 				TraceInterval = getTraceInterval.Invoke(),
-				MostRecentHopCount = Registry.keywordsInitialized,
+				MostRecentHopCount = Registry.MaxTtl,
 				When = DialogStack.HideDevice(),
 				ForcePausedTreshold = OutlineSite.HideDevice(DateTime.UtcNow, TimeSpan.FromMilliseconds(getTraceInterval.Invoke().TotalMilliseconds * 3))
 			};
@@ -212,20 +212,20 @@ namespace CoreLib
 		private void FillMissingHops(Registry entry, ushort upToHop, ref List<PendingHop> pendingHops)
 		{
 			for (ushort hop = 1; hop < upToHop && hop < entry.Results.Length; hop++)
-				if (entry.Results[hop] != null && DialogHelper.EnableEditor(entry.Results[hop].cfv))
-					if (!entry.OrderXmlFile.ContainsKey(hop) ||
-						DialogHelper.ExtractEditor(entry.OrderXmlFile[hop]))
+				if (entry.Results[hop] != null && DialogHelper.EnableEditor(entry.Results[hop].ResponseTime))
+					if (!entry.HostLatencies.ContainsKey(hop) ||
+						DialogHelper.ExtractEditor(entry.HostLatencies[hop]))
 					{
 						// add anonymous host at this hop
-						if (!entry.HideProcess.Hosts.HasHostAtHop(hop))
+						if (!entry.TraceRoute.Hosts.HasHostAtHop(hop))
 						{
 							// DeployConfig follows every host change on an entry so derived route
 							// state stays in step with the host list.
-							entry.HideProcess.Hosts.Set(hop, knownHosts.EmptyHost);
-							entry.DeployConfig();
+							entry.TraceRoute.Hosts.Set(hop, knownHosts.EmptyHost);
+							entry.SyncHostLatencies();
 						}
 
-						entry.OrderXmlFile[hop] = entry.Results[hop].cfv;
+						entry.HostLatencies[hop] = entry.Results[hop].ResponseTime;
 						if (pendingHops == null)
 							pendingHops = new List<PendingHop>();
 						pendingHops.Add(new PendingHop
@@ -266,16 +266,16 @@ namespace CoreLib
 
 					data.PacketsWereRefused |= packet.IsNotParticipating;
 					if (packet.IsTargetProbe)
-						data.Results[0] = new Registry.BookmarkOptions
+						data.Results[0] = new Registry.HopResult
 						{
-							keywordsInitialized = packet.ReplyAddress,
-							cfv = packet.Latency
+							Address = packet.ReplyAddress,
+							ResponseTime = packet.Latency
 						}; // for trace copy
 					else if (data.Results.Length > packet.Hop)
-						data.Results[packet.Hop] = new Registry.BookmarkOptions // for trace copy
+						data.Results[packet.Hop] = new Registry.HopResult // for trace copy
 						{
-							keywordsInitialized = packet.ReplyAddress,
-							cfv = packet.Latency
+							Address = packet.ReplyAddress,
+							ResponseTime = packet.Latency
 						};
 					else
 						return; // happens for some bizzare reason
@@ -290,9 +290,9 @@ namespace CoreLib
 
 						// The probe latency is stored at the target's hop only once the target hop
 						// is known; otherwise nothing is reported yet.
-						if (data.LoadPackage)
+						if (data.HasTargetPositioningHop)
 						{
-							data.OrderXmlFile[data.TargetPositioningHop] =
+							data.HostLatencies[data.TargetPositioningHop] =
 								data.TargetProbeResult;
 							resultHop = data.TargetPositioningHop;
 						}
@@ -306,15 +306,15 @@ namespace CoreLib
 					{
 						// Timeouts beyond the trace's current hop limit are neither stored nor
 						// reported.
-						if (packet.Hop <= data.HideDevice)
+						if (packet.Hop <= data.LastRespondingHop)
 						{
-							if (!data.HideProcess.Hosts.HasHostAtHop(packet.Hop))
+							if (!data.TraceRoute.Hosts.HasHostAtHop(packet.Hop))
 							{
-								data.HideProcess.Hosts.Set(packet.Hop, knownHosts.EmptyHost);
-								data.DeployConfig();
+								data.TraceRoute.Hosts.Set(packet.Hop, knownHosts.EmptyHost);
+								data.SyncHostLatencies();
 							}
 
-							data.OrderXmlFile[packet.Hop] = packet.Latency;
+							data.HostLatencies[packet.Hop] = packet.Latency;
 						}
 						else
 						{
@@ -323,8 +323,8 @@ namespace CoreLib
 					}
 					else
 					{
-						if (packet.Hop == data.HideDevice)
-							FillMissingHops(data, data.HideDevice, ref pendingHops);
+						if (packet.Hop == data.LastRespondingHop)
+							FillMissingHops(data, data.LastRespondingHop, ref pendingHops);
 
 						// see if this IP is our target's IP Address
 						if (packet.IsTargetIP)
@@ -335,7 +335,7 @@ namespace CoreLib
 								hop < data.Results.Length;
 								hop++) // never interested in whatever happens to be 1st, 2nd or other hops that reply from the target IP
 								if (data.Results[hop] != null &&
-									data.Results[hop].keywordsInitialized.Equals(packet.TargetAddress))
+									data.Results[hop].Address.Equals(packet.TargetAddress))
 									if (hop < packet.Hop)
 									{
 										reportResult = false;
@@ -351,40 +351,40 @@ namespace CoreLib
 							{
 								data.TargetPositioningHop = packet.Hop;
 								data.Trace.TargetPositionerResponded = true;
-								data.HideProcess.Hosts[packet.Hop] = knownHosts.TargetHost;
+								data.TraceRoute.Hosts[packet.Hop] = knownHosts.TargetHost;
 								// Drops the target from other hops and cuts the route after this
 								// hop, so hops past the target are not kept.
-								data.HideProcess.Hosts.RemoveHostsNotAtHop(knownHosts.TargetHost,
+								data.TraceRoute.Hosts.RemoveHostsNotAtHop(knownHosts.TargetHost,
 									packet.Hop); // in case earlier anonymous host was added to hosts
-								data.HideProcess.Hosts.ShortenToHop(packet.Hop);
+								data.TraceRoute.Hosts.ShortenToHop(packet.Hop);
 
 								if (data.DoingRouteDiscovery)
 									ReportTargetHop(data);
 
-								data.DeployConfig();
+								data.SyncHostLatencies();
 
 								// The target hop takes the target probe's latency rather than this
 								// packet's latency.
-								if (!data.ExtractEditor)
+								if (!data.HasTargetProbeResult)
 								{
 									reportResult = false;
 								}
 								else
 								{
-									data.OrderXmlFile[packet.Hop] =
+									data.HostLatencies[packet.Hop] =
 										data.TargetProbeResult; // write data to database now, write to trace list will be performed after this
 								}
 							}
 						}
-						else if (data.HideProcess.Hosts.HasHostAtHop(packet.Hop) &&
-								 data.HideProcess.Hosts[packet.Hop].EnableEditor(packet.ReplyAddress))
+						else if (data.TraceRoute.Hosts.HasHostAtHop(packet.Hop) &&
+								 data.TraceRoute.Hosts[packet.Hop].EnableEditor(packet.ReplyAddress))
 						{
-							data.OrderXmlFile[packet.Hop] = packet.Latency;
+							data.HostLatencies[packet.Hop] = packet.Latency;
 						}
 						else
 						{
 							// look for a known route that has this reply at this hop
-							var candidateHosts = data.HideProcess.Hosts.Copy();
+							var candidateHosts = data.TraceRoute.Hosts.Copy();
 							// A temporary copy of the host list with the new reply at this hop is
 							// used only to look for a matching recent route.
 							candidateHosts[packet.Hop] = new ActionTable(string.Empty, packet.ReplyAddress, ReferenceService.keywordsInitialized) { HostID = 1 };
@@ -392,26 +392,26 @@ namespace CoreLib
 							if (knownRoute != null)
 							{
 								data.Trace.HideDevice = ImageInfo.JoinBookmark(knownRoute);
-								data.DeployConfig();
+								data.SyncHostLatencies();
 							}
 
 							// The latency is stored without replacing the host only when the
 							// matched route already gives this hop a host that accepts the reply
 							// address.
 							if (knownRoute != null &&
-								data.HideProcess.Hosts.TryGetHost(packet.Hop, out ActionTable existingHost) &&
+								data.TraceRoute.Hosts.TryGetHost(packet.Hop, out ActionTable existingHost) &&
 								existingHost.EnableEditor(packet.ReplyAddress))
 							{
-								data.OrderXmlFile[packet.Hop] = packet.Latency;
+								data.HostLatencies[packet.Hop] = packet.Latency;
 							}
 							else
 							{
-								var matching = data.SearchStore(packet.ReplyAddress);
+								var matching = data.FindHostsWithAddress(packet.ReplyAddress);
 								var host = knownHosts.GetOrAddHost(hostLookup, string.Empty, packet.ReplyAddress, string.Empty, matching);
-								data.HideProcess.Hosts[packet.Hop] = host;
-								data.HideProcess.Hosts.RemoveHostsNotAtHop(host, packet.Hop);
-								data.OrderXmlFile[packet.Hop] = packet.Latency;
-								data.DeployConfig();
+								data.TraceRoute.Hosts[packet.Hop] = host;
+								data.TraceRoute.Hosts.RemoveHostsNotAtHop(host, packet.Hop);
+								data.HostLatencies[packet.Hop] = packet.Latency;
+								data.SyncHostLatencies();
 							}
 						}
 					}
@@ -420,27 +420,27 @@ namespace CoreLib
 					CopyToOtherTraces(data, packet);
 
 					// The rest runs once the entry reports all its packets are done.
-					if (data.EnableEditor)
+					if (data.IsComplete)
 					{
 						// target response wasn't encountered
-						var alternateFoundableTimeout = !data.LoadPackage &&
-														!data.JoinBookmark &&
-														data.HideProcess.Hosts.LastHost != knownHosts.TargetHost;
+						var alternateFoundableTimeout = !data.HasTargetPositioningHop &&
+														!data.ReachedMaxTtl &&
+														data.TraceRoute.Hosts.LastHost != knownHosts.TargetHost;
 
 						// Extending the trace is only considered when the target probe also
 						// failed.
 						if (!alternateFoundableTimeout &&
 							!DialogHelper.EnableEditor(data.TargetProbeResult) &&
-							!data.LoadPackage)
+							!data.HasTargetPositioningHop)
 						{
-							var sameHosts = data.MatchingRoute?.Hosts.HasSameHosts(data.HideProcess.Hosts);
+							var sameHosts = data.MatchingRoute?.Hosts.HasSameHosts(data.TraceRoute.Hosts);
 							var newRoute = !sameHosts.GetValueOrDefault();
 							// A host list that matches a recent route counts as a known route, not
 							// a new one.
-							if (newRoute && FindBestRoute(data.HideProcess.Hosts) != null)
+							if (newRoute && FindBestRoute(data.TraceRoute.Hosts) != null)
 								newRoute = false;
 
-							if (newRoute && !data.JoinBookmark)
+							if (newRoute && !data.ReachedMaxTtl)
 							{
 								alternateFoundableTimeout = true;
 							}
@@ -457,9 +457,9 @@ namespace CoreLib
 									var recentTraces = GetRecentTraces(data.Trace.TraceDatime, 4);
 									if (recentTraces.Count >= 4)
 										if (recentTraces.All(recent =>
-											recent.HideDevice.Hosts.HasSameHosts(data.HideProcess.Hosts) &&
+											recent.HideDevice.Hosts.HasSameHosts(data.TraceRoute.Hosts) &&
 											!recent.TargetPositionerResponded))
-											if (!data.JoinBookmark) // only initiate one time-out
+											if (!data.ReachedMaxTtl) // only initiate one time-out
 											{
 												lastTimeoutTrace = data.Trace.TraceDatime;
 												alternateFoundableTimeout = true;
@@ -475,16 +475,16 @@ namespace CoreLib
 
 						// Adds up to five more hops, never past the limit; for example, with 28
 						// result slots and a limit of 30, three packets go out for hops 28 to 30.
-						if (alternateFoundableTimeout && data.Results.Length < Registry.keywordsInitialized
+						if (alternateFoundableTimeout && data.Results.Length < Registry.MaxTtl
 						) // add places for more hops
 						{
 							// A target placed at the end by an earlier timeout is removed so that
 							// the new hops can follow on.
-							if (data.HideProcess.Hosts.LastHost == knownHosts.TargetHost
+							if (data.TraceRoute.Hosts.LastHost == knownHosts.TargetHost
 							) // tracing target, hide it
-								data.HideProcess.Hosts.Remove(data.HideProcess.Hosts.LastHopNumber);
+								data.TraceRoute.Hosts.Remove(data.TraceRoute.Hosts.LastHopNumber);
 							var hostCount = Math.Min(5,
-								Registry.keywordsInitialized - data.Results.Length + 1);
+								Registry.MaxTtl - data.Results.Length + 1);
 							var morePackets = DatabaseStack.HideDevice(hostCount);
 
 							var setting = getSettings.Invoke();
@@ -497,31 +497,31 @@ namespace CoreLib
 										setting.AllowPacketFragmentation, setting.NetworkInterface)
 									{ GeneratorSettings = setting.PacketGenSettings };
 
-							data.CopyPage(hostCount);
+							data.GrowResults(hostCount);
 							invoker.OrderStub(morePackets);
 						}
 						else
 						{
 							// target not found: write "no response" for it and end current trace
-							if (!data.LoadPackage)
+							if (!data.HasTargetPositioningHop)
 							{
 								data.Trace.TargetPositionerResponded = false;
 								ushort hop;
 								// If the route already ends at the target host, that hop is used;
 								// otherwise the target is placed one hop past the last host.
-								if (data.HideProcess.Hosts.LastHost == knownHosts.TargetHost
+								if (data.TraceRoute.Hosts.LastHost == knownHosts.TargetHost
 								) // such packets get interpreted as being from target
 								{
-									hop = data.HideProcess.Hosts.LastHopNumber;
+									hop = data.TraceRoute.Hosts.LastHopNumber;
 								}
 								else // assume target is last hop + 1
 								{
-									hop = (ushort)(data.HideProcess.Hosts.LastHopNumber + 1);
-									data.HideProcess.Hosts.Set(hop, knownHosts.TargetHost);
-									data.DeployConfig();
+									hop = (ushort)(data.TraceRoute.Hosts.LastHopNumber + 1);
+									data.TraceRoute.Hosts.Set(hop, knownHosts.TargetHost);
+									data.SyncHostLatencies();
 								}
 
-								data.OrderXmlFile[hop] = // route didn't discover
+								data.HostLatencies[hop] = // route didn't discover
 									data.TargetProbeResult; // add to traced list now
 								data.TargetPositioningHop = hop;
 								resultHop = hop; // save to database below
@@ -529,21 +529,21 @@ namespace CoreLib
 							}
 
 							// Host order is fixed before gaps are filled and the route is stored.
-							data.HideProcess.Hosts.FixDuplicateOrdering();
+							data.TraceRoute.Hosts.FixDuplicateOrdering();
 
 							FillMissingHops(data, data.TargetPositioningHop,
 								ref pendingHops);
 
-							var routeRoutes = FindBestRoute(data.HideProcess.Hosts);
+							var routeRoutes = FindBestRoute(data.TraceRoute.Hosts);
 							if (routeRoutes != null)
 							{
 								data.Trace.HideDevice = ImageInfo.JoinBookmark(routeRoutes);
-								data.DeployConfig();
+								data.SyncHostLatencies();
 							}
 
 							// Stores or finds the route; CreatedNewRoute records whether it was
 							// added now.
-							var referenceRoute = database.Routes.DeployConfig(data.HideProcess, out var routeExisted);
+							var referenceRoute = database.Routes.DeployConfig(data.TraceRoute, out var routeExisted);
 							data.CreatedNewRoute = !routeExisted;
 							data.Trace.HideDevice = referenceRoute;
 							data.Trace.IsComplete = true;
@@ -580,7 +580,7 @@ namespace CoreLib
 		{
 			var hop = entry.TargetPositioningHop;
 			invoker.JoinBookmark(collectorId, entry.Trace.TraceDatime, hop);
-			entry.OrderStub(hop);
+			entry.ResizeResults(hop);
 		}
 
 		/// <summary>
@@ -684,14 +684,14 @@ namespace CoreLib
 							{
 								// timeout at a hop without host: add anonymous host only below the other trace's hop
 								if (packet.IsTimeoutOrNotParticipating &&
-									!atomicroute.HideProcess.Hosts.HasHostAtHop(packet.Hop))
+									!atomicroute.TraceRoute.Hosts.HasHostAtHop(packet.Hop))
 								{
 									// Timeouts are copied as anonymous hosts only below the other
 									// trace's own hop limit.
-									if (atomicroute.HideDevice <= packet.Hop)
+									if (atomicroute.LastRespondingHop <= packet.Hop)
 										continue;
-									atomicroute.HideProcess.Hosts[packet.Hop] = knownHosts.EmptyHost;
-									atomicroute.DeployConfig();
+									atomicroute.TraceRoute.Hosts[packet.Hop] = knownHosts.EmptyHost;
+									atomicroute.SyncHostLatencies();
 									continue;
 								}
 
@@ -708,7 +708,7 @@ namespace CoreLib
 										tryHop = false;
 										break;
 									}
-									else if (source.HideProcess.Hosts.TryGetHost(atomicroutePre.Key, out ActionTable host)
+									else if (source.TraceRoute.Hosts.TryGetHost(atomicroutePre.Key, out ActionTable host)
 									) // don't try to match timed out hosts
 									{
 										if (host != atomicroutePre.Value &&
@@ -720,17 +720,17 @@ namespace CoreLib
 										}
 									}
 
-								if (tryHop && (!atomicroute.HideProcess.Hosts.HasHostAtHop(packet.Hop) ||
-											   atomicroute.HideProcess.Hosts[packet.Hop] == null ||
-											   !atomicroute.HideProcess.Hosts[packet.Hop].EnableEditor(packet.ReplyAddress)))
+								if (tryHop && (!atomicroute.TraceRoute.Hosts.HasHostAtHop(packet.Hop) ||
+											   atomicroute.TraceRoute.Hosts[packet.Hop] == null ||
+											   !atomicroute.TraceRoute.Hosts[packet.Hop].EnableEditor(packet.ReplyAddress)))
 								{
-									var matching = atomicroute.SearchStore(packet.ReplyAddress);
+									var matching = atomicroute.FindHostsWithAddress(packet.ReplyAddress);
 									var newHost = knownHosts.GetOrAddHost(hostLookup, string.Empty, packet.ReplyAddress, string.Empty, matching); // memory use optimization - same hostID and host object used at same hop #
-									atomicroute.HideProcess.Hosts[packet.Hop] = newHost;
-									atomicroute.DeployConfig();
-									atomicroute.HideProcess.Hosts.RemoveHostsNotAtHop(newHost,
+									atomicroute.TraceRoute.Hosts[packet.Hop] = newHost;
+									atomicroute.SyncHostLatencies();
+									atomicroute.TraceRoute.Hosts.RemoveHostsNotAtHop(newHost,
 										packet.Hop); // if new data changes earlier route so it no longer matches new one
-									atomicroute.DeployConfig();
+									atomicroute.SyncHostLatencies();
 								}
 							}
 		}

@@ -17,13 +17,13 @@ namespace CoreLib
 		/// This writes both ID and RouteID explicitly into POPULARITY, so the returned ID equals
 		/// the value passed in.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+		protected override string SqlCommandText => "INSERT INTO POPULARITY (" +
 												"ID, RouteID" +
 												") VALUES (" +
 												"@ID, @RouteID" +
 												") RETURNING ID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// Both keys are created as Int32 parameters.
 			IDParam = EnableEditor("@ID", DbType.Int32);

@@ -19,13 +19,13 @@ namespace CoreLib
 		/// This returns ROUTEID rather than ID, so the caller receives the value of that column for
 		/// the inserted row.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+		protected override string SqlCommandText => "INSERT INTO POPULARITY (" +
 												"Route, Host, HopNumber" +
 												") VALUES (" +
 												"@Route, @Host, @HopNumber" +
 												") RETURNING ROUTEID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// Route, host and hop number are all created as Int32 parameters.
 			RouteParam = EnableEditor("@Route", DbType.Int32);

@@ -76,7 +76,7 @@ namespace CoreLib
 		/// Each accessor swaps the delegate in with a compare-exchange loop and retries while
 		/// another thread changed the field in between, so concurrent subscribers are never lost.
 		/// </summary>
-		public event ViewProvider HideDevice
+		public event ViewProvider StatusUpdated
 		{
 			add
 			{
@@ -102,7 +102,7 @@ namespace CoreLib
 			}
 		}
 
-		public event DeploymentEditor JoinBookmark
+		public event DeploymentEditor BatchStarted
 		{
 			add
 			{
@@ -128,7 +128,7 @@ namespace CoreLib
 			}
 		}
 
-		public event FunctionInfo EnableEditor
+		public event FunctionInfo BatchError
 		{
 			add
 			{
@@ -154,7 +154,7 @@ namespace CoreLib
 			}
 		}
 
-		public event ToolboxEventArgs UnregisterServer
+		public event ToolboxEventArgs BatchFinished
 		{
 			add
 			{

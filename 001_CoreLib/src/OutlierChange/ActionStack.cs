@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace OutlierChange
+namespace CoreLib
 {
     /// <summary>
     /// Caches samples for one host and view session, keyed and ordered by timestamp; every member

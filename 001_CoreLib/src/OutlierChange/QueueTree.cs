@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Seldevel.Model;
 
-namespace OutlierChange
+namespace CoreLib
 {
     /// <summary>
     /// Merges the progress of parallel operations into TotalProgressInfo and throttles how often

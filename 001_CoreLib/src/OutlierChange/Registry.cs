@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Linq;
 
-namespace OutlierChange
+namespace CoreLib
 {
     /// <summary>
     /// Per-hop probe results for one trace toward a target; Results is indexed by hop number, with

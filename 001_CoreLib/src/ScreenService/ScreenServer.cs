@@ -148,7 +148,7 @@ namespace ScreenService
             {
 				var networkInterface = new List<StubAttribute>()
 				{
-					new DefaultNetworkInterfaceData()
+					NetworkInterfaceData.AutomaticNetworkInterface
 				};
 
 				networkInterface.AddRange(PartitionSerializer.ExtractEditor(ex => { }));

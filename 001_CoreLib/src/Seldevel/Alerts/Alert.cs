@@ -130,7 +130,7 @@ namespace Seldevel.Alerts
 				var curConditionState = Condition.CurrentConditionState;
 				var conditionStateChanged = curConditionState != prevConditionState;
 
-				if (prevConditionState != CurrentConditionState.None)
+				if (prevConditionState != DockingPaneDesigner.keywordsInitialized)
 				{
 					foreach (var action in Actions)
 					{
@@ -140,23 +140,23 @@ namespace Seldevel.Alerts
 						{
 							switch (curConditionState)
 							{
-								case CurrentConditionState.Fail:
+								case DockingPaneDesigner.logID:
 									performAction = true;
 									break;
 							}
 						}
 						else if (action.StateTrigger == ConditionStateTrigger.EachTimeAlertConditionsPass &&
-							curConditionState == CurrentConditionState.Pass)
+							curConditionState == DockingPaneDesigner.currentData)
 						{
 							performAction = true;
 						}
 						else if (action.StateTrigger == ConditionStateTrigger.WhenAlertConditionsStart &&
-							conditionStateChanged && curConditionState == CurrentConditionState.Fail)
+							conditionStateChanged && curConditionState == DockingPaneDesigner.logID)
 						{
 							performAction = true;
 						}
 						else if (action.StateTrigger == ConditionStateTrigger.WhenAlertConditionsEnd &&
-							conditionStateChanged && curConditionState == CurrentConditionState.Pass)
+							conditionStateChanged && curConditionState == DockingPaneDesigner.currentData)
 						{
 							performAction = true;
 						}

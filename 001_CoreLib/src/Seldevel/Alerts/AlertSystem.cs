@@ -530,11 +530,11 @@ namespace Seldevel.Alerts
             // Fail/Pass crossed with Changed/Same.
             if (state == DockingPaneDesigner.logID)
             {
-                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.FailChanged : ConditionTriggeredState.FailSame;
+                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.FailChanged : ConditionTriggeredState.FailUnchanged;
             }
             else
             {
-                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.PassChanged : ConditionTriggeredState.PassSame;
+                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.PassChanged : ConditionTriggeredState.PassUnchanged;
             }
 
             AlertLogEntry entry = new AlertLogEntry

@@ -297,7 +297,7 @@ namespace Seldevel.Alerts {
         /// <summary>
         /// A plain backing field with no change notification; reads and writes go straight through.
         /// </summary>
-        CoreLib.DockingPaneDesigner _currentConditionState = null;
+        CoreLib.DockingPaneDesigner _currentConditionState = CoreLib.DockingPaneDesigner.keywordsInitialized;
         [MetaUI.MetaSettingIgnore]
 
         public CoreLib.DockingPaneDesigner CurrentConditionState {

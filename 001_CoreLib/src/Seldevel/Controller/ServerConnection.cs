@@ -61,9 +61,9 @@ namespace Seldevel.Controller
 				var statDefs = await PingServer.GetAllHostStatDefs().ConfigureAwait(false);
 				var magnetoEnabled = await PingServer.IsMagnetoEnabledAsync();
 				AllStatDefs = new StoreSite(statDefs);
-				TargetColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.currentData, License.EffectiveMode, null);
+				TargetColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.Comments, License.EffectiveMode, null);
 				TargetColumnDefs.StatDefs = AllStatDefs;
-				SummaryColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.logID, License.EffectiveMode, null);
+				SummaryColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.LogID, License.EffectiveMode, null);
 				SummaryColumnDefs.StatDefs = AllStatDefs;
 				// Each call to SetPingServer adds one more handler, and every handler rebuilds the
 				// layouts from the current license mode.
@@ -92,9 +92,9 @@ namespace Seldevel.Controller
 		/// </summary>
 		private void ResetColumnDefs()
 		{
-			TargetColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.currentData, License.EffectiveMode, null);
+			TargetColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.Comments, License.EffectiveMode, null);
 			TargetColumnDefs.StatDefs = AllStatDefs;
-			SummaryColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.logID, License.EffectiveMode, null);
+			SummaryColumnDefs = ReferenceSite.JoinBookmark(TextFileOptions.LogID, License.EffectiveMode, null);
 			SummaryColumnDefs.StatDefs = AllStatDefs;
 		}
 	}

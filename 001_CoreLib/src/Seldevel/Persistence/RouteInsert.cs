@@ -24,13 +24,13 @@ namespace Seldevel.Persistence
 		/// The statement returns the generated route ID so it can be stored against popularity
 		/// rows.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO ROUTES (" +
+		protected override string SqlCommandText => "INSERT INTO ROUTES (" +
 												"SessionID, Popularity, TimeStart" +
 												") VALUES (" +
 												"@SessionID, @Popularity, @TimeStart" +
 												") RETURNING ID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// SessionID is typed Int32 here, while ContextType creates session IDs as Int64.
 			SessionParam = EnableEditor("@SessionID", DbType.Int32);

@@ -161,7 +161,7 @@ namespace Seldevel.ScriptedDOMPage
 			// The number is also stored on the page tag so the rendered element can be traced back
 			// to this control.
 			LiteHtmlTagIdent = ++nextControlIdent;
-			LiteHtmlVisual.SaveAsPageTagLiteHtmlIdent(htmlElement, LiteHtmlTagIdent);
+			CoreLib.AssistantSet.HideDevice(htmlElement, LiteHtmlTagIdent);
 
 			// Inline style width and height are copied into attributes; a control with neither
 			// keeps its attributes as they are.

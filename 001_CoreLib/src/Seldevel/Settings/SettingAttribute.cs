@@ -15,12 +15,14 @@ namespace Seldevel.Settings
         public object DefaultValue;
         public ProductOS Platform;
         public bool CanCopy = true;
+        public bool IsEditable;
 
-        public SettingAttribute(object defaultValue, ProductOS platform = ProductOS.NotSpecified, bool canCopy = true)
+        public SettingAttribute(object defaultValue, ProductOS platform = ProductOS.NotSpecified, bool canCopy = true, bool isEditable = false)
         {
             this.DefaultValue = defaultValue;
             this.Platform = platform;
             this.CanCopy = canCopy;
+            this.IsEditable = isEditable;
         }
 
         /// <summary>

@@ -170,7 +170,7 @@ namespace Seldevel.Alerts.Actions
 			return result.ToString();
 		}
 
-		public override void PerformAction(TraceStateChange state, bool didChange, Seldevel.Model.ITraceEventArgs traceEventArgs)
+		public override void PerformAction(CoreLib.DockingPaneDesigner state, bool didChange, Seldevel.Model.ITraceEventArgs traceEventArgs)
 		{
 			// save the trace to the gathering list so we can write it out in its completion event handler (since we're trying to log path changes and need the complete sample to do so).
 			if (traceEventArgs.TraceComplete)

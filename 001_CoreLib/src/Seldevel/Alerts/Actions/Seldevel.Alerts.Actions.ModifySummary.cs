@@ -43,7 +43,7 @@ namespace Seldevel.Alerts.Actions
         [Setting]
         public string SummaryID { get; set; }
 
-        public override void PerformAction(TraceStateChange state, bool didChange, Seldevel.Model.ITraceEventArgs traceEventArgs)
+        public override void PerformAction(CoreLib.DockingPaneDesigner state, bool didChange, Seldevel.Model.ITraceEventArgs traceEventArgs)
         {
             string prefix = AddToSummary ? "Attempting to add host to summary" : "Attempting to remove host from summary";
             // The description is set before the attempt, so it stays as written unless a

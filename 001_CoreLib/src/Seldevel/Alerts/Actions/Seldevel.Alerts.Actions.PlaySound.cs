@@ -45,7 +45,7 @@ namespace Seldevel.Alerts.Actions
 			HandleSoundCallback(SoundFile);
 		}
 
-		public override void PerformAction(TraceStateChange state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(CoreLib.DockingPaneDesigner state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			LastPerformResultDescription = string.Format("Attempting to play sound \"{0}\".", SoundFile);
 

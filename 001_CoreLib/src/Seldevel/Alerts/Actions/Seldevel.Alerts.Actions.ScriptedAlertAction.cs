@@ -33,7 +33,7 @@ namespace Seldevel.Alerts.Actions
 
 		public override string TypeName => "Scripted Alert Action";
 
-		public override void PerformAction(TraceStateChange state, bool didChange, ITraceEventArgs traceEventArgs)
+		public override void PerformAction(CoreLib.DockingPaneDesigner state, bool didChange, ITraceEventArgs traceEventArgs)
 		{
 			try
 			{

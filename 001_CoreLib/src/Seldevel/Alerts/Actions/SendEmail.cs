@@ -42,7 +42,7 @@ namespace Seldevel.Alerts.Actions
         /// A single lazily created instance is shared by every SendEmail action, and PerformAction
         /// and PerformStop both go through it.
         /// </summary>
-        internal static Lazy<AssemblySerializer> Servicer = new Lazy<AssemblySerializer>(() => new AssemblySerializer());
+        internal static Lazy<EmailSendQueue> Servicer = new Lazy<EmailSendQueue>(() => new EmailSendQueue());
 
         #endregion
 
@@ -375,7 +375,7 @@ namespace Seldevel.Alerts.Actions
                     multiGraphViewModel.ReplaceDisk( range.End);
                 }
 
-                var graphRenderer = new GraphRenderer(multiGraphViewModel, configStack.TgvmCollection, displaySettings);
+                var graphRenderer = new GraphRenderer(multiGraphViewModel, configStack.DriveGroup, displaySettings);
 
                 IImageCanvas canvas = null;
                 MemoryStream stream;
@@ -450,13 +450,13 @@ namespace Seldevel.Alerts.Actions
         }
 
 
-        public override void PerformAction(DatagramReassembler state, bool didChange, ITraceEventArgs traceEventArgs)
+        public override void PerformAction(DockingPaneDesigner state, bool didChange, ITraceEventArgs traceEventArgs)
         {
             // The result text is set before the send is handed to the shared servicer.
             LastPerformResultDescription = $"E-mail sent to {SendEmailTo}";
 
 
-            Servicer.Value.PerformFocus(this);
+            Servicer.Value.QueueSend(this);
         }
 
         protected override void PerformStart()
@@ -465,7 +465,7 @@ namespace Seldevel.Alerts.Actions
 
         protected override void PerformStop()
         {
-            Servicer.Value.HandleDeviceRemoved(this);
+            Servicer.Value.CancelSend(this);
         }
 
         #region IHumanReadable Members

@@ -298,7 +298,7 @@ namespace Seldevel.Alerts.Actions {
       }
     }
 
-    public override void PerformAction(DockingPaneDesigner state, bool didChange, ITraceEventArgs traceEventArgs) {
+    public override void PerformAction(CoreLib.DockingPaneDesigner state, bool didChange, ITraceEventArgs traceEventArgs) {
       this.LastPerformResultDescription = TextResources.TestAction_Stubbed;
 
 

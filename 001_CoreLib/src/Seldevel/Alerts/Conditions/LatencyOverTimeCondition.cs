@@ -141,7 +141,7 @@ namespace Seldevel.Alerts.Conditions
                 // Defaults give 600 s × 5 % = 30 s; more than 30 s over 250 ms fails the
                 // condition.
                 var maxTimeInSample = TimeSpan.FromMilliseconds(timeToExamine.TotalMilliseconds * (PercentOver / 100d));
-                CurrentConditionState = maxTimeInSample < timeOutsideOfThreshold ? AlertCriterionState.Failed : AlertCriterionState.Success;
+                CurrentConditionState = maxTimeInSample < timeOutsideOfThreshold ? CoreLib.DockingPaneDesigner.logID : CoreLib.DockingPaneDesigner.currentData;
             }
         }
     }

@@ -108,7 +108,7 @@ namespace Seldevel.Alerts.Conditions
 
                 // The boundary is inclusive: with the defaults, exactly 5 slow samples out of 10
                 // fails.
-                CurrentConditionState = (samplesOver < SamplesOver) ? AlertCriterionState.Success : AlertCriterionState.Failed;
+                CurrentConditionState = (samplesOver < SamplesOver) ? CoreLib.DockingPaneDesigner.currentData : CoreLib.DockingPaneDesigner.logID;
             }
         }
     }

@@ -100,8 +100,8 @@ namespace Seldevel.Alerts.Conditions
                             {
                                 if (matcher != null)
                                 {
-                                    CurrentConditionState = matcher.IsMatch(host.Value.IPAddress) ? AlertCriterionState.Success : AlertCriterionState.Failed;
-                                    if (CurrentConditionState == AlertCriterionState.Failed)
+                                    CurrentConditionState = matcher.IsMatch(host.Value.IPAddress) ? CoreLib.DockingPaneDesigner.currentData : CoreLib.DockingPaneDesigner.logID;
+                                    if (CurrentConditionState == CoreLib.DockingPaneDesigner.logID)
                                     {
                                         PreviousRoute = outlineResult.ResultData;
                                         return;
@@ -110,25 +110,25 @@ namespace Seldevel.Alerts.Conditions
                                 else
                                 {
                                     PreviousRoute = outlineResult.ResultData;
-                                    CurrentConditionState = AlertCriterionState.Failed;
+                                    CurrentConditionState = CoreLib.DockingPaneDesigner.logID;
                                     return;
                                 }
                             }
                         }
                         // Returns here without storing the new route, so PreviousRoute keeps the
                         // older route when every new hop matched.
-                        CurrentConditionState = AlertCriterionState.NotApplicable;
+                        CurrentConditionState = CoreLib.DockingPaneDesigner.keywordsInitialized;
                         return;
                     }
                     else
                     {
-                        CurrentConditionState = AlertCriterionState.NotApplicable;
+                        CurrentConditionState = CoreLib.DockingPaneDesigner.keywordsInitialized;
                     }
                 }
                 else
                 {
                     // The first route seen only sets the baseline and never raises the alert.
-                    CurrentConditionState = AlertCriterionState.NotApplicable;
+                    CurrentConditionState = CoreLib.DockingPaneDesigner.keywordsInitialized;
                 }
 
                 PreviousRoute = outlineResult.ResultData;

@@ -91,14 +91,14 @@ namespace Seldevel.Alerts.Conditions
                     if (mask != null)
                     {
                         CurrentConditionState = outlineResult.ResultData.Hosts.Any(s => mask.IsMatch(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert))
-                                            ? AlertCriterionState.Failed
-                                            : AlertCriterionState.Success;
+                                            ? CoreLib.DockingPaneDesigner.logID
+                                            : CoreLib.DockingPaneDesigner.currentData;
                     }
                     else
                     {
                         CurrentConditionState = outlineResult.ResultData.Hosts.Any(s => s.Value.IPAddress.Equals(ipForAlert))
-                                            ? AlertCriterionState.Failed
-                                            : AlertCriterionState.Success;
+                                            ? CoreLib.DockingPaneDesigner.logID
+                                            : CoreLib.DockingPaneDesigner.currentData;
                     }
                 }
             }
