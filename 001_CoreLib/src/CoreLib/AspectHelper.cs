@@ -14,7 +14,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
-using AngleSharp.Dom.Html;
+using AngleSharp.Html.Dom;
 using Jint;
 using Jint.Native;
 using LiteHtmlSharp;

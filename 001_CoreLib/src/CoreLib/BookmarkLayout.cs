@@ -87,7 +87,7 @@ namespace CoreLib
                     break;
             }
 
-            MemoryStream ms = new MemoryStream();
+            System.IO.MemoryStream ms = new System.IO.MemoryStream();
             await currentData.ProcessRegistry(ms,
                                             pktCount,
                                             dtFocusLeft,
@@ -108,7 +108,7 @@ namespace CoreLib
                 aesAlg.Padding = PaddingMode.PKCS7;
                 var encryptor = aesAlg.CreateEncryptor(KEY, IV);
 
-                using (MemoryStream msEncrypt = new MemoryStream())
+                using (System.IO.MemoryStream msEncrypt = new System.IO.MemoryStream())
                 {
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {

@@ -1392,7 +1392,7 @@ namespace CoreLib
 
         public string GetCsvString(bool wideFormat, string dateFormat, long focusDateStart, long focusDateEnd)
         {
-            var ms = new MemoryStream();
+            var ms = new System.IO.MemoryStream();
             AspectEditor fuw = null;
             // DateTime.MinValue ticks as the start means no date filter.
             if (focusDateStart != DateTime.MinValue.Ticks)

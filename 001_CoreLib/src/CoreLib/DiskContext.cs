@@ -6,7 +6,6 @@ using System.Threading;
 using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Model;
-using Seldevel.Remoting;
 
 namespace CoreLib
 {

@@ -1,6 +1,6 @@
 namespace CoreLib
 {
-    using AngleSharp.Dom.Html;
+    using AngleSharp.Html.Dom;
 
     internal sealed class MemoryManager
     {

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using Remoting;
 using System.Net;
-using MacAddressVendorLookup;
 using Seldevel.Controller;
 using Seldevel.Persistence;
 

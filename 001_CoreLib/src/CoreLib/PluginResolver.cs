@@ -11,7 +11,7 @@ namespace CoreLib
 	{
 		public static byte[] HideDevice(string entryName, string content)
 		{
-			using (var buffer = new MemoryStream())
+			using (var buffer = new System.IO.MemoryStream())
 			{
 				// leaveOpen is true so the buffer stays usable after the archive is disposed. The
 				// archive must be disposed before ToArray, because that is when the central
@@ -30,7 +30,7 @@ namespace CoreLib
 		/// </summary>
 		public static byte[] JoinBookmark(params string[] entries)
 		{
-			using (var buffer = new MemoryStream())
+			using (var buffer = new System.IO.MemoryStream())
 			{
 				using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, true))
 				{

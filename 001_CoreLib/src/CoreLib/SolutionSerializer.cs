@@ -50,7 +50,7 @@ namespace CoreLib
         {
             try
             {
-                using (var archiveStream = new MemoryStream())
+                using (var archiveStream = new System.IO.MemoryStream())
                 {
                     var callbacks = new List<Action>();
                     // leaveOpen keeps the memory stream usable after the archive is disposed, and

@@ -62,7 +62,7 @@ namespace CoreLib
         {
             // The stream must stay open until CommitUpdate, because the data is read from it only
             // at commit.
-            using (var ms = new MemoryStream(data))
+            using (var ms = new System.IO.MemoryStream(data))
             {
                 Zip.BeginUpdate();
                 // Adding a name that already exists replaces that entry in the archive.

@@ -135,11 +135,6 @@ namespace CoreLib
             }
         }
 
-        public async Task<string> DeleteSessionAsync(string sessionID)
-        {
-            return await Task.Run(() => DeleteSession(sessionID));
-        }
-
         public async Task<string> EnableMagnetoAsync(string collectorId)
         {
             // Hub mode is enabled only for an entitled license in good standing; any other case

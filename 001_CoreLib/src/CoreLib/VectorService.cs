@@ -1,5 +1,3 @@
-using MacAddressVendorLookup;
-using Zeroconf;
 using static Seldevel.Persistence.SessionPersistenceUpdateType;
 using System.IO.Compression;
 

@@ -92,7 +92,7 @@ namespace CoreLib
 
 			// The deserialized array replaces the defaults, so its length follows the stored row
 			// rather than the current definitions.
-			this.values = MessagePackSerializer.Deserialize<object[]>(row, ContractlessStandardResolver.Instance);
+			this.values = MessagePackSerializer.Deserialize<object[]>(row, ContractlessStandardResolver.Options);
 		}
 
 		private byte[] GetStatValues()
@@ -101,7 +101,7 @@ namespace CoreLib
 			if (values.Length == 0)
 				return new byte[0];
 
-			return MessagePackSerializer.NonGeneric.Serialize(typeof(object[]), values, ContractlessStandardResolver.Instance);
+			return MessagePackSerializer.Serialize(typeof(object[]), values, ContractlessStandardResolver.Options);
 		}
 
 		public T GetValue<T>(DeploymentDictionary<T> columnType, T defaultValue = default(T))

@@ -1,5 +1,4 @@
 using CoreLib;
-using NGraphics;
 using Remoting;
 using System;
 using System.Text;

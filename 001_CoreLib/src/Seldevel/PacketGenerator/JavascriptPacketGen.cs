@@ -21,7 +21,7 @@ namespace Seldevel.PacketGenerator
     {
         public bool IsDebugging;
         protected bool _started;
-        private Engine _engine;
+        private Jint.Engine _engine;
         private BufferBlock<PacketInformation> _packetRequests;
         private CancellationTokenSource _cancelToken;
         private ConcurrentExclusiveSchedulerPair _syncCtx;
@@ -44,7 +44,7 @@ namespace Seldevel.PacketGenerator
 
         public bool IsOverScheduled { get { return false; } }
 
-        public Engine Engine { get { return _engine; } }
+        public Jint.Engine Engine { get { return _engine; } }
 
         public Func<string> GetEngineJavascriptCode { get; set; }
 
@@ -94,7 +94,7 @@ namespace Seldevel.PacketGenerator
             // that define these types, not only these types.
             var allowedTypes = new [] { typeof(string), typeof(PacketInformation), typeof(Version), typeof(OperationCanceledException), typeof(Exception) };
 
-            _engine = new Engine(cfg => 
+            _engine = new Jint.Engine(cfg => 
             {
                 cfg.AllowClr(allowedTypes.Select(t => t.GetTypeInfo().Assembly).ToArray());
 

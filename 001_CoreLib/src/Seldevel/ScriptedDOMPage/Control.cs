@@ -1,16 +1,14 @@
-using AngleSharp.Dom.Html;
+using AngleSharp.Html.Dom;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Drawing;
 using System.Xml.Linq;
-using NGraphics;
 using Remoting;
 using Jint.Parser.Ast;
 using Jint.Parser;
 using LiteHtmlSharp;
 using AngleSharp.Dom;
-using AngleSharp.Extensions;
+using AngleSharp.Css.Dom;
 using Seldevel;
 using Seldevel.Common;
 
@@ -165,14 +163,14 @@ namespace Seldevel.ScriptedDOMPage
 
 			// Inline style width and height are copied into attributes; a control with neither
 			// keeps its attributes as they are.
-			if(!string.IsNullOrEmpty(htmlElement.Style?.Width))
+			if(!string.IsNullOrEmpty(htmlElement.GetStyle()?.GetWidth()))
 			{
-				htmlElement.SetAttribute("width", htmlElement.Style.Width);
+				htmlElement.SetAttribute("width", htmlElement.GetStyle().GetWidth());
 			}
 
-			if(!string.IsNullOrEmpty(htmlElement.Style?.Height))
+			if(!string.IsNullOrEmpty(htmlElement.GetStyle()?.GetHeight()))
 			{
-				htmlElement.SetAttribute("height", htmlElement.Style.Height);
+				htmlElement.SetAttribute("height", htmlElement.GetStyle().GetHeight());
 			}
 
 			_mutationObserver = new AngleSharp.Dom.MutationObserver(MutationCallback);
@@ -493,7 +491,7 @@ namespace Seldevel.ScriptedDOMPage
 
             if(String.IsNullOrEmpty(opt.Text))
             {
-                opt.Text = ApiExtensions.Text((INode)el);
+                opt.Text = ((INode)el).Text();
                 el.Text = opt.Text;
             }
 

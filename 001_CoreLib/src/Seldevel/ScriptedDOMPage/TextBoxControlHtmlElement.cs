@@ -1,5 +1,5 @@
 using AngleSharp.Dom;
-using AngleSharp.Dom.Html;
+using AngleSharp.Html.Dom;
 using CoreLib;
 using Newtonsoft.Json.Linq;
 using System;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
 using Seldevel.Common;
-using System.Windows;
 using Seldevel.Controller;
 using Mustache;
 using Seldevel.Licensing;
@@ -307,7 +306,7 @@ namespace Seldevel.Alerts.Actions
                 var ofLast = TimeSpanParser.TimeSpanFromString(_ofLast.ToString());
                 var savePeriod = new Period { End = effectiveRange.End.Ticks, Start = (effectiveRange.End - ofLast).Ticks };
                 var fileName = GetAttachmentFilename(templateDataSource.Collector, attachToken.Token);
-                var pointStream = new MemoryStream();
+                var pointStream = new System.IO.MemoryStream();
                 // The save is waited on synchronously because this method returns a finished
                 // attachment.
                 StoreRepository.SavePpg(templateDataSource.Collector, pointStream, machineInfo, platform, os, build, traceCount, savePeriod).Wait();
@@ -378,7 +377,7 @@ namespace Seldevel.Alerts.Actions
                 var graphRenderer = new GraphRenderer(multiGraphViewModel, configStack.DriveGroup, displaySettings);
 
                 IImageCanvas canvas = null;
-                MemoryStream stream;
+                System.IO.MemoryStream stream;
                 // The combined view is drawn at twice the pixel density. For example, a 700 by 200
                 // layout gets a 1400 by 400 canvas scaled by 2.
                 if (includeTimegraph & includeTracegraph)
@@ -408,7 +407,7 @@ namespace Seldevel.Alerts.Actions
 
                 // CreateFromToken always sets at least one flag, so one of the branches above has
                 // created the canvas.
-                stream = new MemoryStream();
+                stream = new System.IO.MemoryStream();
                 canvas.GetImage().SaveAsPng(stream);
                 stream.Position = 0;
                 return new SmtpAttachment { FileName = fileName, DataStream = stream };
