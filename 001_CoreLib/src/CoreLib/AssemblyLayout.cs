@@ -33,15 +33,15 @@ namespace CoreLib
 
 		protected override void FillParameters()
 		{
-			IDParam = EnableEditor("@ID", DbType.Int32);
-			IPParam = EnableEditor("@IP", DbType.String);
-			DNSParam = EnableEditor("@DNS", DbType.String);
-			DescriptionParam = EnableEditor("@Description", DbType.String);
+			IDParam = AddParameter("@ID", DbType.Int32);
+			IPParam = AddParameter("@IP", DbType.String);
+			DNSParam = AddParameter("@DNS", DbType.String);
+			DescriptionParam = AddParameter("@Description", DbType.String);
 			// HostIDParam is bound to @HopNumber, so a value set on it fills the HopNumber column,
 			// not a host ID.
-			HostIDParam = EnableEditor("@HopNumber", DbType.Int32);
+			HostIDParam = AddParameter("@HopNumber", DbType.Int32);
 			// UpdateNumber is typed Int64, unlike the Int32 identifiers.
-			UpdateNumber = EnableEditor("@UpdateNumber", DbType.Int64);
+			UpdateNumber = AddParameter("@UpdateNumber", DbType.Int64);
 		}
 	}
 }

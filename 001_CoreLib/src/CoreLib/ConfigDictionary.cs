@@ -31,10 +31,10 @@ namespace CoreLib
 		{
 			// The start and end dates are stored as Int64 integers, not date types, so callers
 			// must convert times to numbers before binding.
-			StartDateParam = EnableEditor("@StartDate", DbType.Int64);
-			EndDataParam = EnableEditor("@EndDate", DbType.Int64);
-			SessionDbIDParam = EnableEditor("@SessionDbID", DbType.Int32);
-			HostDbIDParam = EnableEditor("@HostDbID", DbType.Int32);
+			StartDateParam = AddParameter("@StartDate", DbType.Int64);
+			EndDataParam = AddParameter("@EndDate", DbType.Int64);
+			SessionDbIDParam = AddParameter("@SessionDbID", DbType.Int32);
+			HostDbIDParam = AddParameter("@HostDbID", DbType.Int32);
 		}
 	}
 }

@@ -26,8 +26,8 @@ namespace CoreLib
 		protected override void FillParameters()
 		{
 			// Both values are Int64, so session IDs may exceed the Int32 range.
-			IDParam = EnableEditor("@ID", DbType.Int64);
-			LastHubSampleSetIDParam = EnableEditor("@LastHubSampleSetID", DbType.Int64);
+			IDParam = AddParameter("@ID", DbType.Int64);
+			LastHubSampleSetIDParam = AddParameter("@LastHubSampleSetID", DbType.Int64);
 		}
 	}
 }

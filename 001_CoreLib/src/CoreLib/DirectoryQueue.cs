@@ -35,7 +35,7 @@ namespace CoreLib
         /// Reference comparison with ==, so this is true only when ReplyAddress is that exact
         /// instance, not just an equal address.
         /// </summary>
-        public bool HideDevice => ReplyAddress == VectorQueue.keywordsInitialized;
+        public bool HideDevice => ReplyAddress == VectorQueue.Value;
 
         public IPAddress ReplyAddress
         {

@@ -23,8 +23,8 @@ namespace CoreLib
 		protected override void FillParameters()
 		{
 			// Both values are Int32, so popularity counts are limited to that range.
-			IDParam = EnableEditor("@ID", DbType.Int32);
-			PopularityParam = EnableEditor("@Popularity", DbType.Int32);
+			IDParam = AddParameter("@ID", DbType.Int32);
+			PopularityParam = AddParameter("@Popularity", DbType.Int32);
 		}
 	}
 }

@@ -26,8 +26,8 @@ namespace CoreLib
 		protected override void FillParameters()
 		{
 			// Both keys are created as Int32 parameters.
-			IDParam = EnableEditor("@ID", DbType.Int32);
-			RouteIDParam = EnableEditor("@RouteID", DbType.Int32);
+			IDParam = AddParameter("@ID", DbType.Int32);
+			RouteIDParam = AddParameter("@RouteID", DbType.Int32);
 		}
 	}
 }

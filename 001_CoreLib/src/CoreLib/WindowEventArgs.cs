@@ -28,9 +28,9 @@ namespace CoreLib
 		protected override void FillParameters()
 		{
 			// Route, host and hop number are all created as Int32 parameters.
-			RouteParam = EnableEditor("@Route", DbType.Int32);
-			HostParam = EnableEditor("@Host", DbType.Int32);
-			HopParam = EnableEditor("@HopNumber", DbType.Int32);
+			RouteParam = AddParameter("@Route", DbType.Int32);
+			HostParam = AddParameter("@Host", DbType.Int32);
+			HopParam = AddParameter("@HopNumber", DbType.Int32);
 		}
 	}
 }

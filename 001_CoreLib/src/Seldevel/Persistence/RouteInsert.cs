@@ -33,9 +33,9 @@ namespace Seldevel.Persistence
 		protected override void FillParameters()
 		{
 			// SessionID is typed Int32 here, while ContextType creates session IDs as Int64.
-			SessionParam = EnableEditor("@SessionID", DbType.Int32);
-			PopularityParam = EnableEditor("@Popularity", DbType.Int32);
-			RouteIDParam = EnableEditor("@RouteID", DbType.Int64);
+			SessionParam = AddParameter("@SessionID", DbType.Int32);
+			PopularityParam = AddParameter("@Popularity", DbType.Int32);
+			RouteIDParam = AddParameter("@RouteID", DbType.Int64);
 		}
 	}
 }
