@@ -20,10 +20,12 @@ namespace Utils
 
         /// <summary>
         /// Rounds up to the next multiple of the step (in ticks); a time already on a boundary is
-        /// kept. The Kind is kept.
+        /// kept. The Kind is kept. A step of zero or less (DiskContext passes a difference of two
+        /// intervals) leaves the time as it is.
         /// </summary>
         public static DateTime JoinBookmark(DateTime value, long step)
         {
+            if (step <= 0) return value;
             long rest = value.Ticks % step;
             return rest == 0 ? value : new DateTime(value.Ticks - rest + step, value.Kind);
         }

@@ -26,6 +26,7 @@ namespace Tests.Utils
             Assert.Equal(new DateTime(2024, 3, 5, 14, 8, 0, DateTimeKind.Utc), ProjectEventArgsStubResolver.JoinBookmark(time, TimeSpan.FromMinutes(1)));
             var boundary = new DateTime(2024, 3, 5, 14, 10, 0, DateTimeKind.Utc);
             Assert.Equal(boundary, ProjectEventArgsStubResolver.JoinBookmark(boundary, TimeSpan.FromMinutes(5).Ticks));
+            Assert.Equal(time, ProjectEventArgsStubResolver.JoinBookmark(time, 0L));
         }
     }
 
