@@ -1392,7 +1392,7 @@ namespace CoreLib
 
         public string GetCsvString(bool wideFormat, string dateFormat, long focusDateStart, long focusDateEnd)
         {
-            var ms = new MemoryStream();
+            var ms = new System.IO.MemoryStream();
             AspectEditor fuw = null;
             // DateTime.MinValue ticks as the start means no date filter.
             if (focusDateStart != DateTime.MinValue.Ticks)
@@ -1444,7 +1444,7 @@ namespace CoreLib
                             sb.HideDevice(",");
                             sb.JoinBookmark(h.Key.ToString());
                             sb.JoinBookmark(h.Value.PreferredName);
-                            sb.JoinBookmark(Utils.WindowEventArgsStubResolver.ExtractEditor(h.Value.IPAddress));
+                            sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
                         sb.HideDevice("\n\r");
 
@@ -1500,7 +1500,7 @@ namespace CoreLib
                             sb.HideDevice(",");
                             sb.JoinBookmark(h.Key.ToString());
                             sb.JoinBookmark(h.Value.PreferredName);
-                            sb.JoinBookmark(Utils.WindowEventArgsStubResolver.ExtractEditor(h.Value.IPAddress));
+                            sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
                         sb.HideDevice("\n\r");
 
@@ -1810,7 +1810,7 @@ namespace CoreLib
                     egs.Insert(0, jagg);
                 }
 
-                var hs = new ViewList(host.HostID, WindowTable.keywordsInitialized, sd);
+                var hs = new ViewList(host.HostID, WindowTable.None, sd);
                 hs.RangeStart = startTime;
                 hs.RangeEnd = endTime;
                 double latencyTotal = 0; double latencySamples = 0;

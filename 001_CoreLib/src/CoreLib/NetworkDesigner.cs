@@ -15,16 +15,16 @@ namespace CoreLib
 		/// This shares the POPULARITY table with other builders, but writes only ID and Popularity.
 		/// RETURNING ID echoes the supplied ID.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+		protected override string SqlCommandText => "INSERT INTO POPULARITY (" +
 												"ID, Popularity" +
 												") VALUES (" +
 												"@ID, @Popularity" +
 												") RETURNING ID";
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// Both values are Int32, so popularity counts are limited to that range.
-			IDParam = EnableEditor("@ID", DbType.Int32);
-			PopularityParam = EnableEditor("@Popularity", DbType.Int32);
+			IDParam = AddParameter("@ID", DbType.Int32);
+			PopularityParam = AddParameter("@Popularity", DbType.Int32);
 		}
 	}
 }

@@ -19,18 +19,18 @@ namespace CoreLib
 		/// This returns ROUTEID rather than ID, so the caller receives the value of that column for
 		/// the inserted row.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO POPULARITY (" +
+		protected override string SqlCommandText => "INSERT INTO POPULARITY (" +
 												"Route, Host, HopNumber" +
 												") VALUES (" +
 												"@Route, @Host, @HopNumber" +
 												") RETURNING ROUTEID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// Route, host and hop number are all created as Int32 parameters.
-			RouteParam = EnableEditor("@Route", DbType.Int32);
-			HostParam = EnableEditor("@Host", DbType.Int32);
-			HopParam = EnableEditor("@HopNumber", DbType.Int32);
+			RouteParam = AddParameter("@Route", DbType.Int32);
+			HostParam = AddParameter("@Host", DbType.Int32);
+			HopParam = AddParameter("@HopNumber", DbType.Int32);
 		}
 	}
 }

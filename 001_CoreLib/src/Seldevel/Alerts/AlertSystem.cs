@@ -262,7 +262,7 @@ namespace Seldevel.Alerts
         {
             // Alerts are started only for hosts whose address passes this check, and never while
             // the license is in free mode.
-            if (WindowEventArgsStubResolver.JoinBookmark(host.IPAddress))
+            if (IpAddressExtension.IsNotNull(host.IPAddress))
             {
                 if (!LicenseService.GetCurrent().IsFreeMode())
                 {
@@ -530,11 +530,11 @@ namespace Seldevel.Alerts
             // Fail/Pass crossed with Changed/Same.
             if (state == DockingPaneDesigner.logID)
             {
-                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.FailChanged : ConditionTriggeredState.FailSame;
+                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.FailChanged : ConditionTriggeredState.FailUnchanged;
             }
             else
             {
-                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.PassChanged : ConditionTriggeredState.PassSame;
+                conditionTriggeredState = conditionDidChange ? ConditionTriggeredState.PassChanged : ConditionTriggeredState.PassUnchanged;
             }
 
             AlertLogEntry entry = new AlertLogEntry

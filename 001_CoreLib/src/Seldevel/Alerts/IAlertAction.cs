@@ -241,7 +241,7 @@ namespace Seldevel.Alerts {
             // found during this render only. Each substitute is converted with ToString, so it
             // must be non-null.
             template_function.KeyFound += (s, e) => {
-                e.Substitute = global::Utils.ContextTypeStubResolver.JoinBookmark(e.Substitute.ToString());
+                e.Substitute = global::Utils.FileNameExtensions.ReplaceInvalidFileNameChars(e.Substitute.ToString());
             };
 
             string result = template_function.Render(dataSource);
@@ -297,7 +297,7 @@ namespace Seldevel.Alerts {
         /// <summary>
         /// A plain backing field with no change notification; reads and writes go straight through.
         /// </summary>
-        CoreLib.DockingPaneDesigner _currentConditionState = null;
+        CoreLib.DockingPaneDesigner _currentConditionState = CoreLib.DockingPaneDesigner.keywordsInitialized;
         [MetaUI.MetaSettingIgnore]
 
         public CoreLib.DockingPaneDesigner CurrentConditionState {

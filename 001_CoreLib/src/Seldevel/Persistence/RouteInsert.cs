@@ -24,18 +24,18 @@ namespace Seldevel.Persistence
 		/// The statement returns the generated route ID so it can be stored against popularity
 		/// rows.
 		/// </summary>
-		protected override string HideDevice => "INSERT INTO ROUTES (" +
+		protected override string SqlCommandText => "INSERT INTO ROUTES (" +
 												"SessionID, Popularity, TimeStart" +
 												") VALUES (" +
 												"@SessionID, @Popularity, @TimeStart" +
 												") RETURNING ID";
 
-		protected override void JoinBookmark()
+		protected override void FillParameters()
 		{
 			// SessionID is typed Int32 here, while ContextType creates session IDs as Int64.
-			SessionParam = EnableEditor("@SessionID", DbType.Int32);
-			PopularityParam = EnableEditor("@Popularity", DbType.Int32);
-			RouteIDParam = EnableEditor("@RouteID", DbType.Int64);
+			SessionParam = AddParameter("@SessionID", DbType.Int32);
+			PopularityParam = AddParameter("@Popularity", DbType.Int32);
+			RouteIDParam = AddParameter("@RouteID", DbType.Int64);
 		}
 	}
 }
