@@ -14,12 +14,12 @@ namespace CoreLib
         /// <summary>
         /// Delegate for trace hop events
         /// </summary>
-        public event TraceHopDelegate TraceHop;
+        public event PcitureFactory TraceHop;
 
         /// <summary>
         /// Delegate for host name changed events
         /// </summary>
-        public event HostNameChangedEvent HostNameChanged;
+        public event AssemblyType HostNameChanged;
 
         /// <summary>
         /// Id of this host

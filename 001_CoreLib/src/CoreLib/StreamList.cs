@@ -375,7 +375,7 @@ namespace CoreLib
             OrderStub(stat.RangeStart, stat.RangeEnd);
 
             // Stats is replaced only after the comparison, which needs the previous values.
-            Stats = stat.LoadPackage();
+            Stats = MemoryEditor.HideDevice(stat.LoadPackage());
 
             return changed;
         }

@@ -16,7 +16,7 @@ namespace Seldevel.Controller
         {
         }
 
-        public event TraceHopDelegate TraceHop
+        public event CoreLib.PcitureFactory TraceHop
         {
             add
             {
@@ -30,7 +30,7 @@ namespace Seldevel.Controller
             }
         }
 
-        public event HostNameChangedEvent HostNameChanged
+        public event CoreLib.AssemblyType HostNameChanged
         {
             add
             {

@@ -12,11 +12,11 @@ namespace Seldevel.Model
 {
     public class Hosts
     {
-                public event HostNameChangedAction HostNameChanged;
+                public event AssemblyType HostNameChanged;
 
                 public event Action<ActionTable> HostCreated;
 
-                public event HostUpdatedAction HostUpdated;
+                public event ViewService HostUpdated;
 
                 public long LastUpdateNumber
         {
@@ -372,7 +372,7 @@ namespace Seldevel.Model
                 // Events are raised after the lock is released; HostUpdated carries the same
                 // number that was stored on the host.
                 if (null != HostNameChanged)
-                    HostNameChanged(new HostNameResolutionEventArgs(host));
+                    HostNameChanged(new Deployment(host));
 
                 if (null != this.HostUpdated)
                     this.HostUpdated(host, number);
@@ -395,7 +395,7 @@ namespace Seldevel.Model
                 }
 
                 if (null != HostNameChanged)
-                    HostNameChanged(new HostNameResolutionEventArgs(host));
+                    HostNameChanged(new Deployment(host));
 
                 if (null != this.HostUpdated)
                     this.HostUpdated(host, number);

@@ -13,8 +13,8 @@ namespace Seldevel.Model
         {
             // Add and remove must pass the same event arguments so an unsubscribe matches its
             // subscribe.
-            add { SubscribeEvent(value, new StreamEventArgs(null, 0, 0, 50334)); }
-            remove { UnsubscribeEvent(value, new StreamEventArgs(null, 0, 0, 50334)); }
+            add { SubscribeEvent(value, StreamEventArgs.HideDevice(50334)); }
+            remove { UnsubscribeEvent(value, StreamEventArgs.HideDevice(50334)); }
         }
 
         /// <summary>

@@ -151,9 +151,9 @@ namespace Seldevel.ScriptedDOMPage
 
 		protected AngleSharp.Dom.MutationObserver _mutationObserver;
 
-		protected UIThreadInvoker _invokeOnUIThread;
+		protected CoreLib.ReferenceSerializer _invokeOnUIThread;
 
-		public ControlHtmlElement(IHtmlElement htmlElement, UIThreadInvoker invokeOnUIThread)
+		public ControlHtmlElement(IHtmlElement htmlElement, CoreLib.ReferenceSerializer invokeOnUIThread)
 		{
 			HtmlElement = htmlElement;
 			_invokeOnUIThread = invokeOnUIThread;

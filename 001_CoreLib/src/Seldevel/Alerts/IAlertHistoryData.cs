@@ -1,0 +1,9 @@
+namespace Seldevel.Alerts
+{
+    /// <summary>
+    /// Marks the alert history data given to e-mail templates.
+    /// </summary>
+    public interface IAlertHistoryData
+    {
+    }
+}

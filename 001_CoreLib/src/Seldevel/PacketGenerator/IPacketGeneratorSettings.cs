@@ -1,0 +1,9 @@
+namespace Seldevel.PacketGenerator
+{
+    using Newtonsoft.Json.Linq;
+
+    public interface IPacketGeneratorSettings
+    {
+        JObject SerializeAsJObject();
+    }
+}
