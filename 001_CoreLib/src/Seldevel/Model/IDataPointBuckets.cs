@@ -46,8 +46,6 @@ namespace Seldevel.Model
         int SampleSetIndexStart { get; set; }
 
         bool FirstIsNotParticipating { get; }
-        float LostPacketPc { get; }
-        bool HasData { get; }
     }
 
     [Contract(1)]

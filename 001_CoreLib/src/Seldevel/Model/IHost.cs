@@ -20,8 +20,6 @@ namespace Seldevel.Model
 
         string PreferredName { get; }
         string FullDisplayName { get; }
-        bool IsSpecialEmptyHost { get; }
         bool IsEmpty();
-        string ToText();
     }
 }

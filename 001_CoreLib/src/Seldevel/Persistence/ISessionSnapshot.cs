@@ -61,10 +61,6 @@ namespace Seldevel.Persistence
 
         [Member(18)]
         SessionState State { get; set; }
-
-        string Alias { get; }
-        string DisplayName { get; }
-        string DisplayDate { get; }
     }
 
     [Contract(1)]
