@@ -1,0 +1,9 @@
+namespace CoreLib
+{
+    using System;
+
+    internal sealed class LineQueue
+    {
+        internal static IFormatProvider keywordsInitialized;
+    }
+}

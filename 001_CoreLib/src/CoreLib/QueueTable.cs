@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class QueueTable
+    {
+        internal static ImageInfo keywordsInitialized;
+    }
+}
