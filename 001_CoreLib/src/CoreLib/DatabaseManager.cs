@@ -60,7 +60,7 @@ namespace CoreLib
 		public void EnableEditor()
 		{
 			this.SampleSets.Clear();
-			this.Routes.ExtractEditor();
+			this.Routes.ClearQueue();
 		}
 	}
 }

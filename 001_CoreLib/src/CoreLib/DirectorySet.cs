@@ -154,7 +154,20 @@ namespace CoreLib
 
         private void ReplaceDisk(OutlineSerializer entity, bool isNewSample)
         {
+            FirstTraceComplete?.Invoke(this, EventArgs.Empty);
         }
+
+        /// <summary>
+        /// Raised after each completed trace; handlers waiting for the first one remove themselves.
+        /// </summary>
+        public event EventHandler FirstTraceComplete;
+
+        /// <summary>
+        /// True once the hub has given the session its ID.
+        /// </summary>
+        public bool ProcessUnitDevice => OrderXmlFile != 0L;
+
+        public Seldevel.Controller.CollectorMode GetCollectorMode() => CollectorMode;
 
         private void NavigateTreeNode(Exception ex)
         {
@@ -348,7 +361,7 @@ namespace CoreLib
                 if (arr.Offset > 0)
                 {
                     // Get the N - 1 event, for use by the jitter calculation
-                    if (!arr.Array[arr.Offset - 1].JoinBookmark(host, out prev))
+                    if (!arr.Array[arr.Offset - 1].TryGetHostLatency(host, out prev))
                     {
                         prev = -1;
                     }
@@ -364,7 +377,7 @@ namespace CoreLib
             foreach (var dbe in entities)
             {
                 float ae;
-                if (!dbe.JoinBookmark(host, out ae))
+                if (!dbe.TryGetHostLatency(host, out ae))
                 {
                     // With no value for this host the sample takes the shared placeholder value,
                     // which then falls through to the lost or non-participating checks below.
@@ -873,7 +886,7 @@ namespace CoreLib
                     }
                 }
 
-                if (newMode == Seldevel.Controller.DynamicDnsMode.AdHoc)
+                if (newMode == Seldevel.Controller.DynamicDnsMode.Off)
                 {
                     if (OpenStoreRetryTimer != null)
                     {
@@ -946,7 +959,7 @@ namespace CoreLib
                 var hop = new UInt16();
                 if (!dict.TryGetValue(dbe.HideDevice.RouteID, out hop))
                 {
-                    if (dbe.HideDevice.EnableEditor(this.Hosts.TargetHost.HostID, out hop))
+                    if (dbe.HideDevice.TryGetHopNumber(this.Hosts.TargetHost.HostID, out hop))
                     {
                         if (dbe.HideDevice.IsComplete)
                         {
@@ -1038,7 +1051,7 @@ namespace CoreLib
         {
             for (var sample = startingAfter + 1; sample <= limit; sample++)
             {
-                var dbs = this.Entities.Routes.OrderStub(sample);
+                var dbs = this.Entities.Routes.FindRoute(sample);
                 if (dbs == null)
                 {
                     dbs = this.persistenceManager.DeployConfig(this.Entities, this.Hosts, sample);
@@ -1099,7 +1112,7 @@ namespace CoreLib
                 {
                     var s = new SentinelSessionSyncState();
                     s.LastSampleSetID = Entities.SampleSets.Max(e => e.Value.DbID);
-                    s.LastRouteID = Entities.Routes.JoinBookmark;
+                    s.LastRouteID = Entities.Routes.QueueID;
                     s.LastHostUpdateID = Hosts.LastUpdateNumber;
                     s.LastCommentUpdateID = Entities.Comments.HideDevice;
                     return s;
@@ -1470,7 +1483,7 @@ namespace CoreLib
                                 }
                                 ushort hhop = 0;
                                 float csalat;
-                                if (entity.HideDevice.EnableEditor(h.Value.HostID, out hhop))
+                                if (entity.HideDevice.TryGetHopNumber(h.Value.HostID, out hhop))
                                 {
                                     csalat = entity.HostLatencies[hhop];
                                 }
@@ -1516,7 +1529,7 @@ namespace CoreLib
                             {
                                 ushort hhop = 0;
                                 float csalat;
-                                if (entity.HideDevice.EnableEditor(h.Value.HostID, out hhop))
+                                if (entity.HideDevice.TryGetHopNumber(h.Value.HostID, out hhop))
                                 {
                                     csalat = entity.HostLatencies[hhop];
                                 }
@@ -1760,7 +1773,7 @@ namespace CoreLib
                 var lastSample = (alrs.LastOrDefault());
                 if (lastSample != null)
                 {
-                    lastSample.HideDevice.EnableEditor(host.HostID, out hHop);
+                    lastSample.HideDevice.TryGetHopNumber(host.HostID, out hHop);
                 }
 
                 lock (this.Entities)
@@ -1854,7 +1867,7 @@ namespace CoreLib
                     // average.
                     for (var i = alrs.Count - 1; i >= 0; i--)
                     {
-                        if (alrs[i].JoinBookmark(host, out latency))
+                        if (alrs[i].TryGetHostLatency(host, out latency))
                         {
                             if (latency >= 0 || DialogHelper.JoinBookmark(latency))
                             {
@@ -1908,7 +1921,7 @@ namespace CoreLib
                 {
                     sd.SentinelName[hs, null] = this.GetSentinelName();
                 }
-                else if (this.CollectorMode == Seldevel.Controller.CollectorMode.Standard)
+                else if (this.CollectorMode == Seldevel.Controller.CollectorMode.Local)
                 {
                     sd.SentinelName[hs, null] = Seldevel.Controller.ErrorMessages.NotParticipating;
                 }
@@ -1966,7 +1979,7 @@ namespace CoreLib
 
             if (this.Status != Seldevel.Controller.CollectorStatus.Uninitialized && this.CollectorMode == Seldevel.Controller.CollectorMode.Magneto)
             {
-                var packetType = DiskQueue.HideDevice(PluginInvoker.aai, config.Engine.PingTypeID);
+                var packetType = DiskQueue.GetPacketTypeName(PluginInvoker.aai, config.Engine.PingTypeID);
                 var posted = this._magnetoMessageRoute.Post(new MagHubShared.Messaging.Messages.MagnetoMessages.SetSettingsMessage { SentinelID = this.HubSentinelID, SessionID = this.OrderXmlFile, ConfigID = this.ConfigurationID, ConfigJson = config.Serialize(), GenericPacketType = packetType });
             }
 

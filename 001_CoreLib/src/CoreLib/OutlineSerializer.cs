@@ -39,7 +39,7 @@ namespace CoreLib
 			TraceInterval = traceInterval;
 			HideDevice = targetRoute;
 
-			this.hostLatencies = DirectoryManager.HideDevice(targetRoute.Hosts);
+			this.hostLatencies = DirectoryManager.CreateEmpty(targetRoute.Hosts);
 		}
 
 		public OutlineSerializer(ImageInfo targetRoute)
@@ -50,7 +50,7 @@ namespace CoreLib
 			TraceDatime = DateTime.MinValue;
 			TraceInterval = TimeSpan.Zero;
 			this.hideDevice = targetRoute;
-			this.hostLatencies = DirectoryManager.HideDevice(targetRoute.Hosts);
+			this.hostLatencies = DirectoryManager.CreateEmpty(targetRoute.Hosts);
 		}
 
 		public long TraceNumber
@@ -76,12 +76,12 @@ namespace CoreLib
 					return; //same as target route
 
 				if (this.hideDevice != null) //if it is in a route
-					this.hideDevice.HideDevice--; //old count subtract 1
+					this.hideDevice.Popularity--; //old count subtract 1
 
 				this.hideDevice = value;
 
 				// A null value throws here after the old count was already decremented.
-				this.hideDevice.HideDevice++;
+				this.hideDevice.Popularity++;
 			}
 		}
 
@@ -178,7 +178,7 @@ namespace CoreLib
 			if (IsComplete)
 				throw new Exception(string.Format(ScreenCore.Find(415), hop)); //"This queue task is comlete. hop:{0}"
 
-			HostLatencies.JoinBookmark(hop, latency);
+			HostLatencies.SetLatency(hop, latency);
 		}
 	}
 }

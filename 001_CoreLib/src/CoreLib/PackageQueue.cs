@@ -104,7 +104,7 @@ namespace CoreLib
                     var parts = args.Split(new[] { ' ' }, 2);
                     string command = parts[0];
                     string arguments = parts[1];
-                    Process process = new Process
+                    System.Diagnostics.Process process = new System.Diagnostics.Process
                     {
                         StartInfo = new ProcessStartInfo
                         {

@@ -30,14 +30,14 @@ namespace CoreLib
             {
                 throw new MethodDesigner(StreamEventArgs.HideDevice(1488));
             }
-            if (settings.IPDirective != ParserArgs.Auto && !mIPAddrs.Any((addr) => XmlFileHelper.HideDevice(addr.AddressFamily) == settings.IPDirective))
+            if (settings.IPDirective != MemoryList.keywordsInitialized && !mIPAddrs.Any((addr) => XmlFileHelper.HideDevice(addr.AddressFamily) == settings.IPDirective))
             {
                 throw new MethodDesigner(string.Format(StreamEventArgs.HideDevice(1575), settings.UnregisterServer, StreamEventArgs.HideDevice(1642)));
             }
 
             // With a single candidate, the check above already guarantees it matches the requested
             // family.
-            if (settings.IPDirective == ParserArgs.Auto || mIPAddrs.Length == 1)
+            if (settings.IPDirective == MemoryList.keywordsInitialized || mIPAddrs.Length == 1)
             {
                 return mIPAddrs[0];
             }

@@ -100,7 +100,7 @@ namespace CoreLib
 					// that target's hop, so the new trace does not start below a hop already known
 					// to answer.
 					foreach (var route in traces) // look for trace already underway for this target
-						if (route.Value.LoadPackage)
+						if (route.Value.HasTargetPositioningHop)
 						{
 							firstHop = route.Value.TargetPositioningHop + 1;
 							break;
@@ -135,7 +135,7 @@ namespace CoreLib
 					if (candidateRoute != null)
 					{
 						lastRoute = candidateRoute;
-						referenceRoute = ImageInfo.JoinBookmark(lastRoute);
+						referenceRoute = ImageInfo.Copy(lastRoute);
 					}
 					else
 					{
@@ -187,7 +187,7 @@ namespace CoreLib
 			}
 			catch (Exception ex)
 			{
-				HideDevice.Invoke(ex);
+				HideDevice?.Invoke(ex);
 			}
 		}
 
@@ -200,7 +200,7 @@ namespace CoreLib
 				CollectorID = collectorId,
 				TraceInterval = getTraceInterval.Invoke(),
 				MostRecentHopCount = Registry.MaxTtl,
-				When = DialogStack.HideDevice(),
+				When = DateTime.Now.Ticks,
 				ForcePausedTreshold = OutlineSite.HideDevice(DateTime.UtcNow, TimeSpan.FromMilliseconds(getTraceInterval.Invoke().TotalMilliseconds * 3))
 			};
 		}
@@ -243,7 +243,7 @@ namespace CoreLib
 				List<PendingHop> pendingHops = null;
 				var resultHop = packet.Hop;
 				var reportResult = true;
-				OutlineSerializer completedTrace = WindowSet.keywordsInitialized;
+				OutlineSerializer completedTrace = WindowSet.Value;
 				Registry data;
 				lock (database)
 				{
@@ -391,7 +391,7 @@ namespace CoreLib
 							var knownRoute = FindBestRoute(candidateHosts);
 							if (knownRoute != null)
 							{
-								data.Trace.HideDevice = ImageInfo.JoinBookmark(knownRoute);
+								data.Trace.HideDevice = ImageInfo.Copy(knownRoute);
 								data.SyncHostLatencies();
 							}
 
@@ -537,7 +537,7 @@ namespace CoreLib
 							var routeRoutes = FindBestRoute(data.TraceRoute.Hosts);
 							if (routeRoutes != null)
 							{
-								data.Trace.HideDevice = ImageInfo.JoinBookmark(routeRoutes);
+								data.Trace.HideDevice = ImageInfo.Copy(routeRoutes);
 								data.SyncHostLatencies();
 							}
 
@@ -572,7 +572,7 @@ namespace CoreLib
 			}
 			catch (Exception ex)
 			{
-				HideDevice.Invoke(ex);
+				HideDevice?.Invoke(ex);
 			}
 		}
 
@@ -700,7 +700,7 @@ namespace CoreLib
 								// this hop for a timeout, or if the two traces have different
 								// hosts at some shared hop.
 								foreach (var atomicroutePre in atomicroute
-									.HideProcess
+									.TraceRoute
 									.Hosts) // if not matching exact IPs at same hop don't copy this hop
 									if (atomicroutePre.Key == packet.Hop && packet.IsTimeoutOrNotParticipating)
 									{

@@ -91,11 +91,11 @@ namespace CoreLib
             {
                 // Magneto collectors get -1 so no trace starts and no database entry is written
                 // until the magneto setup below has run.
-                traceProcess.Entities.Routes.UnregisterServer(-1); //prevents a trace start, and delays database entry
+                traceProcess.Entities.Routes.SetQueueID(-1); //prevents a trace start, and delays database entry
             }
             else
             {
-                traceProcess.Entities.Routes.UnregisterServer(0);
+                traceProcess.Entities.Routes.SetQueueID(0);
             }
             // Listeners are notified before the mode-specific checks, so a collector that then
             // fails validation has already been added and announced.
@@ -134,7 +134,7 @@ namespace CoreLib
             DirectorySet traceProcess = PrintPartition(e.CollectorID);
             if (traceProcess != null)
             {
-                SearchClient(traceProcess);
+                ConnectStream(traceProcess);
             }
         }
 
@@ -146,7 +146,7 @@ namespace CoreLib
             DirectorySet traceProcess = PrintPartition(e.CollectorID);
             if (traceProcess != null)
             {
-                SearchClient(traceProcess);
+                ConnectStream(traceProcess);
             }
         }
 
@@ -176,14 +176,14 @@ namespace CoreLib
         {
             // Counts only collectors in Collectors whose state reports running; sentinel
             // collectors are never counted.
-            return Collectors?.Count(c => c.Value.UnregisterServer.HideDevice) ?? 0;
+            return Collectors?.Count(c => c.Value.CopyPage) ?? 0;
         }
 
         /// <summary>
         /// Writes the collector's current state into the squad storage row; sentinel collectors use
         /// awh's database ID, others use awg's.
         /// </summary>
-        private void SearchClient(DirectorySet traceCollector)
+        public void ConnectStream(DirectorySet traceCollector)
         {
             // Non-sentinel collectors are skipped silently while awg is null, so nothing is
             // persisted before the database is set up.
@@ -247,7 +247,7 @@ namespace CoreLib
             // reports the collector is ready or no longer waiting.
             while ((DateTime.Now - time).TotalSeconds < 10)
             {
-                if (traceProcess.ProcessUnitDevice || !traceProcess.UnregisterServer.HideProcess)
+                if (traceProcess.ProcessUnitDevice)
                 {
                     traceProcess.UnregisterServer.OriginalTarget = targetDescription;
                     if (configID != null)
@@ -372,7 +372,7 @@ namespace CoreLib
 
             // Persisted after the optional start so the stored running state reflects whether
             // autoStart started the trace.
-            SearchClient(traceProcess);
+            ConnectStream(traceProcess);
             if (collectorMode != CollectorMode.Sentinel)
             {
                 awf?.UnregisterServer(traceProcess, traceProcess.OrderStub, 0);
@@ -438,7 +438,7 @@ namespace CoreLib
 
                 if (startNewTrace)
                 {
-                    this.SearchClient(traceProcess);
+                    this.ConnectStream(traceProcess);
                 }
 
                 // A forward DNS entry stored in the database is used first; reverse resolution is
@@ -484,7 +484,7 @@ namespace CoreLib
             }
             else
             {
-                this.SearchClient(traceCollector);
+                this.ConnectStream(traceCollector);
             }
 
             // Status events from sentinel collectors are not passed on to awt listeners.

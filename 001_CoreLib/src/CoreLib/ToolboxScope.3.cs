@@ -117,7 +117,7 @@ namespace CoreLib
                 // Register into controllers after retention is complete
                 this.awf?.UnregisterServer(sample, sample.OrderStub, 0);
 
-                this.SearchClient(sample);
+                this.ConnectStream(sample);
 
                 progressInfo.UpdateProgress(1f, null);
 
@@ -135,7 +135,7 @@ namespace CoreLib
             }
         }
 
-        public async Task<string> EnableMagnetoAsync(string collectorId)
+        public async Task<string> EnableMagnetoFromLicense(string collectorId)
         {
             // Hub mode is enabled only for an entitled license in good standing; any other case
             // returns the failure text.
@@ -146,7 +146,7 @@ namespace CoreLib
             return StreamEventArgs.HideDevice(113012);
         }
 
-        public async Task LeaveMagnetoAsync()
+        public async Task DisableLocalAgent()
         {
             var sentinelGuid = awc?.SentinelClient?.SentinelUniqueID;
             // Open records are closed and agent settings cleared only when a sentinel ID is known;
@@ -167,7 +167,7 @@ namespace CoreLib
             awc.UpdateMagHubClients(false);
         }
 
-        public async Task<IEnumerable<ClientSentinelInfo>> GetClusterSentinelsAsync()
+        public async Task<IEnumerable<ClientSentinelInfo>> GetSentinels()
         {
             // Returns null, rather than an empty list, when disposing or when no hub client
             // exists.
@@ -179,11 +179,11 @@ namespace CoreLib
                 return null;
 
             var sentinels = await localClient.GetClusterSentinels();
-            var localClusterClients = sentinels?.Select(x => new ClientSentinelInfo(x))?.ToList();
+            var localClusterClients = sentinels?.Select(x => ClientSentinelInfo.FromSentinelInfo(x))?.ToList();
             if (localClusterClients != null)
             {
                 // Sorting by sentinel GUID keeps the saved order stable between calls.
-                localClusterClients = localClusterClients.OrderBy(x => x?.SentinelGuid).ToList();
+                localClusterClients = localClusterClients.OrderBy(x => x?.UniqueID).ToList();
                 var settings = this.SettingStorage.GetMagHubClientSettings();
                 // The stored sentinel list is replaced and saved under one lock so that no reader
                 // sees it half cleared.
@@ -198,7 +198,7 @@ namespace CoreLib
             return localClusterClients;
         }
 
-        public async Task<bool> RequestDiscoveryAsync(long destinationSentinelId, string pingRequestGuid, bool enableArp, bool enableSsdp, bool enableSubnetScan, bool enableZeroconf)
+        public async Task<bool> StartLndOnSentinel(long destinationSentinelId, string pingRequestGuid, bool enableArp, bool enableSsdp, bool enableSubnetScan, bool enableZeroconf)
         {
             var localClient = awc?.MagnetoClient;
             if (localClient == null)
@@ -220,6 +220,98 @@ namespace CoreLib
             CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             await localClient.SendMessageWithExpectedResponse<LndRequestAcceptedMessage>(cancellationTokenSource.Token, request, response => MemoryAttribute.HideDevice(response.RequestGuid, request.RequestGuid));
             return true;
+        }
+
+        public event PluginManager AggregationProcessStateChanged { add { axy += value; } remove { axy -= value; } }
+
+        public IProgressInfo GetAggregationProcessInfo() => axx.TotalProgressInfo;
+
+        public void CloseCollector(string collectorID) => UpdateServer(collectorID, true);
+
+        public void CloseCollectors()
+        {
+            foreach (var collector in Collectors.Values.Concat(axq.Values).ToList())
+                collector.Close(false);
+        }
+
+        public void CloseAdHocsSessions()
+        {
+            foreach (var collector in Collectors.Values.Where(c => c.GetPersistenceMode() == SessionPersistenceMode.AdHoc).ToList())
+                collector.Close(false);
+        }
+
+        public ICollectorSessionData[] GetCollectorSessionData() => Collectors.Values.Select(c => new CollectorSessionData { CollectorID = c.CollectorID, SessionID = c.SessionID }).ToArray();
+
+        public string[] GetDatabaseIntegrity() => awb.OrderXmlFile();
+
+        /// <summary>
+        /// False when the sessions are kept in memory only.
+        /// </summary>
+        public bool IsPersistenceInitialized() => awb != null && !(awb is ResourceEditor);
+
+        public Task<IHostStatDef[]> GetAllHostStatDefs() => Task.FromResult(StatDefs.UnregisterServer());
+
+        public Seldevel.Settings.IMetaStuff GetPacketTypeMeta(string genName) => PluginInvoker.aai.First(i => i.ID == genName).GetSettingMeta();
+
+        public MetaUI.MetaSettings GetNewServerConfig() => new MetaUI.MetaSettings(SettingStorage.CreateServerConfiguration());
+
+        public string GetServerVersion() => awm.AboutInfo.Version.ToString();
+
+        public Seldevel.Settings.ServerConfiguration DisconnectIcon(string configID) => SettingStorage.GetServerConfiguration(configID);
+
+        public bool LoadBuilder() => SettingStorage != null;
+
+        public void RebuildIcon(DirectorySet collector) => collector.ReResolveDnsName(((ICollector)collector).TargetHost.HostID);
+
+        public ISquad GetRunningSquad() => awg;
+
+        public ISquad[] GetAllStoredSquads() => awb.SquadStorage.HideDevice();
+
+        public Task<ISquad[]> GetAllStoredSquadsAsync() => Task.FromResult(GetAllStoredSquads());
+
+        public Task<bool> IsMagnetoEnabledAsync() => Task.FromResult(awc?.MagnetoClient != null);
+
+        public Task<bool> IsSentinelEnabled() => Task.FromResult(awc?.SentinelClient != null);
+
+        // Not filled yet: squad editing and summaries (their store is issue 8's) and the hub
+        // members (the hub libraries). Each one says so when called.
+        public void AddHostToSummary(string summaryUniqueID, string collectorID, int hostID) => throw new NotImplementedException();
+        public void CloseDownSquad() => throw new NotImplementedException();
+        public ISummary CreateNewSummary(string description) => throw new NotImplementedException();
+        public ISummary CreateNewSummaryAutoNamed() => throw new NotImplementedException();
+        public Task<ClientSentinelInfo> CreateSentinel(string sentinelName) => throw new NotImplementedException();
+        public void DeleteAllSummaries() => throw new NotImplementedException();
+        public Task DeleteSentinel(string sentinelUniqueID) => throw new NotImplementedException();
+        public void DeleteSquad(string squadGuid) => throw new NotImplementedException();
+        public void DeleteSummary(string summaryUniqueID) => throw new NotImplementedException();
+        public void DisableController() => throw new NotImplementedException();
+        public ISummary FindSummaryByUniqueID(string summaryUniqueID) => throw new NotImplementedException();
+        public List<ISummaryDetails> GetAllSummaryDetails() => throw new NotImplementedException();
+        public ISummary GetAllTargetsSummary() => throw new NotImplementedException();
+        public Task<string> GetAutoSentinelConfigLink() => throw new NotImplementedException();
+        public Task<IMagnetoConnectionInfo> GetMagnetoConnectionInfo() => throw new NotImplementedException();
+        public Task<string> GetSentinelConfigLink(string sentinelUniqueId) => throw new NotImplementedException();
+        public Task<SentinelInfoWithSessionCounts> GetSentinelInfo(long hubSentinelID) => throw new NotImplementedException();
+        public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions() => throw new NotImplementedException();
+        public OpenSquadResult OpenSquad(string squadGuid) => throw new NotImplementedException();
+        public void RenameOtherSquad(string squadGuid, string description) => throw new NotImplementedException();
+        public void RenameSquad(string description) => throw new NotImplementedException();
+        public Task<string> SendSentinelAutoConfigLink(string destinationEmail) => throw new NotImplementedException();
+        public Task<string> SendSentinelMagicLink(string sentinelUniqueID, string destinationEmail) => throw new NotImplementedException();
+        public ISquad StartNewSquad(string description) => throw new NotImplementedException();
+        public Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid) => throw new NotImplementedException();
+        public Task<string> TestMagnetoConfiguration(string configUrl) => throw new NotImplementedException();
+        public Task<string> TestSentinelConfiguration(string configUrl) => throw new NotImplementedException();
+
+        /// <summary>
+        /// Closes every collector, stops the scheduler and its generators, and releases the store.
+        /// </summary>
+        public void Dispose()
+        {
+            awk.Cancel();
+            CloseCollectors();
+            awd?.ConnectOutline();
+            awb?.Dispose();
         }
     }
 }

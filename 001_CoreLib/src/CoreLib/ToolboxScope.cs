@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Newtonsoft.Json;
@@ -118,7 +119,7 @@ namespace CoreLib
         /// </summary>
         private readonly ConcurrentDictionary<string, DirectorySet> axq = new ConcurrentDictionary<string, DirectorySet>();
 
-        private readonly StoreSite axr = new StoreSite(managedProxying: true);
+        private readonly StoreSite axr = new StoreSite(initializeDefaults: true);
 
         private readonly SettingStorage axs;
 
@@ -802,13 +803,31 @@ namespace CoreLib
 
         /// <summary>
         /// Starts with no server transport; the cancellation source and the non-signalled reset
-        /// event are created here so that later waits block until signalled.
+        /// event are created here so that later waits block until signalled. The rest follows the
+        /// order the engine needs: settings and licence, collectors, scheduler, DNS, persistence,
+        /// hub, default configuration, and last the sample-trim worker.
         /// </summary>
-        public ToolboxScope()
+        public ToolboxScope(SettingStorage settings, Func<LicenseStatusMode> effectiveMode, Func<IconList>? currentLicense, ToolbarList dnsResolver, BitmapHelper persistence, Func<ToolboxScope, MagHubService> hub)
             : base((IServerTransport)null, StreamEventArgs.HideDevice(69202), true)
         {
             awk = new CancellationTokenSource();
             awl = new AutoResetEvent(initialState: false);
+            axm = axs = settings;
+            awm = EmulatorSite.ProductInfo;
+            awn = effectiveMode;
+            awo = currentLicense;
+            Collectors = new ConcurrentDictionary<string, DirectorySet>();
+            awd = new PluginInvoker(() => { }, null);
+            awd.HideDevice += new PaneEventArgs(RebuildDockingPane);
+            axn = dnsResolver;
+            awb = persistence;
+            awb.JoinBookmark += new Menu(CheckSymbol);
+            awb.EnableEditor += new Menu(BatchBuildImage);
+            awb.UnregisterServer += new OptionsFactory(CopyBookmark);
+            awb.HideDevice += new Action<Exception>(RebuildDockingPane);
+            awc = hub(this);
+            NavigateRegistry();
+            axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => awn(), () => Collectors.Values.ToArray());
         }
 
         private void RebuildDockingPane(Exception keywordsInitialized)
@@ -996,7 +1015,7 @@ namespace CoreLib
                 }
                 // canBeCancelled is false, so the close is not meant to be cancelled partway; the
                 // returned status is not checked.
-                CollectorStatus msgErrLangSaveNotFoundOrUnauthorized = directorySet.Close(canBeCancelled: false);
+                CollectorStatus msgErrLangSaveNotFoundOrUnauthorized = directorySet.Close(allCollectorsClosing: false);
             }
         }
     }
