@@ -11,7 +11,7 @@ namespace CoreLib
 
 		public IPAddress[] JoinBookmark(string hostname, AddressFamily addressFamily)
 		{
-			return Dns.GetHostAddresses(hostname).Where(ip => ip.AddressFamily == addressFamily).ToArray();
+			return Dns.GetHostAddresses(hostname).Where(ip => ip.AddressFamily == addressFamily || addressFamily == AddressFamily.Unspecified).ToArray();
 		}
 
 		/// <summary>
