@@ -18,9 +18,6 @@ namespace CoreLib
 
         public ContextQueue(string connectionString) : base(connectionString)
         {
-            // Commands are left undisposed when the connection closes; whoever creates a command
-            // owns its disposal.
-            AutoDisposeCommandsOnClose = false;
         }
 
         public override SqliteCommand CreateCommand()

@@ -135,6 +135,32 @@ namespace CoreLib
             errorHandler = queryHeader;
         }
 
+        /// <summary>Persistence is active while the database store is connected.</summary>
+        bool CheckSymbol => persister.CheckDirectory;
+
+        /// <summary>
+        /// Reads the stored samples of [start, end] with the given number of extra samples before
+        /// the start, at most maxSamples (-1 = all).
+        /// </summary>
+        List<OutlineSerializer> PrintPartition(DatabaseManager manager, Seldevel.Model.Hosts hosts, DateTime start, DateTime end, int extraBefore, int maxSamples, SqliteConnection handle)
+        {
+            using (var query = new OptionsTable(handle))
+            {
+                query.SessionParam.Value = DbID;
+                query.StartTimeParam.Value = ProjectEventArgsStubResolver.LoadPackage(start);
+                query.EndTimeParam.Value = ProjectEventArgsStubResolver.LoadPackage(end);
+                query.ExtraSamplesBeforeParam.Value = extraBefore;
+                query.MaxSamplesToLoad.Value = maxSamples;
+                using (var reader = query.LoadPackage())
+                    return UpdateServer(handle, reader, manager, hosts);
+            }
+        }
+
+        void CheckAspect(DatabaseManager manager, List<OutlineSerializer> samples)
+        {
+            manager.SampleSets.CheckSymbol(samples);
+        }
+
         public bool NoEntitiesInserted
         {
             get { return noEntitiesInserted; }
@@ -210,12 +236,12 @@ namespace CoreLib
                         this.OriginalTarget = reader.GetString(2);
                         this.DynamicDnsMode = (DynamicDnsMode)reader.GetInt32(3);
                         this.MagnetoID = reader.IsDBNull(4) ? null : reader.GetString(4);
-                        this.SentinelID = reader.IsDBNull(5) ? null : reader.GetString(5);
-                        this.HubSentinelID = reader.IsDBNull(6) ? 0 : reader.GetInt64(6);
+                        this.SentinelID = reader.IsDBNull(6) ? null : reader.GetString(6);
+                        this.HubSentinelID = reader.IsDBNull(7) ? 0 : reader.GetInt64(7);
                         // The column holds an int, but the value is narrowed to byte before the
                         // enum cast. This mirrors the (int)(byte) write in HideProcess, so both
                         // sides round-trip the same byte.
-                        this.CollectorMode = (CollectorMode)((byte)reader.GetInt32(7));
+                        this.CollectorMode = (CollectorMode)((byte)reader.GetInt32(5));
                         this.HubSessionID = reader.IsDBNull(8) ? 0 : reader.GetInt64(8);
                         // Returns true only when a row was found and its ID is positive. With no
                         // row, DbID keeps the value passed to the constructor.
@@ -249,7 +275,13 @@ namespace CoreLib
                     {
                         // Clear out old data..
                         command.CommandText = "DELETE FROM MagNetoCollectionHop WHERE HostXRefID IN (SELECT HostXRef.ID FROM HostXRef WHERE SessionID IN (SELECT ID FROM Session WHERE SessionID = @oldSessionID));";
+                        command.Parameters.AddWithValue("@oldSessionID", this.SessionID);
                         var delParam = command.ExecuteNonQuery();
+                        command.Parameters.Clear();
+
+                        command.CommandText = "INSERT INTO Session (SessionID) VALUES (@sessionID);";
+                        command.Parameters.AddWithValue("@sessionID", this.SessionID);
+                        command.ExecuteNonQuery();
                         command.Parameters.Clear();
 
                         // From here on DbID is the key of the session row, and every following
@@ -313,12 +345,13 @@ namespace CoreLib
                         if (currentData.TargetHost.DbID == 0)
                         {
                             command.CommandText = "INSERT INTO host ([SessionID], [IP], [DNSName], [Description], [HostID], [UpdateNumber])" +
-                                " SELECT @sessionId, @ip, @dns, @description, @hostId, upd_update;";
+                                " SELECT @sessionId, @ip, @dns, @description, @hostId, @updateNumber;";
                             command.Parameters.AddWithValue("@sessionId", this.DbID);
                             var ipParam = command.Parameters.AddWithValue("@ip", currentData.TargetHost.IPAddress.ToString());
                             var dnsParam = command.Parameters.AddWithValue("@dns", currentData.TargetHost.HostName);
                             var descParam = command.Parameters.AddWithValue("@description", currentData.TargetHost.AliasName);
                             var hostIDParam = command.Parameters.AddWithValue("@hostId", currentData.TargetHost.HostID);
+                            command.Parameters.AddWithValue("@updateNumber", currentData.TargetHost.UpdateNumber);
                             var addRow = command.ExecuteNonQuery();
                             command.Parameters.Clear();
 
@@ -482,7 +515,7 @@ namespace CoreLib
                             var linkID = reader.GetInt64(0);
                             // try to find the existing link
                             var currentLink = QueueTable.keywordsInitialized;
-                            foreach (var link in keywordsInitialized.Routes.EnableEditor)
+                            foreach (var link in keywordsInitialized.Routes.Queue)
                                 if (link.DbID == linkID)
                                 {
                                     currentLink = link;
@@ -505,7 +538,7 @@ namespace CoreLib
                                 if (!reader.IsDBNull(2))
                                 {
                                     currentLink.RouteID = reader.GetInt64(2);
-                                    keywordsInitialized.Routes.HideProcess(currentLink);
+                                    keywordsInitialized.Routes.AddRoute(currentLink);
                                 }
                                 else
                                 {
@@ -662,7 +695,7 @@ namespace CoreLib
                     }
                 }
 
-                PaneLayout persistComment = null;
+                ProjectList persistComment = null;
                 SqliteTransaction transaction = null;
 
                 try
@@ -678,12 +711,14 @@ namespace CoreLib
                             if (persistComment == null)
                             {
                                 transaction = currentData.BeginTransaction();
-                                persistComment = new PaneLayout(currentData);
+                                persistComment = new ProjectList(currentData);
                             }
 
                             persistComment.IDParam.Value = comment.DbID;
                             persistComment.CommentIDParam.Value = comment.CommentID = alteredComment.CommentID;
                             persistComment.UpdateNumberParam.Value = comment.UpdateNumber = alteredComment.UpdateNumber;
+                            persistComment.ContentsParam.Value = comment.Contents;
+                            persistComment.DeletedParam.Value = comment.Deleted ? 1 : 0;
                             persistComment.UnregisterServer();
                         }
 
@@ -717,7 +752,7 @@ namespace CoreLib
                     if (!(magnetoView is DBNull))
                     {
                         var id = Convert.ToInt64(magnetoView);
-                        keywordsInitialized.Routes.UnregisterServer(id);
+                        keywordsInitialized.Routes.SetQueueID(id);
                     }
                 }
             }
@@ -749,7 +784,7 @@ namespace CoreLib
                         if (!reader.IsDBNull(2))
                         {
                             link.RouteID = reader.GetInt64(2);
-                            keywordsInitialized.Routes.HideProcess(link);
+                            keywordsInitialized.Routes.AddRoute(link);
                         }
                         else
                         {
@@ -759,7 +794,7 @@ namespace CoreLib
                     }
                 }
 
-                foreach (var link in keywordsInitialized.Routes.EnableEditor)
+                foreach (var link in keywordsInitialized.Routes.Queue)
                 {
                     command.CommandText = string.Format(@"SELECT HostID, HopIndex
 							FROM HOp
@@ -845,7 +880,7 @@ namespace CoreLib
                         this.DisconnectIcon(queryHeader, link);
                     }
                     else
-                        keywordsInitialized.Routes.HideProcess(link);
+                        keywordsInitialized.Routes.AddRoute(link);
                 }
 
                 return link;
@@ -888,7 +923,7 @@ namespace CoreLib
                         }
                     }
 
-                    keywordsInitialized.Routes.HideProcess(linkInfo);
+                    keywordsInitialized.Routes.AddRoute(linkInfo);
                     return linkInfo;
                 }
             });
@@ -1043,7 +1078,7 @@ namespace CoreLib
                 // then from the database, so each link is looked up once per call.
                 if (!existingLinks.TryGetValue(linkId, out link))
                 {
-                    link = logID.Routes.CopyPage(linkId);
+                    link = logID.Routes.FindRouteByDbID(linkId);
 
                     if (link == null)
                         link = this.DeleteWindow(logID, queryHeader, linkId, keywordsInitialized);
@@ -1398,7 +1433,7 @@ namespace CoreLib
             // 1% increments.
             var total = 0f;
             total += currentData.Count;
-            total += keywordsInitialized.Routes.EnableEditor.Count;
+            total += keywordsInitialized.Routes.Queue.Count;
             total += keywordsInitialized.SampleSets.Count;
             total += keywordsInitialized.Comments.ExtractMethod;
             var done = 0f;
@@ -1455,7 +1490,7 @@ namespace CoreLib
                     using (var routeParam = new RouteInsert(handle))
                     using (var collectionParam = new WindowEventArgs(handle))
                     {
-                        foreach (var z in keywordsInitialized.Routes.EnableEditor)
+                        foreach (var z in keywordsInitialized.Routes.Queue)
                         {
                             if (z.DbID == 0)
                                 this.NavigateRegistry(routeParam, collectionParam, z);
@@ -1624,7 +1659,7 @@ namespace CoreLib
                             prunedDateTime = ProjectEventArgsStubResolver.ExtractEditor(reader.GetInt64(1));
 
                             var linkID = reader.GetInt64(3);
-                            var prunedLink2 = keywordsInitialized.Routes.CopyPage(linkID);
+                            var prunedLink2 = keywordsInitialized.Routes.FindRouteByDbID(linkID);
                             if (prunedLink2 != null)
                             {
                                 prunedLink = prunedLink2;
@@ -1927,7 +1962,7 @@ namespace CoreLib
                         return null;
 
                     var linkID = Convert.ToInt32(value);
-                    var link = keywordsInitialized.Routes.CopyPage(linkID);
+                    var link = keywordsInitialized.Routes.FindRouteByDbID(linkID);
                     if (link != null)
                         return link;
 

@@ -1,6 +1,5 @@
 using System;
 
-using MagHub.Model;
 
 using Microsoft.Data.Sqlite;
 

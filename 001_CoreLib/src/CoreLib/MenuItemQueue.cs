@@ -15,6 +15,17 @@ namespace CoreLib
         public DateTime AggregationStart { get; set; }
         public DateTime AggregationEnd { get; set; }
 
+        public MenuItemQueue() { }
+
+        /// <summary>
+        /// Stand-in for the settings of one session: the aggregate tables and their queries are
+        /// hidden (IconManager), so the settings start unset.
+        /// </summary>
+        public MenuItemQueue(Microsoft.Data.Sqlite.SqliteConnection conn, int sessionDbID)
+        {
+            HideDevice = true;
+        }
+
         public bool HideDevice
         {
             get

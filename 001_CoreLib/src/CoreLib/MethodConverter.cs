@@ -39,6 +39,13 @@ namespace CoreLib
 
     #region SaveSession
 
+    /// <summary>
+    /// Nothing is stored for this session, so no session row is ever created.
+    /// </summary>
+    public bool HideProcess(DatabaseManager pDbConnection, Hosts pLstHost)
+    {
+      return false;
+    }
 
     public void ExtractMethod(DatabaseManager pDbConnection,
       Hosts pLstHost,

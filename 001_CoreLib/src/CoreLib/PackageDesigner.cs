@@ -25,6 +25,7 @@ namespace CoreLib
 		const int DbVersion = 16;
 		const int StoppedSessionState = 1;
 		ServerEditor<SqliteConnection> mConn;
+		internal bool CheckDirectory => mConn != null;
 		Action mPendingConnCommit;
 		void ConfigureDatabaseAsync(SqliteConnection conn)
 		{
@@ -381,7 +382,7 @@ namespace CoreLib
 		readonly CancellationTokenSource pendingTasks = new CancellationTokenSource();
 		readonly ConcurrentQueue<SessionCompletedToken> pendingCompletedTokens = new ConcurrentQueue<SessionCompletedToken>();
 		readonly ManualResetEventSlim queryEvent = new ManualResetEventSlim();
-		PackageDesigner(ServerEditor<SqliteConnection> conn, Action orderCount = null)
+		public PackageDesigner(ServerEditor<SqliteConnection> conn, Action orderCount = null)
 		{
 			mConn = conn;
 			mPendingConnCommit = orderCount;
@@ -389,7 +390,7 @@ namespace CoreLib
 		PackageDesigner() {}
 		/// <summary>
 		/// Brings an existing database up to DbVersion, one version step at a time. The steps run
-		/// only when a sessions table is already present; a fresh database skips them. Returns true
+		/// only when a sessions table is already present; a fresh database gets its tables and indices instead. Returns true
 		/// when the stored version was older, meaning a WAL checkpoint is wanted afterwards.
 		/// </summary>
 		bool UpgradeDatabase(SqliteConnection conn)
@@ -996,6 +997,11 @@ namespace CoreLib
 					}
 				}
 			}
+			else
+			{
+				CreateTables(conn);
+				CreateIndices(conn);
+			}
 
 			// Stamps a database that skipped the steps, for example a new file whose stored
 			// version is 0.
@@ -1242,13 +1248,8 @@ namespace CoreLib
 					{
 						if(dataReader.Read())
 						{
-							// The size and the row id are read only when both are non-null,
-							// otherwise nothing is added from this query.
-							if(!dataReader.IsDBNull(0) && !dataReader.IsDBNull(1))
-							{
+							if(!dataReader.IsDBNull(0))
 								filesize += dataReader.GetInt64(0);
-								lastRowID = dataReader.GetInt64(1);
-							}
 						}
 						dataReader.Close();
 					}
@@ -1264,7 +1265,7 @@ namespace CoreLib
 						}
 						dataReader.Close();
 					}
-					cmd.Connection = WindowResolver.keywordsInitialized;
+					cmd.Connection = WindowResolver.Value;
 				}
 				
 				return filesize;

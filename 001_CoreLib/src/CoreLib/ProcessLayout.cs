@@ -21,5 +21,9 @@ namespace CoreLib
 												") VALUES (" +
 												"@SessionID, @IP, @DNS, @Description, @TimeStart, @TimeLastUpdated, @UpdateNumber, @HopNumber" +
 												") RETURNING ID";
+
+		protected override void FillParameters()
+		{
+		}
 	}
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Data;
 
-using MagHub.Base;
-using MagHub.Model;
 
 using Microsoft.Data.Sqlite;
 

@@ -78,7 +78,7 @@ namespace CoreLib
                command.Parameters.AddWithValue("Guid"              ,  squad.Guid.ToString()   );
                // The timestamp is written as the value returned by LoadPackage. QuoteNode and
                // ExtractEditor read it back with GetInt64.
-               command.Parameters.AddWithValue("CreatedTimestamp"  ,  squad.CreatedTimestamp.LoadPackage());
+               command.Parameters.AddWithValue("CreatedTimestamp"  ,  ProjectEventArgsStubResolver.LoadPackage(squad.CreatedTimestamp));
                command.Parameters.AddWithValue("Description"         ,  squad.Description   );
 
                // A DbID of 0 means the squad has not been stored yet. Only the insert branch
@@ -204,7 +204,7 @@ namespace CoreLib
                      Guid                 = Guid.Parse(guid)                                                ,
                      DbID                 = reader.GetInt32(reader.GetOrdinal("rowid"))          ,
                      Description          = reader.GetString(reader.GetOrdinal("Description"))   ,
-                     CreatedTimestamp     = reader.GetInt64(reader.GetOrdinal("CreatedTimestamp")).ExtractEditor(),
+                     CreatedTimestamp     = ProjectEventArgsStubResolver.ExtractEditor(reader.GetInt64(reader.GetOrdinal("CreatedTimestamp"))),
                   };
                }
             }
@@ -515,7 +515,7 @@ namespace CoreLib
                         DbID           = reader.GetInt32(reader.GetOrdinal("rowid"))               ,
                         Guid           = Guid.Parse(reader.GetString(reader.GetOrdinal("Guid")))   ,
                         Description    = reader.GetString(reader.GetOrdinal("Description"))        ,
-                        CreatedTimestamp = reader.GetInt64(reader.GetOrdinal("CreatedTimestamp")).ExtractEditor(),
+                        CreatedTimestamp = ProjectEventArgsStubResolver.ExtractEditor(reader.GetInt64(reader.GetOrdinal("CreatedTimestamp"))),
                      };
                      squads.Add(squad);
                   }

@@ -7,7 +7,6 @@ using System.Linq;
 using Remoting;
 using Remoting.ComponentModel;
 using Utils;
-using MagHubShared;
 using Seldevel.Controller;
 using Seldevel.Licensing;
 
@@ -90,7 +89,7 @@ namespace CoreLib
         {
             try
             {
-                var sample = WindowSet.keywordsInitialized;
+                var sample = WindowSet.Value;
                 if (collector.Status != CollectorStatus.Running) return;
 
                 // A collector that is busy elsewhere is skipped for this pass rather than waited
@@ -129,19 +128,19 @@ namespace CoreLib
 
                         // Pending requests are not honored under a free license, so they are
                         // cleared.
-                        lock (collector.ass)
-                            collector.ass.Clear();
+                        lock (collector.LoadRequests)
+                            collector.LoadRequests.Clear();
                     }
                     else
                     {
-                        lock (collector.ass)
+                        lock (collector.LoadRequests)
                         {
                             // Requests older than the expiry window are removed before they are
                             // used to compute the trim point.
-                            collector.ass.RemoveAll(o => MethodDictionary.HideDevice(ImageSet.HideDevice(DateTime.UtcNow, o.DateRequested), TimeSpan.FromSeconds(RequestExpirySeconds)));
+                            collector.LoadRequests.RemoveAll(o => MethodDictionary.HideDevice(ImageSet.HideDevice(DateTime.UtcNow, o.DateRequested), TimeSpan.FromSeconds(RequestExpirySeconds)));
 
-                            if (collector.ass.Count > 0)
-                                trimBefore = collector.ass.Min(p => p.LoadedTo);
+                            if (collector.LoadRequests.Count > 0)
+                                trimBefore = collector.LoadRequests.Min(p => p.LoadedTo);
                             else
                                 trimBefore = PartitionStream.HideDevice(DateTime.UtcNow, TimeSpan.FromSeconds(RetentionSeconds));
                         }
@@ -172,11 +171,11 @@ namespace CoreLib
                             collector.Entities.SampleSets.ShowConfig(0, position);
                         }
 
-                        lock (collector.art)
+                        lock (collector.LoadedSamples)
                         {
                             // A route is released only if it has a database ID and no remaining
                             // sample or pending entry still refers to it.
-                            foreach (var route in OptionsTableStubResolver.HideDevice<ImageInfo>(collector.Entities.Routes.EnableEditor))
+                            foreach (var route in OptionsTableStubResolver.HideDevice<ImageInfo>(collector.Entities.Routes.Queue))
                             {
                                 if (route.DbID == 0L)
                                     continue;
@@ -194,7 +193,7 @@ namespace CoreLib
 
                                 if (inUse == false)
                                 {
-                                    foreach (var pending in collector.art)
+                                    foreach (var pending in collector.LoadedSamples)
                                     {
                                         if (route == pending)
                                         {
@@ -208,7 +207,7 @@ namespace CoreLib
                                 {
                                     if (route.DbID != 0L)
                                     {
-                                        collector.Entities.Routes.LoadPackage(route);
+                                        collector.Entities.Routes.RemoveRoute(route);
                                     }
                                 }
                             }

@@ -3,7 +3,6 @@ using System.Data;
 
 using CoreLib;
 
-using MagHub.Model;
 
 using Microsoft.Data.Sqlite;
 
