@@ -592,7 +592,7 @@ namespace CoreLib
 
         public bool ContainsCollectorKey(string collectorID)
         {
-            return Collectors.ContainsKey(collectorID);
+            return Collectors.ContainsKey(collectorID) || axq.ContainsKey(collectorID);
         }
 
         /// <summary>

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Daemon;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Engine
+{
+    /// <summary>
+    /// The jobs of the start: typed commands run through the engine as 003_Daemon builds it, and
+    /// the events it prints. Only 127.0.0.1 is traced (raw ICMP sockets: run as root).
+    /// </summary>
+    public class EngineTests : IDisposable
+    {
+        readonly List<JObject> printed = new List<JObject>();
+        readonly Daemon.Engine engine;
+
+        public EngineTests() => engine = new Daemon.Engine(line => { lock (printed) printed.Add(JObject.Parse(line)); });
+
+        public void Dispose() => engine.Dispose();
+
+        Task<JObject> Answer(string command) => Program.Call(engine, command).ContinueWith(t => JObject.Parse(t.Result));
+
+        async Task<JToken> Run(string command)
+        {
+            var answer = await Answer(command);
+            Assert.Null(answer["error"]);
+            return answer["result"];
+        }
+
+        async Task<string> Trace(string interval) => (string)await Run($"engine CreateNewTrace [\"127.0.0.1\", \"127.0.0.1\", null, null, \"{interval}\", null, true]");
+
+        /// <summary>
+        /// Trace-hop events the engine printed for the collector.
+        /// </summary>
+        List<JToken> Hops(string id)
+        {
+            lock (printed)
+                return printed.Where(e => (string)e["event"] == "engine.ExtractMethod" && (string)e["args"][0]["CollectorID"] == id).Select(e => e["args"][0]).ToList();
+        }
+
+        List<DateTime> Traces(string id) => Hops(id).Select(h => (DateTime)h["TraceDate"]).Distinct().OrderBy(d => d).ToList();
+
+        static async Task Until(Func<bool> condition, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++)
+                await Task.Delay(100);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task TraceOfLoopbackGivesHopSamples()
+        {
+            var id = await Trace("00:00:01");
+            await Until(() => Hops(id).Any(h => (int)h["HopNumber"] == 1 && (float)h["Latency"] >= 0));
+        }
+
+        [Fact]
+        public async Task PausedTraceStopsAndResumes()
+        {
+            var id = await Trace("00:00:01");
+            await Until(() => Traces(id).Count >= 1);
+            await Run(id + " Pause []");
+            await Task.Delay(1500);
+            int count = Traces(id).Count;
+            await Task.Delay(2500);
+            Assert.Equal(count, Traces(id).Count);
+            await Run(id + " Start []");
+            await Until(() => Traces(id).Count > count);
+        }
+
+        [Fact]
+        public async Task TraceIntervalSetsThePace()
+        {
+            var id = await Trace("00:00:01");
+            await Run(id + " SetTraceInterval [\"00:00:03\"]");
+            int before = Traces(id).Count;
+            await Until(() => Traces(id).Count >= before + 3);
+            var times = Traces(id).Skip(before + 1).ToList();
+            Assert.All(times.Zip(times.Skip(1), (a, b) => b - a), gap => Assert.True(gap.TotalSeconds > 2.5));
+        }
+
+        [Fact]
+        public async Task ClosedCollectorIsGone()
+        {
+            var id = await Trace("00:00:01");
+            await Run($"engine CloseCollector [\"{id}\"]");
+            Assert.False((bool)await Run($"engine ContainsCollectorKey [\"{id}\"]"));
+            Assert.NotNull((await Answer(id + " GetStatus []"))["error"]);
+        }
+
+        [Fact]
+        public async Task BadTargetGivesTheEngineErrorAndTheStartGoesOn()
+        {
+            var answer = await Answer("engine CreateNewTrace [\"bad\\\\host\", null, null, null, \"00:00:01\", null, true]");
+            Assert.Equal("PackageSite", (string)answer["error"]["type"]);
+            await Trace("00:00:01");
+        }
+    }
+}
