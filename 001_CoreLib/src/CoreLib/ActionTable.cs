@@ -28,7 +28,12 @@ namespace CoreLib
 		/// </summary>
 		public bool HideDevice => HostID > -1;
 
-		public event AssemblyType JoinBookmark;
+		public event AssemblyType HostNameChanged;
+
+		/// <summary>
+		/// The target of a trace has host ID 1.
+		/// </summary>
+		public bool IsTargetHost => HostID == 1;
 
 		public ActionTable(string hostName, IPAddress address, string aliasName = null)
 		{

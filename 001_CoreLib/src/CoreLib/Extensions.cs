@@ -19,7 +19,7 @@ namespace CoreLib
 		/// Concurrent lookups for the same address share one task. The entry is removed when the
 		/// task completes, so results are not cached afterwards.
 		/// </summary>
-		public static Task<string> HideDevice(ToolbarList dns, IPAddress address)
+		public static Task<string> ResolveDnsNameAsync(this ToolbarList dns, IPAddress address)
 		{
 			Task<string> querying;
 			if (_dnsTasks.TryGetValue(address, out querying))

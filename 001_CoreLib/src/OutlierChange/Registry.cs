@@ -137,7 +137,7 @@ namespace CoreLib
 
         public void SyncHostLatencies()
         {
-            HostLatencies.UnregisterServer(TraceRoute.Hosts);
+            HostLatencies.MatchRoute(TraceRoute.Hosts);
         }
 
         public List<ActionTable> FindHostsWithAddress(IPAddress address)

@@ -269,7 +269,7 @@ namespace Seldevel.Model
 
                 public void AddHostWithKnownID(ActionTable host)
         {
-            if (!host.IsTargetHost)
+            if (!host.HideDevice)
                 throw new Exception(string.Format(Resources.InternalError_HostToAddDoesNotHaveValidHostID, host.ToString()));
 
             lock (this._hostDict)
