@@ -1,9 +1,0 @@
-namespace CoreLib
-{
-    using System;
-
-    internal sealed class LineQueue
-    {
-        internal static IFormatProvider keywordsInitialized;
-    }
-}

@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    internal sealed class QueueTable
-    {
-        internal static ImageInfo keywordsInitialized;
-    }
-}
