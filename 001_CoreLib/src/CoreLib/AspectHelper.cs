@@ -227,10 +227,6 @@ public interface ComponentCollection
 	ISquadSummary[] CopyPage(int keywordsInitialized);
 }
 public delegate void ComponentInvoker(int[] missingRouteDbIDs, int[] failedSampleSetIDLoads, int deletedSampleSetCount, Exception[] deletionExceptions);
-internal sealed class ComponentResolver
-{
-	internal static RegistryCollection keywordsInitialized;
-}
 public interface ComponentTable
 {
 	/// <summary>
@@ -285,10 +281,6 @@ internal sealed class ContextSerializer
 	/// A static FileStream keeps its file handle open until it is explicitly disposed.
 	/// </summary>
 	internal static FileStream keywordsInitialized;
-}
-internal sealed class ContextTree
-{
-	internal static ScriptException keywordsInitialized;
 }
 internal sealed class ControlCollection
 {
@@ -403,10 +395,6 @@ public enum DockingPaneDesigner
 /// zeroSamples and maxRouteLatency are passed alongside it rather than being derived from it.
 /// </summary>
 public delegate void DockingPaneFactory(int totalRowCount, Dictionary<int, StreamList> updatedRows, float maxRouteLatency, bool zeroSamples);
-internal sealed class DockingPaneInvoker
-{
-	internal static IconType keywordsInitialized;
-}
 internal sealed class DockingPaneProvider
 {
 	internal static ProgressInfo keywordsInitialized;
@@ -902,10 +890,6 @@ public interface ProjectProvider
 	void EnableEditor();
 	IEnumerable<DatabaseSet> UnregisterServer { get; }
 }
-internal sealed class QueueFactory
-{
-	internal static ToolboxStack keywordsInitialized;
-}
 internal sealed class QueueSerializer
 {
 	internal static BitmapHelper keywordsInitialized;
@@ -1035,7 +1019,6 @@ public struct StoreInfo
 	/// </summary>
 	public unsafe void* keywordsInitialized;
 	public uint aav;
-	public unsafe ActivityEventArgs* aaw;
 	public int aax;
 	public IntPtr aay;
 	public int currentData;
