@@ -1,0 +1,173 @@
+// The hub link of the engine: keeps a SentinelClient and a MagnetoClient in step with the config URLs
+// in CloudServerSettings, forwards a Magneto's session commands, runs the commands and discovery
+// requests a Sentinel receives, and uploads each Sentinel session's new records.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CoreLib;
+using MagHubClient;
+using MagHubShared;
+using MagHubShared.Messaging.Messages.MagnetoMessages;
+using MagHubShared.Messaging.Messages.SentinelMessages;
+using MagHubShared.SessionSyncState;
+using Seldevel.Settings;
+
+namespace Seldevel.Controller
+{
+	public class MagHubService
+	{
+		readonly SettingStorage settings;
+		readonly Dictionary<string, AspectTable> discoveries;
+		readonly Func<PaneEditor> createScanner;
+		readonly ConcurrentDictionary<long, DirectorySet> sentinelSessions = new ConcurrentDictionary<long, DirectorySet>();
+		readonly ConcurrentDictionary<long, SentinelSessionSyncState> uploaded = new ConcurrentDictionary<long, SentinelSessionSyncState>();
+		readonly Timer uploadTimer;
+
+		/// <param name="discoveries">the engine's running discovery requests, by request GUID</param>
+		/// <param name="createScanner">makes the device scanner a discovery request runs</param>
+		public MagHubService(SettingStorage settings, Dictionary<string, AspectTable> discoveries, Func<PaneEditor> createScanner)
+		{
+			this.settings = settings;
+			this.discoveries = discoveries;
+			this.createScanner = createScanner;
+			uploadTimer = new Timer(_ => UploadAll(), null, 1000, 1000);
+		}
+
+		public SentinelClient SentinelClient { get; private set; }
+		public MagnetoClient MagnetoClient { get; private set; }
+		/// <summary>Completes when the last (re)connection of the clients has finished.</summary>
+		public Task Connecting { get; private set; } = Task.CompletedTask;
+
+		public event DeploymentDesigner SentinelLndDeviceDataReceived;
+
+		/// <summary>Starts, restarts (when the URL changed or forceUpdate) or stops each client as the settings say.</summary>
+		public void UpdateMagHubClients(bool forceUpdate)
+		{
+			var cloud = settings.GetServerSettings().CloudServerSettings;
+			var tasks = new List<Task>();
+			SentinelClient = Update(SentinelClient, cloud.IsSentinelClient ? cloud.SentinelConfigProtocolUrl : null, forceUpdate, u => WireSentinel(new SentinelClient(u)), tasks);
+			MagnetoClient = Update(MagnetoClient, cloud.IsMagnetoClient ? cloud.MagnetoConfigProtocolUrl : null, forceUpdate, u => WireMagneto(new MagnetoClient(u)), tasks);
+			Connecting = Task.WhenAll(tasks);
+		}
+
+		static T Update<T>(T client, string configUrl, bool force, Func<MagHubConfigUrl, T> create, List<Task> tasks) where T : MagHubConnection
+		{
+			MagHubConfigUrl url = null;
+			if (configUrl != null && !MagHubConfigUrl.TryParse(configUrl, out url))
+				url = null;
+			if (client != null && !force && url != null && client.Url.ToString() == url.ToString() && client.ConnectionState != MagHubClientConnectionState.Disconnected)
+				return client;
+			client?.Dispose();
+			if (url == null)
+				return null;
+			client = create(url);
+			tasks.Add(client.ConnectAsync().ContinueWith(t => t.Exception));
+			return client;
+		}
+
+		SentinelClient WireSentinel(SentinelClient client)
+		{
+			client.On<StartMessage>(m => OnSession(m)?.Start());
+			client.On<PauseMessage>(m => OnSession(m)?.Pause());
+			client.On<CloseMessage>(m => OnSession(m)?.Close(false));
+			client.On<SetSettingsMessage>(m => OnSession(m)?.SetConfiguration(m.ConfigID));
+			client.On<TraceIntervalMessage>(m => OnSession(m)?.SetTraceInterval(TimeSpan.FromMilliseconds(m.Interval)));
+			client.On<LndRequestMessage>(m => OnDiscoveryRequest(client, m));
+			return client;
+		}
+
+		MagnetoClient WireMagneto(MagnetoClient client)
+		{
+			client.On<LndDataMessage>(m =>
+			{
+				foreach (var d in m.LndDevices ?? new LndDeviceData[0])
+					SentinelLndDeviceDataReceived?.Invoke(new SentinelLndDeviceDataArgs { SentinelID = m.SentinelID, IP = d.IP, Hostname = d.Hostname, MacAddress = d.MacAddress, MacVendorInfo = d.MacVendorInfo, ResponseLatency = d.ResponseLatency, Descriptions = d.Descriptions, DiscoveryProtocols = d.DiscoveryProtocols });
+			});
+			return client;
+		}
+
+		DirectorySet OnSession(IMagnetoMessageForSession m) => sentinelSessions.TryGetValue(m.SessionID, out var s) ? s : null;
+
+		/// <summary>
+		/// A new request starts a scan and is accepted; a repeated one (the Magneto's heartbeat)
+		/// restarts the scan's inactivity timeout. A timed-out scan is disposed and forgotten.
+		/// </summary>
+		void OnDiscoveryRequest(SentinelClient client, LndRequestMessage m)
+		{
+			lock (discoveries)
+			{
+				if (discoveries.TryGetValue(m.RequestGuid, out var running))
+					running.UnregisterServer();
+				else
+				{
+					var scan = new AspectTable(m, client, createScanner());
+					scan.HideDevice += () => { lock (discoveries) discoveries.Remove(m.RequestGuid); scan.Dispose(); };
+					discoveries[m.RequestGuid] = scan;
+				}
+			}
+			client.PostOutboundMessage(new LndRequestAcceptedMessage { MagnetoUniqueID = m.MagnetoUniqueID, RequestGuid = m.RequestGuid });
+		}
+
+		/// <summary>Commands from a Magneto's collector go to its sentinel through the hub.</summary>
+		public void SetupCollectorAsMagneto(DirectorySet collector)
+		{
+			collector.AllocateFile().Subscribe(m => MagnetoClient?.PostOutboundMessage(m));
+		}
+
+		/// <summary>The sentinel session takes commands under its hub session ID and is uploaded from now on.</summary>
+		public void SetupCollectorAsSentinel(DirectorySet collector)
+		{
+			sentinelSessions[collector.OrderXmlFile] = collector;
+		}
+
+		/// <summary>Nothing in the code marks a session as being started, so there is nothing to remove.</summary>
+		public void RemoveSessionIDBeingStarted(string targetDescription) { }
+
+		/// <summary>Sends every sentinel session's records added since its last upload, as one batch per session.</summary>
+		void UploadAll()
+		{
+			var client = SentinelClient;
+			if (client?.ConnectionState != MagHubClientConnectionState.Connected)
+				return;
+			foreach (var pair in sentinelSessions)
+			{
+				var s = pair.Value;
+				var last = uploaded.GetOrAdd(pair.Key, _ => new SentinelSessionSyncState());
+				var now = s.UpdateServer();
+				var batch = new BatchUpdateMessage
+				{
+					SentinelID = client.SentinelID,
+					SessionID = pair.Key,
+					Hosts = s.Hosts.GetHostsAfterUpdateNumber(last.LastHostUpdateID).Select(h => h.HideDevice()).ToArray(),
+					Routes = s.ReduceStub(last.LastRouteID, now.LastRouteID).Select(r => r.HideDevice()).ToArray(),
+					SampleSets = s.DeleteWindow(last.LastSampleSetID, now.LastSampleSetID).Select(x => x.HideDevice()).ToArray(),
+					Comments = s.PrintPartition(last.LastCommentUpdateID).Select(c => c.HideDevice()).ToArray(),
+				};
+				if (batch.Hosts.Length + batch.Routes.Length + batch.SampleSets.Length + batch.Comments.Length == 0)
+					continue;
+				client.PostOutboundMessage(batch);
+				uploaded[pair.Key] = now;
+			}
+		}
+
+		/// <summary>Asks the hub to admit this licence as a Magneto; the hub answers with the Magneto's config URL.</summary>
+		public async Task<bool> EnableMagnetoFromLicense(string licenseKeyCode, string collectorId, string productKey)
+		{
+			MagHubConnection link = (MagHubConnection)MagnetoClient ?? SentinelClient;
+			if (link == null)
+				return false;
+			using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+			{
+				var reply = await link.SendMessageWithExpectedResponse<EnableMagnetoReply>(cts.Token, new EnableMagnetoRequest { LicenseKeyCode = licenseKeyCode, CollectorID = collectorId, ProductKey = productKey }, r => true);
+				if (reply.ConfigUrl == null)
+					return false;
+				settings.UseMagHubConfigUrl(reply.ConfigUrl);
+			}
+			UpdateMagHubClients(true);
+			return true;
+		}
+	}
+}
