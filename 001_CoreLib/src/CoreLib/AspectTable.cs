@@ -59,10 +59,10 @@ namespace CoreLib
 
         private void StartDiscovery()
         {
-            discoveryInterface.queryHeader.HideDevice = lndRequest.UseProtocolArp;
-            discoveryInterface.keywordsInitialized.HideDevice = lndRequest.UseProtocolSubnetPing;
-            discoveryInterface.logID.HideDevice = lndRequest.UseProtocolSsdp;
-            discoveryInterface.currentData.HideDevice = lndRequest.UseProtocolZeroconf;
+            discoveryInterface.ArpProtocol.HideDevice = lndRequest.UseProtocolArp;
+            discoveryInterface.SubnetScanningProtocol.HideDevice = lndRequest.UseProtocolSubnetPing;
+            discoveryInterface.SsdpProtocol.HideDevice = lndRequest.UseProtocolSsdp;
+            discoveryInterface.MdnsProtocol.HideDevice = lndRequest.UseProtocolZeroconf;
 
             IDisposable deviceSubscription = Observable.FromEvent<ControlManager, DriveLayout>((ControlManager handler) => discoveryInterface.UnregisterServer += handler, (ControlManager handler) => discoveryInterface.UnregisterServer -= handler).Select(delegate (DriveLayout p)
             {
@@ -89,7 +89,7 @@ namespace CoreLib
                     OnDevicesFound(devices);
                 }
             });
-            discoveryInterface.OrderStub();
+            discoveryInterface.StartDeviceScanner();
             // Teardown is tied to the token, so Dispose, which cancels it, stops the subscription,
             // the discovery interface and the timer together.
             cancellationTokenSource.Token.Register(() =>

@@ -107,7 +107,7 @@ namespace MagHubClient
 					foreach (var waiter in waiters)
 						if (waiter.Value(type, body)) waiters.TryRemove(waiter.Key, out _);
 					if (handlers.TryGetValue(type, out var handler))
-						handler(body);
+						try { handler(body); } catch (Exception) { } // a command that fails does not end the link
 				}
 			}
 			catch (Exception e) { LastConnectionErrorMessage = e.Message; }

@@ -28,7 +28,7 @@ namespace Seldevel.Controller
 
 		/// <param name="discoveries">the engine's running discovery requests, by request GUID</param>
 		/// <param name="createScanner">makes the device scanner a discovery request runs</param>
-		public MagHubService(SettingStorage settings, Dictionary<string, AspectTable> discoveries, Func<PaneEditor> createScanner)
+		internal MagHubService(SettingStorage settings, Dictionary<string, AspectTable> discoveries, Func<PaneEditor> createScanner)
 		{
 			this.settings = settings;
 			this.discoveries = discoveries;
@@ -38,8 +38,6 @@ namespace Seldevel.Controller
 
 		public SentinelClient SentinelClient { get; private set; }
 		public MagnetoClient MagnetoClient { get; private set; }
-		/// <summary>Completes when the last (re)connection of the clients has finished.</summary>
-		public Task Connecting { get; private set; } = Task.CompletedTask;
 
 		public event DeploymentDesigner SentinelLndDeviceDataReceived;
 
@@ -47,24 +45,23 @@ namespace Seldevel.Controller
 		public void UpdateMagHubClients(bool forceUpdate)
 		{
 			var cloud = settings.GetServerSettings().CloudServerSettings;
-			var tasks = new List<Task>();
-			SentinelClient = Update(SentinelClient, cloud.IsSentinelClient ? cloud.SentinelConfigProtocolUrl : null, forceUpdate, u => WireSentinel(new SentinelClient(u)), tasks);
-			MagnetoClient = Update(MagnetoClient, cloud.IsMagnetoClient ? cloud.MagnetoConfigProtocolUrl : null, forceUpdate, u => WireMagneto(new MagnetoClient(u)), tasks);
-			Connecting = Task.WhenAll(tasks);
+			SentinelClient = Update(SentinelClient, cloud.IsSentinelClient ? cloud.SentinelConfigProtocolUrl : null, forceUpdate, u => WireSentinel(new SentinelClient(u)));
+			MagnetoClient = Update(MagnetoClient, cloud.IsMagnetoClient ? cloud.MagnetoConfigProtocolUrl : null, forceUpdate, u => WireMagneto(new MagnetoClient(u)));
 		}
 
-		static T Update<T>(T client, string configUrl, bool force, Func<MagHubConfigUrl, T> create, List<Task> tasks) where T : MagHubConnection
+		static T Update<T>(T client, string configUrl, bool force, Func<MagHubConfigUrl, T> create) where T : MagHubConnection
 		{
 			MagHubConfigUrl url = null;
 			if (configUrl != null && !MagHubConfigUrl.TryParse(configUrl, out url))
 				url = null;
-			if (client != null && !force && url != null && client.Url.ToString() == url.ToString() && client.ConnectionState != MagHubClientConnectionState.Disconnected)
+			if (client != null && !force && url != null && (client.Url.Host, client.Url.Port, client.Url.UniqueID) == (url.Host, url.Port, url.UniqueID) && client.ConnectionState != MagHubClientConnectionState.Disconnected)
 				return client;
 			client?.Dispose();
 			if (url == null)
 				return null;
 			client = create(url);
-			tasks.Add(client.ConnectAsync().ContinueWith(t => t.Exception));
+			// A failed connection leaves the client Disconnected with its LastConnectionErrorMessage.
+			client.ConnectAsync().ContinueWith(t => t.Exception);
 			return client;
 		}
 
@@ -76,6 +73,7 @@ namespace Seldevel.Controller
 			client.On<SetSettingsMessage>(m => OnSession(m)?.SetConfiguration(m.ConfigID));
 			client.On<TraceIntervalMessage>(m => OnSession(m)?.SetTraceInterval(TimeSpan.FromMilliseconds(m.Interval)));
 			client.On<LndRequestMessage>(m => OnDiscoveryRequest(client, m));
+			client.On<LndStopMessage>(m => EndDiscovery(m.RequestGuid));
 			return client;
 		}
 
@@ -104,11 +102,26 @@ namespace Seldevel.Controller
 				else
 				{
 					var scan = new AspectTable(m, client, createScanner());
-					scan.HideDevice += () => { lock (discoveries) discoveries.Remove(m.RequestGuid); scan.Dispose(); };
+					scan.HideDevice += () => EndDiscovery(m.RequestGuid);
 					discoveries[m.RequestGuid] = scan;
 				}
 			}
 			client.PostOutboundMessage(new LndRequestAcceptedMessage { MagnetoUniqueID = m.MagnetoUniqueID, RequestGuid = m.RequestGuid });
+		}
+
+		void EndDiscovery(string requestGuid)
+		{
+			AspectTable scan;
+			lock (discoveries)
+				if (discoveries.TryGetValue(requestGuid, out scan))
+					discoveries.Remove(requestGuid);
+			scan?.Dispose();
+		}
+
+		/// <summary>Tells the sentinel to end the discovery request.</summary>
+		public void StopDiscovery(long sentinelID, string requestGuid)
+		{
+			MagnetoClient?.PostOutboundMessage(new LndStopMessage { SentinelID = sentinelID, RequestGuid = requestGuid });
 		}
 
 		/// <summary>Commands from a Magneto's collector go to its sentinel through the hub.</summary>
@@ -120,7 +133,9 @@ namespace Seldevel.Controller
 		/// <summary>The sentinel session takes commands under its hub session ID and is uploaded from now on.</summary>
 		public void SetupCollectorAsSentinel(DirectorySet collector)
 		{
-			sentinelSessions[collector.OrderXmlFile] = collector;
+			var id = collector.OrderXmlFile;
+			sentinelSessions[id] = collector;
+			collector.QuoteNode += closed => { sentinelSessions.TryRemove(id, out _); uploaded.TryRemove(id, out _); };
 		}
 
 		/// <summary>Nothing in the code marks a session as being started, so there is nothing to remove.</summary>
@@ -133,24 +148,28 @@ namespace Seldevel.Controller
 			if (client?.ConnectionState != MagHubClientConnectionState.Connected)
 				return;
 			foreach (var pair in sentinelSessions)
+				try { Upload(client, pair.Key, pair.Value); }
+				catch (Exception) { } // the records are sent again on the next tick
+		}
+
+
+		void Upload(SentinelClient client, long sessionID, DirectorySet s)
+		{
+			var last = uploaded.GetOrAdd(sessionID, _ => new SentinelSessionSyncState());
+			var now = s.UpdateServer();
+			var batch = new BatchUpdateMessage
 			{
-				var s = pair.Value;
-				var last = uploaded.GetOrAdd(pair.Key, _ => new SentinelSessionSyncState());
-				var now = s.UpdateServer();
-				var batch = new BatchUpdateMessage
-				{
-					SentinelID = client.SentinelID,
-					SessionID = pair.Key,
-					Hosts = s.Hosts.GetHostsAfterUpdateNumber(last.LastHostUpdateID).Select(h => h.HideDevice()).ToArray(),
-					Routes = s.ReduceStub(last.LastRouteID, now.LastRouteID).Select(r => r.HideDevice()).ToArray(),
-					SampleSets = s.DeleteWindow(last.LastSampleSetID, now.LastSampleSetID).Select(x => x.HideDevice()).ToArray(),
-					Comments = s.PrintPartition(last.LastCommentUpdateID).Select(c => c.HideDevice()).ToArray(),
-				};
-				if (batch.Hosts.Length + batch.Routes.Length + batch.SampleSets.Length + batch.Comments.Length == 0)
-					continue;
-				client.PostOutboundMessage(batch);
-				uploaded[pair.Key] = now;
-			}
+				SentinelID = client.SentinelID,
+				SessionID = sessionID,
+				Hosts = s.Hosts.GetHostsAfterUpdateNumber(last.LastHostUpdateID).Select(h => h.HideDevice()).ToArray(),
+				Routes = s.ReduceStub(last.LastRouteID, now.LastRouteID).Select(r => r.HideDevice()).ToArray(),
+				SampleSets = s.DeleteWindow(last.LastSampleSetID, now.LastSampleSetID).Select(x => x.HideDevice()).ToArray(),
+				Comments = s.PrintPartition(last.LastCommentUpdateID).Select(c => c.HideDevice()).ToArray(),
+			};
+			if (batch.Hosts.Length + batch.Routes.Length + batch.SampleSets.Length + batch.Comments.Length == 0)
+				return;
+			client.PostOutboundMessage(batch);
+			uploaded[sessionID] = now;
 		}
 
 		/// <summary>Asks the hub to admit this licence as a Magneto; the hub answers with the Magneto's config URL.</summary>

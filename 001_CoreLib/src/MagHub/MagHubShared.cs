@@ -120,6 +120,13 @@ namespace MagHubShared.Messaging.Messages.MagnetoMessages
 		public bool UseProtocolSubnetPing { get; set; }
 		public bool UseProtocolZeroconf { get; set; }
 	}
+
+	/// <summary>Ends the discovery request on the sentinel.</summary>
+	public class LndStopMessage
+	{
+		public long SentinelID { get; set; }
+		public string RequestGuid { get; set; }
+	}
 }
 
 namespace MagHubShared.Messaging.Messages.SentinelMessages
