@@ -84,6 +84,19 @@ namespace MagHubClient
 			finally { waiters.TryRemove(key, out _); }
 		}
 
+		/// <summary>Makes a call the hub answers; throws with the hub's error text, or after ten seconds.</summary>
+		public async Task<T> Call<T>(string name, params object[] args)
+		{
+			var id = Guid.NewGuid().ToString();
+			using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+			{
+				var reply = await SendMessageWithExpectedResponse<HubCallReply>(cts.Token, new HubCall { ID = id, Name = name, Args = args }, r => r.ID == id);
+				if (reply.Error != null)
+					throw new Exception(reply.Error);
+				return reply.Result == null ? default(T) : reply.Result.ToObject<T>();
+			}
+		}
+
 		void Send(string type, object body)
 		{
 			var line = new JObject { ["T"] = type, ["B"] = JToken.FromObject(body) }.ToString(Newtonsoft.Json.Formatting.None);
@@ -130,38 +143,44 @@ namespace MagHubClient
 		protected override void OnWelcome(long id) => SentinelID = id;
 	}
 
+	/// <summary>The Magneto end: sends session commands and discovery requests, and makes the hub's account calls.</summary>
 	public class MagnetoClient : MagHubConnection
 	{
 		public MagnetoClient(MagHubConfigUrl url) : base(url) { }
 		public string MagnetoUniqueID => Url.UniqueID;
 		protected override void OnWelcome(long id) { }
 
-		public async Task<IEnumerable<SentinelInfo>> GetClusterSentinels()
+		public async Task<IEnumerable<SentinelInfo>> GetClusterSentinels() => await Call<SentinelInfo[]>("GetSentinels");
+		public Task<SentinelInfo> CreateSentinel(string name) => Call<SentinelInfo>("CreateSentinel", name);
+		public Task DeleteSentinel(string sentinelUniqueID) => Call<object>("DeleteSentinel", sentinelUniqueID);
+
+		/// <summary>The sentinel's session count, the count of those this Magneto commands, and its info.</summary>
+		public async Task<(int, int, SentinelInfo)> GetSentinelInfo(long sentinelID)
 		{
-			using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-				return (await SendMessageWithExpectedResponse<SentinelsReply>(cts.Token, new SentinelsRequest(), r => true)).Sentinels;
+			var r = await Call<JObject>("GetSentinelInfo", sentinelID);
+			return ((int)r["AllSessions"], (int)r["AssociatedSessions"], r["Info"].ToObject<SentinelInfo>());
 		}
+
+		public Task<string> GetSentinelConfigLink(string sentinelUniqueID) => Call<string>("GetSentinelConfigLink", sentinelUniqueID);
+		public Task<string> GetAutoSentinelConfigLink() => Call<string>("GetAutoSentinelConfigLink");
+		/// <summary>Has the hub send the link by e-mail; returns the hub's status text.</summary>
+		public Task<string> SendSentinelMagicLink(string sentinelUniqueID, string destinationEmail) => Call<string>("SendSentinelMagicLink", sentinelUniqueID, destinationEmail);
+		public Task<string> SendSentinelAutoConfigLink(string destinationEmail) => Call<string>("SendSentinelAutoConfigLink", destinationEmail);
 	}
 
-	/// <summary>Asks the hub for the sentinels it knows; answered by a SentinelsReply.</summary>
-	public class SentinelsRequest { }
-
-	public class SentinelsReply
+	/// <summary>A call the hub answers itself, matched to its HubCallReply by ID.</summary>
+	public class HubCall
 	{
-		public SentinelInfo[] Sentinels { get; set; }
+		public string ID { get; set; }
+		public string Name { get; set; }
+		public object[] Args { get; set; }
 	}
 
-	/// <summary>Asks the hub to admit a licence as a Magneto; answered by an EnableMagnetoReply.</summary>
-	public class EnableMagnetoRequest
+	/// <summary>The result of a HubCall, or the hub's error text.</summary>
+	public class HubCallReply
 	{
-		public string LicenseKeyCode { get; set; }
-		public string CollectorID { get; set; }
-		public string ProductKey { get; set; }
-	}
-
-	/// <summary>The Magneto config URL, or null when the hub refused the licence.</summary>
-	public class EnableMagnetoReply
-	{
-		public string ConfigUrl { get; set; }
+		public string ID { get; set; }
+		public JToken Result { get; set; }
+		public string Error { get; set; }
 	}
 }

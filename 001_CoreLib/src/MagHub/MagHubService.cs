@@ -178,15 +178,25 @@ namespace Seldevel.Controller
 			MagHubConnection link = (MagHubConnection)MagnetoClient ?? SentinelClient;
 			if (link == null)
 				return false;
-			using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-			{
-				var reply = await link.SendMessageWithExpectedResponse<EnableMagnetoReply>(cts.Token, new EnableMagnetoRequest { LicenseKeyCode = licenseKeyCode, CollectorID = collectorId, ProductKey = productKey }, r => true);
-				if (reply.ConfigUrl == null)
-					return false;
-				settings.UseMagHubConfigUrl(reply.ConfigUrl);
-			}
+			var configUrl = await link.Call<string>("EnableMagneto", licenseKeyCode, collectorId, productKey);
+			if (configUrl == null)
+				return false;
+			settings.UseMagHubConfigUrl(configUrl);
 			UpdateMagHubClients(true);
 			return true;
+		}
+
+		/// <summary>"" when the URL is a link of that mode and its hub answers, else the reason.</summary>
+		public static async Task<string> TestConfiguration(string configUrl, MagHubConfigMode mode)
+		{
+			if (!MagHubConfigUrl.TryParse(configUrl, out var url) || url.Mode != mode)
+				return "Not a " + mode + " configuration URL.";
+			using (var client = new MagnetoClient(url))
+			{
+				try { await client.ConnectAsync(); }
+				catch (Exception e) { return e.Message; }
+			}
+			return "";
 		}
 	}
 }
