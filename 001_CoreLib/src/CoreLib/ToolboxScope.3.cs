@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Seldevel.Controller;
 using Seldevel.Model;
 using Seldevel.Persistence;
+using MagHubClient;
+using MagHubShared;
 using MagHubShared.Messaging.Messages.MagnetoMessages;
 using MagHubShared.Messaging.Messages.SentinelMessages;
 
@@ -273,35 +275,64 @@ namespace CoreLib
 
         public Task<bool> IsSentinelEnabled() => Task.FromResult(awc?.SentinelClient != null);
 
-        // Not filled yet: squad editing and summaries (their store is issue 8's) and the hub
-        // members (the hub libraries). Each one says so when called.
+        /// <summary>
+        /// The Magneto's hub link; without one the hub members fail with the engine's error.
+        /// </summary>
+        private MagnetoClient Magneto => awc?.MagnetoClient ?? throw new Exception(StreamEventArgs.HideDevice(113178));
+
+        public async Task<ClientSentinelInfo> CreateSentinel(string sentinelName) => ClientSentinelInfo.FromSentinelInfo(await Magneto.CreateSentinel(sentinelName));
+
+        public Task DeleteSentinel(string sentinelUniqueID) => Magneto.DeleteSentinel(sentinelUniqueID);
+
+        public async Task<SentinelInfoWithSessionCounts> GetSentinelInfo(long hubSentinelID)
+        {
+            var (all, associated, info) = await Magneto.GetSentinelInfo(hubSentinelID);
+            return new SentinelInfoWithSessionCounts { AllSessions = all, AssociatedSessions = associated, Info = ClientSentinelInfo.FromSentinelInfo(info) };
+        }
+
+        public Task<string> GetSentinelConfigLink(string sentinelUniqueId) => Magneto.GetSentinelConfigLink(sentinelUniqueId);
+
+        public Task<string> GetAutoSentinelConfigLink() => Magneto.GetAutoSentinelConfigLink();
+
+        public Task<string> SendSentinelMagicLink(string sentinelUniqueID, string destinationEmail) => Magneto.SendSentinelMagicLink(sentinelUniqueID, destinationEmail);
+
+        public Task<string> SendSentinelAutoConfigLink(string destinationEmail) => Magneto.SendSentinelAutoConfigLink(destinationEmail);
+
+        public Task<IMagnetoConnectionInfo> GetMagnetoConnectionInfo() => Task.FromResult<IMagnetoConnectionInfo>(new MagnetoConnectionInfo
+        {
+            ConnectionState = awc?.MagnetoClient?.ConnectionState ?? MagHubClientConnectionState.Disconnected,
+            LastConnectionErrorMessage = awc?.MagnetoClient?.LastConnectionErrorMessage ?? string.Empty,
+            OpenMagnetoSessions = Collectors.Values.Count(c => c.CollectorMode == CollectorMode.Magneto)
+        });
+
+        public Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid)
+        {
+            awc.StopDiscovery(sentinelID, requestGuid);
+            return Task.FromResult(true);
+        }
+
+        public Task<string> TestMagnetoConfiguration(string configUrl) => MagHubService.TestConfiguration(configUrl, MagHubConfigMode.Magneto);
+
+        public Task<string> TestSentinelConfiguration(string configUrl) => MagHubService.TestConfiguration(configUrl, MagHubConfigMode.Sentinel);
+
+        // Not filled yet: squad editing and summaries (their store is issue 8's), leaving the
+        // controller role and the list of unloaded Magneto sessions. Each one says so when called.
         public void AddHostToSummary(string summaryUniqueID, string collectorID, int hostID) => throw new NotImplementedException();
         public void CloseDownSquad() => throw new NotImplementedException();
         public ISummary CreateNewSummary(string description) => throw new NotImplementedException();
         public ISummary CreateNewSummaryAutoNamed() => throw new NotImplementedException();
-        public Task<ClientSentinelInfo> CreateSentinel(string sentinelName) => throw new NotImplementedException();
         public void DeleteAllSummaries() => throw new NotImplementedException();
-        public Task DeleteSentinel(string sentinelUniqueID) => throw new NotImplementedException();
         public void DeleteSquad(string squadGuid) => throw new NotImplementedException();
         public void DeleteSummary(string summaryUniqueID) => throw new NotImplementedException();
         public void DisableController() => throw new NotImplementedException();
         public ISummary FindSummaryByUniqueID(string summaryUniqueID) => throw new NotImplementedException();
         public List<ISummaryDetails> GetAllSummaryDetails() => throw new NotImplementedException();
         public ISummary GetAllTargetsSummary() => throw new NotImplementedException();
-        public Task<string> GetAutoSentinelConfigLink() => throw new NotImplementedException();
-        public Task<IMagnetoConnectionInfo> GetMagnetoConnectionInfo() => throw new NotImplementedException();
-        public Task<string> GetSentinelConfigLink(string sentinelUniqueId) => throw new NotImplementedException();
-        public Task<SentinelInfoWithSessionCounts> GetSentinelInfo(long hubSentinelID) => throw new NotImplementedException();
         public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions() => throw new NotImplementedException();
         public OpenSquadResult OpenSquad(string squadGuid) => throw new NotImplementedException();
         public void RenameOtherSquad(string squadGuid, string description) => throw new NotImplementedException();
         public void RenameSquad(string description) => throw new NotImplementedException();
-        public Task<string> SendSentinelAutoConfigLink(string destinationEmail) => throw new NotImplementedException();
-        public Task<string> SendSentinelMagicLink(string sentinelUniqueID, string destinationEmail) => throw new NotImplementedException();
         public ISquad StartNewSquad(string description) => throw new NotImplementedException();
-        public Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid) => throw new NotImplementedException();
-        public Task<string> TestMagnetoConfiguration(string configUrl) => throw new NotImplementedException();
-        public Task<string> TestSentinelConfiguration(string configUrl) => throw new NotImplementedException();
 
         /// <summary>
         /// Closes every collector, stops the scheduler and its generators, and releases the store.

@@ -807,7 +807,7 @@ namespace CoreLib
         /// order the engine needs: settings and licence, collectors, scheduler, DNS, persistence,
         /// hub, default configuration, and last the sample-trim worker.
         /// </summary>
-        public ToolboxScope(SettingStorage settings, Func<LicenseStatusMode> effectiveMode, Func<IconList>? currentLicense, ToolbarList dnsResolver, BitmapHelper persistence, Func<ToolboxScope, MagHubService> hub)
+        public ToolboxScope(SettingStorage settings, Func<LicenseStatusMode> effectiveMode, Func<IconList>? currentLicense, ToolbarList dnsResolver, BitmapHelper persistence)
             : base((IServerTransport)null, StreamEventArgs.HideDevice(69202), true)
         {
             awk = new CancellationTokenSource();
@@ -825,7 +825,7 @@ namespace CoreLib
             awb.EnableEditor += new Menu(BatchBuildImage);
             awb.UnregisterServer += new OptionsFactory(CopyBookmark);
             awb.HideDevice += new Action<Exception>(RebuildDockingPane);
-            awc = hub(this);
+            awc = new MagHubService(settings, axw, () => axu!());
             NavigateRegistry();
             axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => awn(), () => Collectors.Values.ToArray());
         }

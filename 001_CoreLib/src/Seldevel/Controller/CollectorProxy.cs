@@ -107,7 +107,7 @@ namespace Seldevel.Controller
         public async Task<CollectorStatus> GetStatusAsync()
         {
             /* the remote side pings the collector to get status */
-            return await ReceiveStatusAsync();
+            return await base.DoRemoteFunctionAsync<CollectorStatus>(nameof(GetStatus));
         }
 
         /// <summary>
@@ -388,9 +388,7 @@ namespace Seldevel.Controller
         /// <returns></returns>
         public async Task<SessionPersistenceMode> GetPersistenceModeAsync()
         {
-            // The getter and SetPersistenceMode use the same member key, and they differ only in
-            // whether an argument is passed.
-            return await base.DoRemoteFunctionAsync<SessionPersistenceMode>(base.GetMemberName(StreamEventArgs.HideDevice(61039)));
+            return await base.DoRemoteFunctionAsync<SessionPersistenceMode>(base.GetMemberName(nameof(GetPersistenceMode)));
         }
 
         /// <summary>
@@ -809,6 +807,27 @@ namespace Seldevel.Controller
         {
             base.DoRemoteFunction(base.GetMemberName(StreamEventArgs.HideDevice(62196)), progressLoaderID);
         }
+
+        // Members of ICollector called on the server by their own names.
+        public CollectorStatus Close(bool allCollectorsClosing) => base.DoRemoteFunction<CollectorStatus>(nameof(Close), allCollectorsClosing);
+
+        public CollectorStatus Start() => base.DoRemoteFunction<CollectorStatus>(nameof(Start));
+
+        public CollectorStatus GetStatus() => base.DoRemoteFunction<CollectorStatus>(nameof(GetStatus));
+
+        public string GetConfigurationID() => base.DoRemoteFunction<string>(nameof(GetConfigurationID));
+
+        public Task<string> GetConfigurationIDAsync() => base.DoRemoteFunctionAsync<string>(nameof(GetConfigurationID));
+
+        public SessionPersistenceMode GetPersistenceMode() => base.DoRemoteFunction<SessionPersistenceMode>(nameof(GetPersistenceMode));
+
+        public TimeSpan GetTraceInterval() => base.DoRemoteFunction<TimeSpan>(nameof(GetTraceInterval));
+
+        public bool HostHasAlert(int hostID) => base.DoRemoteFunction<bool>(nameof(HostHasAlert), hostID);
+
+        public IRouteHostStats GetTraceStatsByHostIDs(int[] hostIDs, DateTime startDatime, DateTime endDatime, int[] StatDefIDs) => base.DoRemoteFunction<IRouteHostStats>(nameof(GetTraceStatsByHostIDs), hostIDs, startDatime, endDatime, StatDefIDs);
+
+        public IDataPointBuckets GetDataPointBuckets(int hostID, DateTime startTime, DateTime endTime, long ticksPerPoint, bool includeJitter) => base.DoRemoteFunction<IDataPointBuckets>(nameof(GetDataPointBuckets), hostID, startTime, endTime, ticksPerPoint, includeJitter);
 
         public bool RequiresEntireDataAggregation()
         {
