@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
 namespace Daemon
@@ -21,7 +22,20 @@ namespace Daemon
         {
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             Error = (s, e) => e.ErrorContext.Handled = true,
+            Converters = { new StringEnumConverter(), new TextConverter() },
         };
+
+        /// <summary>
+        /// Writes an IP address as its text.
+        /// </summary>
+        class TextConverter : JsonConverter
+        {
+            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type);
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value.ToString());
+
+            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer) => System.Net.IPAddress.Parse((string)reader.Value);
+        }
 
         public static async Task Main()
         {

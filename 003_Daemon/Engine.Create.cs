@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Linq;
+using CoreLib;
+using Seldevel.Licensing;
+using Seldevel.PacketGenerator;
+using Seldevel.Settings;
+
+namespace Daemon
+{
+    public sealed partial class Engine
+    {
+        /// <summary>
+        /// Creates the engine's classes in the order it needs them. The data folder is
+        /// DAEMON_DATA, or a new folder under the temporary folder.
+        /// </summary>
+        partial void Create()
+        {
+            string folder = Environment.GetEnvironmentVariable("DAEMON_DATA") ?? Path.Combine(Path.GetTempPath(), "daemon-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+
+            // Generators, ICMP first: the first one is the ping type of a configuration that names
+            // none. The traceroute one uses BSD flags and the simulator needs its service, so
+            // neither runs here.
+            if (!PluginInvoker.aai.Any())
+                PluginInvoker.aai.Add(new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+
+            // Settings and licence: no key, no trial date; the mode that results is the one the engine runs in.
+            var settings = new SettingStorage(folder, (path, required) => File.Exists(path = Path.Combine(AppContext.BaseDirectory, path)) ? File.ReadAllText(path) : required ? throw new FileNotFoundException(path) : null);
+            var license = new ImageProvider(new ProjectProvider(folder));
+            license.ApplyLicense(license.ValidateLicense().ID, LicenseStatusMode.NotSetYet);
+            settings.EnsureDefaultSettingsCreated(license.GetCurrent().EffectiveMode);
+
+            // Persistence in SQLite, then the engine: collectors, scheduler, DNS resolver, hub link.
+            var persistence = new PackageDesigner(new BuilderSet("Data Source=" + Path.Combine(folder, "sessions.db")));
+            persistence.AddStub();
+            var engine = new ToolboxScope(settings, () => license.GetCurrent().EffectiveMode, () => license.GetCurrent() as IconList, AspectSet.Instance, persistence);
+
+            services["settings"] = settings;
+            services["license"] = license;
+            services["dns"] = AspectSet.Instance;
+            services["engine"] = engine;
+            findCollector = id => engine.PrintPartition(id);
+        }
+    }
+}
