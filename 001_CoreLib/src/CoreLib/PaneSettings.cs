@@ -44,7 +44,7 @@ public partial class PaneSettings : ProcessProvider{
     {
         get
         {
-            return this.items.Any(item => !string.IsNullOrEmpty(item != null ? item.kq.SentinelName : null));
+            return this.items.Any(item => !string.IsNullOrEmpty(item != null ? item.CurrentData.SentinelName : null));
         }
     }
     public bool SearchStore()
@@ -339,7 +339,7 @@ public partial class PaneSettings : ProcessProvider{
         }
         else
         {
-            StreamList streamList = streamSet.kq;
+            StreamList streamList = streamSet.CurrentData;
             if (streamList == null)
             {
                 hop = default(Nullable<int>);
@@ -373,9 +373,9 @@ public partial class PaneSettings : ProcessProvider{
     private void ViewConfig(IConfigurationChangedArgs args)
     {
         foreach (StreamSet item in this.items.Where(channel => 
-        MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && ProcessConverter.HideDevice(channel.kq.ConfigName, args.ConfigurationName)))
+        MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && ProcessConverter.HideDevice(channel.CurrentData.ConfigName, args.ConfigurationName)))
         {
-            item.kq.ConfigName = args.ConfigurationName;
+            item.CurrentData.ConfigName = args.ConfigurationName;
             this.FormatDeployment(item);
         }
         Action<IConfigurationChangedArgs> handler = this.UpdateAction;
@@ -387,9 +387,9 @@ public partial class PaneSettings : ProcessProvider{
     private void ShowConfig(ICollectorStatusEventArgs args)
     {
         foreach (StreamSet item in this.items.Where(channel => 
-        MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && !(channel.kq.CollectorStatus == args.NewStatus)))
+        MemoryAttribute.HideDevice(channel.CollectorID, args.CollectorID) && !(channel.CurrentData.CollectorStatus == args.NewStatus)))
         {
-            item.kq.CollectorStatus = args.NewStatus;
+            item.CurrentData.CollectorStatus = args.NewStatus;
             this.FormatDeployment(item);
         }
     }
@@ -757,7 +757,7 @@ public partial class PaneSettings : ProcessProvider{
         // that has none yet.
         if (this.IsAllTargets)
         {
-            this.items.Where(channel => channel.kq.CollectorStatus == CollectorStatus.Closed).ForEach(new Action<StreamSet>(this.UpdateBitmap));
+            this.items.Where(channel => channel.CurrentData.CollectorStatus == CollectorStatus.Closed).ForEach(new Action<StreamSet>(this.UpdateBitmap));
             string[] runningIDs = _pingServer.GetRunningCollectorsIDs();
             int i = 0;
             while (i < PcitureContext.HideDevice(runningIDs))
@@ -875,7 +875,7 @@ public partial class PaneSettings : ProcessProvider{
         // applied again.
         if (matchingStreams.Any<StreamSet>())
         {
-            float num2 = this.items.Max((channel) => channel.kq.Maximum);
+            float num2 = this.items.Max((channel) => channel.CurrentData.Maximum);
             if (num2 != this.jz)
             {
                 this.jz = num2;
@@ -890,7 +890,7 @@ public partial class PaneSettings : ProcessProvider{
     }
     private bool OpenStore(StreamSet item)
     {
-        return item.kq.OrderXmlFile(this.jz);
+        return item.CurrentData.OrderXmlFile(this.jz);
     }
     private void ChangeAssembly(StreamSet item)
     {
@@ -951,7 +951,7 @@ public partial class PaneSettings : ProcessProvider{
     {
         bool flag = false;
         bool flag2 = false;
-        var streamList = item.kq;
+        var streamList = item.CurrentData;
         // The hop number comes from the stat's definitions. Without a stat or definitions it falls
         // back to 0.
         ushort num = stat != null && stat.StatDefs != null ? stat.StatDefs.HostHopNumber[stat, 0] : (ushort)0;
