@@ -110,7 +110,7 @@ namespace NGraphics
 
 	public class LineTo : PathOp { public LineTo(double x, double y) : base(x, y) { } }
 
-	/// <summary>A drawing surface; a null pen draws no outline, a null brush no fill.</summary>
+	/// <summary>A drawing surface; a null pen draws no outline, a null brush no fill (text with neither is black).</summary>
 	public interface ICanvas
 	{
 		void SaveState();
@@ -178,7 +178,7 @@ namespace NGraphics
 		public void DrawText(string text, Rect frame, Font font, TextAlignment alignment, Pen pen, Brush brush)
 		{
 			using var skFont = ToSK(font);
-			Paint(pen, brush, paint => Canvas.DrawText(text ?? "", (float)frame.X, (float)frame.Y, SKTextAlign.Left, skFont, paint));
+			Paint(pen, brush ?? (pen == null ? new SolidBrush(Colors.Black) : null), paint => Canvas.DrawText(text ?? "", (float)frame.X, (float)frame.Y, SKTextAlign.Left, skFont, paint));
 		}
 
 		public void DrawPath(IEnumerable<PathOp> ops, Pen pen, Brush brush)

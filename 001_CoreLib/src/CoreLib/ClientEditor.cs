@@ -392,7 +392,7 @@ namespace CoreLib
             foreach (var hopStat in hopStats) {
                 if (hopStat == null)
                     continue;
-                if (!hopStat.Saved)
+                if (!hopStat.keywordsInitialized)
                     continue;
                 // Statistics whose average equals the DialogHelper.queryHeader marker are left out
                 // entirely, with no center line, no latency tick and no loss bar.
@@ -780,6 +780,25 @@ namespace CoreLib
             graphics.DrawPath (gridLinesPath, new Pen (Colors.LightGray, 1), AddinCollection.keywordsInitialized);
         }
         /// <summary>
+        /// Draws the header of a column: its caption, aligned as its cells; the graph column also
+        /// shows the route's maximum latency at its right edge.
+        /// </summary>
+        protected virtual void ConnectOutline(ICanvas graphics, Size size, ImageContext cds, float maxRouteLatency)
+        {
+            var pad = graphics.MeasureText (StreamEventArgs.HideDevice (1792), ClientEditor.LabelFont).Size.Height;
+            var y = pad + (size.Height - pad) / 3;
+            var caption = cds.Definition.Caption ?? "";
+            var width = graphics.MeasureText (caption, ClientEditor.LabelFont).Width;
+            var align = cds.Definition.Align;
+            var x = align == DockingPaneToken.keywordsInitialized ? pad / 2 : align == DockingPaneToken.logID ? size.Width - width - pad / 2 : (size.Width - width) / 2;
+            graphics.DrawText (caption, new Rect (x, y, width, pad), ClientEditor.LabelFont, TextAlignment.Left, null, new SolidBrush (Colors.Black));
+            if (NodeSet.HideDevice (cds.Definition) != null) {
+                var max = ToolbarToken.HideDevice (maxRouteLatency, StreamEventArgs.HideDevice (1744));
+                var maxWidth = graphics.MeasureText (max, ClientEditor.LabelFont).Width;
+                graphics.DrawText (max, new Rect (size.Width - maxWidth - pad / 2, y, maxWidth, pad), ClientEditor.LabelFont, TextAlignment.Left, null, new SolidBrush (Colors.Black));
+            }
+        }
+        /// <summary>
         /// Draws the background of a table row.
         /// </summary>
         /// <param name="graphics">Graphics.</param>
@@ -824,7 +843,7 @@ namespace CoreLib
             var y = pad + (size.Height - pad) / 3;
             // Horizonal Alignment
             double x;
-            if (align == DockingPaneToken.left)
+            if (align == DockingPaneToken.keywordsInitialized)
                 x = pad / 2;
             else if (align == DockingPaneToken.logID)
                 x = size.Width - textSize.Width - pad / 2;
@@ -1118,9 +1137,9 @@ namespace CoreLib
             for (var i = 0; i < hopStats.Count; i++) {
                 x = 0;
                 foreach (var cds in givens) {
-                    // A column with a GraphMode is drawn after the loop, over all rows at once,
+                    // The graph column is drawn after the loop, over all rows at once,
                     // and only the last such column is remembered.
-                    if (cds.Definition.GraphMode != null) {
+                    if (NodeSet.HideDevice(cds.Definition) != null) {
                         hostColumn = cds;
                         hostX = x;
                         x += cds.DisplayState.Width;

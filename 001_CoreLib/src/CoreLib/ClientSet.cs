@@ -452,6 +452,13 @@ namespace CoreLib
             return CopyBookmark<Tuple<AspectEditor, DriveConverter>>(CaptureState, TimeSpan.FromSeconds(6));
         }
 
+        private T CopyBookmark<T>(Func<T> function, TimeSpan timeout)
+        {
+            T result = default(T);
+            InvokeOnMainThread(() => result = function(), timeout);
+            return result;
+        }
+
         /// <summary>
         /// Does nothing until a positive point count is set. TicksPerPoint divides by it, and the
         /// field starts at -1.

@@ -183,6 +183,8 @@ namespace CoreLib
 
         public ICollector Collector => _collector;
 
+        private bool HasCollector => _collector != null;
+
         private ICollector _collector = null;
 
         private SessionPersistenceMode? _CachedPersistenceMode;

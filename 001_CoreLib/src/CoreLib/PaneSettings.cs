@@ -40,6 +40,10 @@ public partial class PaneSettings : ProcessProvider{
             return this.items.SingleOrDefault(new Func<StreamSet, bool>(this.JoinBookmark)) != null;
         }
     }
+    private bool JoinBookmark(StreamSet item)
+    {
+        return item != null;
+    }
     public bool HasSentinelRows
     {
         get
@@ -760,7 +764,7 @@ public partial class PaneSettings : ProcessProvider{
             this.items.Where(channel => channel.CurrentData.CollectorStatus == CollectorStatus.Closed).ForEach(new Action<StreamSet>(this.UpdateBitmap));
             string[] runningIDs = _pingServer.GetRunningCollectorsIDs();
             int i = 0;
-            while (i < PcitureContext.HideDevice(runningIDs))
+            while (i < (int)PcitureContext.HideDevice(runningIDs))
             {
 
                 var collectorID = runningIDs[i];
@@ -999,7 +1003,7 @@ public partial class PaneSettings : ProcessProvider{
             };
             string[] array2 = array;
             int i = 0;
-            while (i < PcitureContext.HideDevice(array2))
+            while (i < (int)PcitureContext.HideDevice(array2))
             {
                 string columnName = array2[i];
                 ConnectionAttribute column = this.ColDefs.UnregisterServer(columnName);

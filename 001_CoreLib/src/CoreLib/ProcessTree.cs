@@ -432,7 +432,7 @@ namespace CoreLib
                 DateTime mMaxTime = FocusRightTime.ToLocalTime();
 
                 bool spansMoreThanHour = mMaxTime - mFocusEndTime > TimeSpan.FromHours(1);
-                return string.Format(StreamEventArgs.HideDevice(1659), mFocusEndTime.UnregisterServer(DateTime.Now - mFocusEndTime > TimeSpan.FromDays(1), spansMoreThanHour), mMaxTime.UnregisterServer(DateTime.Now - mMaxTime > TimeSpan.FromDays(1), spansMoreThanHour));
+                return string.Format(StreamEventArgs.HideDevice(1659), EditorEventArgs.UnregisterServer(mFocusEndTime, DateTime.Now - mFocusEndTime > TimeSpan.FromDays(1), spansMoreThanHour), EditorEventArgs.UnregisterServer(mMaxTime, DateTime.Now - mMaxTime > TimeSpan.FromDays(1), spansMoreThanHour));
             }
             return string.Empty;
         }

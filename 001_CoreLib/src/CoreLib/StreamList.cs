@@ -337,9 +337,9 @@ namespace CoreLib
 
         private int CompareFloats(float first, float second)
         {
-            // Near-equal floats, within the DialogTree.oo tolerance, count as equal, so tiny
+            // Near-equal floats, within the DialogTree.GraphMaxTimeThresholdFactor tolerance, count as equal, so tiny
             // jitter in values does not trigger a change.
-            if (DialogHelper.HideDevice(first, second, DialogTree.oo))
+            if (DialogHelper.HideDevice(first, second, DialogTree.GraphMaxTimeThresholdFactor))
                 return 0;
 
             if (first > second)
@@ -383,7 +383,7 @@ namespace CoreLib
         public bool ExtractEditor(DeviceStack first, DeviceStack second) {
             // Both pairs are compared before either is replaced, so a change in either one is
             // reported.
-            bool changed = !DeviceStack.HideDevice(oa, first, DialogTree.oo) || !DeviceStack.HideDevice(ob, second, DialogTree.oo);
+            bool changed = !DeviceStack.HideDevice(oa, first, DialogTree.GraphMaxTimeThresholdFactor) || !DeviceStack.HideDevice(ob, second, DialogTree.GraphMaxTimeThresholdFactor);
             oa = first;
             ob = second;
             return changed;

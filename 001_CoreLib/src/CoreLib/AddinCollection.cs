@@ -1,0 +1,9 @@
+namespace CoreLib
+{
+    using NGraphics;
+
+    internal sealed class AddinCollection
+    {
+        internal static Brush keywordsInitialized;
+    }
+}
