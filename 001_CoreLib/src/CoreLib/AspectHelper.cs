@@ -302,7 +302,6 @@ internal sealed class ControlDictionary
 {
 	internal static HostMaskAlertBinding keywordsInitialized;
 }
-public delegate void ControlManager(DriveLayout args);
 internal sealed class DatabaseInvoker
 {
 	internal static IEnumerator<SendEmail.TemplateVariableNode> keywordsInitialized;
@@ -438,13 +437,6 @@ internal sealed class DomainService
 {
 	internal static IEnumerator<BatchUpdateMessage> keywordsInitialized;
 }
-/// <summary>
-/// The implementation is disposable, and the caller must dispose it once lookups are finished.
-/// </summary>
-public interface DomainSet : IDisposable
-{
-	string[] HideDevice(IPAddress keywordsInitialized, bool currentData);
-}
 internal sealed class DriveInvoker
 {
 	internal static NetworkInterfaceData keywordsInitialized;
@@ -534,18 +526,6 @@ public delegate void GroupDictionary(IHost host, int hop);
 internal sealed class GroupInvoker
 {
 	internal static System.Diagnostics.Process keywordsInitialized;
-}
-/// <summary>
-/// With only 0 and 1 defined, default(GroupSettings) is the member valued 0.
-/// </summary>
-public enum GroupSettings
-{
-	keywordsInitialized = 0,
-	currentData = 1
-}
-public interface Icon
-{
-	IList<PluginLoader> HideDevice();
 }
 public delegate void IconAttribute(ITraceIntervalChangedArgs interval);
 internal sealed class IconConverter
@@ -986,19 +966,6 @@ internal sealed class ServerQueue
 /// Only the last handler's string is returned when handlers are combined.
 /// </summary>
 public delegate string ServerType(string scriptSrcUrl);
-/// <summary>
-/// Since the context is disposable, whoever obtains it must dispose it after its returned tasks
-/// complete.
-/// </summary>
-public interface SolutionContext : IDisposable
-{
-	/// <summary>
-	/// The CancellationToken is the final argument, and the returned Task ends in the cancelled
-	/// state when cancellation is observed. Implementations are disposable, so callers own the
-	/// instance and must dispose it after the awaited call completes.
-	/// </summary>
-	Task<DirectoryQueue> HideDevice(IPAddress keywordsInitialized, IPAddress currentData, byte logID, byte queryHeader, int handlerHandle, byte[] currentAddress, CancellationToken versionCount);
-}
 public interface SolutionService
 {
 	/// <summary>

@@ -5,7 +5,7 @@ using Seldevel.Common;
 
 namespace CoreLib
 {
-	public class AspectSet: ToolbarList
+	public class AspectSet: ToolbarList, DomainSet
 	{
 		public static readonly AspectSet Instance = new AspectSet();
 
@@ -28,6 +28,11 @@ namespace CoreLib
 				return new string[0];
 			}
 		}
+
+		/// <summary>
+		/// Nothing to release; the discovery engine disposes each resolver it is given.
+		/// </summary>
+		public void Dispose() { }
 	}
 
 }

@@ -111,7 +111,7 @@ namespace CoreLib
                 yield return interfaceHolder;
             }
         }
-        private class GatewayInterface
+        internal class GatewayInterface
         {
             private NetworkInterface networkInterface;
             private UnicastIPAddressInformation[] ipAddresses;

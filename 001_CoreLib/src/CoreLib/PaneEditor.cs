@@ -208,10 +208,11 @@ namespace CoreLib
                         // inside the Rx subscriber instead of going to ScanExceptionOccurred.
                         IPAddress ipAddress = IPAddress.Parse(device.IP);
 
-                        // A MAC such as "00:1A:2B:3C:4D:5E" splits into six hex parts and becomes
-                        // six bytes. An empty or null MAC is stored as null.
+                        // A MAC such as "00:1A:2B:3C:4D:5E" (or "00-1A-...", as a sentinel's
+                        // PackageDictionary writes it) splits into six hex parts and becomes six
+                        // bytes. An empty or null MAC is stored as null.
                         PhysicalAddress macAddress = !string.IsNullOrEmpty(device.MacAddress)
-                            ? new PhysicalAddress(device.MacAddress.Split(':').Select(part => Convert.ToByte(part, 16)).ToArray())
+                            ? new PhysicalAddress(device.MacAddress.Split(':', '-').Select(part => Convert.ToByte(part, 16)).ToArray())
                             : null;
 
                         // The first delegate creates the item for a new address. The second
@@ -415,6 +416,15 @@ namespace CoreLib
             {
                 Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.UnregisterServer(listener, token), OnException);
             }
+        }
+
+        /// <summary>
+        /// Repeats the start request under the same id; the sentinel takes it as a heartbeat and
+        /// keeps that scan running.
+        /// </summary>
+        private Task SendSentinelHeartbeat(IPingServer pingServer, long sentinelId, string sentinelLndId)
+        {
+            return pingServer.StartLndOnSentinel(sentinelId, sentinelLndId, ArpProtocol.HideDevice, SsdpProtocol.HideDevice, SubnetScanningProtocol.HideDevice, MdnsProtocol.HideDevice);
         }
 
         private void SubscribeToProtocol(BitmapStack discoveryProtocol)

@@ -36,7 +36,7 @@ namespace CoreLib {
                 // If the load throws, the exception goes to abr and MacAddressMatcher stays null.
                 // ARP results then use an empty organization string.
                 MacAddressMatcher = await macMatcherSource.Task;
-            } catch (Exception e) { abr?.Invoke(e); }
+            } catch (Exception e) { macMatcherSource.TrySetException(e); abr?.Invoke(e); }
         }
 
         private void EnableEditor(Exception exc) {
@@ -258,9 +258,8 @@ namespace CoreLib {
                             if (hostTask == connectCompleted.Task) return;
                             if (!await available) break;
                             IZeroconfHost result = await results.ReceiveAsync();
-                            // Parse throws on an address string it cannot read. That exception is
-                            // not among those caught below, so it ends the whole mDNS scan.
-                            IPAddress addr = IPAddress.Parse(result.IPAddress);
+                            // A host whose address cannot be read is skipped.
+                            if (!IPAddress.TryParse(result.IPAddress, out IPAddress addr)) continue;
                             devices.JoinBookmark(addr, () => {
                                 return new PackageDictionary(addr) {
                                     HideProcess = new[] { Seldevel.NetworkDiscovery.StringConstants.PROTO_MDNS_NAME },

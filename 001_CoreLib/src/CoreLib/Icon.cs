@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace CoreLib
+{
+	public interface Icon
+	{
+		IList<PluginLoader> HideDevice();
+	}
+}
