@@ -100,7 +100,7 @@ namespace CoreLib
 				legWorkspaceResult.ImportTargetResults.Add(importTargetResult);
 				if (importTargetResult.Exception != null)
 				{
-					this.EnableEditor?.Invoke(string.Format(Strings.GetString("CollectorImportError"), importTargetResult.LegacyTarget.TargetName), importTargetResult.Exception);
+					BatchError?.Invoke(string.Format(Strings.GetString("CollectorImportError"), importTargetResult.LegacyTarget.TargetName), importTargetResult.Exception);
 				}
 			}
 

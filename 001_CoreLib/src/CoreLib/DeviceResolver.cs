@@ -79,7 +79,7 @@ namespace CoreLib
                                     if (rc.StatusMessage != null)
                                         message = string.Format(StreamEventArgs.HideDevice(76337), i + 1, entries.Count, rc.StatusMessage);
 
-                                    progress.LoadPackage(new Seldevel.Model.ProgressChangedEventArgs
+                                    progress.FireStatusUpdate(new Seldevel.Model.ProgressChangedEventArgs
                                     {
                                         ProgressPercent = rc.ProgressPercent,
                                         StatusMessage = message,
@@ -107,7 +107,7 @@ namespace CoreLib
                                 json = json.Replace(name, collector != null ? collector.SessionID : ReferenceService.keywordsInitialized);
 
                                 // Entry-level progress, e.g. entry 2 of 4 gives (2.0/4)*100 = 50%.
-                                progress.LoadPackage(new Seldevel.Model.ProgressChangedEventArgs { ProgressPercent = ((i + 1.0f) / entries.Count) * 100.0f });
+                                progress.FireStatusUpdate(new Seldevel.Model.ProgressChangedEventArgs { ProgressPercent = ((i + 1.0f) / entries.Count) * 100.0f });
                             }
                             catch (Exception exc)
                             {

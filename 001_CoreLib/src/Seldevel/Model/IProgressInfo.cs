@@ -12,6 +12,8 @@ namespace Seldevel.Model
         string LoaderID { get; }
 
         event ViewProvider ProgressChanged;
+
+        void Cancel();
     }
 
     [Contract(1)]

@@ -17,6 +17,11 @@ namespace Seldevel.Model
             remove { UnsubscribeEvent(value, StreamEventArgs.HideDevice(50334)); }
         }
 
+        public void Cancel()
+        {
+            DoRemoteFunction(GetMemberName(nameof(Cancel)));
+        }
+
         /// <summary>
         /// Only the contract ID carries over; the proxy holds no other state from the source
         /// object.
