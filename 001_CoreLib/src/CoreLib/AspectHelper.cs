@@ -161,7 +161,6 @@ internal sealed class BookmarkSettings
 {
 	internal static MagHubConfigUrl keywordsInitialized;
 }
-public delegate void BookmarkSite(Exception exception, string collectorID);
 internal sealed class BookmarkStream
 {
 	internal static HttpContent keywordsInitialized;
@@ -474,10 +473,6 @@ internal sealed class EditorLoader
 /// reaches the caller.
 /// </summary>
 public delegate string EditorSettings(GroupScope sender, StreamList row);
-internal sealed class EmulatorList
-{
-	internal static MetaSettings keywordsInitialized;
-}
 public delegate void EmulatorQueue(ActionTable host, float latency);
 public delegate void EmulatorSet(ICollectorStatusEventArgs status);
 public delegate void EmulatorStack(DockingPaneDesigner state);
@@ -509,10 +504,6 @@ public interface Form
 	AlertConfigCollections SearchStore();
 	void QuoteNode(AlertLogEntry keywordsInitialized, int currentData);
 	IEnumerable<AlertLogEntry> ExtractMethod();
-}
-internal sealed class FormCollection
-{
-	internal static Uri keywordsInitialized;
 }
 public delegate void FormOptions(ITraceEventArgs args);
 internal sealed class FormQueue
@@ -790,15 +781,6 @@ internal sealed class PaneScope
 {
 	internal static IHostStatDef[] keywordsInitialized;
 }
-/// <summary>
-/// default(PartitionDesigner) is the member valued 0, which is also what an unassigned field of
-/// this type holds.
-/// </summary>
-public enum PartitionDesigner
-{
-	keywordsInitialized = 0,
-	currentData = 1
-}
 public delegate void PartitionEventArgs(Exception e);
 public interface PartitionStack
 {
@@ -818,7 +800,6 @@ internal sealed class PathFactory
 {
 	internal static Task<string> keywordsInitialized;
 }
-public delegate void PathList(Engine engine, RegistrySite loader, ActivityScope result);
 internal sealed class PathQueue
 {
 	internal static DeviceStack keywordsInitialized;
@@ -919,7 +900,6 @@ internal sealed class ReferenceList
 	internal static IpMask keywordsInitialized;
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
-public delegate void ReferenceSerializer(Action action);
 internal sealed class ReferenceService
 {
 	internal static string keywordsInitialized;
@@ -1074,15 +1054,6 @@ internal sealed class StreamTree
 public interface StreamType
 {
 	float HideDevice(ConnectionAttribute keywordsInitialized, string currentData);
-}
-public interface StubAttribute
-{
-	string ID { get; }
-	string DisplayName { get; }
-}
-internal sealed class StubHelper
-{
-	internal static Trait keywordsInitialized;
 }
 public delegate void StubInfo(ISessionDynamicDnsModeChangedEventArgs args);
 internal sealed class StubService

@@ -7,7 +7,6 @@ using Seldevel.Model;
 using Seldevel.Settings;
 using MetaUI;
 using Newtonsoft.Json.Converters;
-using Seldevel.Engine;
 
 namespace Seldevel.Alerts.Actions
 {
@@ -17,7 +16,7 @@ namespace Seldevel.Alerts.Actions
 		{
 			// Each instance owns one script engine that is set up with ExpandoObjectConverter,
 			// which is the type of the Settings property.
-			Engine = new EngineSet(null, new[] {
+			Engine = new CoreLib.ServerSet(null, new[] {
 				typeof(ExpandoObjectConverter)
 			}, false);
 		}
@@ -26,7 +25,7 @@ namespace Seldevel.Alerts.Actions
 		public ExpandoObject Settings { get; set; }
 
 		[MetaSettingIgnore]
-		public EngineSet Engine { get; private set; }
+		public CoreLib.ServerSet Engine { get; private set; }
 
 
 		public override string TypeID => "ScriptedAlertAction";

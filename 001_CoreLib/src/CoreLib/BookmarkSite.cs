@@ -1,0 +1,6 @@
+using System;
+
+namespace CoreLib
+{
+	public delegate void BookmarkSite(Exception exception, string collectorID);
+}

@@ -1,0 +1,9 @@
+using MetaUI;
+
+namespace CoreLib
+{
+	internal sealed class EmulatorList
+	{
+		internal static MetaSettings keywordsInitialized;
+	}
+}

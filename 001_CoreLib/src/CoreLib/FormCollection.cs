@@ -1,0 +1,9 @@
+using System;
+
+namespace CoreLib
+{
+	internal sealed class FormCollection
+	{
+		internal static Uri keywordsInitialized;
+	}
+}

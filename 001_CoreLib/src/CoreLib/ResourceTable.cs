@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+	/// <summary>Exposed to template scripts by type name; no member of it is known.</summary>
+	public static class ResourceTable
+	{
+	}
+}

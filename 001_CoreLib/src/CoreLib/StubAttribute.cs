@@ -1,0 +1,8 @@
+namespace CoreLib
+{
+	public interface StubAttribute
+	{
+		string ID { get; }
+		string DisplayName { get; }
+	}
+}

@@ -1,0 +1,9 @@
+using MetaUI;
+
+namespace CoreLib
+{
+	internal sealed class StubHelper
+	{
+		internal static Trait keywordsInitialized;
+	}
+}
