@@ -32,7 +32,7 @@ namespace CoreLib
 			}
 			catch (ParserException e) when (gi != null)
 			{
-				throw new ParserException(e.Message + ": " + gi(e.LineNumber)) { LineNumber = e.LineNumber, Column = e.Column, Description = e.Description, Index = e.Index, Source = e.Source };
+				throw new ParserException(e.Message + Environment.NewLine + gi(e.LineNumber)) { LineNumber = e.LineNumber, Column = e.Column, Description = e.Description, Index = e.Index, Source = e.Source };
 			}
 		}
 

@@ -54,6 +54,8 @@ namespace ScreenService
 
 			public void MergeTraitsFromString(string traitStr, string mergePath)
 			{
+				traitStr = traitStr.Trim(new char[] { '\uFEFF', '\u200B' });
+
 				if (Traits == null)
 				{
 					Traits = JsonConvert.DeserializeObject<TraitTree>(traitStr);
@@ -67,8 +69,6 @@ namespace ScreenService
 					{
 						target = Traits.Root[mergePath];
 					}
-
-					traitStr = traitStr.Trim(new char[] { '\uFEFF', '\u200B' });
 
 					TraitTree incoming = JsonConvert.DeserializeObject<TraitTree>(traitStr);
 					incoming.Settings = Result.EditableSettings;

@@ -6,7 +6,7 @@ using System;
 namespace Seldevel.ScriptedDOMPage
 {
     /// <summary>
-    /// Can either be a button element (with a value) or an input element of type button, submit or reset
+    /// Can either be a button element (with a value) or an input element of type button
     /// </summary>
     public class ButtonControlHtmlElement : ControlHtmlElement
     {

@@ -497,7 +497,7 @@ namespace Seldevel.ScriptedDOMPage
 
             if(String.IsNullOrEmpty(opt.Value))
             {
-                opt.Value = el.GetAttribute("value");
+                opt.Value = opt.Text;
                 el.Value = opt.Text;
             }
 
