@@ -3,5 +3,9 @@ using Seldevel.Settings;
 
 namespace CoreLib
 {
-	public delegate IMetaStuff ServerInfo(PacketGenInfo info, IPacketGeneratorSettings settings);
+	/// <summary>
+	/// As a delegate with a return value, only the final handler's IMetaStuff is returned when several
+	/// are combined.
+	/// </summary>
+	public delegate IMetaStuff ServerInfo(PacketGenInfo info, IPacketGeneratorSettings genSettings);
 }
