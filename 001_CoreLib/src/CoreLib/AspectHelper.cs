@@ -764,7 +764,6 @@ internal sealed class PaneDictionary
 {
 	internal static RouteHosts keywordsInitialized;
 }
-public delegate void PaneEventArgs(Exception exception);
 internal sealed class PaneScope
 {
 	internal static IHostStatDef[] keywordsInitialized;

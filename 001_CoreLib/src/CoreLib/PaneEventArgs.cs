@@ -1,0 +1,6 @@
+using System;
+
+namespace CoreLib
+{
+	public delegate void PaneEventArgs(Exception exception);
+}
