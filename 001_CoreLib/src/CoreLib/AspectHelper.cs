@@ -161,7 +161,6 @@ internal sealed class BookmarkSettings
 {
 	internal static MagHubConfigUrl keywordsInitialized;
 }
-public delegate void BookmarkSite(Exception exception, string collectorID);
 internal sealed class BookmarkStream
 {
 	internal static HttpContent keywordsInitialized;
@@ -454,10 +453,6 @@ internal sealed class EditorLoader
 /// reaches the caller.
 /// </summary>
 public delegate string EditorSettings(GroupScope sender, StreamList row);
-internal sealed class EmulatorList
-{
-	internal static MetaSettings keywordsInitialized;
-}
 public delegate void EmulatorQueue(ActionTable host, float latency);
 public delegate void EmulatorSet(ICollectorStatusEventArgs status);
 public delegate void EmulatorStack(DockingPaneDesigner state);
@@ -489,10 +484,6 @@ public interface Form
 	AlertConfigCollections SearchStore();
 	void QuoteNode(AlertLogEntry keywordsInitialized, int currentData);
 	IEnumerable<AlertLogEntry> ExtractMethod();
-}
-internal sealed class FormCollection
-{
-	internal static Uri keywordsInitialized;
 }
 public delegate void FormOptions(ITraceEventArgs args);
 internal sealed class FormQueue
@@ -753,19 +744,9 @@ internal sealed class PaneDictionary
 {
 	internal static RouteHosts keywordsInitialized;
 }
-public delegate void PaneEventArgs(Exception exception);
 internal sealed class PaneScope
 {
 	internal static IHostStatDef[] keywordsInitialized;
-}
-/// <summary>
-/// default(PartitionDesigner) is the member valued 0, which is also what an unassigned field of
-/// this type holds.
-/// </summary>
-public enum PartitionDesigner
-{
-	keywordsInitialized = 0,
-	currentData = 1
 }
 public delegate void PartitionEventArgs(Exception e);
 public interface PartitionStack
@@ -786,7 +767,6 @@ internal sealed class PathFactory
 {
 	internal static Task<string> keywordsInitialized;
 }
-public delegate void PathList(Engine engine, RegistrySite loader, ActivityScope result);
 internal sealed class PathQueue
 {
 	internal static DeviceStack keywordsInitialized;
@@ -883,7 +863,6 @@ internal sealed class ReferenceList
 	internal static IpMask keywordsInitialized;
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
-public delegate void ReferenceSerializer(Action action);
 internal sealed class ReferenceService
 {
 	internal static string keywordsInitialized;
@@ -949,11 +928,6 @@ internal sealed class ServerHelper
 {
 	internal static IRouteHostStats keywordsInitialized;
 }
-/// <summary>
-/// As a delegate with a return value, only the final handler's IMetaStuff is returned when several
-/// are combined.
-/// </summary>
-public delegate IMetaStuff ServerInfo(PacketGenInfo info, IPacketGeneratorSettings genSettings);
 internal sealed class ServerList
 {
 	internal static IImageCanvas keywordsInitialized;
@@ -1024,15 +998,6 @@ internal sealed class StreamTree
 public interface StreamType
 {
 	float HideDevice(ConnectionAttribute keywordsInitialized, string currentData);
-}
-public interface StubAttribute
-{
-	string ID { get; }
-	string DisplayName { get; }
-}
-internal sealed class StubHelper
-{
-	internal static Trait keywordsInitialized;
 }
 public delegate void StubInfo(ISessionDynamicDnsModeChangedEventArgs args);
 internal sealed class StubService
