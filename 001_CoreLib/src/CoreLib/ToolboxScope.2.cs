@@ -76,6 +76,7 @@ namespace CoreLib
             traceProcess.ConnectOutline += new Action<Exception>(CheckDirectory);
             traceProcess.ConfigurationChanged += new BitmapDesigner(CleanMemory);
             traceProcess.TraceIntervalChanged += new IconAttribute(SplitResource);
+            SessionPersistenceUpdated += new IconQueue(traceProcess.ViewConfig);
             // Sentinel collectors live in axq and every other mode in Collectors; lookups, counts
             // and closing code must check the right dictionary, and most public counts here see
             // only Collectors.
@@ -466,6 +467,7 @@ namespace CoreLib
             // other status change is persisted instead.
             if (status.NewStatus == CollectorStatus.Closed)
             {
+                SessionPersistenceUpdated -= new IconQueue(traceCollector.ViewConfig);
                 DirectorySet collector;
                 if (traceCollector.CollectorMode != CollectorMode.Sentinel)
                 {
