@@ -863,10 +863,6 @@ internal sealed class ReferenceList
 	internal static IpMask keywordsInitialized;
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
-internal sealed class ReferenceService
-{
-	internal static string keywordsInitialized;
-}
 internal sealed class ReferenceSettings
 {
 	internal static IEnumerator<IGrouping<string, string>> keywordsInitialized;
