@@ -51,10 +51,24 @@ namespace Tests.Engine
         }
 
         [Fact]
-        public async Task TraceOfLoopbackGivesHopSamples()
+        public async Task TracesOfLoopbackAndLocalhostGiveHopSamples()
         {
             var id = await Trace("00:00:01");
-            await Until(() => Hops(id).Any(h => (int)h["HopNumber"] == 1 && (float)h["Latency"] >= 0));
+            var address = (string)(await Run("dns JoinBookmark [\"localhost\", \"InterNetwork\"]"))[0];
+            Assert.Equal("127.0.0.1", address);
+            Assert.NotEmpty(await Run("dns HideDevice [\"127.0.0.1\", true]"));
+            var local = (string)await Run($"engine CreateNewTrace [\"localhost\", \"{address}\", null, null, \"00:00:01\", null, true]");
+            await Until(() => new[] { id, local }.All(c => Hops(c).Any(h => (int)h["HopNumber"] == 1 && (float)h["Latency"] >= 0)));
+        }
+
+        [Fact]
+        public async Task TraceStatisticsCoverTheTarget()
+        {
+            var id = await Trace("00:00:01");
+            await Until(() => Traces(id).Count >= 3);
+            var defs = string.Join(",", (await Run("engine GetAllHostStatDefs []")).Select(d => (int)d["StatDefID"]));
+            var stats = await Run($"{id} GetTraceStats [\"2000-01-01T00:00:00Z\", \"2100-01-01T00:00:00Z\", [{defs}]]");
+            Assert.NotEmpty(stats["Stats"]);
         }
 
         [Fact]
