@@ -91,7 +91,6 @@ public interface AssemblySet
 	List<IconTree> EnableEditor(int keywordsInitialized, DateTime currentData, DateTime logID);
 	void JoinBookmark();
 }
-public delegate void AssemblyType(IHostNameResolutionArgs args);
 public delegate void BitmapDesigner(IConfigurationChangedArgs args);
 internal sealed class BitmapEditor
 {
@@ -578,10 +577,6 @@ internal sealed class LineList
 {
 	internal static IHtmlTextAreaElement keywordsInitialized;
 }
-internal sealed class LineQueue
-{
-	internal static IFormatProvider keywordsInitialized;
-}
 internal sealed class LineScope
 {
 	internal static IList keywordsInitialized;
@@ -599,16 +594,6 @@ internal sealed class MemoryConverter
 internal sealed class MemoryFactory
 {
 	internal static IRouteHostStat keywordsInitialized;
-}
-/// <summary>
-/// The explicit values 0 to 2 stay stable under reordering. Casting an integer outside this range
-/// still compiles and produces an unnamed value.
-/// </summary>
-public enum MemoryList
-{
-	keywordsInitialized = 0,
-	currentData = 1,
-	logID = 2
 }
 /// <summary>
 /// This is a struct with four doubles, so it is copied on assignment and when passed as an
@@ -853,10 +838,6 @@ public interface ProjectProvider
 internal sealed class QueueSerializer
 {
 	internal static BitmapHelper keywordsInitialized;
-}
-internal sealed class QueueTable
-{
-	internal static ImageInfo keywordsInitialized;
 }
 internal sealed class ReferenceList
 {

@@ -1,0 +1,6 @@
+using Seldevel.Model;
+
+namespace CoreLib
+{
+	public delegate void AssemblyType(IHostNameResolutionArgs args);
+}

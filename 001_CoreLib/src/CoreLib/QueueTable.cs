@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+	/// <summary>
+	/// Typed null: no route.
+	/// </summary>
+	internal sealed class QueueTable
+	{
+		internal static ImageInfo keywordsInitialized;
+	}
+}
