@@ -337,12 +337,13 @@ namespace CoreLib
         /// <summary>
         /// Closes every collector, stops the scheduler and its generators, and releases the store.
         /// </summary>
-        public void Dispose()
+        public override void Dispose()
         {
             awk.Cancel();
             CloseCollectors();
             awd?.ConnectOutline();
             awb?.Dispose();
+            base.Dispose();
         }
     }
 }
