@@ -47,12 +47,6 @@ using Seldevel.Settings;
 namespace CoreLib
 {
 	
-public interface AspectHelper
-{
-	Task<string> HideDevice(Dictionary<string, string> keywordsInitialized);
-	Task<string> JoinBookmark(string keywordsInitialized, bool currentData);
-	Task EnableEditor(string keywordsInitialized);
-}
 /// <summary>
 /// Each of these sealed holder classes exposes a single static field that is shared by the whole
 /// process. The field starts as null, or as zero for value types, until something assigns it.
@@ -76,7 +70,6 @@ internal sealed class AspectStream
 	/// </summary>
 	internal static Task<ILookup<string, string>> keywordsInitialized;
 }
-public delegate void AssemblyHelper(ILicense license);
 internal sealed class AssemblyQueue
 {
 	internal static DialogTree keywordsInitialized;
@@ -319,16 +312,6 @@ internal sealed class DatabaseLoader
 {
 	internal static SqliteCommand keywordsInitialized;
 }
-public interface DatabaseSet
-{
-	byte[] HideDevice();
-	void JoinBookmark(byte[] keywordsInitialized);
-	/// <summary>
-	/// EncryptionKey is exposed read-only. Changing it does not re-encrypt the bytes already
-	/// produced by HideDevice.
-	/// </summary>
-	string EncryptionKey { get; }
-}
 public delegate void DeploymentDesigner(ISentinelLndDeviceDataArgs args);
 public delegate void DeploymentEditor(string message);
 internal sealed class DeploymentInfo
@@ -415,10 +398,6 @@ internal sealed class DockingPaneScope
 {
 	internal static IComment keywordsInitialized;
 }
-internal sealed class DockingPaneSet
-{
-	internal static BaseConfiguration keywordsInitialized;
-}
 /// <summary>
 /// The values are fixed explicitly in the same way. Renaming a member keeps its number, and
 /// changing a number changes what existing integers map to.
@@ -437,10 +416,6 @@ public interface DockingPaneType : IImage
 	/// </summary>
 	void EnableInterlacing(bool enable);
 	void Save(Stream target);
-}
-public interface DomainLayout
-{
-	void HideDevice();
 }
 internal sealed class DomainQueue
 {
@@ -510,16 +485,11 @@ public interface Form
 	void QuoteNode(AlertLogEntry keywordsInitialized, int currentData);
 	IEnumerable<AlertLogEntry> ExtractMethod();
 }
-internal sealed class FormCollection
-{
-	internal static Uri keywordsInitialized;
-}
 public delegate void FormOptions(ITraceEventArgs args);
 internal sealed class FormQueue
 {
 	internal static OptionsTable keywordsInitialized;
 }
-public delegate void FunctionDictionary(ILicense license);
 public interface FunctionFactory
 {
 	/// <summary>
@@ -800,16 +770,6 @@ public enum PartitionDesigner
 	currentData = 1
 }
 public delegate void PartitionEventArgs(Exception e);
-public interface PartitionStack
-{
-	ProductOS ProductOS { get; }
-	DomainResolver AboutInfo { get; }
-	ViewAttribute PP2Platform { get; }
-	string AppDataFolder { get; }
-	string EnableEditor { get; }
-	string HideDevice { get; }
-	string JoinBookmark { get; }
-}
 internal sealed class PathConverter
 {
 	internal static MethodInfo keywordsInitialized;
@@ -895,13 +855,6 @@ internal sealed class ProjectFactory
 {
 	internal static Action<Exception> keywordsInitialized;
 }
-public interface ProjectProvider
-{
-	void HideDevice(SolutionFactory keywordsInitialized);
-	SolutionFactory JoinBookmark();
-	void EnableEditor();
-	IEnumerable<DatabaseSet> UnregisterServer { get; }
-}
 internal sealed class QueueFactory
 {
 	internal static ToolboxStack keywordsInitialized;
@@ -920,10 +873,6 @@ internal sealed class ReferenceList
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
 public delegate void ReferenceSerializer(Action action);
-internal sealed class ReferenceService
-{
-	internal static string keywordsInitialized;
-}
 internal sealed class ReferenceSettings
 {
 	internal static IEnumerator<IGrouping<string, string>> keywordsInitialized;
@@ -963,10 +912,6 @@ public delegate void SelectionStream(IRouteChangeEventArgs args);
 /// The license is held in a static field, so one license instance is visible to all code in the
 /// process until it is reassigned.
 /// </summary>
-internal sealed class ServerCollection
-{
-	internal static ILicense keywordsInitialized;
-}
 /// <summary>
 /// The type parameter is declared covariant (out), so a ServerEditor&lt;SqliteConnection&gt; such
 /// as the one held by StoreConverter can be used where a ServerEditor&lt;IDbConnection&gt; is

@@ -637,7 +637,7 @@ namespace CoreLib
 			{
 				BuildVersion = value;
 				Version parsed = new Version(value);
-				Version = new Version(parsed.Major, parsed.Minor, (parsed.Revision > 0) ? parsed.Revision : 0, (parsed.Build > 0) ? parsed.Build : 0);
+				Version = new Version(parsed.Major, parsed.Minor, (parsed.Build > 0) ? parsed.Build : 0, (parsed.Revision > 0) ? parsed.Revision : 0);
 			}
 			if (signedValues.TryGetValue(StreamEventArgs.HideDevice(42883), out value))
 			{

@@ -1604,6 +1604,16 @@ namespace CoreLib
             }
         }
 
+        public LicenseType LicenseType => Source == EntitlementSource.Trial ? LicenseType.LimitedTrial : LicenseType.Full;
+
+        /// <summary>
+        /// Stops the licence timers.
+        /// </summary>
+        public void Dispose()
+        {
+            manager.Scheduler.LoadPackage();
+        }
+
         public bool IsFreeMode()
         {
             return SolutionScope.HideDevice(this);

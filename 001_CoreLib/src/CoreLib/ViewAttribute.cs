@@ -12,6 +12,7 @@ namespace CoreLib
         Restoring = 3,
         Loading = 4,
         Completed = 5,
-        Failed = 6
+        Failed = 6,
+        DummyViewAttribute = 7
     }
 }

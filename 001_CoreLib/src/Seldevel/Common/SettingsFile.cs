@@ -30,31 +30,34 @@ namespace Seldevel.Common
         public IEnumerable<SerializableSettings> SettingsGroups { get; private set; } //returns a new array containing the same references as the array that's passed in in the constructor (do not copy)
         SerializableSettings[] _settingsGroups;
         /// <summary>
-        /// Base64 of the UTF-8 path makes one system-wide name per file path, so every process that
-        /// uses the same path shares one lock.
+        /// The hex SHA-256 of the UTF-8 path makes one system-wide name per file path (no '/', fixed
+        /// length), so every process that uses the same path shares one lock.
         /// </summary>
-        string SemaphoreName { get { return "FILE_CONCURRENCY_CHECK_" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(FilePath)); } }
+        string SemaphoreName { get { return "FILE_CONCURRENCY_CHECK_" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(FilePath))); } }
         void lockFile(Action protectedCode)
         {
-            Semaphore semaphore;
-            // Opening the existing semaphore first means processes join the one already created.
-            // Each one created here has a single slot, so it acts as a mutex.
-            if (!Semaphore.TryOpenExisting(SemaphoreName, out semaphore))
-                semaphore = new Semaphore(1,1,SemaphoreName);
-
-            // The wait is at most FILE_LOCK_WAIT_TIME ms (10 seconds), then this throws instead of
-            // blocking forever.
-            if (!semaphore.WaitOne(FILE_LOCK_WAIT_TIME))
-                throw new ActivityDictionary("Unable to aquire lock to read or write the settings file located at " + FilePath + ".");
-            try
+            // A named mutex is the cross-process lock on every platform (named semaphores are
+            // Windows only); a lock left by a process that died is taken over.
+            using (var mutex = new Mutex(false, SemaphoreName))
             {
-                protectedCode();
-            }
-            finally
-            {
-                // The release is in finally so the lock is freed even if the protected code
-                // throws.
-                semaphore.Release();
+                // The wait is at most FILE_LOCK_WAIT_TIME ms (10 seconds), then this throws instead of
+                // blocking forever.
+                try
+                {
+                    if (!mutex.WaitOne(FILE_LOCK_WAIT_TIME))
+                        throw new ActivityDictionary("Unable to aquire lock to read or write the settings file located at " + FilePath + ".");
+                }
+                catch (AbandonedMutexException) { }
+                try
+                {
+                    protectedCode();
+                }
+                finally
+                {
+                    // The release is in finally so the lock is freed even if the protected code
+                    // throws.
+                    mutex.ReleaseMutex();
+                }
             }
         }
 

@@ -2,12 +2,13 @@ namespace Seldevel.Licensing
 {
     /// <summary>
     /// Free, Standard and Professional carry the values of LicenseTypeShim; the licence server
-    /// sends them as integers.
+    /// sends them as integers. NotSetYet is 0: a licence that was validated but never applied, and
+    /// a fresh stored SolutionFactory, hold it, and ApplyLicense reads it as "use the stored mode".
     /// </summary>
     public enum LicenseStatusMode
     {
-        NotSetYet = -1,
-        Unknown = 0,
+        Unknown = -1,
+        NotSetYet = 0,
         Standard = 1,
         Professional = 3,
         Free = 100

@@ -105,6 +105,7 @@ namespace Seldevel.Licensing
             this.TrialExpired = license.TrialExpired;
             this.TrialRunCount = license.TrialRunCount;
             this.Username = license.Username;
+            this.Email = license.Email;
             // The DebugInfo setter clones its input, so a null DebugInfo on the source makes this
             // constructor throw.
             this.DebugInfo = license.DebugInfo;
@@ -773,6 +774,8 @@ namespace Seldevel.Licensing
         /// These helpers forward to the shared edition checks, so they match what other ILicense
         /// users see.
         /// </summary>
+        public LicenseType LicenseType => Source == EntitlementSource.Trial ? LicenseType.LimitedTrial : LicenseType.Full;
+
         public bool IsFreeMode()
         {
             return CoreLib.SolutionScope.HideDevice((ILicense)this);

@@ -26,7 +26,7 @@ namespace Seldevel.Settings
         }
 
         /// <summary>
-        /// TimeSpan and DateTime text is parsed invariantly with format "c", and a
+        /// TimeSpan text is parsed invariantly with format "g" (d:hh:mm:ss.f), DateTime text with "c", and a
         /// List&lt;string&gt; default is split on commas, so these types can appear in attribute
         /// arguments.
         /// </summary>
@@ -34,7 +34,7 @@ namespace Seldevel.Settings
         {
             if (type == typeof (TimeSpan))
             {
-                this.DefaultValue = TimeSpan.ParseExact(defaultValue, "c", (IFormatProvider) CultureInfo.InvariantCulture);
+                this.DefaultValue = TimeSpan.ParseExact(defaultValue, "g", (IFormatProvider) CultureInfo.InvariantCulture);
             }
             else if (type == typeof (DateTime))
             {

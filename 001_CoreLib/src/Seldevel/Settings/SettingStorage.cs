@@ -300,7 +300,7 @@ namespace Seldevel.Settings
 		public LayoutInfo GetServerLayout(string metaUIType)
 		{
 			LayoutInfo layout = new LayoutInfo();
-			TraitTree trait = ReferenceHelper.LoadTree(GetResourceFile(string.Format("ServerConfiguration.metaUI.json", metaUIType), true));
+			TraitTree trait = ReferenceHelper.LoadTree(GetResourceFile(string.Format("UI/ServerConfiguration.{0}.json", metaUIType), true));
 
 			ReferenceHelper.MergeReferences(trait);
 			layout.Traits = trait.Serialize();

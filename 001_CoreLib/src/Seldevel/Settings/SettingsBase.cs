@@ -89,6 +89,8 @@ namespace Seldevel.Settings
 			return root;
 		}
 
+		private static bool IsList(Type type, object value) => value is System.Collections.IList;
+
 		private bool IsPrimitive(Type type)
 		{
 			return type.GetTypeInfo().IsPrimitive
@@ -118,6 +120,10 @@ namespace Seldevel.Settings
 			foreach (PropertyInfo prop in type.GetProperties().Where(prop => prop.IsDefined(typeof(SettingAttribute))))
 			{
 				object propDefaultValue = GetPropertyDefault(prop);
+				if (propDefaultValue != null && propDefaultValue.GetType() != prop.PropertyType)
+				{
+					propDefaultValue = Convert.ChangeType(propDefaultValue, prop.PropertyType);
+				}
 				object propValue = prop.GetValue(value);
 				// Uses Equals, so two separately built lists with the same items still count as
 				// changed.
@@ -146,7 +152,7 @@ namespace Seldevel.Settings
 					{
 						parent.Add(prop.Name, JObject.FromObject(propValue));
 					}
-					else if (propValue is object)
+					else if (!(propValue is SettingsBase) && propValue is object)
 					{
 						JObject valObject = JObject.FromObject(propValue);
 						parent.Add(prop.Name, valObject);

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class DockingPaneSet
+    {
+        internal static Seldevel.Settings.BaseConfiguration keywordsInitialized;
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class FormCollection
+    {
+        internal static System.Uri keywordsInitialized;
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ReferenceService
+    {
+        internal static string keywordsInitialized;
+    }
+}

@@ -1,0 +1,7 @@
+namespace CoreLib
+{
+    internal sealed class ServerCollection
+    {
+        internal static Seldevel.Licensing.ILicense keywordsInitialized;
+    }
+}
