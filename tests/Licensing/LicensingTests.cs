@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using CoreLib;
 using Seldevel.Licensing;
 using Xunit;
@@ -49,13 +50,13 @@ namespace Tests.Licensing
         }
 
         [Fact]
-        public void AMalformedKeyIsRefusedAsInvalidKeyString()
+        public async Task AMalformedKeyIsRefusedAsInvalidKeyString()
         {
             var service = new ImageProvider(new LicenseSettingsFile(NewFile()));
             Assert.False(service.CanApplyLicenseKey("ABCD-1234", out _, out var error));
             Assert.False(string.IsNullOrEmpty(error));
 
-            var license = service.ValidateLicenseKey(" abcd-1234 ", "user", "user@example.org", null).Result;
+            var license = await service.ValidateLicenseKey(" abcd-1234 ", "user", "user@example.org", null);
             Assert.Equal(InvalidReason.InvalidKeyString, license.InvalidReason);
             Assert.False(license.Entitled);
         }
@@ -80,12 +81,11 @@ namespace Tests.Licensing
         }
 
         [Fact]
-        public void AFailingServerCheckCountsAsAServerError()
+        public async Task AFailingServerCheckCountsAsAServerError()
         {
             var service = new ImageProvider(new LicenseSettingsFile(NewFile()));
             Assert.False(service.UnregisterServer);
-            var failure = Assert.ThrowsAny<Exception>(() => service.CheckDirectory("KEY", "user", null, false).GetAwaiter().GetResult());
-            Assert.IsType<MethodType>(failure);
+            await Assert.ThrowsAsync<MethodType>(() => service.CheckDirectory("KEY", "user", null, false));
             Assert.True(service.UnregisterServer);
             Assert.True(service.ShowConfig(DateTime.UtcNow) > DateTime.UtcNow.AddMinutes(14));
         }

@@ -44,7 +44,7 @@ namespace Tests.Settings
         }
 
         [Fact]
-        public void AWriterWaitsForTheLockAndGivesUpAfterTenSeconds()
+        public async Task AWriterWaitsForTheLockAndGivesUpAfterTenSeconds()
         {
             var dir = NewDir();
             // A FIFO blocks the reader inside the lock until something writes to it.
@@ -58,7 +58,7 @@ namespace Tests.Settings
             Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(9.5));
 
             File.WriteAllText(Path.Combine(dir, "Settings.json"), "{}");
-            Assert.True(holding.Wait(TimeSpan.FromSeconds(10)));
+            await holding.WaitAsync(TimeSpan.FromSeconds(10));
         }
     }
 }
