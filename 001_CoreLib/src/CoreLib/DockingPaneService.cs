@@ -300,7 +300,7 @@ namespace CoreLib
 
 		public bool ContainsCollectorKey(string collectorID)
 		{
-			return DoRemoteFunction<bool>(collectorID);
+			return DoRemoteFunction<bool>(nameof(ContainsCollectorKey), new object[] { collectorID });
 		}
 
 		public void CloseAdHocsSessions()
@@ -595,8 +595,8 @@ namespace CoreLib
 			// block other cache users. A missing collector counts as Closed, which skips the local
 			// Close.
 			Seldevel.Controller.CollectorStatus collectorStatus = collector?.GetStatus() ?? Seldevel.Controller.CollectorStatus.Closed;
-			// Collectors that are already Closed or Closing are not closed a second time.
-			if (collector != null && collectorStatus != Seldevel.Controller.CollectorStatus.Closed && collectorStatus != Seldevel.Controller.CollectorStatus.Closing)
+			// Collectors that are already Closed are not closed a second time.
+			if (collector != null && collectorStatus != Seldevel.Controller.CollectorStatus.Closed)
 			{
 				collector.Close(false);
 			}
@@ -640,7 +640,7 @@ namespace CoreLib
 				// Entries that ran to completion always hold a non-null proxy, so this null check
 				// only provides a default.
 				Seldevel.Controller.CollectorStatus collectorStatus = collector?.GetStatus() ?? Seldevel.Controller.CollectorStatus.Closed;
-				if (collectorStatus != Seldevel.Controller.CollectorStatus.Closed && collectorStatus != Seldevel.Controller.CollectorStatus.Closing)
+				if (collectorStatus != Seldevel.Controller.CollectorStatus.Closed)
 				{
 					collector.Close(true);
 				}

@@ -171,6 +171,11 @@ namespace Seldevel.Controller
         }
 
         /// <summary>
+        /// Forgets the cached target host when the server reports a new one.
+        /// </summary>
+        public void NavigateRegistry() => targetHost = null;
+
+        /// <summary>
         /// The main host being traced, rerouted here for convenience
         /// </summary>
         public Seldevel.Model.IHost TargetHost 

@@ -10,6 +10,9 @@ using Utils;
 
 namespace Seldevel.Model
 {
+    // Inside the namespace, so that the namespace Seldevel.Resources does not hide it.
+    using Resources = CoreLib.Properties.Resources;
+
     public class Hosts
     {
                 public event AssemblyType HostNameChanged;
