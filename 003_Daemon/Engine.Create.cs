@@ -22,8 +22,8 @@ namespace Daemon
             // Generators, ICMP first: the first one is the ping type of a configuration that names
             // none. The traceroute one uses BSD flags and the simulator needs its service, so
             // neither runs here.
-            if (!PluginInvoker.aai.Any())
-                PluginInvoker.aai.Add(new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+            if (!PluginInvoker.aai.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
+                PluginInvoker.aai.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
 
             // Settings and licence: no key, no trial date; the mode that results is the one the engine runs in.
             var settings = new SettingStorage(folder, (path, required) => File.Exists(path = Path.Combine(AppContext.BaseDirectory, path)) ? File.ReadAllText(path) : required ? throw new FileNotFoundException(path) : null);

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using CoreLib;
+using Seldevel.PacketGenerator;
+using Xunit;
+
+namespace Tests.CoreLib
+{
+    /// <summary>
+    /// The trace scheduler with the ICMP generator (raw sockets: run as root), on 127.0.0.1.
+    /// </summary>
+    public class SchedulerTests
+    {
+        [Fact]
+        public void ATraceStartsAtItsTimeAndItsEchoReachesTheCollector()
+        {
+            if (!PluginInvoker.aai.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
+                PluginInvoker.aai.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+            var invoker = new PluginInvoker(() => { }, null);
+            try
+            {
+                var replies = new BlockingCollection<PacketInformation>();
+                invoker.SearchStore("c1", new StoreFactory { PacketResponseCallback = replies.Add, EngineContextExceptionCallback = e => { } });
+                var due = DateTime.Now.AddMilliseconds(700);
+                var started = new BlockingCollection<DateTime>();
+                invoker.UnregisterServer(new ActivatorList
+                {
+                    CollectorID = "c1",
+                    When = due.Ticks,
+                    TraceInterval = TimeSpan.FromSeconds(1),
+                    Callback = (minInterval, isStart, threshold) =>
+                    {
+                        started.Add(DateTime.Now);
+                        invoker.OrderStub(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, MenuItemConverter.keywordsInitialized, 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ToolboxType() });
+                    }
+                });
+                Assert.True(started.TryTake(out var start, 5000));
+                Assert.True(start >= due.AddMilliseconds(-20));
+                Assert.True(replies.TryTake(out var reply, 5000));
+                Assert.Equal(IPAddress.Loopback, reply.ReplyAddress);
+            }
+            finally
+            {
+                invoker.Dispose();
+            }
+        }
+    }
+}
