@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CoreLib;
@@ -15,7 +17,8 @@ namespace Tests.Discovery
     /// (the scanner probes every interface it sees, so it must see only test veths).
     /// "scan &lt;protocols&gt; &lt;seconds&gt;" runs the discovery engine, then cancels it and prints each device
     /// found (PackageDictionary.ToString) and "stopped &lt;ms&gt;"; "mdns &lt;name&gt; &lt;address&gt;" answers
-    /// mDNS as an _ipp._tcp service until its input closes.
+    /// mDNS as an _ipp._tcp service, "ssdp &lt;name&gt; &lt;address&gt;" answers SSDP searches with a
+    /// device description of that friendly name, until its input closes.
     /// </summary>
     public static class DiscoveryRunner
     {
@@ -29,6 +32,22 @@ namespace Tests.Discovery
                     Console.WriteLine("ready");
                     Console.In.ReadToEnd();
                 }
+                return 0;
+            }
+            if (args.Length == 3 && args[0] == "ssdp")
+            {
+                var address = IPAddress.Parse(args[2]);
+                var http = new TcpListener(address, 8080);
+                http.Start();
+                using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 1900));
+                udp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"), address);
+                byte[] reply = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=60\r\nLOCATION: http://{address}:8080/device.xml\r\nSERVER: Test/1.0 UPnP/1.0\r\nST: upnp:rootdevice\r\nUSN: uuid:test::upnp:rootdevice\r\n\r\n");
+                string xml = $"<?xml version=\"1.0\"?><root xmlns=\"urn:schemas-upnp-org:device-1-0\"><device><friendlyName>{args[1]}</friendlyName></device></root>";
+                byte[] page = Encoding.UTF8.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: {Encoding.UTF8.GetByteCount(xml)}\r\nConnection: close\r\n\r\n{xml}");
+                _ = Task.Run(async () => { while (true) { var search = await udp.ReceiveAsync(); if (Encoding.ASCII.GetString(search.Buffer).StartsWith("M-SEARCH")) await udp.SendAsync(reply, reply.Length, search.RemoteEndPoint); } });
+                _ = Task.Run(async () => { while (true) using (var client = await http.AcceptTcpClientAsync()) { var stream = client.GetStream(); await stream.ReadAsync(new byte[4096]); await stream.WriteAsync(page); } });
+                Console.WriteLine("ready");
+                Console.In.ReadToEnd();
                 return 0;
             }
             if (args.Length != 3 || args[0] != "scan") return 2;

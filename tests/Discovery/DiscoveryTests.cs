@@ -99,6 +99,15 @@ namespace Tests.Discovery
         }
 
         [Fact]
+        public void DeviceAnsweringSsdpIsListedWithItsName()
+        {
+            var device = Device(Scan("ssdp", 7, hostCommand: "ssdp MediaBox " + Host), Host);
+            Assert.NotNull(device);
+            Assert.Equal("SSDP", device[1]);
+            Assert.Equal("MediaBox", device[6]);
+        }
+
+        [Fact]
         public void SubnetWithoutHostsGivesEmptyListAndTheScanStops()
         {
             var lines = Scan("subnet,arp,mdns,ssdp", 3, hostAnswers: false);
