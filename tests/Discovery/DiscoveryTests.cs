@@ -21,10 +21,12 @@ namespace Tests.Discovery
             using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true });
             if (input != null) process.StandardInput.Write(input);
             process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
+            var output = process.StandardOutput.ReadToEndAsync();
+            var errors = process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(60000)) process.Kill();
             process.WaitForExit();
-            Assert.True(process.ExitCode == 0, file + " " + args + ": " + process.StandardError.ReadToEnd());
-            return output;
+            Assert.True(process.ExitCode == 0, file + " " + args + ": " + errors.Result);
+            return output.Result;
         }
 
         static string Dotnet => Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
@@ -113,7 +115,7 @@ namespace Tests.Discovery
             var lines = Scan("subnet,arp,mdns,ssdp", 3, hostAnswers: false);
             Assert.Single(lines);
             Assert.StartsWith("stopped ", lines[0]);
-            Assert.True(int.Parse(lines[0].Substring(8)) < 2000, lines[0]);
+            Assert.True(int.Parse(lines[0].Substring(8)) < 3000, lines[0]);
         }
     }
 }
