@@ -34,11 +34,12 @@ namespace Tests.Discovery
         static string Runner(string ns, string args) => $"netns exec {ns} {Dotnet} exec {typeof(DiscoveryRunner).Assembly.Location} {args}";
 
         /// <summary>
-        /// Builds the test network (the host gets an address only when hostAnswers), runs the
-        /// scan with the given protocols for the given seconds and returns the runner's lines;
-        /// hostCommand runs the runner in the host namespace in the host namespace meanwhile.
+        /// Builds the test network (the host gets an address only when hostAnswers, the scanner a
+        /// default route only when gateway), runs the scan with the given protocols for the given
+        /// seconds and returns the runner's lines; hostCommand runs the runner in the host
+        /// namespace meanwhile.
         /// </summary>
-        static string[] Scan(string protocols, int seconds, bool hostAnswers = true, string hostCommand = null)
+        static string[] Scan(string protocols, int seconds, bool hostAnswers = true, string hostCommand = null, bool gateway = true)
         {
             string id = Guid.NewGuid().ToString("N").Substring(0, 6), scanner = "disc-scan-" + id, host = "disc-host-" + id;
             Process hostProcess = null;
@@ -52,7 +53,7 @@ namespace Tests.Discovery
                 Run("ip", $"-n {host} link set dv{id}b address 00:00:0c:14:00:02");
                 Run("ip", $"-n {scanner} link set dv{id}a up");
                 Run("ip", $"-n {host} link set dv{id}b up");
-                Run("ip", $"-n {scanner} route add default via {Host}");
+                if (gateway) Run("ip", $"-n {scanner} route add default via {Host}");
                 if (hostAnswers) Run("ip", $"-n {host} route add default via 10.214.0.1");
                 // ip netns exec puts these over /etc/hosts and /etc/resolv.conf for the scanner.
                 Directory.CreateDirectory("/etc/netns/" + scanner);
@@ -116,6 +117,12 @@ namespace Tests.Discovery
             Assert.Single(lines);
             Assert.StartsWith("stopped ", lines[0]);
             Assert.True(int.Parse(lines[0].Substring(8)) < 3000, lines[0]);
+        }
+
+        [Fact]
+        public void InterfaceWithoutIPv4GatewayIsNotScanned()
+        {
+            Assert.Null(Device(Scan("subnet", 3, gateway: false), Host));
         }
     }
 }
