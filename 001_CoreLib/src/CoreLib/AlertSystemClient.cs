@@ -2,6 +2,7 @@ using Remoting;
 using System;
 using System.Collections.Generic;
 using Seldevel.Alerts;
+using Seldevel.Licensing;
 using Seldevel.Settings.Server;
 
 namespace CoreLib
@@ -19,6 +20,10 @@ namespace CoreLib
         public EmailSettings EmailSettings => throw new InvalidOperationException();
 
         public ConditionStateTrigger[] ConditionStateTriggers => throw new InvalidOperationException();
+
+        public ToolboxScope PingServer => throw new InvalidOperationException();
+
+        public ILicenseService LicenseService => throw new InvalidOperationException();
 
         public event MemorySettings ClientAlertActionFired
         {

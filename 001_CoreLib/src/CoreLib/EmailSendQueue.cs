@@ -53,11 +53,11 @@ namespace CoreLib
 
 							if (emailCount > 0)
 							{
+								SendEmail sendEmail = null;
 								try
 								{
-									Task<string> t = null;
+									Task t = null;
 
-									SendEmail sendEmail = null;
 									lock (emailQueue)
 									{
 										// The head is only read here, not removed, so the queue
@@ -71,8 +71,8 @@ namespace CoreLib
 									if (t != null) { 
 										// Blocks until the send finishes, so sends are strictly
 										// serial.
-										var response = t.Result;
-										Log_v1.LogDebug("Sent email. Response;'{0}'", response);
+										t.Wait();
+										Log_v1.LogDebug("Sent email.");
 									}
 									else
 										Log_v1.LogDebug("Sent email queued but was remote. No response to get.");
@@ -90,7 +90,11 @@ namespace CoreLib
 									Log_v1.LogException(e);
 
 									// just remove the one that failed; hope the others go through
-									emailQueue.RemoveAt(0);
+									lock (emailQueue)
+									{
+										sendEmail?.OnQueueComplete();
+										emailQueue.Remove(sendEmail);
+									}
 								}
 							}
 						} while (emailCount > 0); // keep sending as long as we have some

@@ -286,7 +286,7 @@ namespace Seldevel.Alerts
 			return result;
 		}
 
-		private BuilderCollection hostEvents;
+		private Seldevel.Controller.IHostEvents hostEvents;
 
 		#endregion
 	}

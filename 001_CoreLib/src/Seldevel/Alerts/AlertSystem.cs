@@ -13,7 +13,6 @@ using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
-using Seldevel.Utility;
 
 namespace Seldevel.Alerts
 {
@@ -231,7 +230,8 @@ namespace Seldevel.Alerts
                         tempEmailSettings,
                         testRecipient,
                         StreamEventArgs.HideDevice(114643),
-                        StreamEventArgs.HideDevice(114710)
+                        StreamEventArgs.HideDevice(114710),
+                        null
                     );
                 }).Wait();
             }
@@ -289,7 +289,7 @@ namespace Seldevel.Alerts
                 {
                     IEnumerable<HostMaskAlertBinding> newHostMaskBindings = c.HostMaskAlertBindings
                         .Where(binding => !runningAlerts.Any(alert => alert.AlertID == binding.AlertID && alert.Collector.SessionID == collector.SessionID && alert.Host.HostID == host.HostID))
-                        .Where(binding => binding.IPMask.EnableEditor(host.IPAddress));
+                        .Where(binding => binding.IPMask.Compare(host.IPAddress));
                     alertIDs = alertIDs.Concat(newHostMaskBindings.Select(binding => binding.AlertID));
                 }
                 return alertIDs.ToList();
@@ -371,13 +371,13 @@ namespace Seldevel.Alerts
             }
             catch (Exception alertException)
             {
-                ContextException(alertException);
+                ContextException?.Invoke(alertException);
                 return string.Empty;
             }
         }
         public void TriggerContextException(Exception ex)
         {
-            ContextException(ex);
+            ContextException?.Invoke(ex);
         }
         public event Action<Exception> ContextException;
 
@@ -393,7 +393,7 @@ namespace Seldevel.Alerts
                 SettingsBase.DeserializeInto(config.ConfigData.ToString(), action);
                 action.Init(PingServer, LicenseService, this, alert, config, collector, host);
                 // Forwards action errors to this service's ContextException subscribers.
-                action.ContextException += (ex) => { ContextException(ex); };
+                action.ContextException += (ex) => { ContextException?.Invoke(ex); };
                 return action;
             }
             else
@@ -430,8 +430,8 @@ namespace Seldevel.Alerts
                 {
                     SessionHostAlertBinding binding = ReadConfigsLocked(c => c.SessionHostAlertBindings.FirstOrDefault(b =>
                         b.AlertID == alertID &&
-                        b.SessionID == collector.SessionID &&
-                        b.HostID == host.HostID
+                        b.SessionID == collector?.SessionID &&
+                        b.HostID == host?.HostID
                         ));
 
                     if (binding != null)
@@ -639,7 +639,10 @@ namespace Seldevel.Alerts
             }
             AlertAction action = alertActionType.Constructor();
             action.Alert = alert;
-            action.ContextException += (ex) => { ContextException(ex); };
+            action.AlertSystem = this;
+            action.PingServer = PingServer;
+            action.LicenseService = LicenseService;
+            action.ContextException += (ex) => { ContextException?.Invoke(ex); };
             alert.Actions.Add(action);
 
             alert.alertSystem = this;
@@ -1010,6 +1013,22 @@ namespace Seldevel.Alerts
             return Task.FromResult<IEnumerable<AlertConditionType>>(AlertConditions.Values);
         }
 
+        /// <summary>
+        /// Binds the alert to an IP mask: maskID 0 adds a binding, another ID edits that binding.
+        /// Returns the mask's text, or null when the alert already has that mask.
+        /// </summary>
+        public string AddMaskToAlert(int alertID, int maskID, string mask)
+        {
+            IpMask ipMask = IpMask.Parse(mask);
+            HostMaskAlertBinding existing = ReadConfigsLocked(c => c.HostMaskAlertBindings.FirstOrDefault(x => x.AlertID == alertID && x.ID != maskID && x.IPMask.Equal(ipMask)));
+            if (existing != null)
+            {
+                return null;
+            }
+            UpsertHostMask(maskID == 0 ? (int?)null : maskID, alertID, mask, 0);
+            return ipMask.ToString();
+        }
+
         public void UpsertHostMask(int? maskId, int alertId, string ipMask, int port)
         {
             // A null maskId adds a new mask, unless an identical alert/mask/port binding already
@@ -1024,17 +1043,17 @@ namespace Seldevel.Alerts
                     Port = port
                 };
 
-                _storage.UpsertPage(hostMask);
                 ModifyConfigsLocked(c =>
                 {
                     bool found = c.HostMaskAlertBindings.Any(
                         x => x.AlertID == hostMask.AlertID &&
-                        x.IPMask == hostMask.IPMask &&
+                        x.IPMask.Equal(hostMask.IPMask) &&
                         x.Port == hostMask.Port);
 
 
                     if (!found)
                     {
+                        _storage.JoinBookmark(hostMask);
                         c.HostMaskAlertBindings.Add(hostMask);
                     }
                 });
@@ -1046,19 +1065,16 @@ namespace Seldevel.Alerts
                 HostMaskAlertBinding targetMask = ReadConfigsLocked(
                     c => c.HostMaskAlertBindings.First(x => x.ID == maskId.Value));
 
-                Alert oldAlert = ReadConfigsLocked((c, runningAlerts) => runningAlerts.Where(a => a.AlertID == alertId).ToList()).FirstOrDefault();
-
                 // The mask is taken out of the collection before it is edited and put back
                 // afterwards. Readers therefore never see a half-updated mask.
                 ModifyConfigsLocked(c => {
                     bool r = c.HostMaskAlertBindings.Remove(targetMask);
                 });
-                ModifyConfigsLocked((a, runningAlerts) => { runningAlerts.Remove(oldAlert); });
 
                 targetMask.IPMask = IpMask.Parse(ipMask);
                 targetMask.Port = port;
 
-                _storage.UpsertPage(targetMask);
+                _storage.JoinBookmark(targetMask);
                 ModifyConfigsLocked(c =>
                 {
                     c.HostMaskAlertBindings.Add(targetMask);
@@ -1070,6 +1086,7 @@ namespace Seldevel.Alerts
 
                 foreach (Alert alert in alerts)
                 {
+                    alert.Stop();
                     ModifyConfigsLocked((a, runningAlerts) => { bool r = runningAlerts.Remove(alert); });
 
                     Alert reconstructedOriginalAlert = CreateAlertFromConfig(alert.AlertID, alert.Collector, alert.Host, true);

@@ -122,7 +122,7 @@ namespace Seldevel.Alerts
                 }
             }
 
-            if (routeChangedCondition != null)
+            if (routeChangedCondition?.PreviousRoute != null)
             {
                 toReturn.AppendLine("Previous Route");
                 dataset.PreviousRoute = routeChangedCondition.PreviousRoute;
@@ -220,9 +220,9 @@ namespace Seldevel.Alerts
                     buffer.AppendLine(string.Format("<tr class=\"normal\"><td>{0}</td><td>{1}</td><td>{2}</td></tr>",
                         host.Key, IpAddressExtension.ToStringSafe(host.Value.IPAddress), WebUtility.HtmlEncode(host.Value.PreferredName)));
                 }
-            }
 
-            buffer.AppendLine("</tbody></table></div>");
+                buffer.AppendLine("</tbody></table></div>");
+            }
 
             if (dataSource.PreviousRoute != null)
             {
@@ -236,9 +236,9 @@ namespace Seldevel.Alerts
                     buffer.AppendLine(string.Format("<tr class=\"normal\"><td>{0}</td><td>{1}</td><td>{2}</td></tr>",
                         host.Key, IpAddressExtension.ToStringSafe(host.Value.IPAddress), WebUtility.HtmlEncode(host.Value.PreferredName)));
                 }
-            }
 
-            buffer.AppendLine("</tbody></table></div>");
+                buffer.AppendLine("</tbody></table></div>");
+            }
         }
 
         /// <summary>

@@ -12,5 +12,7 @@ namespace Seldevel.Alerts
         public int AlertID { get; set; }
 
         public IpMask IPMask { get; set; }
+
+        public int Port { get; set; }
     }
 }

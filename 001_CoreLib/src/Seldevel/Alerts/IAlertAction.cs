@@ -29,7 +29,7 @@ namespace Seldevel.Alerts {
         public string ActionType { get; set; }
 
         // The collector the alert is attached to.
-        public ICollector Collector { get; set; }
+        public DirectorySet Collector { get; set; }
 
         // The host the collector is attached to.
         public IHost Host { get; set; }
@@ -108,7 +108,7 @@ namespace Seldevel.Alerts {
         /// </summary>
         /// <param name="alert"></param>
         /// <param name="collector"></param>
-        public virtual string TestAlert(Alert alert, ICollector collector, IHost host) {
+        public virtual string TestAlert(Alert alert, DirectorySet collector, IHost host) {
             // Only Alert, Collector and Host are rebound here. PingServer, LicenseService and
             // AlertSystem keep whatever values they already had.
             Alert = alert; // for HistoryDatabase, etc
@@ -183,7 +183,7 @@ namespace Seldevel.Alerts {
             if (attachmentType.Equals(R.AtlasPerfService_Constants_ScreenShotAlertAction_Attachment + ".png")) {
                 filename = string.Format(R.AtlasPerfService_AlertException_Image, collector.TargetHost.PreferredName, DateTime.Now.ToString(R.FileName_DateString));
             } else if (attachmentType.Equals(R.AtlasPerfService_DataSets_Song_Attachment + ".") || attachmentType.Equals(R.AtlasPerfService_DataSets_B1_Attachment + ".") || attachmentType.Equals(R.AtlasPerfService_DataSets_B2_Attachment + ".")) {
-                filename = string.Format("{0}_{2:200}_Full_{1:MMddyyy_HH-mm}_.json", attachmentType, collector.TargetHost.PreferredName, DateTime.Now.ToString(R.FileName_DateString));
+                filename = string.Format("{0}_{1:200}_Full_{2:MMddyyy_HH-mm}_.json", attachmentType, collector.TargetHost.PreferredName, DateTime.Now.ToString(R.FileName_DateString));
             }
             return filename;
         }

@@ -3,6 +3,7 @@ namespace Seldevel.Alerts
     using Seldevel.Settings.Server;
     using System.Collections.Generic;
     using CoreLib;
+    using Seldevel.Licensing;
 
     public interface IAlertSystem
     {
@@ -13,6 +14,10 @@ namespace Seldevel.Alerts
         /// Read-only for callers.
         /// </summary>
         EmailSettings EmailSettings { get; }
+
+        ToolboxScope PingServer { get; }
+
+        ILicenseService LicenseService { get; }
 
         /// <summary>
         /// Returns an array; an empty array means no triggers.

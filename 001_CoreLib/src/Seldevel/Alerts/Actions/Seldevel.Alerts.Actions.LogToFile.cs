@@ -57,19 +57,19 @@ namespace Seldevel.Alerts.Actions
 
 		protected override void PerformStart()
 		{
-			Collector.TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+			Collector.DeployConfig += HardCollector_TraceCompleteEvent;
 		}
 
 		protected override void PerformStop()
 		{
-			Collector.TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+			Collector.DeployConfig -= HardCollector_TraceCompleteEvent;
 		}
 
 		private string GetTemplatedFilePath(AlertTemplateDataSource dataSource)
 		{
 			// The log path is rendered from the template and then sanitized, and its directory is
 			// created up front so AppendAllLines does not fail on a missing folder.
-			var targetFilePath = global::Utils.FileNameExtensions.ToValidFileName(RenderTemplateFilePath(LogFile, dataSource, PathScope.keywordsInitialized), null, true);
+			var targetFilePath = global::Utils.FileNameExtensions.ToValidFileName(RenderTemplateFilePath(LogFile, dataSource, CoreLib.PathScope.keywordsInitialized), null, true);
 			var dp = Directory.CreateDirectory(Path.GetDirectoryName(targetFilePath));
 
 			return targetFilePath;
@@ -84,11 +84,11 @@ namespace Seldevel.Alerts.Actions
 			return entry.Split(new char[] { '\n', '\r' });
 		}
 
-		private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, ISampleSet sampleSet)
+		private void AddTraceDataToTemplateSource(LogTemplateDataSource dataSource, CoreLib.OutlineSerializer sampleSet)
 		{
 			dataSource.TraceStarted = sampleSet.TraceDatime;
 
-			foreach (var hopKvp in sampleSet.Route.Hosts)
+			foreach (var hopKvp in sampleSet.HideDevice.Hosts)
 			{
 				var routeHost = new RouteHost
 				{
@@ -113,7 +113,7 @@ namespace Seldevel.Alerts.Actions
 			}
 		}
 
-		private LogTemplateDataSource CreateLogTemplateDataSource(ISampleSet sampleSet)
+		private LogTemplateDataSource CreateLogTemplateDataSource(CoreLib.OutlineSerializer sampleSet)
 		{
 			var defaultTemplateDataSource = CreateDefaultTemplateDataSource();
 			var logTemplateDataSource = new LogTemplateDataSource
@@ -141,7 +141,7 @@ namespace Seldevel.Alerts.Actions
 
 			// The test writes the newest complete sample set. If none exists, the data source has
 			// no route or latencies, and only the default fields render.
-			var latestCompleteSampleSet = destinationCollector.Entities.SampleSets.Items.AsEnumerable().Reverse().FirstOrDefault(t => t.IsComplete);
+			var latestCompleteSampleSet = destinationCollector.Entities.SampleSets.CleanMemory.AsEnumerable().Reverse().FirstOrDefault(t => t.IsComplete);
 
 			var logTemplateDataSource = CreateLogTemplateDataSource(latestCompleteSampleSet);
 			// Forcing RouteChanged means a test entry always includes the route table.
@@ -209,15 +209,15 @@ namespace Seldevel.Alerts.Actions
 
 		private void WriteLogEntry(ITraceEventArgs traceEventArgs)
 		{
-			var completeSampleSet = Collector.Entities.SampleSets.Items.AsEnumerable().Reverse().FirstOrDefault(t => t.TraceDatime == traceEventArgs.TraceDate);
+			var completeSampleSet = Collector.Entities.SampleSets.CleanMemory.AsEnumerable().Reverse().FirstOrDefault(t => t.TraceDatime == traceEventArgs.TraceDate);
 			var logTemplateDataSource = CreateLogTemplateDataSource(completeSampleSet);
 
 			if (completeSampleSet != null)
 			{
 				// RouteChanged compares with the last route logged by this instance. lastRouteID
 				// starts at -1, so the first entry always shows the route.
-				logTemplateDataSource.RouteChanged = !(completeSampleSet.Route.RouteID == lastRouteID);
-				lastRouteID = completeSampleSet.Route.RouteID;
+				logTemplateDataSource.RouteChanged = !(completeSampleSet.HideDevice.RouteID == lastRouteID);
+				lastRouteID = completeSampleSet.HideDevice.RouteID;
 			}
 
 			string targetFilePath = GetTemplatedFilePath(logTemplateDataSource);

@@ -38,7 +38,7 @@ namespace Seldevel.Alerts.Actions
 			var collector = Collector;
 
 			if (collector != null)
-				collector.TraceCompleteEvent += HardCollector_TraceCompleteEvent;
+				collector.DeployConfig += HardCollector_TraceCompleteEvent;
 		}
 
 		protected override void PerformStop()
@@ -46,14 +46,14 @@ namespace Seldevel.Alerts.Actions
 			var collector = Collector;
 
 			if (collector != null)
-				collector.TraceCompleteEvent -= HardCollector_TraceCompleteEvent;
+				collector.DeployConfig -= HardCollector_TraceCompleteEvent;
 		}
 
 		private string GetTemplatedFilePath(AlertTemplateDataSource dataSource)
 		{
 			// The ".pp2" argument is passed to the sanitizer as the file extension, and the target
 			// directory is created ahead of the write.
-			var targetFilePath = global::Utils.FileNameExtensions.ToValidFileName(RenderTemplateFilePath(PP2Path, dataSource, PathScope.keywordsInitialized), ".pp2", true);
+			var targetFilePath = global::Utils.FileNameExtensions.ToValidFileName(RenderTemplateFilePath(PP2Path, dataSource, CoreLib.PathScope.keywordsInitialized), ".pp2", true);
 			var dp = Directory.CreateDirectory(Path.GetDirectoryName(targetFilePath));
 
 			return targetFilePath;
@@ -145,8 +145,8 @@ namespace Seldevel.Alerts.Actions
 		}
 
 		/// <summary>
-		/// async void means callers cannot await this method. An exception, including the rethrown
-		/// wrapper, is not returned to the caller.
+		/// async void means callers cannot await this method. A failure is reported through
+		/// ContextException, never thrown.
 		/// </summary>
 		private async void SavePP2Entry(ITraceEventArgs traceEventArgs)
 		{
@@ -173,7 +173,7 @@ namespace Seldevel.Alerts.Actions
 				}
 			} catch (Exception e)
 			{
-				throw new Exception(string.Format("Unable to save PP2 path; {0}", e.Message), e);
+				TriggerContextException(new Exception(string.Format("Unable to save PP2 path; {0}", e.Message), e));
 			}
 		}
 	}

@@ -22,6 +22,7 @@ using NGraphics;
 using Seldevel.Localization;
 using Seldevel.Alerts.Actions.Rendering;
 using CoreLib;
+using Seldevel.Model;
 
 namespace Seldevel.Alerts.Actions
 {
@@ -172,7 +173,7 @@ namespace Seldevel.Alerts.Actions
         public string RenderTemplate(string template, string sessionID, int hostID, bool isHtml, bool allowParsingFailure)
         {
             var collectorID = PingServer.GetCollectorIDBySessionID(sessionID);
-            Collector = PingServer.GetCollectorByID(collectorID);
+            Collector = PingServer.GetCollectorByID(collectorID) as DirectorySet;
             Host = Collector.GetHost(hostID);
             var formatCompiler = CreateAttachmentFormatCompiler(isHtml, null);
 
@@ -429,6 +430,14 @@ namespace Seldevel.Alerts.Actions
             return DoSendEmailTask(this.PingServer, this.LicenseService, this.AlertSystem);
         }
 
+        /// <summary>
+        /// Called by the send queue when it takes this action off the queue, sent or failed.
+        /// </summary>
+        internal void OnQueueComplete()
+        {
+            _nextRetry = DateTime.MinValue;
+        }
+
         #region AlertAction overrides
 
         public override string PerformTestAlert()
@@ -616,7 +625,7 @@ namespace Seldevel.Alerts.Actions
 
             string CollapseParams(Dictionary<string, object> dict)
             {
-                return String.Join(",", dict.Select(p => $"{p.Key}=" + $"{ p.Key}"));
+                return String.Join(",", dict.Select(p => $"{p.Key}=" + $"{ p.Value}"));
             }
             public bool Equals(AttachToken x, AttachToken y)
             {

@@ -319,6 +319,7 @@ namespace Seldevel.Alerts.Actions {
     /// </summary>
     protected override void PerformStart() {
       this._restRequestQueue = new ConcurrentQueue<RestRequestIem>();
+      this._cancelToken = new CancellationTokenSource();
       var senderThread = Task.Factory.StartNew(new Action(this.RestCallServicer), TaskCreationOptions.LongRunning);
     }
 

@@ -78,7 +78,7 @@ namespace Seldevel.Alerts.Conditions
                 var queryTimestamp = date - timeToExamine;
                 // Makes sure the samples covering the window are in memory before the scan walks
                 // them.
-                Collector.EnsureSampleRangeLoaded(queryTimestamp, date, 2);
+                Collector.EnsureSampleRangeLoaded(queryTimestamp, date, 2, -1);
 
                 var timeOutsideOfThreshold = TimeSpan.Zero;
                 var sampleCount = 0;
@@ -96,7 +96,7 @@ namespace Seldevel.Alerts.Conditions
                     }
 
                     // negative sample means more than latency set at start
-                    var duration = currentSample.GetFinalSpan(Host);
+                    var duration = currentSample.GetHostLatency(Host);
                     // A sample counts against the threshold when it is over OverMS or carries the
                     // no-latency marker.
                     if (!(duration > OverMS) && !Constants.IsNoLatencyValue(duration))

@@ -76,9 +76,9 @@ namespace Seldevel.Alerts.Conditions
                 // data exists than what is loaded; the extra five minutes reaches back past the
                 // current start.
                 if (Collector.Entities.SampleSets.Count < SamplesToExamine
-                && Collector.Entities.Start > from)
+                && Collector.Entities.HideDevice > from)
                 {
-                    Collector.EnsureSampleRangeLoaded(Collector.Entities.Start - TimeSpan.FromMinutes(5), to, SamplesToExamine);
+                    Collector.EnsureSampleRangeLoaded(Collector.Entities.HideDevice - TimeSpan.FromMinutes(5), to, SamplesToExamine, -1);
                 }
 
                 var samplesChecked = 0;
@@ -89,7 +89,7 @@ namespace Seldevel.Alerts.Conditions
                 Collector.Entities.SampleSets.Reverse()
                 .TakeWhile(s =>
                 {
-                    var currentSample = s.Value.GetFinalSpan(Host);
+                    var currentSample = s.Value.GetHostLatency(Host);
 
                     // Values of -1 or below are not counted as examined unless they are the
                     // no-latency marker, so they do not use up the sample budget.

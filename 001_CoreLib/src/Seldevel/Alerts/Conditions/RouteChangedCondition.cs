@@ -39,7 +39,7 @@ namespace Seldevel.Alerts.Conditions
         }
 
         [MetaSettingIgnore]
-        public RouteInfo PreviousRoute
+        public CoreLib.ImageInfo PreviousRoute
         {
             get;
             set;
@@ -69,7 +69,7 @@ namespace Seldevel.Alerts.Conditions
 
             lock (Collector.Entities)
             {
-                OutlineResult outlineResult;
+                CoreLib.OutlineSerializer outlineResult;
                 // Samples without a stored trace result at this exact timestamp are ignored and
                 // leave the state unchanged.
                 if (!Collector.Entities.SampleSets.TryGetValue(timeStamp, out outlineResult))
@@ -77,8 +77,9 @@ namespace Seldevel.Alerts.Conditions
                     return;
                 }
 
-                bool Unknown;
-                var route = Collector.Entities.Routes.FindRouteFor(outlineResult.ResultData, out Unknown);
+                bool found;
+                var route = Collector.Entities.Routes.DeployConfig(outlineResult.HideDevice, out found);
+                bool Unknown = !found;
 
                 // Only routes that FindRouteFor reports as unknown are examined; a known route
                 // returns here and leaves PreviousRoute untouched.
@@ -89,10 +90,10 @@ namespace Seldevel.Alerts.Conditions
 
                 if (PreviousRoute != null)
                 {
-                    if (PreviousRoute != outlineResult.ResultData)
+                    if (PreviousRoute != outlineResult.HideDevice)
                     {
                         //See if new route passes matcher tests
-                        foreach (var host in outlineResult.ResultData.Hosts)
+                        foreach (var host in outlineResult.HideDevice.Hosts)
                         {
                             // Only hops new to this route are tested; the first one that fails the
                             // mask sets Failed and records the route right away.
@@ -103,13 +104,13 @@ namespace Seldevel.Alerts.Conditions
                                     CurrentConditionState = matcher.IsMatch(host.Value.IPAddress) ? CoreLib.DockingPaneDesigner.currentData : CoreLib.DockingPaneDesigner.logID;
                                     if (CurrentConditionState == CoreLib.DockingPaneDesigner.logID)
                                     {
-                                        PreviousRoute = outlineResult.ResultData;
+                                        PreviousRoute = outlineResult.HideDevice;
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    PreviousRoute = outlineResult.ResultData;
+                                    PreviousRoute = outlineResult.HideDevice;
                                     CurrentConditionState = CoreLib.DockingPaneDesigner.logID;
                                     return;
                                 }
@@ -131,7 +132,7 @@ namespace Seldevel.Alerts.Conditions
                     CurrentConditionState = CoreLib.DockingPaneDesigner.keywordsInitialized;
                 }
 
-                PreviousRoute = outlineResult.ResultData;
+                PreviousRoute = outlineResult.HideDevice;
             }
         }
     }

@@ -76,27 +76,28 @@ namespace Seldevel.Alerts.Conditions
 
             lock (Collector.Entities)
             {
-                OutlineResult outlineResult;
+                CoreLib.OutlineSerializer outlineResult;
                 if (!Collector.Entities.SampleSets.TryGetValue(timeStamp, out outlineResult))
                 {
                     return;
                 }
 
-                bool Unknown;
-                var route = Collector.Entities.Routes.FindRouteFor(outlineResult.ResultData, out Unknown);
+                bool found;
+                var route = Collector.Entities.Routes.DeployConfig(outlineResult.HideDevice, out found);
+                bool Unknown = !found;
 
                 // Known routes leave the state unchanged.
                 if (Unknown)
                 {
                     if (mask != null)
                     {
-                        CurrentConditionState = outlineResult.ResultData.Hosts.Any(s => mask.IsMatch(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert))
+                        CurrentConditionState = outlineResult.HideDevice.Hosts.Any(s => mask.IsMatch(s.Value.IPAddress) || s.Value.IPAddress.Equals(ipForAlert))
                                             ? CoreLib.DockingPaneDesigner.logID
                                             : CoreLib.DockingPaneDesigner.currentData;
                     }
                     else
                     {
-                        CurrentConditionState = outlineResult.ResultData.Hosts.Any(s => s.Value.IPAddress.Equals(ipForAlert))
+                        CurrentConditionState = outlineResult.HideDevice.Hosts.Any(s => s.Value.IPAddress.Equals(ipForAlert))
                                             ? CoreLib.DockingPaneDesigner.logID
                                             : CoreLib.DockingPaneDesigner.currentData;
                     }
