@@ -305,12 +305,13 @@ namespace Seldevel.Alerts.Actions
                 var effectiveRange = templateDataSource.Collector.GetDataTemporals();
 
                 var ofLast = TimeSpanParser.TimeSpanFromString(_ofLast.ToString());
-                var savePeriod = new Period { End = effectiveRange.End.Ticks, Start = (effectiveRange.End - ofLast).Ticks };
+                var savePeriod = new AspectEditor { End = effectiveRange.End.Ticks, Start = (effectiveRange.End - ofLast).Ticks };
                 var fileName = GetAttachmentFilename(templateDataSource.Collector, attachToken.Token);
                 var pointStream = new System.IO.MemoryStream();
                 // The save is waited on synchronously because this method returns a finished
                 // attachment.
-                StoreRepository.SavePpg(templateDataSource.Collector, pointStream, machineInfo, platform, os, build, traceCount, savePeriod).Wait();
+                var pp2 = pingServer.SavePP2(templateDataSource.Collector.CollectorID, new DateTime(savePeriod.Start, DateTimeKind.Utc), new DateTime(savePeriod.End, DateTimeKind.Utc), traceCount, licenseService.GetCurrent()).Result;
+                pointStream.Write(pp2, 0, pp2.Length);
                 // The stream is rewound so the mailer reads it from the start. The attachment owns
                 // the stream from here on.
                 pointStream.Position = 0;
@@ -330,8 +331,8 @@ namespace Seldevel.Alerts.Actions
             // This call is made only to load the cached state. Its result is not used here.
             var isMagnetoEnabled = pingServer.IsMagnetoEnabledAsync().GetAwaiter().GetResult(); // Just call to get the cached state 
 
-            var statDefControl = new StatDefControl(statDefs);
-            var settings = GraphHostManager.GetCurrentAppearanceSettings(VisualA11YAccessor.keywordsInitialized, licenseService.GetCurrent().EffectiveMode, null);
+            var statDefControl = new StoreSite(statDefs);
+            var settings = ReferenceSite.JoinBookmark(TextFileOptions.None, licenseService.GetCurrent().EffectiveMode, null);
             settings.StatDefs = statDefControl;
 
             var displaySettings = DisplaySettings.GetDefaults();
@@ -340,23 +341,23 @@ namespace Seldevel.Alerts.Actions
                 displaySettings,
                 new GeneralSettings(),
                 settings,
-                new QueueMemory((action, _) => action.Invoke()));
+                new MenuAttribute((action, _) => action.Invoke()));
             // Rendering errors from the config stack go to the alert's exception handling.
-            configStack.OtherErrorFound += (ex) => TriggerContextException(ex);
+            configStack.EngineException += (ex) => TriggerContextException(ex);
             configStack.JoinWindow(templateDataSource.Collector, false);
 
             var range = configStack.FreeToolbox();
-            configStack.PendingSurface.DefaultFocusPeriod = ofLast;
-            configStack.PendingSurface.FocusPeriod = ofLast;
-            configStack.PendingSurface.TimeGraphPeriod = ofLast;
+            configStack.WorkingSetSource.DefaultFocusPeriod = ofLast;
+            configStack.WorkingSetSource.FocusPeriod = ofLast;
+            configStack.WorkingSetSource.TimeGraphPeriod = ofLast;
             // The time graph ends at the newest trace in the range, not at the current time.
-            configStack.PendingSurface.TimeGraphRightTime = range.End;
+            configStack.WorkingSetSource.TimeGraphRightTime = range.End;
 
-            configStack.PendingSurface.MostRecentTrace = range.End;
-            configStack.PendingSurface.OldestTrace = range.Start;
+            configStack.WorkingSetSource.MostRecentTrace = range.End;
+            configStack.WorkingSetSource.OldestTrace = range.Start;
 
-            GraphViewModel graphViewModel = null;
-            MultiGraphViewModel multiGraphViewModel = null;
+            ClientSet graphViewModel = null;
+            DialogTree multiGraphViewModel = null;
 
             try
             {
@@ -375,7 +376,7 @@ namespace Seldevel.Alerts.Actions
                     multiGraphViewModel.ReplaceDisk( range.End);
                 }
 
-                var graphRenderer = new GraphRenderer(multiGraphViewModel, configStack.DriveGroup, displaySettings);
+                var graphRenderer = new ClientEditor(multiGraphViewModel, configStack.DriveGroup, displaySettings);
 
                 IImageCanvas canvas = null;
                 System.IO.MemoryStream stream;
@@ -383,7 +384,7 @@ namespace Seldevel.Alerts.Actions
                 // layout gets a 1400 by 400 canvas scaled by 2.
                 if (includeTimegraph & includeTracegraph)
                 {
-                    graphRenderer.HandleDeviceRemoved(sizeWidth, sizeHeight, settings, null, (w, h) =>
+                    graphRenderer.CheckDirectory(sizeWidth, sizeHeight, settings, null, (w, h) =>
                     {
                         var pixelRatio = 2;
                         canvas = CreatePlatformCanvas(new Size(w * pixelRatio, h * pixelRatio));
@@ -395,15 +396,15 @@ namespace Seldevel.Alerts.Actions
                 {
                     // The trace graph's height comes from the renderer, so any height param is
                     // ignored here.
-                    var size = new Size(sizeWidth, graphRenderer.GetContainerHeight());
+                    var size = new Size(sizeWidth, graphRenderer.RebuildDockingPane());
                     canvas = CreatePlatformCanvas(size);
-                    graphRenderer.PresentTraceGraph(canvas, size, settings, null);
+                    graphRenderer.CheckSymbol(canvas, size, settings, null);
                 }
                 else if (includeTimegraph)
                 {
                     var size = new Size(sizeWidth, sizeHeight);
                     canvas = CreatePlatformCanvas(size);
-                    graphRenderer.Render(graphViewModel, canvas, size);
+                    graphRenderer.ShowConfig(graphViewModel, canvas, size);
                 }
 
                 // CreateFromToken always sets at least one flag, so one of the branches above has
@@ -417,7 +418,7 @@ namespace Seldevel.Alerts.Actions
             {
                 // The view models are disposed even if rendering throws. The returned stream is
                 // not disposed, because the attachment owns it.
-                multiGraphViewModel?.Dispose();
+                multiGraphViewModel?.CheckDirectory();
                 graphViewModel?.Dispose();
             }
         }
