@@ -616,6 +616,7 @@ namespace Seldevel.Alerts
             if (_alertConditionFactories.TryGetValue(conditionType, out AlertConditionType alertConditionType))
             {
                 alert.Condition = alertConditionType.Constructor();
+                alert.Condition.ConditionType = conditionType;
             }
             else
             {
@@ -638,6 +639,7 @@ namespace Seldevel.Alerts
                     string.Format(StreamEventArgs.HideDevice(70970), actionType, actionKeys));
             }
             AlertAction action = alertActionType.Constructor();
+            action.ActionType = actionType;
             action.Alert = alert;
             action.AlertSystem = this;
             action.PingServer = PingServer;
