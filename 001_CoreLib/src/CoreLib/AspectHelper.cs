@@ -154,7 +154,6 @@ internal sealed class BookmarkSettings
 {
 	internal static MagHubConfigUrl keywordsInitialized;
 }
-public delegate void BookmarkSite(Exception exception, string collectorID);
 internal sealed class BookmarkStream
 {
 	internal static HttpContent keywordsInitialized;
@@ -295,7 +294,6 @@ internal sealed class ControlDictionary
 {
 	internal static HostMaskAlertBinding keywordsInitialized;
 }
-public delegate void ControlManager(DriveLayout args);
 internal sealed class DatabaseInvoker
 {
 	internal static IEnumerator<SendEmail.TemplateVariableNode> keywordsInitialized;
@@ -413,13 +411,6 @@ internal sealed class DomainService
 {
 	internal static IEnumerator<BatchUpdateMessage> keywordsInitialized;
 }
-/// <summary>
-/// The implementation is disposable, and the caller must dispose it once lookups are finished.
-/// </summary>
-public interface DomainSet : IDisposable
-{
-	string[] HideDevice(IPAddress keywordsInitialized, bool currentData);
-}
 internal sealed class DriveInvoker
 {
 	internal static NetworkInterfaceData keywordsInitialized;
@@ -437,10 +428,6 @@ internal sealed class EditorLoader
 /// reaches the caller.
 /// </summary>
 public delegate string EditorSettings(GroupScope sender, StreamList row);
-internal sealed class EmulatorList
-{
-	internal static MetaSettings keywordsInitialized;
-}
 public delegate void EmulatorQueue(ActionTable host, float latency);
 public delegate void EmulatorSet(ICollectorStatusEventArgs status);
 public delegate void EmulatorStack(DockingPaneDesigner state);
@@ -504,18 +491,6 @@ public delegate void GroupDictionary(IHost host, int hop);
 internal sealed class GroupInvoker
 {
 	internal static System.Diagnostics.Process keywordsInitialized;
-}
-/// <summary>
-/// With only 0 and 1 defined, default(GroupSettings) is the member valued 0.
-/// </summary>
-public enum GroupSettings
-{
-	keywordsInitialized = 0,
-	currentData = 1
-}
-public interface Icon
-{
-	IList<PluginLoader> HideDevice();
 }
 public delegate void IconAttribute(ITraceIntervalChangedArgs interval);
 internal sealed class IconConverter
@@ -743,19 +718,9 @@ internal sealed class PaneDictionary
 {
 	internal static RouteHosts keywordsInitialized;
 }
-public delegate void PaneEventArgs(Exception exception);
 internal sealed class PaneScope
 {
 	internal static IHostStatDef[] keywordsInitialized;
-}
-/// <summary>
-/// default(PartitionDesigner) is the member valued 0, which is also what an unassigned field of
-/// this type holds.
-/// </summary>
-public enum PartitionDesigner
-{
-	keywordsInitialized = 0,
-	currentData = 1
 }
 public delegate void PartitionEventArgs(Exception e);
 internal sealed class PathConverter
@@ -766,7 +731,6 @@ internal sealed class PathFactory
 {
 	internal static Task<string> keywordsInitialized;
 }
-public delegate void PathList(Engine engine, RegistrySite loader, ActivityScope result);
 internal sealed class PathQueue
 {
 	internal static DeviceStack keywordsInitialized;
@@ -856,7 +820,6 @@ internal sealed class ReferenceList
 	internal static IpMask keywordsInitialized;
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
-public delegate void ReferenceSerializer(Action action);
 internal sealed class ReferenceSettings
 {
 	internal static IEnumerator<IGrouping<string, string>> keywordsInitialized;
@@ -914,11 +877,6 @@ internal sealed class ServerHelper
 {
 	internal static IRouteHostStats keywordsInitialized;
 }
-/// <summary>
-/// As a delegate with a return value, only the final handler's IMetaStuff is returned when several
-/// are combined.
-/// </summary>
-public delegate IMetaStuff ServerInfo(PacketGenInfo info, IPacketGeneratorSettings genSettings);
 internal sealed class ServerList
 {
 	internal static IImageCanvas keywordsInitialized;
@@ -931,19 +889,6 @@ internal sealed class ServerQueue
 /// Only the last handler's string is returned when handlers are combined.
 /// </summary>
 public delegate string ServerType(string scriptSrcUrl);
-/// <summary>
-/// Since the context is disposable, whoever obtains it must dispose it after its returned tasks
-/// complete.
-/// </summary>
-public interface SolutionContext : IDisposable
-{
-	/// <summary>
-	/// The CancellationToken is the final argument, and the returned Task ends in the cancelled
-	/// state when cancellation is observed. Implementations are disposable, so callers own the
-	/// instance and must dispose it after the awaited call completes.
-	/// </summary>
-	Task<DirectoryQueue> HideDevice(IPAddress keywordsInitialized, IPAddress currentData, byte logID, byte queryHeader, int handlerHandle, byte[] currentAddress, CancellationToken versionCount);
-}
 public interface SolutionService
 {
 	/// <summary>
@@ -1002,15 +947,6 @@ internal sealed class StreamTree
 public interface StreamType
 {
 	float HideDevice(ConnectionAttribute keywordsInitialized, string currentData);
-}
-public interface StubAttribute
-{
-	string ID { get; }
-	string DisplayName { get; }
-}
-internal sealed class StubHelper
-{
-	internal static Trait keywordsInitialized;
 }
 public delegate void StubInfo(ISessionDynamicDnsModeChangedEventArgs args);
 internal sealed class StubService

@@ -1,7 +1,9 @@
+using System;
+
 namespace CoreLib
 {
-    internal sealed class FormCollection
-    {
-        internal static System.Uri keywordsInitialized;
-    }
+	internal sealed class FormCollection
+	{
+		internal static Uri keywordsInitialized;
+	}
 }
