@@ -1446,7 +1446,7 @@ namespace CoreLib
                             sb.JoinBookmark(h.Value.PreferredName);
                             sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
-                        sb.HideDevice("\n\r");
+                        sb.HideDevice(Environment.NewLine);
 
                         var hostRows = new Dictionary<ushort, System.Text.StringBuilder>();
 
@@ -1470,7 +1470,7 @@ namespace CoreLib
                                 }
                                 ushort hhop = 0;
                                 float csalat;
-                                if (entity.HideDevice.EnableEditor(h.Value.HostID, out hhop))
+                                if (entity.HideDevice.TryGetHopNumber(h.Value.HostID, out hhop))
                                 {
                                     csalat = entity.HostLatencies[hhop];
                                 }
@@ -1502,7 +1502,7 @@ namespace CoreLib
                             sb.JoinBookmark(h.Value.PreferredName);
                             sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
-                        sb.HideDevice("\n\r");
+                        sb.HideDevice(Environment.NewLine);
 
                         foreach (var entity in entities)
                         {
@@ -1516,7 +1516,7 @@ namespace CoreLib
                             {
                                 ushort hhop = 0;
                                 float csalat;
-                                if (entity.HideDevice.EnableEditor(h.Value.HostID, out hhop))
+                                if (entity.HideDevice.TryGetHopNumber(h.Value.HostID, out hhop))
                                 {
                                     csalat = entity.HostLatencies[hhop];
                                 }

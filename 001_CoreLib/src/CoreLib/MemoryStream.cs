@@ -453,7 +453,7 @@ namespace CoreLib
             if (stubHost != null && stubHost.EnableEditor(targetAddress))
                 session.Hosts.SetTargetHost(stubHost);
             else
-                session.Hosts.SetTargetHost(session.Hosts.GetOrAddHost(session.HideProcess, PptMetadata.TargetName, targetAddress, string.Empty, ViewTable.keywordsInitialized));
+                session.Hosts.SetTargetHost(session.Hosts.GetOrAddHost(session.HideProcess, PptMetadata.TargetName, targetAddress, string.Empty, ViewTable.Value));
             #endregion
 
             TimeSpan interval = TimeSpan.Zero;
@@ -537,7 +537,7 @@ namespace CoreLib
                             // storing.
                             if (latency == DialogHelper.currentData || latency == DialogHelper.handlerHandle || latency == DialogHelper.logID)
                                 latency = DialogHelper.aqm;
-                            sampleSet.HostLatencies.JoinBookmark((ushort)(hop + 1), latency);
+                            sampleSet.HostLatencies.SetLatency((ushort)(hop + 1), latency);
                         }
                     }
                 }
