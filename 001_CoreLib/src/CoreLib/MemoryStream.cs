@@ -436,6 +436,13 @@ namespace CoreLib
 
             #region Operation variable			
 
+            // The target is set before the file's hosts are added, so it takes host ID 1, the one a
+            // target host has; the file's hosts take 2 and up.
+            if (stubHost != null && stubHost.EnableEditor(targetAddress))
+                session.Hosts.SetTargetHost(stubHost);
+            else
+                session.Hosts.SetTargetHost(session.Hosts.GetOrAddHost(session.HideProcess, PptMetadata.TargetName, targetAddress, string.Empty, ViewTable.Value));
+
             foreach (PcitureInvoker host in PptHosts)
             {
                 cancelToken.ThrowIfCancellationRequested();
@@ -450,10 +457,6 @@ namespace CoreLib
                 session.Hosts.AddHostWithKnownID(hostEntry);
             }
 
-            if (stubHost != null && stubHost.EnableEditor(targetAddress))
-                session.Hosts.SetTargetHost(stubHost);
-            else
-                session.Hosts.SetTargetHost(session.Hosts.GetOrAddHost(session.HideProcess, PptMetadata.TargetName, targetAddress, string.Empty, ViewTable.Value));
             #endregion
 
             TimeSpan interval = TimeSpan.Zero;
