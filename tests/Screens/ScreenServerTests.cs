@@ -41,5 +41,19 @@ namespace Tests.Screens
             Assert.Equal("<p>Hello Ann</p>", done.HTML);
             Assert.Equal("Ann", ((IDictionary<string, object>)done.WorkingStateData)["name"]);
         }
+
+        [Fact]
+        public void TraitFilesStartingWithAByteOrderMarkMerge()
+        {
+            var store = new Store();
+            store.Files["a.json"] = "\uFEFF{\"Root\":{\"Children\":[{\"Name\":\"net\"}]}}";
+            store.Files["b.json"] = "\uFEFF{\"Root\":{\"Children\":[{\"Name\":\"ping\"}]}}";
+            var helper = new ScreenServer.AlertScriptHelper { Result = new FileTree(), template = new ResourceOptions(), _loader = store };
+
+            helper.MergeTraitsFromFile("a.json", null);
+            helper.MergeTraitsFromFile("b.json", "net");
+
+            Assert.Equal("ping", helper.Traits.Root["net\\ping"].Name);
+        }
     }
 }
