@@ -452,8 +452,14 @@ namespace CoreLib
             return CopyBookmark<Tuple<AspectEditor, DriveConverter>>(CaptureState, TimeSpan.FromSeconds(6));
         }
 
+        /// <summary>
+        /// Runs the function through InvokeOnMainThread, or on this thread when no main thread is
+        /// set (no UI).
+        /// </summary>
         private T CopyBookmark<T>(Func<T> function, TimeSpan timeout)
         {
+            if (InvokeOnMainThread == null)
+                return function();
             T result = default(T);
             InvokeOnMainThread(() => result = function(), timeout);
             return result;

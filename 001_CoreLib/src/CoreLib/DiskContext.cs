@@ -526,7 +526,7 @@ namespace CoreLib
 						// if LocationProvider's TimeGraphRightTime is before the new timegraph's MostRecentTime.
 						// In other cases (=> MostRecentTime is newer, but items still have MostRecentTime=DateTime.MinValue because we don't have any trace data)
 						// set the right edge to user specified value.
-						if (right < item.Value.MostRecentTime)
+						if (right > item.Value.MostRecentTime)
 						{
 							if ((item.Value.MostRecentTime > DateTime.MinValue))
 							{

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading.Tasks;
+using CoreLib;
+using Seldevel.Common;
+using Seldevel.Controller;
+using Seldevel.Licensing;
+using Seldevel.Model;
+using Xunit;
+
+namespace Tests.Views
+{
+    /// <summary>
+    /// An interface answered by a table of member names; other members return defaults.
+    /// </summary>
+    public class Fake : DispatchProxy
+    {
+        Dictionary<string, Func<object[], object>> answers;
+
+        public static T Of<T>(Dictionary<string, Func<object[], object>> answers = null)
+        {
+            var fake = Create<T, Fake>();
+            ((Fake)(object)fake).answers = answers ?? new Dictionary<string, Func<object[], object>>();
+            return fake;
+        }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            var type = method.ReturnType;
+            object value = answers.TryGetValue(method.Name, out var answer) ? answer(args) : null;
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+                return typeof(Task).GetMethod("FromResult").MakeGenericMethod(type.GetGenericArguments()[0]).Invoke(null, new[] { value });
+            if (type == typeof(Task))
+                return Task.CompletedTask;
+            return value ?? (type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null);
+        }
+    }
+
+    /// <summary>
+    /// The view jobs through TraceViews (what the start calls) over engine stand-ins: collectors
+    /// with three hops whose average latency is 10 ms times the hop, and a summary of two targets.
+    /// </summary>
+    public class ViewsTests
+    {
+        static readonly DateTime End = new DateTime(2026, 12, 13, 12, 0, 0, DateTimeKind.Utc);
+        static readonly TimeSpan Hour = TimeSpan.FromHours(1);
+        readonly Dictionary<string, ICollector> collectors = new Dictionary<string, ICollector>();
+        readonly TraceViews views;
+
+        public ViewsTests()
+        {
+            Collector("c1", "10.0.0.");
+            Collector("c2", "10.0.1.");
+            var summary = Fake.Of<ISummary>(new Dictionary<string, Func<object[], object>>
+            {
+                ["get_Hosts"] = a => collectors.Values.Select(c => Fake.Of<ISummaryItem>(new Dictionary<string, Func<object[], object>> { ["get_CollectorID"] = b => c.CollectorID, ["get_HostID"] = b => c.TargetHost.HostID })).ToList(),
+            });
+            var engine = Fake.Of<IPingServer>(new Dictionary<string, Func<object[], object>>
+            {
+                ["GetCollectorByID"] = a => collectors[(string)a[0]],
+                ["GetCollectorByIDAsync"] = a => collectors[(string)a[0]],
+                ["GetAllHostStatDefs"] = a => new StoreSite(true).UnregisterServer(),
+                ["FindSummaryByUniqueID"] = a => summary,
+            });
+            var license = Fake.Of<ILicense>(new Dictionary<string, Func<object[], object>> { ["get_EffectiveMode"] = a => LicenseStatusMode.Standard });
+            views = new TraceViews(engine, Fake.Of<ILicenseService>(new Dictionary<string, Func<object[], object>> { ["GetCurrent"] = a => license }));
+        }
+
+        void Collector(string id, string net)
+        {
+            var hosts = Enumerable.Range(1, 3).Select(i => new ActionTable(i, "hop" + i, IPAddress.Parse(net + i))).ToArray();
+            var defs = new StoreSite(true);
+            Func<int[], IRouteHostStats> stats = ids => new GroupOptions
+            {
+                Stats = ids.Select(i =>
+                {
+                    var stat = new ViewList(i, WindowTable.None, defs);
+                    stat.SetValue(defs.Average, 10f * i);
+                    stat.SetValue(defs.Minimum, 10f * i - 2);
+                    stat.SetValue(defs.Maximum, 10f * i + 2);
+                    stat.SetValue(defs.TotalPacketCount, 100);
+                    stat.SetValue(defs.LostPacketCount, i);
+                    stat.SetValue(defs.HostHopNumber, (ushort)i);
+                    return (IRouteHostStat)stat;
+                }).ToArray()
+            };
+            collectors[id] = Fake.Of<ICollector>(new Dictionary<string, Func<object[], object>>
+            {
+                ["get_CollectorID"] = a => id,
+                ["get_SessionID"] = a => id,
+                ["get_TargetHost"] = a => hosts[2],
+                ["GetStatus"] = a => CollectorStatus.Running,
+                ["GetDataTemporals"] = a => new DateTimeRange(End - Hour, End),
+                ["GetHost"] = a => hosts.FirstOrDefault(h => h.HostID == (int)a[0]),
+                ["GetHosts"] = a => ((int[])a[0]).Select(i => hosts[i - 1]).ToArray(),
+                ["GetTraceStats"] = a => { var s = stats(new[] { 1, 2, 3 }); s.RouteHosts = new[] { 1, 2, 3 }; return s; },
+                ["GetTraceStatsByHostIDs"] = a => stats((int[])a[0]),
+                ["GetHostEvents"] = a => Fake.Of<IHostEvents>(),
+                ["GetComments"] = a => new List<IComment>(),
+                // One bucket a point: the latency is the point's minute of the hour, so it
+                // depends on the time window.
+                ["GetDataPointBuckets"] = a =>
+                {
+                    DateTime from = (DateTime)a[1], to = (DateTime)a[2];
+                    long ticks = (long)a[3];
+                    return new PartitionFactory(Enumerable.Range(0, (int)((to - from).Ticks / ticks)).Select(n => (IDataPointBucket)new DatabaseSerializer
+                    {
+                        UnitNumber = n, Period = ticks, LatencyCount = 1,
+                        AverageLatency = (to - TimeSpan.FromTicks(ticks * n)).Minute, LatencyMinimum = 1, LatencyMaximum = 60, FirstLatency = 1,
+                    }).ToList());
+                },
+            });
+        }
+
+        [Fact]
+        public void HopTableListsHopsWithStatistics()
+        {
+            var hops = views.HopTable("c1", End, Hour);
+            Assert.Equal(new[] { 1, 2, 3 }, hops.Select(h => h.Hop));
+            Assert.Equal(new[] { "10.0.0.1", "10.0.0.2", "10.0.0.3" }, hops.Select(h => h.IPString));
+            Assert.Equal(new[] { 10f, 20f, 30f }, hops.Select(h => h.Average));
+            Assert.Equal(new[] { 1f, 2f, 3f }, hops.Select(h => h.PacketLoss));
+            Assert.True(hops[2].IsEndPoint);
+        }
+
+        [Fact]
+        public void TimeGraphBucketsFollowTheWindow()
+        {
+            var graph = views.TimeGraph("c1", 3, End, TimeSpan.FromMinutes(6), 6);
+            var first = graph.ReplaceDockingPane().Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
+            graph.ViewRightTime = End.AddMinutes(-30);
+            graph.CleanMemory(true);
+            var second = graph.ReplaceDockingPane().Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
+            Assert.Contains(59f, first);
+            Assert.DoesNotContain(59f, second);
+            Assert.Contains(29f, second);
+        }
+
+        [Fact]
+        public void SummaryListsTargetsWithStatistics()
+        {
+            var rows = views.Summary("s", End, Hour).OrderStub();
+            Assert.Equal(new[] { "c1", "c2" }, rows.Select(r => r.CollectorID).OrderBy(c => c));
+            Assert.All(rows, r => Assert.Equal(30f, r.CurrentData.Average));
+            Assert.All(rows, r => Assert.Equal(3, r.CurrentData.Hop));
+        }
+
+        [Fact(Skip = "The palette (StreamLayout's colours) is read from the hidden string table.")]
+        public void TargetRendersToPng()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "views-target.png");
+            views.RenderTarget("c1", End, Hour, path);
+            Assert.True(new System.IO.FileInfo(path).Length > 5000);
+        }
+
+        [Fact(Skip = "The palette (StreamLayout's colours) is read from the hidden string table.")]
+        public void SummaryRendersToPng()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "views-summary.png");
+            views.RenderSummary("s", End, Hour, path);
+            Assert.True(new System.IO.FileInfo(path).Length > 5000);
+        }
+    }
+}
