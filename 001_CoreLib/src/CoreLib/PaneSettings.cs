@@ -745,6 +745,7 @@ public partial class PaneSettings : ProcessProvider{
         this.summary.TargetHostChanged -= new XmlFileList(this.ConnectOutline);
         this.summary.SummaryRenamed -= new NodeSite(this.DisposeLine);
         this.summary.CollectorConfigurationChanged -= new BitmapDesigner(this.ViewConfig);
+        this.summary.CollectorStatusChanged -= new ConfigSerializer(this.ShowConfig);
         if (this.pendingChanges != null)
         {
             this.QuoteNode -= new PaneSettings.TreeNodeScope(this.NavigateTreeNode);
