@@ -161,7 +161,6 @@ internal sealed class BookmarkSettings
 {
 	internal static MagHubConfigUrl keywordsInitialized;
 }
-public delegate void BookmarkSite(Exception exception, string collectorID);
 internal sealed class BookmarkStream
 {
 	internal static HttpContent keywordsInitialized;
@@ -302,7 +301,6 @@ internal sealed class ControlDictionary
 {
 	internal static HostMaskAlertBinding keywordsInitialized;
 }
-public delegate void ControlManager(DriveLayout args);
 internal sealed class DatabaseInvoker
 {
 	internal static IEnumerator<SendEmail.TemplateVariableNode> keywordsInitialized;
@@ -438,13 +436,6 @@ internal sealed class DomainService
 {
 	internal static IEnumerator<BatchUpdateMessage> keywordsInitialized;
 }
-/// <summary>
-/// The implementation is disposable, and the caller must dispose it once lookups are finished.
-/// </summary>
-public interface DomainSet : IDisposable
-{
-	string[] HideDevice(IPAddress keywordsInitialized, bool currentData);
-}
 internal sealed class DriveInvoker
 {
 	internal static NetworkInterfaceData keywordsInitialized;
@@ -462,10 +453,6 @@ internal sealed class EditorLoader
 /// reaches the caller.
 /// </summary>
 public delegate string EditorSettings(GroupScope sender, StreamList row);
-internal sealed class EmulatorList
-{
-	internal static MetaSettings keywordsInitialized;
-}
 public delegate void EmulatorQueue(ActionTable host, float latency);
 public delegate void EmulatorSet(ICollectorStatusEventArgs status);
 public delegate void EmulatorStack(DockingPaneDesigner state);
@@ -497,10 +484,6 @@ public interface Form
 	AlertConfigCollections SearchStore();
 	void QuoteNode(AlertLogEntry keywordsInitialized, int currentData);
 	IEnumerable<AlertLogEntry> ExtractMethod();
-}
-internal sealed class FormCollection
-{
-	internal static Uri keywordsInitialized;
 }
 public delegate void FormOptions(ITraceEventArgs args);
 internal sealed class FormQueue
@@ -534,18 +517,6 @@ public delegate void GroupDictionary(IHost host, int hop);
 internal sealed class GroupInvoker
 {
 	internal static System.Diagnostics.Process keywordsInitialized;
-}
-/// <summary>
-/// With only 0 and 1 defined, default(GroupSettings) is the member valued 0.
-/// </summary>
-public enum GroupSettings
-{
-	keywordsInitialized = 0,
-	currentData = 1
-}
-public interface Icon
-{
-	IList<PluginLoader> HideDevice();
 }
 public delegate void IconAttribute(ITraceIntervalChangedArgs interval);
 internal sealed class IconConverter
@@ -773,19 +744,9 @@ internal sealed class PaneDictionary
 {
 	internal static RouteHosts keywordsInitialized;
 }
-public delegate void PaneEventArgs(Exception exception);
 internal sealed class PaneScope
 {
 	internal static IHostStatDef[] keywordsInitialized;
-}
-/// <summary>
-/// default(PartitionDesigner) is the member valued 0, which is also what an unassigned field of
-/// this type holds.
-/// </summary>
-public enum PartitionDesigner
-{
-	keywordsInitialized = 0,
-	currentData = 1
 }
 public delegate void PartitionEventArgs(Exception e);
 public interface PartitionStack
@@ -806,7 +767,6 @@ internal sealed class PathFactory
 {
 	internal static Task<string> keywordsInitialized;
 }
-public delegate void PathList(Engine engine, RegistrySite loader, ActivityScope result);
 internal sealed class PathQueue
 {
 	internal static DeviceStack keywordsInitialized;
@@ -903,7 +863,6 @@ internal sealed class ReferenceList
 	internal static IpMask keywordsInitialized;
 }
 public delegate void ReferenceQueue(IMagnetoSentinelOnlineStatusChangedArgs args);
-public delegate void ReferenceSerializer(Action action);
 internal sealed class ReferenceService
 {
 	internal static string keywordsInitialized;
@@ -969,11 +928,6 @@ internal sealed class ServerHelper
 {
 	internal static IRouteHostStats keywordsInitialized;
 }
-/// <summary>
-/// As a delegate with a return value, only the final handler's IMetaStuff is returned when several
-/// are combined.
-/// </summary>
-public delegate IMetaStuff ServerInfo(PacketGenInfo info, IPacketGeneratorSettings genSettings);
 internal sealed class ServerList
 {
 	internal static IImageCanvas keywordsInitialized;
@@ -986,19 +940,6 @@ internal sealed class ServerQueue
 /// Only the last handler's string is returned when handlers are combined.
 /// </summary>
 public delegate string ServerType(string scriptSrcUrl);
-/// <summary>
-/// Since the context is disposable, whoever obtains it must dispose it after its returned tasks
-/// complete.
-/// </summary>
-public interface SolutionContext : IDisposable
-{
-	/// <summary>
-	/// The CancellationToken is the final argument, and the returned Task ends in the cancelled
-	/// state when cancellation is observed. Implementations are disposable, so callers own the
-	/// instance and must dispose it after the awaited call completes.
-	/// </summary>
-	Task<DirectoryQueue> HideDevice(IPAddress keywordsInitialized, IPAddress currentData, byte logID, byte queryHeader, int handlerHandle, byte[] currentAddress, CancellationToken versionCount);
-}
 public interface SolutionService
 {
 	/// <summary>
@@ -1057,15 +998,6 @@ internal sealed class StreamTree
 public interface StreamType
 {
 	float HideDevice(ConnectionAttribute keywordsInitialized, string currentData);
-}
-public interface StubAttribute
-{
-	string ID { get; }
-	string DisplayName { get; }
-}
-internal sealed class StubHelper
-{
-	internal static Trait keywordsInitialized;
 }
 public delegate void StubInfo(ISessionDynamicDnsModeChangedEventArgs args);
 internal sealed class StubService
