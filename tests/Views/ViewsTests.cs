@@ -66,7 +66,7 @@ namespace Tests.Views
                 ["GetAllHostStatDefs"] = a => new StoreSite(true).UnregisterServer(),
                 ["FindSummaryByUniqueID"] = a => summary,
             });
-            var license = Fake.Of<ILicense>(new Dictionary<string, Func<object[], object>> { ["get_EffectiveMode"] = a => LicenseStatusMode.Standard });
+            var license = Fake.Of<ILicense>(new Dictionary<string, Func<object[], object>> { ["get_EffectiveMode"] = a => LicenseStatusMode.Professional });
             views = new TraceViews(engine, Fake.Of<ILicenseService>(new Dictionary<string, Func<object[], object>> { ["GetCurrent"] = a => license }));
         }
 

@@ -46,6 +46,7 @@ namespace CoreLib
         public ConfigStack Target(string collectorID, DateTime end, TimeSpan period)
         {
             var target = new ConfigStack(engine, licenses, display, new GeneralSettings(), Columns(), (action, timeout) => action());
+            target.DriveGroup.GetControlHeight = () => 0; // no pane, so no jitter graphs
             target.JoinWindow(engine.GetCollectorByID(collectorID), false);
             Window(target.WorkingSetSource, end, period);
             target.TraceGraphViewModel.ReplaceDisk(end);
@@ -76,6 +77,7 @@ namespace CoreLib
         public PaneSettings Summary(string summaryID, DateTime end, TimeSpan period)
         {
             var summary = new PaneSettings(engine, engine.FindSummaryByUniqueID(summaryID), display, new GeneralSettings(), Columns(), licenses.GetCurrent().EffectiveMode);
+            summary.DriveGroup.GetControlHeight = () => 0;
             Window(summary.WorkingSetSource, end, period);
             summary.AddStub().GetAwaiter().GetResult();
             summary.DisconnectIcon();
