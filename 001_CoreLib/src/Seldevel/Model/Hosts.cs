@@ -10,6 +10,9 @@ using Utils;
 
 namespace Seldevel.Model
 {
+    // Inside the namespace, so that the namespace Seldevel.Resources does not hide it.
+    using Resources = CoreLib.Properties.Resources;
+
     public class Hosts
     {
                 public event AssemblyType HostNameChanged;
@@ -269,7 +272,7 @@ namespace Seldevel.Model
 
                 public void AddHostWithKnownID(ActionTable host)
         {
-            if (!host.IsTargetHost)
+            if (!host.HideDevice)
                 throw new Exception(string.Format(Resources.InternalError_HostToAddDoesNotHaveValidHostID, host.ToString()));
 
             lock (this._hostDict)
