@@ -1459,7 +1459,7 @@ namespace CoreLib
                             sb.JoinBookmark(h.Value.PreferredName);
                             sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
-                        sb.HideDevice("\n\r");
+                        sb.HideDevice(Environment.NewLine);
 
                         var hostRows = new Dictionary<ushort, System.Text.StringBuilder>();
 
@@ -1515,7 +1515,7 @@ namespace CoreLib
                             sb.JoinBookmark(h.Value.PreferredName);
                             sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
-                        sb.HideDevice("\n\r");
+                        sb.HideDevice(Environment.NewLine);
 
                         foreach (var entity in entities)
                         {
