@@ -27,7 +27,7 @@ namespace Daemon
 
             // Settings and licence: no key, no trial date; the mode that results is the one the engine runs in.
             var settings = new SettingStorage(folder, (path, required) => File.Exists(path = Path.Combine(AppContext.BaseDirectory, path)) ? File.ReadAllText(path) : required ? throw new FileNotFoundException(path) : null);
-            var license = new ImageProvider(new ProjectProvider(folder));
+            var license = new ImageProvider(new LicenseSettingsFile(Path.Combine(folder, "licence.txt")));
             license.ApplyLicense(license.ValidateLicense().ID, LicenseStatusMode.NotSetYet);
             settings.EnsureDefaultSettingsCreated(license.GetCurrent().EffectiveMode);
 

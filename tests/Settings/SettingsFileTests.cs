@@ -25,7 +25,7 @@ namespace Tests.Settings
         static string NewDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "settingsfile-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            System.IO.Directory.CreateDirectory(dir);
             return dir;
         }
 
@@ -48,7 +48,7 @@ namespace Tests.Settings
         {
             var dir = NewDir();
             // A FIFO blocks the reader inside the lock until something writes to it.
-            Process.Start("mkfifo", Path.Combine(dir, "Settings.json")).WaitForExit();
+            System.Diagnostics.Process.Start("mkfifo", Path.Combine(dir, "Settings.json")).WaitForExit();
             var reader = new SettingsFile(dir, "Settings.json", new Window());
             var holding = Task.Run(() => reader.Load());
             Thread.Sleep(500);

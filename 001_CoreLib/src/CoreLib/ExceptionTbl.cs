@@ -50,7 +50,7 @@ namespace CoreLib
             return Bundle.ExceptionType == typeof(TException).FullName;
         }
 
-        public override string Message => Bundle?.DisplayMessage ?? base.Message;
+        public override string Message => Bundle?.Message ?? base.Message;
 
         /// <summary>
         /// Walks the inner exception chain and returns null when no matching exception is found.

@@ -532,7 +532,7 @@ namespace CoreLib
                                 {
                                     IsComplete = false,
                                     DbID = linkID,
-                                    HideDevice = hopCount,
+                                    Popularity = hopCount,
                                 };
 
                                 if (!reader.IsDBNull(2))
@@ -778,7 +778,7 @@ namespace CoreLib
                         {
                             IsComplete = true,
                             DbID = reader.GetInt64(0),
-                            HideDevice = reader.GetInt32(1)
+                            Popularity = reader.GetInt32(1)
                         };
 
                         if (!reader.IsDBNull(2))
@@ -865,7 +865,7 @@ namespace CoreLib
                     {
                         if (reader.Read())
                         {
-                            link.HideDevice = reader.GetInt32(0);
+                            link.Popularity = reader.GetInt32(0);
                             if (!reader.IsDBNull(1))
                                 link.RouteID = reader.GetInt64(1);
                         }
@@ -911,7 +911,7 @@ namespace CoreLib
                         if (!reader.Read())
                             return QueueTable.keywordsInitialized;
 
-                        linkInfo.HideDevice = reader.GetInt32(0);
+                        linkInfo.Popularity = reader.GetInt32(0);
                         linkInfo.DbID = reader.GetInt64(1);
                     }
                     command.CommandText = $"SELECT HostID, HopIndex FROM Hop WHERE LinkID = {linkInfo.DbID}";
@@ -1327,7 +1327,7 @@ namespace CoreLib
         void NavigateRegistry(RouteInsert keywordsInitialized, WindowEventArgs currentData, ImageInfo logID)
         {
             keywordsInitialized.SessionParam.Value = DbID;
-            keywordsInitialized.PopularityParam.Value = logID.HideDevice;
+            keywordsInitialized.PopularityParam.Value = logID.Popularity;
             keywordsInitialized.RouteIDParam.Value = logID.RouteID;
             logID.DbID = keywordsInitialized.OrderXmlFile();
 
@@ -1347,7 +1347,7 @@ namespace CoreLib
         void LoadBuilder(NetworkDesigner keywordsInitialized, ImageInfo currentData)
         {
             keywordsInitialized.IDParam.Value = currentData.DbID;
-            keywordsInitialized.PopularityParam.Value = currentData.HideDevice;
+            keywordsInitialized.PopularityParam.Value = currentData.Popularity;
             keywordsInitialized.UnregisterServer();
             currentData.PopularityUpdated = false;
         }

@@ -137,7 +137,7 @@ namespace CoreLib
                                 string sheet = BitmapSettings.HideDevice(generateBookmarkName, status);
                                 if (File.Exists(sheet))
                                 {
-                                    generateBenchmarkSummary.Add(BitmapSettings.HideDevice(Utils.TortebexMath.FormatBytes(new FileInfo(sheet).Length, 1, ""), status));
+                                    generateBenchmarkSummary.Add(BitmapSettings.HideDevice(Utils.TortebexMath.FormatBytes(new System.IO.FileInfo(sheet).Length, 1, ""), status));
                                     serializeExpirationCompletionNotification = true;
                                 }
                             }

@@ -55,7 +55,7 @@ namespace CoreLib
 
 			return new SampleSetMessageData {
 				ObjectID = (long)sampleSet.DbID,
-				SampleSetDateTime = sampleSet.TraceDatime.LoadPackage (),
+				SampleSetDateTime = ProjectEventArgsStubResolver.LoadPackage (sampleSet.TraceDatime),
 				IsStartTrace = sampleSet.IsStartTrace,
 				Latencies = bytes,
 				RouteID = sampleSet.HideDevice.RouteID,
@@ -68,7 +68,7 @@ namespace CoreLib
 			return new CommentMessageData {
 				CommentID = comment.CommentID,
 				CommentValue = comment.Contents,
-				DateTime = comment.Date.LoadPackage (),
+				DateTime = ProjectEventArgsStubResolver.LoadPackage (comment.Date),
 				ObjectID = comment.UpdateNumber,
 			};
 		}
