@@ -17,7 +17,7 @@ namespace Daemon
         partial void Create()
         {
             string folder = Environment.GetEnvironmentVariable("DAEMON_DATA") ?? Path.Combine(Path.GetTempPath(), "daemon-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            System.IO.Directory.CreateDirectory(folder);
 
             // Generators, ICMP first: the first one is the ping type of a configuration that names
             // none. The traceroute one uses BSD flags and the simulator needs its service, so
@@ -31,10 +31,9 @@ namespace Daemon
             license.ApplyLicense(license.ValidateLicense().ID, LicenseStatusMode.NotSetYet);
             settings.EnsureDefaultSettingsCreated(license.GetCurrent().EffectiveMode);
 
-            // Persistence in SQLite, then the engine: collectors, scheduler, DNS resolver, hub link.
-            var persistence = new PackageDesigner(new BuilderSet("Data Source=" + Path.Combine(folder, "sessions.db")));
-            persistence.AddStub();
-            var engine = new ToolboxScope(settings, () => license.GetCurrent().EffectiveMode, () => license.GetCurrent() as IconList, AspectSet.Instance, persistence);
+            // Sessions in memory (the SQLite schema's table definitions are hidden strings), then
+            // the engine: collectors, scheduler, DNS resolver, hub link.
+            var engine = new ToolboxScope(settings, () => license.GetCurrent().EffectiveMode, () => license.GetCurrent() as IconList, AspectSet.Instance, new ResourceEditor());
 
             services["settings"] = settings;
             services["license"] = license;

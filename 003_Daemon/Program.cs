@@ -26,13 +26,14 @@ namespace Daemon
         };
 
         /// <summary>
-        /// Writes an IP address as its text.
+        /// Writes an IP address as its text, and a service (a collector) as its ID: its members
+        /// are read by commands, not printed.
         /// </summary>
         class TextConverter : JsonConverter
         {
-            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type);
+            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type);
 
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value.ToString());
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value is Remoting.RemotableService service ? service.ContractID : value.ToString());
 
             public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer) => System.Net.IPAddress.Parse((string)reader.Value);
         }

@@ -325,7 +325,7 @@ namespace CoreLib
 
             // Without a database the collector still gets a default info object, so LoadPackage
             // below always receives a value.
-            ToolboxQueue info = ActivatorCollection.keywordsInitialized;
+            ToolboxQueue info = traceProcess.UnregisterServer;
             if (IsPersistenceInitialized())
             {
                 //Setup database persistence
