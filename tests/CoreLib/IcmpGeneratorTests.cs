@@ -8,8 +8,10 @@ using Xunit;
 namespace Tests.CoreLib
 {
     /// <summary>
-    /// The ICMP generator on raw sockets (run as root), probing this machine only.
+    /// The ICMP generator on raw sockets (run as root), probing this machine only. Tests with
+    /// raw ICMP sockets share a collection: one process echoes with one identifier.
     /// </summary>
+    [Collection("ICMP")]
     public class IcmpGeneratorTests
     {
         static PacketInformation Probe(IPAddress target, int size) =>

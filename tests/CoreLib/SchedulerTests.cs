@@ -11,6 +11,7 @@ namespace Tests.CoreLib
     /// <summary>
     /// The trace scheduler with the ICMP generator (raw sockets: run as root), on 127.0.0.1.
     /// </summary>
+    [Collection("ICMP")]
     public class SchedulerTests
     {
         [Fact]

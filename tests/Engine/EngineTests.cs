@@ -12,6 +12,7 @@ namespace Tests.Engine
     /// The jobs of the start: typed commands run through the engine as 003_Daemon builds it, and
     /// the events it prints. Only 127.0.0.1 is traced (raw ICMP sockets: run as root).
     /// </summary>
+    [Collection("ICMP")]
     public class EngineTests : IDisposable
     {
         readonly List<JObject> printed = new List<JObject>();
