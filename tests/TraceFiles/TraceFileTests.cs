@@ -87,8 +87,16 @@ namespace Tests.TraceFiles
         public async Task SavesATraceAndLoadsItBackWithTheSameHopsAndSamples()
         {
             var loaded = Collector();
-            await Read(loaded, await Write(Trace(3)));
+            await Read(loaded, await Trace(3).GenerateProLiteData(default(DateTime), default(DateTime), -1, false));
             AssertSameTrace(loaded);
+        }
+
+        [Fact]
+        public async Task SavesTheSamplesFromTheStartTimeOn()
+        {
+            var loaded = Collector();
+            await Read(loaded, await Trace(3).GenerateProLiteData(T0.AddSeconds(1), default(DateTime), -1, false));
+            Assert.Equal(new[] { T0.AddSeconds(1), T0.AddSeconds(2) }, loaded.Entities.SampleSets.CleanMemory.Select(x => x.TraceDatime));
         }
 
         [Fact]
@@ -124,12 +132,12 @@ namespace Tests.TraceFiles
         }
 
         [Fact]
-        public async Task AFileStampedWithAKeyOpensOnlyWithThatKey()
+        public async Task ALimitedTrialFileOpensOnlyWithTheProductKey()
         {
-            var stamped = await Write(Trace(3), "key-a");
-            Assert.True((await Assert.ThrowsAsync<Seldevel.ImportExport.CrcValidationFailedException>(() => Read(Collector(), stamped, key: "key-b"))).HasCrc);
-            await Read(Collector(), stamped, key: "key-a");
-            await Read(Collector(), await Write(Trace(3)), key: "key-b");
+            var stamped = await Trace(3).GenerateProLiteData(default(DateTime), default(DateTime), -1, true);
+            Assert.True((await Assert.ThrowsAsync<Seldevel.ImportExport.CrcValidationFailedException>(() => Read(Collector(), stamped, key: "another key"))).HasCrc);
+            await Read(Collector(), stamped, key: EmulatorSite.ProductInfo.EnableEditor);
+            await Read(Collector(), await Trace(3).GenerateProLiteData(default(DateTime), default(DateTime), -1, false), key: "another key");
         }
     }
 }

@@ -1390,6 +1390,24 @@ namespace CoreLib
             return this.Status;
         }
 
+        /// <summary>
+        /// The samples between startTime and endTime (both default: all of them) as a trace file;
+        /// a sentinel collector holds the samples its sentinel sent. A limited trial stamps the
+        /// file with the CRC of the product key, which a Free-mode import checks.
+        /// </summary>
+        public async Task<byte[]> GenerateProLiteData(DateTime startTime, DateTime endTime, int maxSampleCount, bool isLimitedTrial)
+        {
+            AspectEditor filter = startTime == default(DateTime) && endTime == default(DateTime) ? null
+                : new AspectEditor { Start = startTime.Ticks, End = (endTime == default(DateTime) ? DateTime.MaxValue : endTime).Ticks };
+            PartitionStack product = EmulatorSite.ProductInfo;
+            using (var output = new System.IO.MemoryStream())
+            {
+                await StoreDictionary.HideDevice(this, output, isLimitedTrial ? product.EnableEditor : null, product.PP2Platform,
+                    product.ProductOS.ToString(), product.AboutInfo.ToString(), maxSampleCount, filter);
+                return output.ToArray();
+            }
+        }
+
         public string GetCsvString(bool wideFormat, string dateFormat, long focusDateStart, long focusDateEnd)
         {
             var ms = new System.IO.MemoryStream();
