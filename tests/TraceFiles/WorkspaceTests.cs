@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading.Tasks;
 using CoreLib;
@@ -55,6 +58,52 @@ namespace Tests.TraceFiles
             {
                 File.Delete(path);
             }
+        }
+        /// <summary>
+        /// The engine as the legacy import sees it: it records the calls and hands out one collector.
+        /// </summary>
+        public class RecordingServer : DispatchProxy
+        {
+            public readonly List<string> Calls = new List<string>();
+            public ICollector Collector;
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                Calls.Add(method.Name + " " + string.Join(" ", args ?? new object[0]));
+                switch (method.Name)
+                {
+                    case "CreateNewTrace": return "c1";
+                    case "GetCollectorByID": return Collector;
+                    case "SetPersistenceMode": return Task.CompletedTask;
+                    case "Start": return CollectorStatus.Running;
+                    default: return null;
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ImportsALegacyWorkspaceAsNewTracesAndStartsTheRunningOnes()
+        {
+            var server = DispatchProxy.Create<IPingServer, RecordingServer>();
+            var calls = ((RecordingServer)(object)server).Calls;
+            ((RecordingServer)(object)server).Collector = DispatchProxy.Create<ICollector, RecordingServer>();
+            var workspace = new TemplateInvoker
+            {
+                Targets = new List<XmlFileTree> { new XmlFileTree { IP = "10.0.0.2", Dns = "target", TargetName = "Target", UniqueID = "u1" } },
+                Summaries = new List<BitmapInvoker>()
+            };
+            var import = new AddinInfo(null, workspace, server, false);
+            string finished = null;
+            import.BatchFinished += m => finished = m;
+
+            var result = await import.ImportTask.Value;
+
+            Assert.Null(result.ImportTargetResults.Single().Exception);
+            Assert.Contains("DeleteSession u1", calls);
+            Assert.Contains(calls, c => c.StartsWith("CreateNewTrace " + string.Format(Strings.GetString("CollectorServerTargetName"), "10.0.0.2", "Target") + " 10.0.0.2 target ") && c.Contains(" u1 False"));
+            var collectorCalls = ((RecordingServer)(object)result.ImportTargetResults.Single().Collector).Calls;
+            Assert.Equal(new[] { "SetPersistenceMode PersistLocally", "Start " }, collectorCalls);
+            Assert.Equal(Strings.GetString("ImportFinished"), finished);
         }
     }
 }
