@@ -17,24 +17,23 @@ namespace Daemon
         partial void Create()
         {
             string folder = Environment.GetEnvironmentVariable("DAEMON_DATA") ?? Path.Combine(Path.GetTempPath(), "daemon-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            System.IO.Directory.CreateDirectory(folder);
 
             // Generators, ICMP first: the first one is the ping type of a configuration that names
             // none. The traceroute one uses BSD flags and the simulator needs its service, so
             // neither runs here.
-            if (!PluginInvoker.aai.Any())
-                PluginInvoker.aai.Add(new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+            if (!PluginInvoker.aai.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
+                PluginInvoker.aai.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
 
             // Settings and licence: no key, no trial date; the mode that results is the one the engine runs in.
             var settings = new SettingStorage(folder, (path, required) => File.Exists(path = Path.Combine(AppContext.BaseDirectory, path)) ? File.ReadAllText(path) : required ? throw new FileNotFoundException(path) : null);
-            var license = new ImageProvider(new ProjectProvider(folder));
+            var license = new ImageProvider(new LicenseSettingsFile(Path.Combine(folder, "licence.txt")));
             license.ApplyLicense(license.ValidateLicense().ID, LicenseStatusMode.NotSetYet);
             settings.EnsureDefaultSettingsCreated(license.GetCurrent().EffectiveMode);
 
-            // Persistence in SQLite, then the engine: collectors, scheduler, DNS resolver, hub link.
-            var persistence = new PackageDesigner(new BuilderSet("Data Source=" + Path.Combine(folder, "sessions.db")));
-            persistence.AddStub();
-            var engine = new ToolboxScope(settings, () => license.GetCurrent().EffectiveMode, () => license.GetCurrent() as IconList, AspectSet.Instance, persistence);
+            // Sessions in memory (the SQLite schema's table definitions are hidden strings), then
+            // the engine: collectors, scheduler, DNS resolver, hub link.
+            var engine = new ToolboxScope(settings, () => license.GetCurrent().EffectiveMode, () => license.GetCurrent() as IconList, AspectSet.Instance, new ResourceEditor());
 
             services["settings"] = settings;
             services["license"] = license;
