@@ -169,11 +169,6 @@ namespace CoreLib
 
         public Seldevel.Controller.CollectorMode GetCollectorMode() => CollectorMode;
 
-        /// <summary>
-        /// PP2 export of a sentinel collector's remote data: not written yet (the trace-file
-        /// work); it says so when called.
-        /// </summary>
-        public Task<byte[]> GenerateProLiteData(DateTime startTime, DateTime endTime, int maxSampleCount, bool isLimitedTrial) => throw new NotImplementedException("PP2 export of a sentinel collector");
 
         private void NavigateTreeNode(Exception ex)
         {

@@ -503,14 +503,13 @@ namespace CoreLib
 
             bool isLimitedTrial = license.LicenseType == LicenseType.LimitedTrial;
 
-            // Sentinel data is fetched from the remote sentinel; every other mode exports from the
-            // local database.
+            // Every mode exports the collector's samples in memory.
             if (collector.GetCollectorMode() == CollectorMode.Sentinel)
             {
                 return await collector.GenerateProLiteData(startTime, endTime, maxSampleCount, isLimitedTrial); //get data from remote sentinel
             }
             else
-                return await awb.SavePP2(collector.SessionID, startTime, endTime, maxSampleCount, isLimitedTrial);
+                return await collector.GenerateProLiteData(startTime, endTime, maxSampleCount, isLimitedTrial);
         }
 
         /// <exception cref="ArgumentException"></exception>
@@ -543,21 +542,9 @@ namespace CoreLib
             return progress;
         }
 
-        public async Task<string> LoadPP2(byte[] fileBytes, string loaderID, int numOfSamples, bool importToDB, string newSessionID, string targetDescription)
+        public Task<string> LoadPP2(byte[] fileBytes, string loaderID, int numOfSamples, bool importToDB, string newSessionID, string targetDescription)
         {
-            ProgressInfo progress;
-            axv.TryGetValue(loaderID, out progress);
-
-            ISessionSnapshot result = await awb.LoadPP2(fileBytes, numOfSamples, progress, importToDB, newSessionID, targetDescription);
-
-            // An imported file is loaded as a session right away, so its collector is available
-            // when the ID is returned.
-            if (result != null)
-            {
-                LoadSession(result.SessionID);
-                return result.SessionID;
-            }
-            return null;
+            return ImportSampleAsync(newSessionID, fileBytes, importToDB, loaderID, numOfSamples, targetDescription);
         }
 
         private bool ReduceStub(uint id, bool onlyEmulators)
