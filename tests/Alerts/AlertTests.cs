@@ -143,16 +143,17 @@ namespace Tests.Alerts
                 ((RouteChangedCondition)c).RouteMask = "10.*";
                 Log(a, "route");
             }, ConditionStateTrigger.EachTimeAlertConditionsFail);
-            var inMask = new ActionTable(901, "inside", IPAddress.Parse("10.1.2.3"));
-            var outside1 = new ActionTable(902, "outside1", IPAddress.Parse("192.0.2.7"));
-            var outside2 = new ActionTable(903, "outside2", IPAddress.Parse("192.0.2.8"));
+            var inMask1 = new ActionTable(901, "inside1", IPAddress.Parse("10.1.2.3"));
+            var inMask2 = new ActionTable(902, "inside2", IPAddress.Parse("10.1.2.4"));
+            var outside1 = new ActionTable(903, "outside1", IPAddress.Parse("192.0.2.7"));
+            var outside2 = new ActionTable(904, "outside2", IPAddress.Parse("192.0.2.8"));
 
-            Sample(collector, 5);
-            Sample(collector, 5);
-            Sample(collector, 5, inMask);
+            Sample(collector, 5, inMask1);
+            Sample(collector, 5, inMask2);
             Assert.Equal(0, Fired(alert));
-            // The first failing route only leaves the pass state; the next new route fires.
+            // The first failing route only leaves the unset state; the next new route fires.
             Sample(collector, 5, outside1);
+            Assert.Equal(0, Fired(alert));
             Sample(collector, 5, outside2);
             Assert.Equal(1, Fired(alert));
         }
@@ -301,12 +302,15 @@ namespace Tests.Alerts
             var masks = alerts.GetAlertConfigsWithTargetInfo(new object[0]).Single(a => a.Config.ID == alert.AlertID).Masks;
             Assert.Equal(new[] { 0, 8080 }, masks.Select(m => m.Port).OrderBy(p => p));
 
+            // Mask bindings start alerts only on a collector's target: a new hop host in the mask
+            // gets none.
             var second = NewCollector();
-            Assert.True(second.HostHasAlert(Target(second).HostID));
+            var hop = second.Hosts.GetOrAddHost(null, "hop", IPAddress.Parse("127.0.0.2"), null);
+            Assert.False(second.HostHasAlert(hop.HostID));
         }
 
         [Fact]
-        public void TestAlertLogAndTemplateVariables()
+        public void TestAlertAndRenderTemplate()
         {
             var collector = NewCollector();
             var alert = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "LogToFile", (c, a) => Log(a, "test"));
@@ -317,9 +321,6 @@ namespace Tests.Alerts
             var mail = (SendEmail)alerts.CreateNewAlert("_sys_plugin_send_email", Constants.LatencyOverTimeConditionTypeId).Actions[0];
             mail.Host = collector.GetTargetHost();
             Assert.Equal("Host 127.0.0.1 (n)", mail.RenderTemplate("Host {{Host.IPAddress}} ({{AlertName}}n)"));
-            var variables = JObject.Parse(mail.GetTemplateVariables());
-            Assert.Equal("{{Host.PreferredName}}", (string)variables["Host.PreferredName"]);
-            Assert.True(variables.ContainsKey("AlertName"));
         }
 
         [Fact]

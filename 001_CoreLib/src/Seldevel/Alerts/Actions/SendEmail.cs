@@ -505,7 +505,7 @@ namespace Seldevel.Alerts.Actions
             TemplateVariableNode node = null;
 
             // https://docs.microsoft.com/en-us/dotnet/api/system.typecode?redirectedfrom=MSDN&view=netframework-4.7.2
-            if (objectType == typeof(int) || objectType == typeof(string) || objectType == typeof(double) || objectType.GetTypeInfo().IsEnum || objectType == typeof(bool))
+            if (Type.GetTypeCode(objectType) != TypeCode.Object)
             {
                 // Primitive data
                 node = new TemplateVariableNode { Name = name, IsDataNode = true, Children = Enumerable.Empty<TemplateVariableNode>() };
