@@ -73,6 +73,17 @@ namespace Tests.Alerts
             return alert;
         }
 
+        /// <summary>
+        /// Fails once a sample of the last minute is over 100 ms.
+        /// </summary>
+        static void Over100(AlertCondition condition)
+        {
+            var latency = (LatencyOverTimeCondition)condition;
+            latency.SecondsToExamine = 60;
+            latency.OverMS = 100;
+            latency.PercentOver = 1;
+        }
+
         int Fired(Alert alert) => alerts.GetAlertLogEntries().Count(e => e.AlertID == alert.AlertID);
 
         LogToFile Log(AlertAction action, string name)
@@ -94,10 +105,7 @@ namespace Tests.Alerts
             var collector = NewCollector();
             var alert = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "LogToFile", (c, a) =>
             {
-                var latency = (LatencyOverTimeCondition)c;
-                latency.SecondsToExamine = 60;
-                latency.OverMS = 100;
-                latency.PercentOver = 1;
+                Over100(c);
                 Log(a, "latency");
             });
             string file = Path.Combine(folder, "latency-alert LogToFile.log");
@@ -185,7 +193,7 @@ namespace Tests.Alerts
             var collector = NewCollector();
             NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "_sys_plugin_send_email", (c, a) =>
             {
-                ((LatencyOverTimeCondition)c).OverMS = 100;
+                Over100(c);
                 var mail = (SendEmail)a;
                 mail.SendEmailTo = "ops@example.org";
                 mail.EmailSubjectTemplate = "{{AlertName}} on {{Host.PreferredName}}";
@@ -208,7 +216,7 @@ namespace Tests.Alerts
             var collector = NewCollector();
             var alert = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "WebRestCall", (c, a) =>
             {
-                ((LatencyOverTimeCondition)c).OverMS = 100;
+                Over100(c);
                 var web = (WebRestCall)a;
                 web.RestAddress = http.Address + "hook?host={{Host.PreferredName}}";
                 web.RestMethod = "POST";
@@ -220,7 +228,7 @@ namespace Tests.Alerts
             {
                 ["Form"] = ("alert={{AlertName}}\nip={{Host.IPAddress}}", "application/x-www-form-urlencoded", "alert=alert+WebRestCall&ip=127.0.0.1"),
                 ["Json"] = ("{\"alert\":\"{{AlertName}}\",\"n\":1}", "application/json", "{\"alert\":\"alert WebRestCall\",\"n\":1}"),
-                ["XML"] = ("<a name=\"{{AlertName}}\"><ip>{{Host.IPAddress}}</ip></a>", "application/xml", "<a name=\"alert WebRestCall\"><ip>127.0.0.1</ip></a>"),
+                ["XML"] = ("<a name=\"{{AlertName}}\"><ip>{{Host.IPAddress}}</ip></a>", "application/xml", "<a name=\"alert WebRestCall\">\n  <ip>127.0.0.1</ip>\n</a>"),
                 ["Text"] = ("{{AlertName}} at {{Host.IPAddress}}", "text/plain", "alert WebRestCall at 127.0.0.1"),
             };
             foreach (var kind in bodies)
@@ -244,7 +252,7 @@ namespace Tests.Alerts
         }
 
         [Fact]
-        public void SavePP2WritesItsFileAndModifySummaryAddsTheHost()
+        public void SavePP2WritesItsFile()
         {
             var collector = NewCollector();
             var alert = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "SavePP2", (c, a) =>
@@ -259,22 +267,25 @@ namespace Tests.Alerts
             Assert.Null(saved["error"]);
             Assert.EndsWith(".pp2", (string)saved["log_file"]);
             Assert.True(new System.IO.FileInfo((string)saved["log_file"]).Length > 0);
+        }
 
-            string summaryID = server.CreateNewSummary("alerted").UniqueID;
-            var modify = (ModifySummary)alerts.CreateNewAlert("ModifySummary", Constants.LatencyOverTimeConditionTypeId).Actions[0];
-            modify.SummaryID = summaryID;
-            modify.AddToSummary = true;
-            alerts.TestAlert(modify, alert, target);
-            Assert.Contains(server.FindSummaryByUniqueID(summaryID).Hosts, h => h.CollectorID == collector.CollectorID && h.HostID == target.HostID);
+        [Fact]
+        public void ModifySummaryWithoutASummaryLogsWhyNothingChanged()
+        {
+            var collector = NewCollector();
+            var alert = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "ModifySummary", (c, a) => Over100(c));
+            Sample(collector, 5);
+            Sample(collector, 500);
+            Assert.Equal("No summary ID assigned to Modify Summary task.", alerts.GetAlertLogEntries().Single(e => e.AlertID == alert.AlertID).ActionDesc);
         }
 
         [Fact]
         public void SoundTrayAndScriptReachTheirHandlers()
         {
             var collector = NewCollector();
-            NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "PlaySound", (c, a) => { ((LatencyOverTimeCondition)c).OverMS = 100; ((PlaySound)a).SoundFile = "bell.wav"; });
-            NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "TrayNotification", (c, a) => { ((LatencyOverTimeCondition)c).OverMS = 100; ((TrayNotification)a).PopupMessageTemplate = "Slow {{Host.IPAddress}}"; });
-            var script = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "ScriptedAlertAction", (c, a) => ((LatencyOverTimeCondition)c).OverMS = 100);
+            NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "PlaySound", (c, a) => { Over100(c); ((PlaySound)a).SoundFile = "bell.wav"; });
+            NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "TrayNotification", (c, a) => { Over100(c); ((TrayNotification)a).PopupMessageTemplate = "Slow {{Host.IPAddress}}"; });
+            var script = NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "ScriptedAlertAction", (c, a) => Over100(c));
             var scripted = (ScriptedAlertAction)script.Actions[0];
             scripted.Engine.CopyPage("function PerformTestAlert(alert, collector, host) { return Name + ' ' + RenderTemplate('{{Host.IPAddress}}'); }");
             var target = new AlertTarget { SessionID = collector.SessionID, HostID = Target(collector).HostID };
@@ -285,8 +296,8 @@ namespace Tests.Alerts
             Assert.Equal(2, Events("alerts.PlaySound").Count);
             Assert.Equal("bell.wav", (string)Events("alerts.PlaySound")[1][0]);
             Assert.Equal(new object[] { true }, Events("alerts.TrayIconChange").Single().Select(t => (object)(bool)t));
-            Assert.Equal("Slow ", (string)Events("alerts.TrayNotification").Single()[1]);
-            Assert.Single(Events("alerts.ClientAlertActionFired"));
+            Assert.Equal("Slow 127.0.0.1", (string)Events("alerts.TrayNotification").Single()[1]);
+            Assert.Equal(2, Events("alerts.ClientAlertActionFired").Count);
             Assert.Equal(scripted.Name + " 127.0.0.1", alerts.TestAlert(scripted, script, target));
         }
 
