@@ -40,6 +40,7 @@ namespace Daemon
             services["license"] = license;
             services["dns"] = AspectSet.Instance;
             services["engine"] = engine;
+            services["alerts"] = Alerts(engine, license, persistence.AlertConfigStorage);
             findCollector = id => engine.PrintPartition(id);
         }
     }
