@@ -39,6 +39,8 @@ namespace Daemon
             services["license"] = license;
             services["dns"] = AspectSet.Instance;
             services["engine"] = engine;
+            // The alert store keeps its own tables, so it works without the sessions' database.
+            services["alerts"] = Alerts(engine, license, new ViewScope(new BuilderSet("Data Source=" + Path.Combine(folder, "alerts.db")), ex => Print(Program.Json(new { @event = "alerts.StoreError", args = new[] { ex.Message } }))));
             findCollector = id => engine.PrintPartition(id);
         }
     }
