@@ -169,11 +169,6 @@ namespace CoreLib
 
         public Seldevel.Controller.CollectorMode GetCollectorMode() => CollectorMode;
 
-        /// <summary>
-        /// PP2 export of a sentinel collector's remote data: not written yet (the trace-file
-        /// work); it says so when called.
-        /// </summary>
-        public Task<byte[]> GenerateProLiteData(DateTime startTime, DateTime endTime, int maxSampleCount, bool isLimitedTrial) => throw new NotImplementedException("PP2 export of a sentinel collector");
 
         private void NavigateTreeNode(Exception ex)
         {
@@ -1407,6 +1402,24 @@ namespace CoreLib
                 this.Status = Seldevel.Controller.CollectorStatus.Paused;
             }
             return this.Status;
+        }
+
+        /// <summary>
+        /// The samples between startTime and endTime (both default: all of them) as a trace file;
+        /// a sentinel collector holds the samples its sentinel sent. A limited trial stamps the
+        /// file with the CRC of the product key, which a Free-mode import checks.
+        /// </summary>
+        public async Task<byte[]> GenerateProLiteData(DateTime startTime, DateTime endTime, int maxSampleCount, bool isLimitedTrial)
+        {
+            AspectEditor filter = startTime == default(DateTime) && endTime == default(DateTime) ? null
+                : new AspectEditor { Start = startTime.Ticks, End = (endTime == default(DateTime) ? DateTime.MaxValue : endTime).Ticks };
+            PartitionStack product = EmulatorSite.ProductInfo;
+            using (var output = new System.IO.MemoryStream())
+            {
+                await StoreDictionary.HideDevice(this, output, isLimitedTrial ? product.EnableEditor : null, product.PP2Platform,
+                    product.ProductOS.ToString(), product.AboutInfo.ToString(), maxSampleCount, filter);
+                return output.ToArray();
+            }
         }
 
         public string GetCsvString(bool wideFormat, string dateFormat, long focusDateStart, long focusDateEnd)
