@@ -315,24 +315,140 @@ namespace CoreLib
 
         public Task<string> TestSentinelConfiguration(string configUrl) => MagHubService.TestConfiguration(configUrl, MagHubConfigMode.Sentinel);
 
-        // Not filled yet: squad editing and summaries (their store is issue 8's), leaving the
-        // controller role and the list of unloaded Magneto sessions. Each one says so when called.
-        public void AddHostToSummary(string summaryUniqueID, string collectorID, int hostID) => throw new NotImplementedException();
-        public void CloseDownSquad() => throw new NotImplementedException();
-        public ISummary CreateNewSummary(string description) => throw new NotImplementedException();
-        public ISummary CreateNewSummaryAutoNamed() => throw new NotImplementedException();
-        public void DeleteAllSummaries() => throw new NotImplementedException();
-        public void DeleteSquad(string squadGuid) => throw new NotImplementedException();
-        public void DeleteSummary(string summaryUniqueID) => throw new NotImplementedException();
-        public void DisableController() => throw new NotImplementedException();
-        public ISummary FindSummaryByUniqueID(string summaryUniqueID) => throw new NotImplementedException();
-        public List<ISummaryDetails> GetAllSummaryDetails() => throw new NotImplementedException();
-        public ISummary GetAllTargetsSummary() => throw new NotImplementedException();
-        public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions() => throw new NotImplementedException();
-        public OpenSquadResult OpenSquad(string squadGuid) => throw new NotImplementedException();
-        public void RenameOtherSquad(string squadGuid, string description) => throw new NotImplementedException();
-        public void RenameSquad(string description) => throw new NotImplementedException();
-        public ISquad StartNewSquad(string description) => throw new NotImplementedException();
+        /// <summary>
+        /// Starts a squad: the running one is closed down first, its rows kept.
+        /// </summary>
+        public ISquad StartNewSquad(string description)
+        {
+            var squad = new Squad { Guid = Guid.NewGuid(), Description = description, CreatedTimestamp = DateTime.UtcNow };
+            awb.SquadStorage.EnableEditor(squad);
+            CloseDownSquad();
+            awg = squad;
+            axa?.Invoke();
+            axb?.Invoke(awg);
+            return squad;
+        }
+
+        public void RenameSquad(string description)
+        {
+            var store = awb.SquadStorage;
+            awg.Description = description;
+            store.EnableEditor(awg);
+            axa?.Invoke();
+        }
+
+        public void RenameOtherSquad(string squadGuid, string description)
+        {
+            var squad = awb.SquadStorage.ExtractEditor(squadGuid);
+            squad.Description = description;
+            awb.SquadStorage.EnableEditor(squad);
+            if (awg?.Guid == squad.Guid) awg.Description = description;
+            axa?.Invoke();
+        }
+
+        /// <summary>
+        /// Closes the running squad's collectors and loads the stored squad's sessions.
+        /// </summary>
+        public OpenSquadResult OpenSquad(string squadGuid)
+        {
+            var squad = awb.SquadStorage.ExtractEditor(squadGuid);
+            CloseDownSquad();
+            awg = squad;
+            foreach (var session in awb.SquadStorage.UnregisterServer(squad.DbID))
+                LoadSession(session.SessionID);
+            axb?.Invoke(awg);
+            return new OpenSquadResult();
+        }
+
+        public void DeleteSquad(string squadGuid)
+        {
+            var squad = awb.SquadStorage.ExtractEditor(squadGuid);
+            awb.SquadStorage.JoinBookmark(squad.DbID);
+            axa?.Invoke();
+        }
+
+        /// <summary>
+        /// Closes the local and Magneto collectors; awg is cleared first so that closing them
+        /// keeps the squad's session rows (see UncheckDevice).
+        /// </summary>
+        public void CloseDownSquad()
+        {
+            awg = null;
+            foreach (var collector in Collectors.Values.ToList())
+                collector.Close(false);
+        }
+
+        /// <summary>
+        /// The summary of every loaded target; it is never stored, so it needs no squad.
+        /// </summary>
+        public ISummary GetAllTargetsSummary() => new Summary(this, new SquadSummary { IsAllTargets = true });
+
+        public ISummary CreateNewSummary(string description)
+        {
+            var row = new SquadSummary { Guid = Guid.NewGuid(), Description = description };
+            var store = awb.SquadStorage;
+            row.SquadDbID = awg.DbID;
+            store.HideProcess(row);
+            axc?.Invoke();
+            return new Summary(this, row);
+        }
+
+        /// <summary>
+        /// Named by its number among the squad's summaries (the name text is not in the code).
+        /// </summary>
+        public ISummary CreateNewSummaryAutoNamed() => CreateNewSummary((StoredSummaries().Length + 1).ToString());
+
+        private ISquadSummary[] StoredSummaries()
+        {
+            var store = awb.SquadStorage;
+            return store.CopyPage(awg.DbID);
+        }
+
+        /// <summary>
+        /// The all-targets summary answers to Guid.Empty, the others are looked up in the squad.
+        /// </summary>
+        public ISummary FindSummaryByUniqueID(string summaryUniqueID)
+        {
+            if (summaryUniqueID == Guid.Empty.ToString()) return GetAllTargetsSummary();
+            var row = StoredSummaries().FirstOrDefault(s => s.Guid.ToString() == summaryUniqueID);
+            return row == null ? null : new Summary(this, row);
+        }
+
+        public List<ISummaryDetails> GetAllSummaryDetails() => StoredSummaries().Select(r => new Summary(this, r)).Prepend(new Summary(this, new SquadSummary { IsAllTargets = true })).Select(s =>
+        {
+            using (s) return (ISummaryDetails)SummaryDetails.FromSummary(s);
+        }).ToList();
+
+        public void AddHostToSummary(string summaryUniqueID, string collectorID, int hostID)
+        {
+            using (var summary = FindSummaryByUniqueID(summaryUniqueID))
+                summary.AddHost(collectorID, hostID);
+        }
+
+        public void DeleteSummary(string summaryUniqueID)
+        {
+            var row = StoredSummaries().First(s => s.Guid.ToString() == summaryUniqueID);
+            awb.SquadStorage.OrderStub(row.DbID);
+            axc?.Invoke();
+        }
+
+        public void DeleteAllSummaries()
+        {
+            foreach (var row in StoredSummaries())
+                awb.SquadStorage.OrderStub(row.DbID);
+            axc?.Invoke();
+        }
+
+        public void DisableController()
+        {
+            SettingStorage.ClearControllerSettings();
+            awc.UpdateMagHubClients(false);
+        }
+
+        /// <summary>
+        /// Stored Magneto sessions that no loaded collector holds.
+        /// </summary>
+        public Task<ISessionSnapshot[]> GetUnloadedMagnetoSessions() => Task.FromResult(GetAllStoredSessions().Where(s => s.CollectorMode == CollectorMode.Magneto && !Collectors.Values.Any(c => c.SessionID == s.SessionID)).ToArray());
 
         /// <summary>
         /// Closes every collector, stops the scheduler and its generators, and releases the store.
