@@ -41,6 +41,12 @@ namespace Daemon
             services["engine"] = engine;
             // The alert store keeps its own tables, so it works without the sessions' database.
             services["alerts"] = Alerts(engine, license, new ViewScope(new BuilderSet("Data Source=" + Path.Combine(folder, "alerts.db")), ex => Print(Program.Json(new { @event = "alerts.StoreError", args = new[] { ex.Message } }))));
+            // Device discovery: the engine hands a scanner to a sentinel's discovery requests.
+            Func<PaneEditor> scanner = () => new PaneEditor(() => new IcmpEchoContext(), () => new ProcArpTable(), () => AspectSet.Instance);
+            engine.ViewConfig(scanner);
+            var discovery = scanner();
+            discovery.DeviceDiscoveryEngine.JoinBookmark();
+            services["discovery"] = discovery;
             findCollector = id => engine.PrintPartition(id);
         }
     }
