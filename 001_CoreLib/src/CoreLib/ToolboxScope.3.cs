@@ -352,9 +352,10 @@ namespace CoreLib
         public OpenSquadResult OpenSquad(string squadGuid)
         {
             var squad = awb.SquadStorage.ExtractEditor(squadGuid);
+            var sessions = awb.SquadStorage.UnregisterServer(squad.DbID);
             CloseDownSquad();
             awg = squad;
-            foreach (var session in awb.SquadStorage.UnregisterServer(squad.DbID))
+            foreach (var session in sessions)
                 LoadSession(session.SessionID);
             axb?.Invoke(awg);
             return new OpenSquadResult();
