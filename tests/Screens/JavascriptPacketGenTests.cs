@@ -1,8 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using CoreLib;
+using Daemon;
+using Newtonsoft.Json.Linq;
 using Seldevel.PacketGenerator;
+using Seldevel.Settings;
 using Xunit;
 
 namespace Tests.Screens
@@ -44,6 +50,26 @@ function PerformDetection(p) {
             SpinWait.SpinUntil(() => failedCollector != null, 5000);
             Assert.StartsWith("c1: ", failedCollector);
             generator.Stop();
+        }
+
+        [Fact]
+        public async Task ATraceThroughTheEngineWithTheScriptGivesHopSamples()
+        {
+            PluginInvoker.aai.Add(new PacketGenInfo { ID = "js-test", Name = "JavaScript", CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => Script }, CreateSettings = i => new JavascriptPacketGenSettings() });
+            var printed = new ConcurrentQueue<JObject>();
+            using var engine = new Daemon.Engine(line => printed.Enqueue(JObject.Parse(line)));
+            var settings = (SettingStorage)engine.Find("settings");
+            var config = settings.CreateServerConfiguration();
+            config.Engine.PingTypeID = "js-test";
+            settings.GetServerSettings().Configurations.Add(config);
+
+            var id = (string)JObject.Parse(await Program.Call(engine, $"engine CreateNewTrace [\"127.0.0.1\", \"127.0.0.1\", null, \"{config.ID}\", \"00:00:01\", null, true]"))["result"];
+
+            // The target probe goes out as hop 255, so the script answers it with 382.5 ms.
+            Func<bool> sampled = () => printed.Any(e => e["args"]?[0] is JObject hop && (string)hop["CollectorID"] == id && (float?)hop["Latency"] == 382.5f);
+            for (int i = 0; i < 100 && !sampled(); i++)
+                await Task.Delay(100);
+            Assert.True(sampled());
         }
     }
 }
