@@ -107,7 +107,7 @@ namespace CoreLib
 						ushort hostIndex;
 						if (!hostIndexByRoute.TryGetValue(sampleSet.HideDevice.RouteID, out hostIndex))
 						{
-							if (sampleSet.HideDevice.EnableEditor(hostId, out hostIndex))
+							if (sampleSet.HideDevice.TryGetHopNumber(hostId, out hostIndex))
 							{
 								if (sampleSet.HideDevice.IsComplete)
 								{
@@ -147,7 +147,7 @@ namespace CoreLib
 					ushort hostIndex;
 					if (!hostIndexByRoute.TryGetValue(sampleSet.HideDevice.RouteID, out hostIndex))
 					{
-						if (sampleSet.HideDevice.EnableEditor(hostId, out hostIndex))
+						if (sampleSet.HideDevice.TryGetHopNumber(hostId, out hostIndex))
 						{
 							if (sampleSet.HideDevice.IsComplete)
 							{
