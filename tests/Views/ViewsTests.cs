@@ -10,6 +10,7 @@ using Seldevel.Common;
 using Seldevel.Controller;
 using Seldevel.Licensing;
 using Seldevel.Model;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests.Views
@@ -163,6 +164,34 @@ namespace Tests.Views
             var path = Path.Combine(Path.GetTempPath(), "views-summary.png");
             views.RenderSummary("s", End, Hour, path);
             Assert.True(new System.IO.FileInfo(path).Length > 5000);
+        }
+    }
+
+    /// <summary>
+    /// The hop table and a time graph through the engine as the start builds it: a loopback trace at 1 s (raw ICMP
+    /// sockets: run as root).
+    /// </summary>
+    public class ViewsEngineTests : IDisposable
+    {
+        readonly Daemon.Engine engine = new Daemon.Engine(line => { });
+
+        public void Dispose() => engine.Dispose();
+
+        [Fact]
+        public async Task HopTableAndTimeGraphOfALoopbackTrace()
+        {
+            var id = (string)JObject.Parse(await Daemon.Program.Call(engine, "engine CreateNewTrace [\"127.0.0.1\", \"127.0.0.1\", null, null, \"00:00:01\", null, true]"))["result"];
+            var views = new TraceViews((IPingServer)engine.Find("engine"), (ILicenseService)engine.Find("license"));
+            List<StreamList> hops = null;
+            for (int i = 0; i < 100 && (hops == null || hops.Count == 0 || hops.Last().TotalPacketCount < 2); i++)
+            {
+                await Task.Delay(200);
+                hops = views.HopTable(id, DateTime.UtcNow, TimeSpan.FromMinutes(1));
+            }
+            Assert.Equal("127.0.0.1", hops.Last().IPString);
+            Assert.True(hops.Last().TotalPacketCount >= 2 && hops.Last().Average >= 0);
+            var graph = views.TimeGraph(id, hops.Last().Host.HostID, DateTime.UtcNow, TimeSpan.FromMinutes(1), 60);
+            Assert.Contains(graph.ReplaceDockingPane(), b => b.HasData && b.AverageLatency >= 0);
         }
     }
 }
