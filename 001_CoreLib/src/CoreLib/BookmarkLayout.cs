@@ -93,7 +93,7 @@ namespace CoreLib
                                             dtFocusLeft,
                                             dtFocusRight);
 
-            var raw = ms.GetBuffer();
+            var raw = ms.ToArray();
 
             var sha = SHA256.Create().ComputeHash(stream);
 

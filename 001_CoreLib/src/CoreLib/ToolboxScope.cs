@@ -966,8 +966,7 @@ namespace CoreLib
 
         public ExceptionBundle CreateSupportTicketExceptionBundle()
         {
-            // Throwing and catching this exception gives it a stack trace, but the bundle below is
-            // built from a second, new instance that has not been thrown.
+            // Throwing and catching this exception gives it a stack trace for the bundle below.
             EmptySupportException exception = new EmptySupportException();
             try
             {
@@ -978,7 +977,7 @@ namespace CoreLib
             }
             // The bundle wraps a placeholder exception, so a ticket can be sent with system state
             // even when no real error occurred.
-            ExceptionBundle result = new ExceptionBundle(new EmptySupportException());
+            ExceptionBundle result = new ExceptionBundle(exception);
             // The optional hook lets the host add its system state to the bundle before it is
             // returned; with no hook the bundle holds only the empty exception.
             if (SetExceptionBundleSystemStates != null)

@@ -29,6 +29,8 @@ namespace Seldevel.ExceptionManagement
         public DateTime DateTimeOccured { get; set; }
         public long CloudID { get; set; }
         public bool WasServiceBoundaryException { get; set; }
+        /// <summary>System information lines a support bundle carries (ToolboxScope.SetExceptionBundleSystemStates).</summary>
+        public System.Collections.Generic.List<string> SystemStates { get; set; }
 
         public string ToJson(Formatting formatting) => JsonConvert.SerializeObject(this, formatting);
     }
