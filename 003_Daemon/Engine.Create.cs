@@ -39,7 +39,9 @@ namespace Daemon
             services["license"] = license;
             services["dns"] = AspectSet.Instance;
             services["engine"] = engine;
-            services["exceptions"] = ExceptionLog(engine, folder);
+            var exceptions = ExceptionLog(engine, folder);
+            services["exceptions"] = exceptions;
+            services["support"] = new SupportTicket(engine, license, exceptions);
             // The alert store keeps its own tables, so it works without the sessions' database.
             services["alerts"] = Alerts(engine, license, new ViewScope(new BuilderSet("Data Source=" + Path.Combine(folder, "alerts.db")), ex => Print(Program.Json(new { @event = "alerts.StoreError", args = new[] { ex.Message } }))));
             // Device discovery: the engine hands a scanner to a sentinel's discovery requests.
