@@ -8,8 +8,9 @@ using Xunit;
 namespace Tests.Support
 {
     /// <summary>
-    /// The exception log and the support bundle, through the engine as 003_Daemon builds it.
+    /// The exception log and the support bundle, through the engine as 003_Daemon builds it (which opens ICMP sockets, so not alongside the other engines).
     /// </summary>
+    [Collection("ICMP")]
     public class SupportTests : IDisposable
     {
         readonly Daemon.Engine engine = new Daemon.Engine(line => { });
