@@ -24,6 +24,9 @@ namespace Daemon
             // neither runs here.
             if (!PluginInvoker.aai.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
                 PluginInvoker.aai.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+            // The scripted generator, when DAEMON_PACKETGEN_JS names its script.
+            if (Environment.GetEnvironmentVariable("DAEMON_PACKETGEN_JS") is string script && !PluginInvoker.aai.Any(i => i.ID == "JavaScript"))
+                PluginInvoker.aai.Add(new PacketGenInfo { ID = "JavaScript", Name = "JavaScript", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => File.ReadAllText(script) }, CreateSettings = i => new JavascriptPacketGenSettings() });
 
             // Settings and licence: no key, no trial date; the mode that results is the one the engine runs in.
             var settings = new SettingStorage(folder, (path, required) => File.Exists(path = Path.Combine(AppContext.BaseDirectory, path)) ? File.ReadAllText(path) : required ? throw new FileNotFoundException(path) : null);
@@ -50,6 +53,8 @@ namespace Daemon
             var discovery = scanner();
             discovery.DeviceDiscoveryEngine.JoinBookmark();
             services["discovery"] = discovery;
+            // Views of targets, graphs and summaries.
+            services["views"] = new TraceViews(engine, license);
             findCollector = id => engine.PrintPartition(id);
         }
     }
