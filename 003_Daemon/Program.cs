@@ -27,11 +27,11 @@ namespace Daemon
 
         /// <summary>
         /// Writes an IP address as its text, and a service (a collector) as its ID: its members
-        /// are read by commands, not printed. A script engine is written as its name only.
+        /// are read by commands, not printed.
         /// </summary>
         class TextConverter : JsonConverter
         {
-            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type) || typeof(Jint.Engine).IsAssignableFrom(type);
+            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type);
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value is Remoting.RemotableService service ? service.ContractID : value.ToString());
 
