@@ -59,7 +59,7 @@ namespace Daemon
                     throw new ArgumentException("expected: <service> <member> [JSON arguments]");
                 object service = engine.Find(parts[0]) ?? throw new ArgumentException("no service " + parts[0]);
                 var args = parts.Length > 2 ? JArray.Parse(parts[2]) : new JArray();
-                return Json(new { result = await Invoke(service, parts[1], args) });
+                return Json(new { result = await Invoke(engine, service, parts[1], args) });
             }
             catch (Exception e)
             {
@@ -68,7 +68,7 @@ namespace Daemon
             }
         }
 
-        static async Task<object> Invoke(object service, string member, JArray args)
+        static async Task<object> Invoke(Engine engine, object service, string member, JArray args)
         {
             var type = service.GetType();
             var property = type.GetProperty(member);
@@ -76,24 +76,39 @@ namespace Daemon
                 return property.GetValue(service);
             var method = type.GetMethods().FirstOrDefault(m => m.Name == member && m.GetParameters().Count(p => !p.IsOptional) <= args.Count && args.Count <= m.GetParameters().Length)
                 ?? throw new MissingMethodException(type.Name, member);
-            var values = method.GetParameters().Select((p, i) => i < args.Count ? Convert(args[i], p.ParameterType) : p.DefaultValue).ToArray();
-            var result = method.Invoke(service, values);
-            if (result is Task task)
+            var values = method.GetParameters().Select((p, i) => i < args.Count ? Convert(engine, args[i], p.ParameterType) : p.DefaultValue).ToArray();
+            try
             {
-                await task;
-                result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result").GetValue(task) : null;
+                var result = method.Invoke(service, values);
+                if (result is Task task)
+                {
+                    await task;
+                    result = method.ReturnType.IsGenericType ? task.GetType().GetProperty("Result").GetValue(task) : null;
+                }
+                return result;
             }
-            return result;
+            finally
+            {
+                foreach (var file in values.OfType<FileStream>())
+                    file.Dispose();
+            }
         }
 
         /// <summary>
-        /// A JSON string goes to a type with a static Parse(string) (an IP address) through Parse.
+        /// A JSON string goes to a type with a static Parse(string) (an IP address) through Parse;
+        /// to a stream as the path of a file that the member writes; to any other type as the
+        /// service (or collector) of that name, or the service's current value (<c>"license"</c>
+        /// for a licence).
         /// </summary>
-        static object Convert(JToken token, Type type)
+        static object Convert(Engine engine, JToken token, Type type)
         {
             var parse = type.GetMethod("Parse", new[] { typeof(string) });
             if (token.Type == JTokenType.String && parse != null && parse.IsStatic && type != typeof(string))
                 return parse.Invoke(null, new object[] { (string)token });
+            if (token.Type == JTokenType.String && type == typeof(Stream))
+                return File.Create((string)token);
+            if (token.Type == JTokenType.String && !type.IsValueType && type != typeof(string) && type != typeof(byte[]) && engine.Find((string)token) is object service)
+                return type.IsInstanceOfType(service) ? service : service.GetType().GetMethod("GetCurrent", Type.EmptyTypes)?.Invoke(service, null);
             return token.ToObject(type);
         }
 

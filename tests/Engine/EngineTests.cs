@@ -107,6 +107,22 @@ namespace Tests.Engine
         }
 
         [Fact]
+        public async Task TraceIsExportedToCsvAndSavedToAFileThatLoadsBack()
+        {
+            var id = await Trace("00:00:01");
+            await Until(() => Traces(id).Count >= 2);
+            var csv = System.IO.Path.GetTempFileName();
+            await Run($"engine SaveCsv [\"{id}\", \"{csv}\"]");
+            Assert.Contains(",127.0.0.1,127.0.0.1", System.IO.File.ReadAllText(csv));
+            System.IO.File.Delete(csv);
+            var file = (string)await Run($"engine SavePP2 [\"{id}\", \"2000-01-01\", \"2100-01-01\", 1000, \"license\"]");
+            var loaded = (string)await Run($"engine LoadPP2 [\"{file}\", null, -1, false, null, \"loaded\"]");
+            var hops = await Run($"views HopTable [\"{loaded}\", \"2100-01-01\", \"1000.00:00:00\"]");
+            Assert.Equal("127.0.0.1", (string)hops.Single()["Host"]["IPAddress"]);
+            Assert.Equal("InvalidDataException", (string)(await Answer("engine LoadPP2 [\"AAAA\", null, -1, false, null, \"bad\"]"))["error"]["type"]);
+        }
+
+        [Fact]
         public async Task BadTargetGivesTheEngineErrorAndTheStartGoesOn()
         {
             var answer = await Answer("engine CreateNewTrace [\"bad\\\\host\", null, null, null, \"00:00:01\", null, true]");
