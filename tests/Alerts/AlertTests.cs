@@ -314,9 +314,10 @@ namespace Tests.Alerts
             var masks = alerts.GetAlertConfigsWithTargetInfo(new object[0]).Single(a => a.Config.ID == alert.AlertID).Masks;
             Assert.Equal(new[] { 0, 8080 }, masks.Select(m => m.Port).OrderBy(p => p));
 
-            // Mask bindings start alerts only on a collector's target: a new hop host in the mask
-            // gets none.
+            // Mask bindings start alerts only on a collector's target: a new trace to an address in
+            // the mask gets the alert, a new hop host in the mask gets none.
             var second = NewCollector();
+            Assert.True(second.HostHasAlert(Target(second).HostID));
             var hop = second.Hosts.GetOrAddHost(null, "hop", IPAddress.Parse("127.0.0.2"), null);
             Assert.False(second.HostHasAlert(hop.HostID));
         }
@@ -333,6 +334,9 @@ namespace Tests.Alerts
             var mail = (SendEmail)alerts.CreateNewAlert("_sys_plugin_send_email", Constants.LatencyOverTimeConditionTypeId).Actions[0];
             mail.Host = collector.GetTargetHost();
             Assert.Equal("Host 127.0.0.1 (n)", mail.RenderTemplate("Host {{Host.IPAddress}} ({{AlertName}}n)"));
+            var variables = JObject.Parse(mail.GetTemplateVariables());
+            Assert.Equal("{{Host.PreferredName}}", (string)variables["Host.PreferredName"]);
+            Assert.Equal("{{Collector.TargetHost.PreferredName}}", (string)variables["Collector.TargetHost.PreferredName"]);
         }
 
         [Fact]

@@ -17,7 +17,8 @@ namespace Seldevel.Alerts
 
         public string AlertName { get; set; }
 
-        [TemplateObject]
+        // Not listed as template variables: the action leads back to its alert and its actions.
+        [TemplateObject, System.ComponentModel.Browsable(false)]
         public AlertAction AlertAction { get; set; }
 
         public IHost DestinationHost

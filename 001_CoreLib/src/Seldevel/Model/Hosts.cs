@@ -237,9 +237,9 @@ namespace Seldevel.Model
             if (!targetHost.IsTargetHost)
                 throw new ArgumentException(Resources.Exception_TargetHostIsNotTargetWhenSettingTargetHost);
 
+            ActionTable existingHost;
             lock (this._hostDict)
             {
-                ActionTable existingHost;
                 if (!_hostDict.TryGetValue(targetHost.HostID, out existingHost))
                 {
                     targetHost.HostNameChanged += HandleHostNameChanged;
@@ -268,6 +268,10 @@ namespace Seldevel.Model
             }
 
             this.TargetHost = targetHost;
+
+            // A target that was not yet a host is a new host, as for the other ways hosts come in.
+            if (existingHost == null && this.HostCreated != null)
+                this.HostCreated(targetHost);
         }
 
                 public void AddHostWithKnownID(ActionTable host)
