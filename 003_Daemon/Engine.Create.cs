@@ -53,9 +53,20 @@ namespace Daemon
             var discovery = scanner();
             discovery.DeviceDiscoveryEngine.JoinBookmark();
             services["discovery"] = discovery;
-            // Views of targets, graphs and summaries.
+            // Screens from the pages in <data>/screens; views of targets, graphs and summaries.
+            services["screens"] = new ScreenService.ScreenServer(new PageFolder(Path.Combine(folder, "screens")), null);
             services["views"] = new TraceViews(engine, license);
             findCollector = id => engine.PrintPartition(id);
+        }
+
+        /// <summary>The screen service's page loader: files of one folder.</summary>
+        sealed class PageFolder : RegistrySite
+        {
+            readonly string folder;
+
+            public PageFolder(string folder) => this.folder = folder;
+
+            public override byte[] UnregisterServer(string name) => File.Exists(Path.Combine(folder, name)) ? File.ReadAllBytes(Path.Combine(folder, name)) : null;
         }
     }
 }

@@ -27,11 +27,11 @@ namespace Daemon
 
         /// <summary>
         /// Writes an IP address as its text, and a service (a collector) as its ID: its members
-        /// are read by commands, not printed.
+        /// are read by commands, not printed. A script engine is written as its name only.
         /// </summary>
         class TextConverter : JsonConverter
         {
-            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type);
+            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type) || typeof(Jint.Engine).IsAssignableFrom(type);
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value is Remoting.RemotableService service ? service.ContractID : value.ToString());
 
@@ -109,6 +109,9 @@ namespace Daemon
                 return File.Create((string)token);
             if (token.Type == JTokenType.String && !type.IsValueType && type != typeof(string) && type != typeof(byte[]) && engine.Find((string)token) is object service)
                 return type.IsInstanceOfType(service) ? service : service.GetType().GetMethod("GetCurrent", Type.EmptyTypes)?.Invoke(service, null);
+            // A JSON object for an interface is read as the one class of its assembly that implements it.
+            if (token.Type == JTokenType.Object && type.IsInterface)
+                type = type.Assembly.GetTypes().Where(t => !t.IsAbstract && type.IsAssignableFrom(t)).ToArray() is var classes && classes.Length == 1 ? classes[0] : type;
             return token.ToObject(type);
         }
 
