@@ -13,10 +13,8 @@ using Makaretu.Dns;
 namespace Tests.Discovery
 {
     /// <summary>
-    /// The test assembly's entry point, which DiscoveryTests runs inside a test network namespace
-    /// (the scanner probes every interface it sees, so it must see only test veths).
-    /// "scan &lt;protocols&gt; &lt;seconds&gt;" runs the discovery engine, then cancels it and prints each device
-    /// found (PackageDictionary.ToString) and "stopped &lt;ms&gt;"; "mdns &lt;name&gt; &lt;address&gt;" answers
+    /// The test assembly's entry point, which DiscoveryTests runs inside the test host's network
+    /// namespace: "mdns &lt;name&gt; &lt;address&gt;" answers
     /// mDNS as an _ipp._tcp service, "ssdp &lt;name&gt; &lt;address&gt;" answers SSDP searches with a
     /// device description of that friendly name, until its input closes.
     /// </summary>
@@ -50,29 +48,7 @@ namespace Tests.Discovery
                 Console.In.ReadToEnd();
                 return 0;
             }
-            if (args.Length != 3 || args[0] != "scan") return 2;
-            var engine = new ServerToken(() => new IcmpEchoContext(), () => new ProcArpTable(), () => AspectSet.Instance);
-            engine.abr = e => Console.Error.WriteLine(e);
-            engine.JoinBookmark();
-            await engine.HideDevice;
-            var devices = new Symbol();
-            var found = new List<PackageDictionary>();
-            devices.HideDevice += change => { lock (found) if (!found.Contains(change.Item)) found.Add(change.Item); };
-            var stop = new CancellationTokenSource();
-            string[] protocols = args[1].Split(',');
-            var scans = new List<Task> { engine.LoadPackage(devices, stop.Token) };
-            if (protocols.Contains("subnet")) scans.Add(engine.HideProcess(devices, stop.Token));
-            if (protocols.Contains("mdns")) scans.Add(engine.OrderXmlFile(devices, stop.Token));
-            if (protocols.Contains("ssdp")) scans.Add(engine.ExtractEditor(devices, stop.Token));
-            if (protocols.Contains("arp")) scans.Add(engine.UnregisterServer(devices, stop.Token));
-            await Task.Delay(TimeSpan.FromSeconds(double.Parse(args[2])));
-            var clock = Stopwatch.StartNew();
-            stop.Cancel();
-            await Task.WhenAll(scans.Select(s => s.ContinueWith(t => t.Exception)));
-            clock.Stop();
-            lock (found) foreach (var device in found) Console.WriteLine(device);
-            Console.WriteLine("stopped " + clock.ElapsedMilliseconds);
-            return 0;
+            return 2;
         }
     }
 }
