@@ -20,13 +20,19 @@ namespace Tests.Discovery
     {
         const string Host = "10.214.0.2";
 
-        static string Run(string file, string args, string input = null, string later = null, int seconds = 0)
+        /// <summary>
+        /// Runs the program, writing its input from the script: each text as it comes, each number
+        /// as a pause of that many seconds.
+        /// </summary>
+        static string Run(string file, string args, params object[] script)
         {
             using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardInput = true, RedirectStandardError = true });
-            if (input != null) process.StandardInput.Write(input);
-            process.StandardInput.Flush();
-            Thread.Sleep(seconds * 1000);
-            if (later != null) process.StandardInput.Write(later);
+            foreach (var step in script)
+            {
+                if (step is int seconds) Thread.Sleep(seconds * 1000);
+                else process.StandardInput.Write(step);
+                process.StandardInput.Flush();
+            }
             process.StandardInput.Close();
             var output = process.StandardOutput.ReadToEndAsync();
             var errors = process.StandardError.ReadToEndAsync();
@@ -43,20 +49,43 @@ namespace Tests.Discovery
         /// <summary>
         /// The start (003_Daemon, with the test assembly's dependencies) in the namespace.
         /// </summary>
-        static string Start(string ns)
+        static string Start(string ns, Type program = null)
         {
             string tests = Path.ChangeExtension(typeof(DiscoveryRunner).Assembly.Location, null);
-            return $"netns exec {ns} {Dotnet} exec --runtimeconfig {tests}.runtimeconfig.json --depsfile {tests}.deps.json {typeof(Daemon.Engine).Assembly.Location}";
+            return $"netns exec {ns} {Dotnet} exec --runtimeconfig {tests}.runtimeconfig.json --depsfile {tests}.deps.json {(program ?? typeof(Daemon.Engine)).Assembly.Location}";
         }
 
         /// <summary>
-        /// Builds the test network (the host gets an address only when hostAnswers, the scanner a
-        /// default route only when gateway), runs the start's scanner for the given seconds, lists
-        /// the active devices, stops the scanner and lists them again; returns the start's answers
-        /// and the devices it printed (the last state of each, by address). hostCommand runs the
-        /// runner in the host namespace meanwhile.
+        /// The events of the given name that the start printed, by the address in their device
+        /// (the last state of each).
         /// </summary>
-        static (JToken[] answers, Dictionary<string, JToken> devices) Scan(int seconds, bool hostAnswers = true, string hostCommand = null, bool gateway = true)
+        static Dictionary<string, JToken> Devices(List<JObject> lines, string name, Func<JToken, JToken> device)
+        {
+            var devices = new Dictionary<string, JToken>();
+            foreach (var e in lines.Where(l => (string)l["event"] == name))
+                devices[(string)device(e["args"][0])["IP"]] = device(e["args"][0]);
+            return devices;
+        }
+
+        static List<JObject> Lines(string output) => output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToList();
+
+        /// <summary>
+        /// Runs the start's scanner for the given seconds in the test network, lists the active
+        /// devices, stops the scanner and lists them again; returns the start's answers and the
+        /// devices it printed.
+        /// </summary>
+        static (JToken[] answers, Dictionary<string, JToken> devices) Scan(int seconds, bool hostAnswers = true, string hostCommand = null, bool gateway = true) => InTestNetwork(scanner =>
+        {
+            var lines = Lines(Run("ip", Start(scanner), "discovery StartDeviceScanner []\n", seconds, "discovery QueryActiveDevices []\ndiscovery StopDeviceScanner []\ndiscovery QueryActiveDevices []\nquit\n"));
+            return (lines.Where(l => l["event"] == null).Select(l => l["result"]).ToArray(), Devices(lines, "discovery.UnregisterServer", d => d["Item"]));
+        }, hostAnswers, hostCommand, gateway);
+
+        /// <summary>
+        /// Builds the test network (the host gets an address only when hostAnswers, the scanner a
+        /// default route only when gateway) and runs the body with the scanner's namespace;
+        /// hostCommand runs the runner in the host namespace meanwhile.
+        /// </summary>
+        static T InTestNetwork<T>(Func<string, T> body, bool hostAnswers = true, string hostCommand = null, bool gateway = true)
         {
             string id = Guid.NewGuid().ToString("N").Substring(0, 6), scanner = "disc-scan-" + id, host = "disc-host-" + id;
             Process hostProcess = null;
@@ -81,12 +110,7 @@ namespace Tests.Discovery
                     hostProcess = Process.Start(new ProcessStartInfo("ip", Runner(host, hostCommand)) { RedirectStandardOutput = true, RedirectStandardInput = true });
                     Assert.Equal("ready", hostProcess.StandardOutput.ReadLine());
                 }
-                var lines = Run("ip", Start(scanner), "discovery StartDeviceScanner []\n", "discovery QueryActiveDevices []\ndiscovery StopDeviceScanner []\ndiscovery QueryActiveDevices []\nquit\n", seconds)
-                    .Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToList();
-                var devices = new Dictionary<string, JToken>();
-                foreach (var e in lines.Where(l => (string)l["event"] == "discovery.UnregisterServer"))
-                    devices[(string)e["args"][0]["Item"]["IP"]] = e["args"][0]["Item"];
-                return (lines.Where(l => l["event"] == null).Select(l => l["result"]).ToArray(), devices);
+                return body(scanner);
             }
             finally
             {
@@ -134,6 +158,36 @@ namespace Tests.Discovery
             // Stopped, the scanner has no list any more.
             Assert.Equal(JTokenType.Null, answers[3].Type);
         }
+
+        /// <summary>
+        /// Two starts in the scanner's namespace, a Sentinel and a Magneto, linked by the hub
+        /// stand-in on its loopback: the Magneto's discovery request reaches the Sentinel, which
+        /// scans the test network, and the device batches come back to the Magneto.
+        /// </summary>
+        [Fact]
+        public void MagnetoDiscoveryRequestReachesTheSentinelThroughTheHub() => InTestNetwork(scanner =>
+        {
+            Run("ip", $"-n {scanner} link set lo up");
+            using var hub = Process.Start(new ProcessStartInfo("ip", Start(scanner, typeof(HubStandIn.Hub)) + " 7313") { RedirectStandardOutput = true });
+            Assert.StartsWith("hub stand-in on", hub.StandardOutput.ReadLine());
+            using var sentinel = Process.Start(new ProcessStartInfo("ip", Start(scanner)) { RedirectStandardInput = true, RedirectStandardOutput = true });
+            try
+            {
+                sentinel.StandardInput.WriteLine("engine UseMagHubConfigUrl [\"maghub://127.0.0.1:7313/sentinel/s-1\", false]");
+                sentinel.StandardInput.Flush();
+                var lines = Lines(Run("ip", Start(scanner), "engine UseMagHubConfigUrl [\"maghub://127.0.0.1:7313/magneto/m-1\", false]\n", 3,
+                    "engine GetSentinels []\nengine StartLndOnSentinel [1, \"g1\", true, true, true, true]\n", 6, "engine StopLndOnSentinel [1, \"g1\"]\nquit\n"));
+                Assert.Contains(lines, l => l["result"] is JArray sentinels && sentinels.Any(x => (string)x["UniqueID"] == "s-1" && (bool)x["IsOnline"]));
+                var device = Devices(lines, "engine.SentinelLndDeviceDataReceived", d => d)[Host];
+                Assert.Equal(("00-00-0C-14-00-02", "printer-one", 1L), ((string)device["MacAddress"], (string)device["Hostname"], (long)device["SentinelID"]));
+            }
+            finally
+            {
+                sentinel.Kill();
+                hub.Kill(true);
+            }
+            return 0;
+        });
 
         [Fact]
         public void InterfaceWithoutIPv4GatewayIsNotScanned()

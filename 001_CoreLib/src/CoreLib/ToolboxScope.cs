@@ -826,6 +826,7 @@ namespace CoreLib
             awb.UnregisterServer += new OptionsFactory(CopyBookmark);
             awb.HideDevice += new Action<Exception>(RebuildDockingPane);
             awc = new MagHubService(settings, axw, () => axu!());
+            awc.SentinelLndDeviceDataReceived += args => axj?.Invoke(args);
             NavigateRegistry();
             axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => awn(), () => Collectors.Values.ToArray());
         }
