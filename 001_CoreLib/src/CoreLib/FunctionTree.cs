@@ -1,0 +1,10 @@
+namespace CoreLib
+{
+    /// <summary>
+    /// Only its name is in the tree: the unused shim OutlineEventArgs names it and nothing describes it, so it
+    /// is declared without members for that shim to compile.
+    /// </summary>
+    public sealed class FunctionTree
+    {
+    }
+}
