@@ -1,22 +1,17 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
-using CoreLib;
 using Makaretu.Dns;
 
 namespace Tests.Discovery
 {
     /// <summary>
     /// The test assembly's entry point, which DiscoveryTests runs inside the test host's network
-    /// namespace: "mdns &lt;name&gt; &lt;address&gt;" answers
-    /// mDNS as an _ipp._tcp service, "ssdp &lt;name&gt; &lt;address&gt;" answers SSDP searches with a
-    /// device description of that friendly name, until its input closes.
+    /// namespace: "mdns &lt;name&gt; &lt;address&gt;" answers mDNS as an _ipp._tcp service, "ssdp &lt;name&gt;
+    /// &lt;address&gt;" answers SSDP searches with a device description of that friendly name, until
+    /// its input closes.
     /// </summary>
     public static class DiscoveryRunner
     {
