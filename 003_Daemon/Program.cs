@@ -27,15 +27,18 @@ namespace Daemon
 
         /// <summary>
         /// Writes an IP address as its text, and a service (a collector) as its ID: its members
-        /// are read by commands, not printed. A script engine is written as its name only.
+        /// are read by commands, not printed. A script engine is written as its name only. An
+        /// enumeration class (an alert action's state trigger) is its value, and read back from it.
         /// </summary>
         class TextConverter : JsonConverter
         {
-            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type) || typeof(Jint.Engine).IsAssignableFrom(type);
+            public override bool CanConvert(Type type) => typeof(System.Net.IPAddress).IsAssignableFrom(type) || typeof(Remoting.RemotableService).IsAssignableFrom(type) || typeof(Jint.Engine).IsAssignableFrom(type) || typeof(Seldevel.Utils.Enumeration).IsAssignableFrom(type);
 
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value is Remoting.RemotableService service ? service.ContractID : value.ToString());
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(value is Remoting.RemotableService service ? service.ContractID : value is Seldevel.Utils.Enumeration enumeration ? (object)enumeration.Value : value.ToString());
 
-            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer) => System.Net.IPAddress.Parse((string)reader.Value);
+            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer) => reader.TokenType == JsonToken.Null ? null : typeof(Seldevel.Utils.Enumeration).IsAssignableFrom(type)
+                ? typeof(Seldevel.Utils.Enumeration).GetMethod("FromValue").MakeGenericMethod(type).Invoke(null, new object[] { System.Convert.ToInt32(reader.Value) })
+                : System.Net.IPAddress.Parse((string)reader.Value);
         }
 
         public static async Task Main()
@@ -112,7 +115,7 @@ namespace Daemon
             // A JSON object for an interface is read as the one class of its assembly that implements it.
             if (token.Type == JTokenType.Object && type.IsInterface)
                 type = type.Assembly.GetTypes().Where(t => !t.IsAbstract && type.IsAssignableFrom(t)).ToArray() is var classes && classes.Length == 1 ? classes[0] : type;
-            return token.ToObject(type);
+            return token.ToObject(type, JsonSerializer.Create(new JsonSerializerSettings { Converters = { new TextConverter() } }));
         }
 
         public static string Json(object value) => JsonConvert.SerializeObject(value, json);

@@ -119,6 +119,25 @@ namespace Tests.Alerts
             Assert.Equal(ConditionTriggeredState.FailChanged, alerts.GetAlertLogEntries().Single(e => e.AlertID == alert.AlertID).ConditionState);
         }
 
+        /// <summary>
+        /// An alert saved as configs from the start, with its action's state trigger given by value,
+        /// fires for the target it is bound to.
+        /// </summary>
+        [Fact]
+        public void AnAlertSavedFromTheStartFiresOnItsTarget()
+        {
+            var collector = NewCollector();
+            string file = Path.Combine(folder, "start.log");
+            string saved = Daemon.Program.Call(engine, "alerts SaveAlertConfigs [[{\"AlertConfig\":{\"Name\":\"slow\"},\"ConditionConfig\":{\"ConditionType\":\"" + Constants.LatencyOverTimeConditionTypeId
+                + "\",\"ConfigData\":{\"SecondsToExamine\":60,\"OverMS\":100,\"PercentOver\":1}},\"ActionConfigs\":[{\"ActionType\":\"LogToFile\",\"StateTrigger\":3,\"ConfigData\":{\"LogFile\":\"" + file + "\"}}]}]]").Result;
+            Assert.Equal("{\"result\":null}", saved);
+            Assert.Equal("{\"result\":null}", Daemon.Program.Call(engine, $"alerts AddHostToAlert [1, \"{collector.SessionID}\", {Target(collector).HostID}]").Result);
+
+            Sample(collector, 5);
+            Sample(collector, 480.25f);
+            Assert.Contains("480.25", File.ReadAllText(file));
+        }
+
         [Fact]
         public void SampleCountFiresOnlyWhenEnoughSamplesAreOver()
         {
