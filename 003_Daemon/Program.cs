@@ -112,6 +112,9 @@ namespace Daemon
                 return File.Create((string)token);
             if (token.Type == JTokenType.String && !type.IsValueType && type != typeof(string) && type != typeof(byte[]) && engine.Find((string)token) is object service)
                 return type.IsInstanceOfType(service) ? service : service.GetType().GetMethod("GetCurrent", Type.EmptyTypes)?.Invoke(service, null);
+            // A settings tree is read as the program's wire reads it (RemoteHelper), which rebuilds its typed values.
+            if (type == typeof(MetaUI.MetaSettings))
+                return MetaUI.MetaSettings.Deserialize(token.ToString(Formatting.None));
             // A JSON object for an interface is read as the one class of its assembly that implements it.
             if (token.Type == JTokenType.Object && type.IsInterface)
                 type = type.Assembly.GetTypes().Where(t => !t.IsAbstract && type.IsAssignableFrom(t)).ToArray() is var classes && classes.Length == 1 ? classes[0] : type;

@@ -207,7 +207,8 @@ namespace Tests.Alerts
         public void EmailActionDeliversTheRenderedTemplateToTheSmtpServer()
         {
             using var smtp = new SmtpSink();
-            alerts.SaveEmailSettings(new MetaSettings(new EmailSettings { SmtpServer = "127.0.0.1", ServerPort = smtp.Port, UseStartTls = false, UseSmtpAuth = false, ReturnAddress = "alerts@example.org" }));
+            var settings = new MetaSettings(new EmailSettings { SmtpServer = "127.0.0.1", ServerPort = smtp.Port, UseStartTls = false, UseSmtpAuth = false, ReturnAddress = "alerts@example.org" });
+            Assert.Equal("{\"result\":null}", Daemon.Program.Call(engine, "alerts SaveEmailSettings [" + settings.Serialize(false) + "]").Result);
             Assert.Equal(smtp.Port, alerts.EmailSettings.ServerPort);
             var collector = NewCollector();
             NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "_sys_plugin_send_email", (c, a) =>
