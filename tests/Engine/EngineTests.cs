@@ -123,6 +123,27 @@ namespace Tests.Engine
         }
 
         [Fact]
+        public async Task SettingsSavedFromTheStartHoldInTheNextStartOnTheSameDataFolder()
+        {
+            Environment.SetEnvironmentVariable("DAEMON_DATA", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "daemon-" + Guid.NewGuid().ToString("N")));
+            try
+            {
+                using (var first = new Daemon.Engine(line => { }))
+                {
+                    var tree = (string)JObject.Parse(await Program.Call(first, "engine GetSettingMetaUI [null]"))["result"]["Settings"];
+                    tree = tree.Replace("\"Name\":\"TraceInterval\",\"Value\":\"00:00:02.5000000\"", "\"Name\":\"TraceInterval\",\"Value\":\"00:00:07\"");
+                    Assert.Null(JObject.Parse(await Program.Call(first, "engine SaveMetaSettings [" + tree + "]"))["error"]);
+                }
+                using var next = new Daemon.Engine(line => { });
+                Assert.Equal("00:00:07", (string)JObject.Parse(await Program.Call(next, "engine DefaultTraceInterval"))["result"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DAEMON_DATA", null);
+            }
+        }
+
+        [Fact]
         public async Task BadTargetGivesTheEngineErrorAndTheStartGoesOn()
         {
             var answer = await Answer("engine CreateNewTrace [\"bad\\\\host\", null, null, null, \"00:00:01\", null, true]");

@@ -89,7 +89,7 @@ namespace Seldevel.Settings
 			return root;
 		}
 
-		private static bool IsList(Type type, object value) => value is System.Collections.IList;
+		private static bool IsList(Type type, object value) => value is System.Collections.IList && !(value is JObject);
 
 		private bool IsPrimitive(Type type)
 		{
