@@ -44,18 +44,21 @@ namespace Tests.Alerts
         static ActionTable Target(DirectorySet collector) => (ActionTable)collector.GetTargetHost();
 
         /// <summary>
-        /// Stores a complete trace one second after the last, with the target last on the route,
-        /// and reports the target's hop.
+        /// Stores a complete trace one second after the last, with the target last on the route
+        /// (stored as the engine stores it), and reports the target's hop.
         /// </summary>
         void Sample(DirectorySet collector, float latency, params ActionTable[] hopsBefore)
         {
             var target = Target(collector);
             var route = hopsBefore.Concat(new[] { target }).ToArray();
             clock = clock.AddSeconds(1);
-            var trace = new OutlineSerializer(true, clock, TimeSpan.FromSeconds(1), new ImageInfo(route)) { IsComplete = true };
-            trace.HostLatencies[(ushort)route.Length] = latency;
             lock (collector.Entities)
+            {
+                // The route is stored first, as the engine stores it (ReferenceScope).
+                var trace = new OutlineSerializer(true, clock, TimeSpan.FromSeconds(1), collector.Entities.Routes.DeployConfig(new ImageInfo(route), out _)) { IsComplete = true };
+                trace.HostLatencies[(ushort)route.Length] = latency;
                 collector.Entities.SampleSets.ReduceGroup(trace);
+            }
             collector.DisposeLine(new MemoryHelper(collector.CollectorID, target.HostID, clock) { HopNumber = route.Length, TraceInterval = TimeSpan.FromSeconds(1), TraceComplete = true, Latency = latency });
         }
 

@@ -134,6 +134,20 @@ namespace CoreLib
 			}
 		}
 
+		/// <summary>
+		/// The stored route with the same hosts. It is unknown when none is stored or when only one
+		/// trace points at it: the route was first seen with that trace.
+		/// </summary>
+		public ImageInfo FindRouteFor(ImageInfo route, out bool unknown)
+		{
+			lock (queue)
+			{
+				var sameRoute = queue.FirstOrDefault(model => model.Hosts.HasSameHosts(route.Hosts));
+				unknown = sameRoute == null || sameRoute.Popularity <= 1;
+				return sameRoute;
+			}
+		}
+
 		public ImageInfo DeployConfig(ImageInfo route, out bool found)
 		{
 			lock (queue)

@@ -77,9 +77,8 @@ namespace Seldevel.Alerts.Conditions
                     return;
                 }
 
-                bool found;
-                var route = Collector.Entities.Routes.DeployConfig(outlineResult.HideDevice, out found);
-                bool Unknown = !found;
+                bool Unknown;
+                var route = Collector.Entities.Routes.FindRouteFor(outlineResult.HideDevice, out Unknown);
 
                 // Only routes that FindRouteFor reports as unknown are examined; a known route
                 // returns here and leaves PreviousRoute untouched.
@@ -96,7 +95,7 @@ namespace Seldevel.Alerts.Conditions
                         foreach (var host in outlineResult.HideDevice.Hosts)
                         {
                             // Only hops new to this route are tested; the first one that fails the
-                            // mask sets Failed and records the route right away.
+                            // mask sets the failed state and records the route right away.
                             if (!PreviousRoute.Hosts.Contains(host))
                             {
                                 if (matcher != null)

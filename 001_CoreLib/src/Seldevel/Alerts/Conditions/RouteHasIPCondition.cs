@@ -82,9 +82,8 @@ namespace Seldevel.Alerts.Conditions
                     return;
                 }
 
-                bool found;
-                var route = Collector.Entities.Routes.DeployConfig(outlineResult.HideDevice, out found);
-                bool Unknown = !found;
+                bool Unknown;
+                var route = Collector.Entities.Routes.FindRouteFor(outlineResult.HideDevice, out Unknown);
 
                 // Known routes leave the state unchanged.
                 if (Unknown)
