@@ -186,9 +186,9 @@ namespace CoreLib
         /// </summary>
         public void ConnectStream(DirectorySet traceCollector)
         {
-            // Non-sentinel collectors are skipped silently while awg is null, so nothing is
-            // persisted before the database is set up.
-            if (traceCollector.CollectorMode != CollectorMode.Sentinel && awg == null)
+            // Collectors are skipped silently while their squad (awh for sentinel collectors, awg
+            // for others) is null, so nothing is persisted before the database is set up.
+            if ((traceCollector.CollectorMode == CollectorMode.Sentinel ? awh : awg) == null)
                 return; //db not initialized
 
             int dbid = traceCollector.CollectorMode == CollectorMode.Sentinel ? awh.DbID : awg.DbID;
@@ -240,8 +240,13 @@ namespace CoreLib
         {
             // Registers a sentinel start state before the collector exists, so the sentinel's
             // reply has somewhere to land.
-            awf.UnregisterServer(new SentinelCollectorStartState(), -1);
-            DirectorySet traceProcess = this.InsertBuilder(CollectorMode.Sentinel, hubSentinelID: sentinelID);
+            awf?.UnregisterServer(new SentinelCollectorStartState(), -1);
+            var sentinel = (await Magneto.GetClusterSentinels()).FirstOrDefault(s => s.ID == sentinelID);
+            DirectorySet traceProcess = this.InsertBuilder(CollectorMode.Magneto, magnetoEndpointHostnameOrAddress: Magneto.MagnetoUniqueID, sentinelID: sentinel?.UniqueID, hubSentinelID: sentinelID);
+            // The sentinel creates the session and answers with the session ID it generates.
+            var request = new MagHubShared.Messaging.Messages.MagnetoMessages.NewSessionRequestMessage { SentinelID = sentinelID, MagnetoUniqueID = Magneto.MagnetoUniqueID, RequestGuid = Guid.NewGuid().ToString(), Target = targetDescription, ConfigID = configID, TraceInterval = (uint)traceInterval.TotalMilliseconds };
+            _ = Magneto.SendMessageWithExpectedResponse<MagHubShared.Messaging.Messages.SentinelMessages.NewSessionCreatedMessage>(new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10)).Token, request, r => r.RequestGuid == request.RequestGuid)
+                .ContinueWith(t => traceProcess.UnregisterServer.HubSessionID = t.Result.SessionID, TaskContinuationOptions.OnlyOnRanToCompletion);
 
             var time = DateTime.Now;
             // Polls every 100 ms for up to 10 seconds, about 100 checks, until the sentinel
@@ -251,6 +256,9 @@ namespace CoreLib
                 if (traceProcess.ProcessUnitDevice)
                 {
                     traceProcess.UnregisterServer.OriginalTarget = targetDescription;
+                    // The sentinel's session is started: the collector takes the target and runs.
+                    traceProcess.UncheckDevice(targetDescription, null, null);
+                    traceProcess.Start();
                     if (configID != null)
                     {
                         traceProcess.SetConfiguration(configID);
@@ -480,8 +488,8 @@ namespace CoreLib
                 }
                 else
                 {
-                    var r = axq.TryRemove(status.CollectorID, out collector);
-                    awb.SquadStorage.OrderXmlFile(traceCollector.SessionID, awh.DbID);
+                    if (axq.TryRemove(status.CollectorID, out collector) && awh != null)
+                        awb.SquadStorage.OrderXmlFile(traceCollector.SessionID, awh.DbID);
                 }
             }
             else

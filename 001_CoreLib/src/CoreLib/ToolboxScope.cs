@@ -825,7 +825,7 @@ namespace CoreLib
             awb.EnableEditor += new Menu(BatchBuildImage);
             awb.UnregisterServer += new OptionsFactory(CopyBookmark);
             awb.HideDevice += new Action<Exception>(RebuildDockingPane);
-            awc = new MagHubService(settings, axw, () => axu!());
+            awc = new MagHubService(settings, axw, () => axu!(), (m, hubSessionID) => FreeEmulator(m.Target, axn.JoinBookmark(m.Target, System.Net.Sockets.AddressFamily.Unspecified).First(), null, m.ConfigID, TimeSpan.FromMilliseconds(m.TraceInterval), null, hubSessionID, CollectorMode.Sentinel, null, awc.SentinelClient.SentinelUniqueID, awc.SentinelClient.SentinelID, true));
             awc.SentinelLndDeviceDataReceived += args => axj?.Invoke(args);
             NavigateRegistry();
             axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => awn(), () => Collectors.Values.ToArray());

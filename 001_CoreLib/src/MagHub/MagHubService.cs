@@ -22,17 +22,20 @@ namespace Seldevel.Controller
 		readonly SettingStorage settings;
 		readonly Dictionary<string, AspectTable> discoveries;
 		readonly Func<PaneEditor> createScanner;
+		readonly Func<NewSessionRequestMessage, long, DirectorySet> createSession;
 		readonly ConcurrentDictionary<long, DirectorySet> sentinelSessions = new ConcurrentDictionary<long, DirectorySet>();
 		readonly ConcurrentDictionary<long, SentinelSessionSyncState> uploaded = new ConcurrentDictionary<long, SentinelSessionSyncState>();
 		readonly Timer uploadTimer;
 
 		/// <param name="discoveries">the engine's running discovery requests, by request GUID</param>
 		/// <param name="createScanner">makes the device scanner a discovery request runs</param>
-		internal MagHubService(SettingStorage settings, Dictionary<string, AspectTable> discoveries, Func<PaneEditor> createScanner)
+		/// <param name="createSession">makes and starts the sentinel collector of a new session, by its hub session ID</param>
+		internal MagHubService(SettingStorage settings, Dictionary<string, AspectTable> discoveries, Func<PaneEditor> createScanner, Func<NewSessionRequestMessage, long, DirectorySet> createSession)
 		{
 			this.settings = settings;
 			this.discoveries = discoveries;
 			this.createScanner = createScanner;
+			this.createSession = createSession;
 			uploadTimer = new Timer(_ => UploadAll(), null, 1000, 1000);
 		}
 
@@ -72,6 +75,7 @@ namespace Seldevel.Controller
 			client.On<CloseMessage>(m => OnSession(m)?.Close(false));
 			client.On<SetSettingsMessage>(m => OnSession(m)?.SetConfiguration(m.ConfigID));
 			client.On<TraceIntervalMessage>(m => OnSession(m)?.SetTraceInterval(TimeSpan.FromMilliseconds(m.Interval)));
+			client.On<NewSessionRequestMessage>(m => client.PostOutboundMessage(new NewSessionCreatedMessage { MagnetoUniqueID = m.MagnetoUniqueID, RequestGuid = m.RequestGuid, SessionID = createSession(m, sentinelSessions.Keys.DefaultIfEmpty().Max() + 1).OrderXmlFile }));
 			client.On<LndRequestMessage>(m => OnDiscoveryRequest(client, m));
 			client.On<LndStopMessage>(m => EndDiscovery(m.RequestGuid));
 			return client;

@@ -121,6 +121,17 @@ namespace MagHubShared.Messaging.Messages.MagnetoMessages
 		public bool UseProtocolZeroconf { get; set; }
 	}
 
+	/// <summary>Asks the sentinel for a new session that traces the target; it answers with NewSessionCreatedMessage.</summary>
+	public class NewSessionRequestMessage
+	{
+		public long SentinelID { get; set; }
+		public string MagnetoUniqueID { get; set; }
+		public string RequestGuid { get; set; }
+		public string Target { get; set; }
+		public string ConfigID { get; set; }
+		public uint TraceInterval { get; set; }
+	}
+
 	/// <summary>Ends the discovery request on the sentinel.</summary>
 	public class LndStopMessage
 	{
@@ -199,6 +210,14 @@ namespace MagHubShared.Messaging.Messages.SentinelMessages
 		public LndDeviceData[] LndDevices { get; set; }
 		public string MagnetoUniqueID { get; set; }
 		public string RequestGuid { get; set; }
+	}
+
+	/// <summary>The sentinel's answer to a NewSessionRequestMessage: the session ID it generated.</summary>
+	public class NewSessionCreatedMessage
+	{
+		public string MagnetoUniqueID { get; set; }
+		public string RequestGuid { get; set; }
+		public long SessionID { get; set; }
 	}
 
 	public class LndRequestAcceptedMessage
