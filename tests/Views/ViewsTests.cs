@@ -131,11 +131,8 @@ namespace Tests.Views
         [Fact]
         public void TimeGraphBucketsFollowTheWindow()
         {
-            var graph = views.TimeGraph("c1", 3, End, TimeSpan.FromMinutes(6), 6);
-            var first = graph.ReplaceDockingPane().Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
-            graph.ViewRightTime = End.AddMinutes(-30);
-            graph.CleanMemory(true);
-            var second = graph.ReplaceDockingPane().Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
+            var first = views.TimeGraph("c1", 3, End, TimeSpan.FromMinutes(6), 6).Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
+            var second = views.TimeGraph("c1", 3, End.AddMinutes(-30), TimeSpan.FromMinutes(6), 6).Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
             Assert.Contains(59f, first);
             Assert.DoesNotContain(59f, second);
             Assert.Contains(29f, second);
@@ -144,7 +141,7 @@ namespace Tests.Views
         [Fact]
         public void SummaryListsTargetsWithStatistics()
         {
-            var rows = views.Summary("s", End, Hour).OrderStub();
+            var rows = views.Summary("s", End, Hour);
             Assert.Equal(new[] { "c1", "c2" }, rows.Select(r => r.CollectorID).OrderBy(c => c));
             Assert.All(rows, r => Assert.Equal(30f, r.CurrentData.Average));
             Assert.All(rows, r => Assert.Equal(3, r.CurrentData.Hop));
@@ -168,7 +165,7 @@ namespace Tests.Views
     }
 
     /// <summary>
-    /// The hop table and a time graph through the engine as the start builds it: a loopback trace at 1 s (raw ICMP
+    /// The hop table, a time graph and the all-targets summary through the engine as the start builds it: a loopback trace at 1 s (raw ICMP
     /// sockets: run as root).
     /// </summary>
     public class ViewsEngineTests : IDisposable
@@ -178,7 +175,7 @@ namespace Tests.Views
         public void Dispose() => engine.Dispose();
 
         [Fact]
-        public async Task HopTableAndTimeGraphOfALoopbackTrace()
+        public async Task HopTableTimeGraphAndSummaryOfALoopbackTrace()
         {
             var id = (string)JObject.Parse(await Daemon.Program.Call(engine, "engine CreateNewTrace [\"127.0.0.1\", \"127.0.0.1\", null, null, \"00:00:01\", null, true]"))["result"];
             var views = new TraceViews((IPingServer)engine.Find("engine"), (ILicenseService)engine.Find("license"));
@@ -190,8 +187,13 @@ namespace Tests.Views
             }
             Assert.Equal("127.0.0.1", hops.Last().IPString);
             Assert.True(hops.Last().TotalPacketCount >= 2 && hops.Last().Average >= 0);
-            var graph = views.TimeGraph(id, hops.Last().Host.HostID, DateTime.UtcNow, TimeSpan.FromMinutes(1), 60);
-            Assert.Contains(graph.ReplaceDockingPane(), b => b.HasData && b.AverageLatency >= 0);
+            // The start answers with the buckets and the summary's rows, not their view models.
+            var graph = await Daemon.Program.Call(engine, $"views TimeGraph [\"{id}\", {hops.Last().Host.HostID}, \"{DateTime.UtcNow:o}\", \"00:01:00\", 60]");
+            Assert.True(graph.Length < 100000);
+            Assert.Contains(JObject.Parse(graph)["result"], b => (bool)b["HasData"] && (float)b["AverageLatency"] >= 0);
+            var summary = await Daemon.Program.Call(engine, $"views Summary [\"{Guid.Empty}\", \"{DateTime.UtcNow:o}\", \"00:01:00\"]");
+            Assert.True(summary.Length < 100000);
+            Assert.True((int)JObject.Parse(summary)["result"].Single()["CurrentData"]["TotalPacketCount"] >= 2);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using NGraphics;
@@ -58,10 +59,10 @@ namespace CoreLib
         /// <summary>
         /// A host's time graph with points buckets over the period that ends at end.
         /// </summary>
-        public ClientSet TimeGraph(string collectorID, int hostID, DateTime end, TimeSpan period, int points)
+        public DeviceInfo[] TimeGraph(string collectorID, int hostID, DateTime end, TimeSpan period, int points)
         {
             var target = Target(collectorID, end, period);
-            return Load(target.DisableDevice(target.OpenMemory(hostID)), points);
+            return Load(target.DisableDevice(target.OpenMemory(hostID)), points).ReplaceDockingPane();
         }
 
         private static ClientSet Load(ClientSet graph, double points)
@@ -74,7 +75,9 @@ namespace CoreLib
         /// <summary>
         /// The summary's rows with their statistics over the period that ends at end.
         /// </summary>
-        public PaneSettings Summary(string summaryID, DateTime end, TimeSpan period)
+        public ReadOnlyCollection<StreamSet> Summary(string summaryID, DateTime end, TimeSpan period) => Pane(summaryID, end, period).OrderStub();
+
+        private PaneSettings Pane(string summaryID, DateTime end, TimeSpan period)
         {
             var summary = new PaneSettings(engine, engine.FindSummaryByUniqueID(summaryID), display, new GeneralSettings(), Columns(), licenses.GetCurrent().EffectiveMode);
             summary.DriveGroup.GetControlHeight = () => 0;
@@ -102,7 +105,7 @@ namespace CoreLib
         /// </summary>
         public void RenderSummary(string summaryID, DateTime end, TimeSpan period, string path, double width = 800, double height = 100)
         {
-            var summary = Summary(summaryID, end, period);
+            var summary = Pane(summaryID, end, period);
             var graphs = summary.OrderStub().Select(row => Load(summary.AllocateFile(row), width)).ToList();
             var canvas = new SkiaCanvas(new Size(width, height * graphs.Count));
             var editor = new ClientEditor(null, summary.DriveGroup, display);
