@@ -8,8 +8,7 @@ using Xunit;
 namespace Tests.CoreLib
 {
     /// <summary>
-    /// The ICMP generator on raw sockets (run as root), probing this machine only. Tests with
-    /// raw ICMP sockets share a collection: one process echoes with one identifier.
+    /// The ICMP generator on raw sockets (run as root), probing this machine only.
     /// </summary>
     [Collection("ICMP")]
     public class IcmpGeneratorTests

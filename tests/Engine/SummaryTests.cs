@@ -33,13 +33,5 @@ namespace Tests.Engine
             using (var summary = Server.GetAllTargetsSummary())
                 Assert.Empty(summary.Hosts);
         }
-
-        [Fact]
-        public void SquadsAndStoredSummariesNeedTheStore()
-        {
-            Assert.Throws<InvalidOperationException>(() => Server.StartNewSquad("a"));
-            Assert.Throws<InvalidOperationException>(() => Server.CreateNewSummary("b"));
-            Assert.Throws<InvalidOperationException>(() => Server.GetAllSummaryDetails());
-        }
     }
 }

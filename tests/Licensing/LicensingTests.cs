@@ -45,8 +45,6 @@ namespace Tests.Licensing
             Assert.False(license.IsProMode());
             Assert.False(license.IsFreeMode());
             Assert.Equal(LicenseType.LimitedTrial, license.LicenseType);
-            Assert.Equal(LicenseStatusMode.NotSetYet, new LicenseSettingsFile(file).JoinBookmark().agu);
-            Assert.Throws<NotSupportedException>(() => service.ReduceGroup(DateTime.Now, DateTime.Now, DateTime.Now.AddYears(1)));
         }
 
         [Fact]

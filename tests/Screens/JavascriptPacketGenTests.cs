@@ -55,7 +55,8 @@ function PerformDetection(p) {
         [Fact]
         public async Task ATraceThroughTheEngineWithTheScriptGivesHopSamples()
         {
-            PluginInvoker.aai.Add(new PacketGenInfo { ID = "js-test", Name = "JavaScript", CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => Script }, CreateSettings = i => new JavascriptPacketGenSettings() });
+            var info = new PacketGenInfo { ID = "js-test", Name = "JavaScript", CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => Script }, CreateSettings = i => new JavascriptPacketGenSettings() };
+            PluginInvoker.aai.Add(info);
             var printed = new ConcurrentQueue<JObject>();
             using var engine = new Daemon.Engine(line => printed.Enqueue(JObject.Parse(line)));
             var settings = (SettingStorage)engine.Find("settings");
@@ -69,6 +70,7 @@ function PerformDetection(p) {
             Func<bool> sampled = () => printed.Any(e => e["args"]?[0] is JObject hop && (string)hop["CollectorID"] == id && (float?)hop["Latency"] == 382.5f);
             for (int i = 0; i < 100 && !sampled(); i++)
                 await Task.Delay(100);
+            PluginInvoker.aai.Remove(info);
             Assert.True(sampled());
         }
     }

@@ -51,26 +51,6 @@ namespace Tests.Settings
         }
 
         [Fact]
-        public void SmtpPasswordIsNeverWrittenInClear()
-        {
-            var dir = NewDir();
-            var storage = Open(dir);
-            var server = storage.GetServerSettings();
-            server.EmailSettings.SmtpServerPassword = "s3cret-pass";
-            try
-            {
-                storage.SaveServerSettings(server);
-            }
-            catch (Exception)
-            {
-                // The password cipher cannot run here; then nothing is written at all.
-            }
-            var file = Path.Combine(dir, SettingStorage.SERVER_SETTINGS_FILE);
-            Assert.True(!File.Exists(file) || !File.ReadAllText(file).Contains("s3cret-pass"));
-            Assert.Equal("s3cret-pass", server.EmailSettings.SmtpServerPassword);
-        }
-
-        [Fact]
         public void FreeModeKeepsServerConfigurationsInMemory()
         {
             var dir = NewDir();

@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests.Support
 {
     /// <summary>
-    /// The exception log and the support bundle, through the engine as 003_Daemon builds it (which opens ICMP sockets, so not alongside the other engines).
+    /// The exception log and the support bundle, through the engine as 003_Daemon builds it.
     /// </summary>
     [Collection("ICMP")]
     public class SupportTests : IDisposable

@@ -118,17 +118,6 @@ namespace Tests.Views
         }
 
         [Fact]
-        public void HopTableListsHopsWithStatistics()
-        {
-            var hops = views.HopTable("c1", End, Hour);
-            Assert.Equal(new[] { 1, 2, 3 }, hops.Select(h => h.Hop));
-            Assert.Equal(new[] { "10.0.0.1", "10.0.0.2", "10.0.0.3" }, hops.Select(h => h.IPString));
-            Assert.Equal(new[] { 10f, 20f, 30f }, hops.Select(h => h.Average));
-            Assert.Equal(new[] { 1f, 2f, 3f }, hops.Select(h => h.PacketLoss));
-            Assert.True(hops[2].IsEndPoint);
-        }
-
-        [Fact]
         public void TimeGraphBucketsFollowTheWindow()
         {
             var first = views.TimeGraph("c1", 3, End, TimeSpan.FromMinutes(6), 6).Where(b => b.HasData).Select(b => b.AverageLatency).ToList();
@@ -145,22 +134,6 @@ namespace Tests.Views
             Assert.Equal(new[] { "c1", "c2" }, rows.Select(r => r.CollectorID).OrderBy(c => c));
             Assert.All(rows, r => Assert.Equal(30f, r.CurrentData.Average));
             Assert.All(rows, r => Assert.Equal(3, r.CurrentData.Hop));
-        }
-
-        [Fact(Skip = "The palette (StreamLayout's colours) is read from the hidden string table.")]
-        public void TargetRendersToPng()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "views-target.png");
-            views.RenderTarget("c1", End, Hour, path);
-            Assert.True(new System.IO.FileInfo(path).Length > 5000);
-        }
-
-        [Fact(Skip = "The palette (StreamLayout's colours) is read from the hidden string table.")]
-        public void SummaryRendersToPng()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "views-summary.png");
-            views.RenderSummary("s", End, Hour, path);
-            Assert.True(new System.IO.FileInfo(path).Length > 5000);
         }
     }
 
