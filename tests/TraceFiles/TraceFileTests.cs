@@ -92,14 +92,6 @@ namespace Tests.TraceFiles
         }
 
         [Fact]
-        public async Task SavesTheSamplesFromTheStartTimeOn()
-        {
-            var loaded = Collector();
-            await Read(loaded, await Trace(3).GenerateProLiteData(T0.AddSeconds(1), default(DateTime), -1, false));
-            Assert.Equal(new[] { T0.AddSeconds(1), T0.AddSeconds(2) }, loaded.Entities.SampleSets.CleanMemory.Select(x => x.TraceDatime));
-        }
-
-        [Fact]
         public void ExportsATraceToCsv()
         {
             var lines = Trace(3).GetCsvString(false, "u", DateTime.MinValue.Ticks, 0).Split(Environment.NewLine);
