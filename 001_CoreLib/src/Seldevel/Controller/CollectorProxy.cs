@@ -393,7 +393,9 @@ namespace Seldevel.Controller
         /// <returns></returns>
         public async Task<SessionPersistenceMode> GetPersistenceModeAsync()
         {
-            return await base.DoRemoteFunctionAsync<SessionPersistenceMode>(base.GetMemberName(nameof(GetPersistenceMode)));
+            // The getter and SetPersistenceMode use the same member key, and they differ only in
+            // whether an argument is passed.
+            return await base.DoRemoteFunctionAsync<SessionPersistenceMode>(base.GetMemberName(StreamEventArgs.HideDevice(61039)));
         }
 
         /// <summary>
