@@ -279,11 +279,6 @@ namespace CoreLib
                         var delParam = command.ExecuteNonQuery();
                         command.Parameters.Clear();
 
-                        command.CommandText = "INSERT INTO Session (SessionID) VALUES (@sessionID);";
-                        command.Parameters.AddWithValue("@sessionID", this.SessionID);
-                        command.ExecuteNonQuery();
-                        command.Parameters.Clear();
-
                         // From here on DbID is the key of the session row, and every following
                         // statement filters on it. It must be set before the UPDATE that binds
                         // @id.
@@ -345,13 +340,12 @@ namespace CoreLib
                         if (currentData.TargetHost.DbID == 0)
                         {
                             command.CommandText = "INSERT INTO host ([SessionID], [IP], [DNSName], [Description], [HostID], [UpdateNumber])" +
-                                " SELECT @sessionId, @ip, @dns, @description, @hostId, @updateNumber;";
+                                " SELECT @sessionId, @ip, @dns, @description, @hostId, upd_update;";
                             command.Parameters.AddWithValue("@sessionId", this.DbID);
                             var ipParam = command.Parameters.AddWithValue("@ip", currentData.TargetHost.IPAddress.ToString());
                             var dnsParam = command.Parameters.AddWithValue("@dns", currentData.TargetHost.HostName);
                             var descParam = command.Parameters.AddWithValue("@description", currentData.TargetHost.AliasName);
                             var hostIDParam = command.Parameters.AddWithValue("@hostId", currentData.TargetHost.HostID);
-                            command.Parameters.AddWithValue("@updateNumber", currentData.TargetHost.UpdateNumber);
                             var addRow = command.ExecuteNonQuery();
                             command.Parameters.Clear();
 
