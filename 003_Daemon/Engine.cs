@@ -6,7 +6,7 @@ namespace Daemon
 {
     /// <summary>
     /// The services the start creates, by the names commands use. Create (Engine.Create.cs) builds
-    /// them; the project leaves that file out while the engine classes are out of CoreLib's build.
+    /// them.
     /// </summary>
     public sealed partial class Engine : IDisposable
     {

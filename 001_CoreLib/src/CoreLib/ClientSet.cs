@@ -243,7 +243,7 @@ namespace CoreLib
 
         public void ExtractMethod()
         {
-            // Leaves the queryHeader mode entered by DeleteWindow before the view returns to live
+            // Leaves the Change mode entered by DeleteWindow before the view returns to live
             // scrolling.
             if (GraphTemporals.InteractionMode == ProcessTree.PathOptions.Change)
             {

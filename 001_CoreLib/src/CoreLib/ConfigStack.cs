@@ -242,7 +242,7 @@ namespace CoreLib
         private void DisplaySettings_TimeGraphModeChanged()
         {
             // The graph is refreshed to the focus right time in the first two modes always, and in
-            // the default or logID mode only when live scrolling is off or the collector is not
+            // the default or Labeling mode only when live scrolling is off or the collector is not
             // running, so a live running graph is not pulled back to the focus time.
             if (WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Docking
                 || WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change
@@ -675,7 +675,7 @@ namespace CoreLib
         {
             TraceGraphViewModel.ExtractMethod();
 
-            // Without time graphs, the queryHeader mode falls back to logID and the default mode
+            // Without time graphs, the Change mode falls back to Labeling and the default mode
             // switches to live scrolling.
             if (!DriveGroup.HasTimeGraphs)
             {

@@ -14,7 +14,7 @@ namespace CoreLib
         {
             Name = "AggregateLog";
             string str;
-            // Only the currentData view gets the alternative caption; every other mode shares the
+            // Only the Comments view gets the alternative caption; every other mode shares the
             // same caption.
             switch (mode)
             {
@@ -33,7 +33,7 @@ namespace CoreLib
             CanChangeVisible = false;
             SizeAbility = 0.0f;
             string[] statsNeeded;
-            // The currentData view needs only Log and CaughtSpeeds; other modes also need
+            // The Comments view needs only Log and CaughtSpeeds; other modes also need
             // CaughtDates.
             switch (mode)
             {
@@ -55,7 +55,7 @@ namespace CoreLib
             }
             StatsNeeded = statsNeeded;
             Visible = true;
-            // Sort position is 55 in the currentData view and 60 otherwise, so this column stays
+            // Sort position is 55 in the Comments view and 60 otherwise, so this column stays
             // ahead of the IP column at 135.
             EnableEditor = (mode == TextFileOptions.Comments ? 55 : 60);
         }

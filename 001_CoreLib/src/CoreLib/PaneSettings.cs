@@ -501,7 +501,7 @@ public partial class PaneSettings : ProcessProvider{
     private void CleanMemory()
     {
         // A full refresh is queued only in modes whose visible window does not follow live data on
-        // its own. It happens in currentData or queryHeader, or in the default or logID mode with
+        // its own. It happens in Docking or Change, or in the default or Labeling mode with
         // live scrolling off.
         if (this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Docking || this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change || ((this.WorkingSetSource.InteractionMode == default(ProcessTree.PathOptions) || this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Labeling) && this.WorkingSetSource.IsLiveScrolling == false))
         {
@@ -826,7 +826,7 @@ public partial class PaneSettings : ProcessProvider{
         {
             DateTime dateTime = this.WorkingSetSource.FocusLeftTime;
             DateTime dateTime2 = this.WorkingSetSource.FocusRightTime;
-            // In currentData mode the window starts at DateTime.MinValue, so stats cover all data
+            // In Docking mode the window starts at DateTime.MinValue, so stats cover all data
             // up to the right focus edge.
             if (this.WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Docking)
             {

@@ -250,7 +250,7 @@ namespace CoreLib
 
             var time = DateTime.Now;
             // Polls every 100 ms for up to 10 seconds, about 100 checks, until the sentinel
-            // reports the collector is ready or no longer waiting.
+            // reports the collector is ready.
             while ((DateTime.Now - time).TotalSeconds < 10)
             {
                 if (traceProcess.ProcessUnitDevice)
@@ -514,7 +514,7 @@ namespace CoreLib
             // Every mode exports the collector's samples in memory.
             if (collector.GetCollectorMode() == CollectorMode.Sentinel)
             {
-                return await collector.GenerateProLiteData(startTime, endTime, maxSampleCount, isLimitedTrial); //get data from remote sentinel
+                return await collector.GenerateProLiteData(startTime, endTime, maxSampleCount, isLimitedTrial);
             }
             else
                 return await collector.GenerateProLiteData(startTime, endTime, maxSampleCount, isLimitedTrial);

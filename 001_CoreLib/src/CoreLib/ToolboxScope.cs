@@ -1013,8 +1013,8 @@ namespace CoreLib
                 {
                     continue;
                 }
-                // canBeCancelled is false, so the close is not meant to be cancelled partway; the
-                // returned status is not checked.
+                // allCollectorsClosing is false, so a Magneto collector also tells its Sentinel to
+                // close; the returned status is not checked.
                 CollectorStatus msgErrLangSaveNotFoundOrUnauthorized = directorySet.Close(allCollectorsClosing: false);
             }
         }

@@ -10,7 +10,7 @@ namespace CoreLib
 {
 	/// <summary>
 	/// The alert store: alert, condition and action configs, host and mask bindings and the alert
-	/// log, each in its own table of the session database. A record with ID 0 is inserted and gets
+	/// log, each in its own table of the given database (alerts.db). A record with ID 0 is inserted and gets
 	/// the new row's ID; any other ID replaces that row.
 	/// </summary>
 	internal class ViewScope : Form

@@ -118,8 +118,8 @@ namespace Seldevel.Alerts
 
 		/// <summary>
 		/// A sample is compared against the condition state before and after it is applied. When
-		/// the previous state was None, meaning this is the first evaluated sample, no action
-		/// fires. A None-to-Fail first sample therefore never fires a start trigger.
+		/// the previous state was keywordsInitialized (no state yet), meaning this is the first
+		/// evaluated sample, no action fires. A failing first sample therefore never fires a start trigger.
 		/// </summary>
 		void HostEvents_TraceHop(MemoryHelper traceEventArgs)
 		{

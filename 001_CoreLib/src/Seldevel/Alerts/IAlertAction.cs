@@ -226,7 +226,7 @@ namespace Seldevel.Alerts {
         }
 
         /// <summary>
-        /// Same as RenderTemplate, but every substituted value is passed through JoinBookmark
+        /// Same as RenderTemplate, but every substituted value is passed through ReplaceInvalidFileNameChars
         /// before it is inserted. RemoveNewLines is left as the compiler already has it.
         /// </summary>
         public string RenderTemplateFilePath(string template, AlertTemplateDataSource dataSource = null, Mustache.FormatCompiler formatCompiler = null) {

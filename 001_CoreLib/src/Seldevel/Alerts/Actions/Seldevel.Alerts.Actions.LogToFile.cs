@@ -179,7 +179,7 @@ namespace Seldevel.Alerts.Actions
 			} else
 			{
 				// An incomplete trace is remembered by its date, so the write waits for
-				// TraceCompleteEvent. Removing before adding keeps at most one pending entry per
+				// DeployConfig (the trace completed). Removing before adding keeps at most one pending entry per
 				// date.
 				lock (_triggeredSampleSets)
 				{

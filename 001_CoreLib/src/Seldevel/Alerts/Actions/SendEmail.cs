@@ -291,7 +291,7 @@ namespace Seldevel.Alerts.Actions
                 if (!isFree)
                     machineInfo = string.Empty; // Don't include this in non-free versions of the registered app.
 
-                // When the tag gives no samples value, -1 is passed to SavePpg.
+                // When the tag gives no samples value, -1 is passed to SavePP2.
                 var traceCount = -1;
                 if (attachToken.Params.TryGetValue("samples", out var _samples))
                     traceCount = Convert.ToInt32(_samples);
