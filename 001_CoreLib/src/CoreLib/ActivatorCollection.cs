@@ -1,7 +1,0 @@
-namespace CoreLib
-{
-    internal sealed class ActivatorCollection
-    {
-        internal static ToolboxQueue keywordsInitialized;
-    }
-}
