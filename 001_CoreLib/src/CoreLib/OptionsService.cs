@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AngleSharp.Html.Dom;
+using AngleSharp.Dom.Html;
 using Utils;
 using Seldevel.ViewModel;
 
