@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Utils;
+using Utils.Threading;
 using Seldevel.Controller;
 using Seldevel.Hosting;
 using Seldevel.Licensing;

@@ -13,6 +13,7 @@ using Seldevel.Licensing;
 using Seldevel.Model;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
+using Seldevel.Utility;
 
 namespace Seldevel.Alerts
 {
