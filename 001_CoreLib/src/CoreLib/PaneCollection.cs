@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using Remoting;
 using System.Net;
+using MacAddressVendorLookup;
 using Seldevel.Controller;
 using Seldevel.Persistence;
 

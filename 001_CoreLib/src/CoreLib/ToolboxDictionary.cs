@@ -7,6 +7,7 @@ using System.Linq;
 using Remoting;
 using Remoting.ComponentModel;
 using Utils;
+using MagHubShared;
 using Seldevel.Controller;
 using Seldevel.Licensing;
 

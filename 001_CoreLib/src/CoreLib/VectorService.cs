@@ -1,3 +1,5 @@
+using MacAddressVendorLookup;
+using Zeroconf;
 using static Seldevel.Persistence.SessionPersistenceUpdateType;
 using System.IO.Compression;
 

@@ -1,4 +1,5 @@
 using CoreLib;
+using NGraphics;
 using Remoting;
 using System;
 using System.Text;
