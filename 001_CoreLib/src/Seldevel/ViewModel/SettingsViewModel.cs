@@ -374,7 +374,7 @@ namespace Seldevel.ViewModel
             var clientSettings = SearchConfigForID("client", cloneID);
             if(clientSettings == null)
             {
-                throw new Exception("Could not clone configuration " + cloneID + " as it no longer exists");
+                throw new Exception("Could not clone configuration as it no longer " + cloneID + " exists");
             }
             var newClientSettings = clientSettings.Copy(new MetaSetting(), false);
             newClientSettings["ping::id"].SetValue(configId);
@@ -386,7 +386,7 @@ namespace Seldevel.ViewModel
 
             if (serverSettings == null)
             {
-                throw new Exception("Could not clone configuration " + cloneID + " as it no longer exists");
+                throw new Exception("Could not clone configuration as it no longer " + cloneID + " exists");
             }
             var newServerSettings = serverSettings.Copy(new MetaSetting(), false);
             newServerSettings["ping::id"].SetValue(configId);
