@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Utils;
+using Utils.Threading;
 using Seldevel.Controller;
 using Seldevel.Hosting;
 using Seldevel.Licensing;
@@ -243,7 +244,7 @@ namespace CoreLib
 
         public void ExtractMethod()
         {
-            // Leaves the queryHeader mode entered by DeleteWindow before the view returns to live
+            // Leaves the Change mode entered by DeleteWindow before the view returns to live
             // scrolling.
             if (GraphTemporals.InteractionMode == ProcessTree.PathOptions.Change)
             {
