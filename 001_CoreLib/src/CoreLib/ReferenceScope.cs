@@ -187,7 +187,7 @@ namespace CoreLib
 			}
 			catch (Exception ex)
 			{
-				HideDevice?.Invoke(ex);
+				HideDevice.Invoke(ex);
 			}
 		}
 
@@ -572,7 +572,7 @@ namespace CoreLib
 			}
 			catch (Exception ex)
 			{
-				HideDevice?.Invoke(ex);
+				HideDevice.Invoke(ex);
 			}
 		}
 

@@ -371,13 +371,13 @@ namespace Seldevel.Alerts
             }
             catch (Exception alertException)
             {
-                ContextException?.Invoke(alertException);
+                ContextException(alertException);
                 return string.Empty;
             }
         }
         public void TriggerContextException(Exception ex)
         {
-            ContextException?.Invoke(ex);
+            ContextException(ex);
         }
         public event Action<Exception> ContextException;
 
@@ -393,7 +393,7 @@ namespace Seldevel.Alerts
                 SettingsBase.DeserializeInto(config.ConfigData.ToString(), action);
                 action.Init(PingServer, LicenseService, this, alert, config, collector, host);
                 // Forwards action errors to this service's ContextException subscribers.
-                action.ContextException += (ex) => { ContextException?.Invoke(ex); };
+                action.ContextException += (ex) => { ContextException(ex); };
                 return action;
             }
             else
@@ -430,8 +430,8 @@ namespace Seldevel.Alerts
                 {
                     SessionHostAlertBinding binding = ReadConfigsLocked(c => c.SessionHostAlertBindings.FirstOrDefault(b =>
                         b.AlertID == alertID &&
-                        b.SessionID == collector?.SessionID &&
-                        b.HostID == host?.HostID
+                        b.SessionID == collector.SessionID &&
+                        b.HostID == host.HostID
                         ));
 
                     if (binding != null)
@@ -644,7 +644,7 @@ namespace Seldevel.Alerts
             action.AlertSystem = this;
             action.PingServer = PingServer;
             action.LicenseService = LicenseService;
-            action.ContextException += (ex) => { ContextException?.Invoke(ex); };
+            action.ContextException += (ex) => { ContextException(ex); };
             alert.Actions.Add(action);
 
             alert.alertSystem = this;

@@ -104,7 +104,7 @@ namespace Seldevel.PacketGenerator
             _engine.SetValue("native", this);                                                       // Exposes any external functions needed
             _engine.SetValue("JsAwait", new Action<Task, Func<JsValue, JsValue[], JsValue>>(JsAwait)); // An await function for JS (since JS cannot await Tasks)
             _engine.SetValue("console_log", new Action<object>(Console.WriteLine));                    // Makes debugging easier, console.log is hidden in tasks
-            _engine.SetValue("OnPacketResponse", new Action<PacketInformation>(p => OnPacketResponse?.Invoke(this, p)));   // Packet events can only be invoked this way
+            _engine.SetValue("OnPacketResponse", new Action<PacketInformation>(p => OnPacketResponse(this, p)));   // Packet events can only be invoked this way
             _engine.SetValue("CreateHttpClient", new Func<HttpClient>(CreateNewHttpClient));            // HttpClient cannot be constructed in JavaScript, thus this helper method
 
             AboutToExecuteJSEngine?.Invoke();
@@ -135,7 +135,7 @@ namespace Seldevel.PacketGenerator
                 catch (Exception ex)
                 {
                     // Catch exceptions in the callback
-                    ContextException?.Invoke(ex, null);
+                    ContextException(ex, null);
                 }
             }
             catch (Exception ex)
@@ -185,21 +185,21 @@ namespace Seldevel.PacketGenerator
                         // A failed detection still produces a response, marked not participating,
                         // so callers waiting on every packet are not left hanging.
                         p.SetNotParticipating(null);
-                        OnPacketResponse?.Invoke(this, p);
+                        OnPacketResponse(this, p);
 
                         // Unwraps one level so the reported error is the script's own exception
                         // rather than the wrapper around it.
                         if (ex.InnerException != null)
                             ex = ex.InnerException;
 
-                        ContextException?.Invoke(ex, p.CollectorID);
+                        ContextException(ex, p.CollectorID);
                     }
                 }
             }
             catch (OperationCanceledException) { }
             catch (Exception ex)
             {
-                ContextException?.Invoke(ex, null);
+                ContextException(ex, null);
             }
         }
 
