@@ -329,7 +329,7 @@ namespace Tests.Alerts
         public void MaskBindingStartsTheAlertOnNewHostsItMatches()
         {
             var first = NewCollector();
-            var alert = NewAlert(first, Constants.LatencyOverTimeConditionTypeId, "LogToFile", (c, a) => Log(a, "mask"));
+            var alert = NewAlert(first, Constants.LatencyOverTimeConditionTypeId, "LogToFile", (c, a) => { Over100(c); Log(a, "mask"); });
             Assert.Equal("127.0.0.0/24", alerts.AddMaskToAlert(alert.AlertID, 0, "127.0.0.0/24"));
             Assert.Null(alerts.AddMaskToAlert(alert.AlertID, 0, "127.0.0.0/24"));
             alerts.UpsertHostMask(null, alert.AlertID, "192.0.2.0/24", 8080);
@@ -343,6 +343,16 @@ namespace Tests.Alerts
             Assert.True(second.HostHasAlert(Target(second).HostID));
             var hop = second.Hosts.GetOrAddHost(null, "hop", IPAddress.Parse("127.0.0.2"), null);
             Assert.False(second.HostHasAlert(hop.HostID));
+
+            // Editing a mask stops and rebuilds each running instance, so deleting the alert then stops them all.
+            alerts.UpsertHostMask(masks.First(m => m.Port == 0).ID, alert.AlertID, "127.0.0.0/16", 0);
+            alerts.DeleteAlertByID(alert.AlertID);
+            foreach (var collector in new[] { first, second })
+            {
+                Sample(collector, 5);
+                Sample(collector, 500);
+            }
+            Assert.Equal(0, Fired(alert));
         }
 
         [Fact]
