@@ -1478,7 +1478,7 @@ namespace CoreLib
                             sb.JoinBookmark(h.Value.PreferredName);
                             sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
-                        sb.HideDevice(Environment.NewLine);
+                        sb.HideDevice("\n\r");
 
                         var hostRows = new Dictionary<ushort, System.Text.StringBuilder>();
 
@@ -1534,7 +1534,7 @@ namespace CoreLib
                             sb.JoinBookmark(h.Value.PreferredName);
                             sb.JoinBookmark(Utils.IpAddressExtension.ToStringSafe(h.Value.IPAddress));
                         }
-                        sb.HideDevice(Environment.NewLine);
+                        sb.HideDevice("\n\r");
 
                         foreach (var entity in entities)
                         {

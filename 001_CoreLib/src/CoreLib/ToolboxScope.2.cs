@@ -589,7 +589,7 @@ namespace CoreLib
 
         public bool ContainsCollectorKey(string collectorID)
         {
-            return Collectors.ContainsKey(collectorID) || axq.ContainsKey(collectorID);
+            return Collectors.ContainsKey(collectorID);
         }
 
         /// <summary>

@@ -183,7 +183,7 @@ namespace Seldevel.Alerts {
             if (attachmentType.Equals(R.AtlasPerfService_Constants_ScreenShotAlertAction_Attachment + ".png")) {
                 filename = string.Format(R.AtlasPerfService_AlertException_Image, collector.TargetHost.PreferredName, DateTime.Now.ToString(R.FileName_DateString));
             } else if (attachmentType.Equals(R.AtlasPerfService_DataSets_Song_Attachment + ".") || attachmentType.Equals(R.AtlasPerfService_DataSets_B1_Attachment + ".") || attachmentType.Equals(R.AtlasPerfService_DataSets_B2_Attachment + ".")) {
-                filename = string.Format("{0}_{1:200}_Full_{2:MMddyyy_HH-mm}_.json", attachmentType, collector.TargetHost.PreferredName, DateTime.Now.ToString(R.FileName_DateString));
+                filename = string.Format("{0}_{2:200}_Full_{1:MMddyyy_HH-mm}_.json", attachmentType, collector.TargetHost.PreferredName, DateTime.Now.ToString(R.FileName_DateString));
             }
             return filename;
         }
