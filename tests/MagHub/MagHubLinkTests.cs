@@ -37,7 +37,8 @@ namespace Tests.MagHub
             using var magneto = new Daemon.Engine(line => { });
             await Run(sentinel, $"engine UseMagHubConfigUrl [\"maghub://127.0.0.1:{hub.Port}/sentinel/s-1\", false]");
             await Run(magneto, $"engine UseMagHubConfigUrl [\"maghub://127.0.0.1:{hub.Port}/magneto/m-1\", false]");
-            await Until(async () => (await Run(magneto, "engine GetSentinels []"))?.Any(s => (bool)s["IsOnline"]) == true);
+            // The links connect in the background: until then the call gives the link's error.
+            await Until(async () => JObject.Parse(await Daemon.Program.Call(magneto, "engine GetSentinels []"))["result"] is JArray sentinels && sentinels.Any(s => (bool)s["IsOnline"]));
             int Samples() { lock (samples) return samples.Count; }
 
             var id = (string)await Run(magneto, "engine CreateNewTraceOnSentinel [\"127.0.0.1\", null, \"00:00:01\", 1, false]");
