@@ -431,11 +431,11 @@ namespace CoreLib
                     pathPacketLoss.Add (new LineTo (x, lostPercentage));
                 }
             }
-            // All three paths use unit as the pen width. The center lines are drawn first, then
+            // All three paths use pointInSeconds as the pen width. The center lines are drawn first, then
             // loss, then latency, so the latency strokes end up on top.
-            graphics.DrawPath (pathCenterLine, new Pen (DiskService.HideDevice (StreamLayout.childFilter), unit), AddinCollection.keywordsInitialized);
-            graphics.DrawPath (pathPacketLoss, new Pen (DiskService.HideDevice (StreamLayout.timerAvailable), unit), AddinCollection.keywordsInitialized);
-            graphics.DrawPath (pathLine, new Pen (DiskService.HideDevice (StreamLayout.managerList), unit), AddinCollection.keywordsInitialized);
+            graphics.DrawPath (pathCenterLine, new Pen (DiskService.HideDevice (StreamLayout.childFilter), pointInSeconds), AddinCollection.keywordsInitialized);
+            graphics.DrawPath (pathPacketLoss, new Pen (DiskService.HideDevice (StreamLayout.timerAvailable), pointInSeconds), AddinCollection.keywordsInitialized);
+            graphics.DrawPath (pathLine, new Pen (DiskService.HideDevice (StreamLayout.managerList), pointInSeconds), AddinCollection.keywordsInitialized);
             graphics.RestoreState ();
 
         }
