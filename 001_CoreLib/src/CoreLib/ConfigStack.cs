@@ -117,7 +117,7 @@ namespace CoreLib
 
         public Task<string> SortStream()
         {
-            return _collector?.GetConfigurationNameAsync();
+            return _collector?.GetConfigurationNameAsync() ?? Task.FromResult<string>(null);
         }
 
         public bool IsRunning => _collector?.GetStatus() == CollectorStatus.Running;
