@@ -21,7 +21,7 @@ public int RelativePosition{get{return relativePosition;}set{relativePosition=va
 public static implicit operator DeploymentDictionary<T0>(WindowDesigner def){return new DeploymentDictionary<T0>(def.Name,def.DefaultValue!=null?(T0)def.DefaultValue:default(T0)){StatDefID=def.StatDefID,RelativePosition=def.RelativePosition};}
 public static implicit operator WindowDesigner(DeploymentDictionary<T0>def){return new WindowDesigner(def.Name,def.DefaultValue){StatDefID=def.StatDefID,RelativePosition=def.RelativePosition};}
 /// <summary>
-/// Reading with a null hostStat returns fallback, but a present host with no value gets
-/// default(T0), not fallback; setting with a null hostStat is not guarded.
+/// Reading with a null hostStat, or a present host with no value, returns fallback;
+/// setting with a null hostStat is not guarded.
 /// </summary>
-[System.Runtime.CompilerServices.IndexerName("UnregisterServer")]public T0 this[Seldevel.Model.IRouteHostStat hostStat,T0 fallback=default(T0)]{get{if(hostStat==null)return fallback;return hostStat.GetValue<T0>(this,default(T0));}set{hostStat.SetValue<T0>(this,value);}}}}
+[System.Runtime.CompilerServices.IndexerName("UnregisterServer")]public T0 this[Seldevel.Model.IRouteHostStat hostStat,T0 fallback=default(T0)]{get{if(hostStat==null)return fallback;return hostStat.GetValue<T0>(this,fallback);}set{hostStat.SetValue<T0>(this,value);}}}}
