@@ -23,9 +23,9 @@ namespace CoreLib
         public DeviceTable(IPEndPoint endPoint)
             : this(endPoint.Address)
         {
-            // On little-endian hosts the low two bytes of the int land in aba; JoinBookmark reads
-            // them back in reverse order.
-            aba = BitConverter.GetBytes(endPoint.Port);
+            // The port is stored in network byte order (high byte first); JoinBookmark reads
+            // it back in reverse order.
+            aba = new byte[] { (byte)(endPoint.Port >> 8), (byte)endPoint.Port };
         }
 
         public static int keywordsInitialized = Marshal.SizeOf(typeof(DeviceTable));
