@@ -103,6 +103,7 @@ namespace CoreLib
             this.isFinished = false;
             this.workerCancellation?.Cancel();
             this.workerCancellation = null;
+            this.autoResetEvent.Set();
         }
 
         public void ExtractEditor(ICollector collector)
@@ -186,7 +187,7 @@ namespace CoreLib
 
             var rows = new List<List<string>>
             {
-                new List<string> { "Hop", "Median", "Minimum", "Maximum", "Average", "Packets", "% Drop" }
+                new List<string> { "Hop", "Packets", "% Drop", "Minimum", "Maximum", "Average", "Host" }
             };
             // Each row has as many cells as the header; the column width step below indexes by
             // column and relies on that.
@@ -625,6 +626,8 @@ namespace CoreLib
 
                     if (cancellation.IsCancellationRequested)
                     {
+                        // Passes the signal on so a newer worker still sees it.
+                        this.autoResetEvent.Set();
                         break;
                     }
 
@@ -653,7 +656,7 @@ namespace CoreLib
                 catch (Exception e)
                 {
                     // Other errors are reported and the loop keeps running.
-                    this.EnableEditor(e);
+                    this.EnableEditor?.Invoke(e);
                 }
             }
         }
