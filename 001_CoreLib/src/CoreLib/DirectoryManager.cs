@@ -55,9 +55,9 @@ namespace CoreLib
             {
                 sb.AppendFormat(", {0:N2}ms", DialogHelper.HideProcess(val, 2, StreamEventArgs.HideDevice(1744), LineQueue.keywordsInitialized));
             }
-            // Drops the leading separator; an empty list throws here because there are fewer than
-            // 2 characters to remove.
-            return sb.ToString().Remove(0, 2);
+            // Drops the leading separator; an empty list yields an empty string since there is
+            // no separator to remove.
+            return sb.Length == 0 ? string.Empty : sb.ToString().Remove(0, 2);
         }
 
         public string GetLatencyText(ushort hop)
