@@ -1273,7 +1273,7 @@ namespace CoreLib
             {
                 // A session that is not persisted cannot store comments. The IP change still goes
                 // ahead and is announced without the comment.
-                var oc = this.UpdateComment(new BuilderOptions(DateTime.UtcNow, string.Format("Target host name, '{0}', resolved to {1} from {2}.", host.Hostname, oi, ip)), Seldevel.Model.CommentAction.Create);
+                var oc = this.UpdateComment(new BuilderOptions(DateTime.UtcNow, string.Format("Target host name, '{0}', resolved to {1} from {2}.", host.Hostname, ip, oi)), Seldevel.Model.CommentAction.Create);
             }
             catch (Seldevel.Persistence.SessionHasNotBeenPersistedException)
             {
