@@ -179,8 +179,12 @@ namespace CoreLib
 				catch (Exception ex)
 				{
 					// Faulting the task passes the exception to every caller waiting on this
-					// entry. The entry stays in the dictionary, so later calls for this ID rethrow
-					// the same exception without contacting the server.
+					// entry. The entry is removed from the dictionary, so a later call for this ID
+					// asks the server again.
+					lock (m_collectorDictionary)
+					{
+						m_collectorDictionary.Remove(collectorID);
+					}
 					taskCompletionSource.SetException(ex);
 					throw;
 				}
