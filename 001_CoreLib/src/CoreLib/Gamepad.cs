@@ -420,6 +420,10 @@ namespace CoreLib
 		public override string ToString()
 		{
 			// Ticks are shown as they are, with no time zone conversion.
+			if (Start < 0 || End < 0)
+			{
+				return $"{Start} - {End}";
+			}
 			return $"{new DateTime(Start)} - {new DateTime(End)}";
 		}
 
@@ -429,6 +433,10 @@ namespace CoreLib
 		/// </summary>
 		public string ExtractEditor()
 		{
+			if (Start < 0 || End < 0)
+			{
+				return ToString();
+			}
 			var start = DateTime.SpecifyKind(new DateTime(Start), DateTimeKind.Utc).ToLocalTime();
 			var end = DateTime.SpecifyKind(new DateTime(End), DateTimeKind.Utc).ToLocalTime();
 			var culture = System.Globalization.CultureInfo.CurrentUICulture;
