@@ -194,7 +194,9 @@ namespace CoreLib
             {
                 // Flags a change only when the width really differs and the decimals that now fit
                 // differ from the cached count.
-                if (this._DefaultLengthn != value && this.decimalCount != this.CalculateDecimals())
+                var oldLength = this._DefaultLengthn;
+                this._DefaultLengthn = value;
+                if (oldLength != value && this.decimalCount != this.CalculateDecimals())
                     this.DecimalsChanged = true;
             }
 
