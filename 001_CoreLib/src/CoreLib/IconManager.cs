@@ -140,9 +140,10 @@ namespace CoreLib
                     cmd.ExecuteNonQuery();
 
                     transaction?.Commit();
-                } catch (Exception)
+                } catch (Exception ex)
                 {
                     transaction?.Rollback();
+                    errorLog(ex);
                 }
             });
         }
