@@ -547,20 +547,11 @@ namespace CoreLib
 
                 bool routeExists;
 
-                // A route is merged only when a route with the same hash has already been added in
-                // this import; otherwise it is added as new.
-                if (knownRoutes.ContainsKey(routeInfo.GetHashCode()))
-                {
-                    routeInfo = session.Entities.Routes.DeployConfig(routeInfo, out routeExists);
-                    if (!routeExists)
-                        knownRoutes.Add(routeInfo.GetHashCode(), routeInfo);
-                }
-                else
-                {
-                    routeExists = false;
-                    session.Entities.Routes.OrderXmlFile(routeInfo);
-                    knownRoutes.Add(routeInfo.GetHashCode(), routeInfo);
-                }
+                // Every route is merged into the session, so a route already present from an
+                // earlier import or from this one is reused; otherwise it is added as new.
+                routeInfo = session.Entities.Routes.DeployConfig(routeInfo, out routeExists);
+                if (!routeExists)
+                    knownRoutes[routeInfo.GetHashCode()] = routeInfo;
 
                 if (routeExists)
                 {
