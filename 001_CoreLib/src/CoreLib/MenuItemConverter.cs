@@ -15,7 +15,7 @@ namespace CoreLib
         BlockingCollection<StubSite> recievedbytesTargets = new BlockingCollection<StubSite>();
         ConcurrentDictionary<UInt16, PacketInformation> packetRequests = new ConcurrentDictionary<UInt16, PacketInformation>();
         bool shouldRun = false;
-        readonly CancellationTokenSource cts = new CancellationTokenSource();
+        CancellationTokenSource cts = new CancellationTokenSource();
         CancellationToken cancellationToken;
         UInt16 packetAssignedID = 0;
         UInt16 requestAssignedID;
@@ -117,6 +117,13 @@ namespace CoreLib
             SupportsIPv4 = RebuildDockingPane(ref icmpSocket);
             SupportsIPv6 = CheckDirectory(ref icmpv6Socket);
             requestAssignedID = (UInt16)Environment.ProcessId;
+            // Stop cancelled the token and completed both queues, so a restart takes new ones.
+            if (cts.IsCancellationRequested)
+            {
+                cts = new CancellationTokenSource();
+                requestTargets = new BlockingCollection<PacketInformation>();
+                recievedbytesTargets = new BlockingCollection<StubSite>();
+            }
             cancellationToken = cts.Token;
             probePacket = new NetworkFactory.BookmarkSet { keywordsInitialized = NetworkFactory.BitmapType.currentData, bot = requestAssignedID, bou = new byte[0] }.HideDevice();
             probePacketV6 = new NetworkFactory.ConfigAttribute { keywordsInitialized = NetworkFactory.AssistantSettings.handlerHandle, currentData = requestAssignedID, bor = new byte[0] }.HideDevice();
@@ -592,7 +599,9 @@ namespace CoreLib
                     {
                         // TryAdd fails only when the id is still pending from the previous wrap,
                         // that is, after 65534 outstanding requests.
-                        throw new Exception("Too much runtime state to support - failed to send ICMP because the request dictionary was full.");
+                        request.SetDidTimeout("Too much runtime state to support - failed to send ICMP because the request dictionary was full.");
+                        PacketResponded?.Invoke(this, request);
+                        continue;
                     }
 
                     if (request.TargetAddress.AddressFamily == AddressFamily.InterNetwork)
@@ -660,6 +669,7 @@ namespace CoreLib
                         // A probe packet at TTL 1 goes out first, followed by a 30 ms pause before
                         // the real packet.
                         probeDelay.Wait(30);
+                        ConnectOutline(request.Hop, ref count);
                     }
                 }
 
@@ -719,6 +729,7 @@ namespace CoreLib
                         ClientScope.CheckAspect(icmpv6Socket, probePacketV6, request.TargetAddress, AddressFamily.InterNetworkV6);
 
                         probeDelay.Wait(30);
+                        PrintIcon(request.Hop, ref count);
                     }
                 }
                 request.SetSentAtDate(DateTime.Now, DialogStack.HideDevice());
