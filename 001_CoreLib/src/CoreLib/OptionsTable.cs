@@ -59,7 +59,7 @@ namespace CoreLib
     {
       get { 
           // The subquery skips @extraSamplesBefore rows before @startTime, newest first, and takes
-          // the next row's DateTimeOffset. If no such row exists, COALESCE gives 0 and the lower
+          // the next row's DateTimeOffset. If no such row exists, COALESCE gives @startTime, so the lower
           // bound is @startTime itself. Example: with extra = 0, this takes the latest row before
           // start.
           return @"
@@ -68,7 +68,7 @@ where Session = @session
 and 
   (DateTimeOffset <= @endTime)
 and
-  (DateTimeOffset >= @startTime - 
+  (DateTimeOffset >= 
    COALESCE((
      select DateTimeOffset 
      from SampleSets 
@@ -76,7 +76,7 @@ and
      and DateTimeOffset < @startTime
      order by DateTimeOffset DESC
      LIMIT 1 OFFSET @extraSamplesBefore
-   ), 0)
+   ), @startTime)
   )
 order by DateTimeOffset";
       }
