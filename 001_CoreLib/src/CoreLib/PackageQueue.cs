@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
 using Seldevel.PacketGenerator;
@@ -81,13 +82,13 @@ namespace CoreLib
             var items = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var ipResponse = items[1];
 
-            if (String.Equals(ipResponse, "0.0.0.0"))
+            if (String.Equals(ipResponse, "*"))
             {
                 pckt.SetDidTimeout();
                 return;
             }
             IPAddress ipAddressResult = IPAddress.Parse(ipResponse);
-            var latency = float.Parse(items[2]);
+            var latency = float.Parse(items[2], CultureInfo.InvariantCulture);
             pckt.SetLatency(latency);
             pckt.SetReplyAddress(ipAddressResult);
         }
@@ -117,6 +118,7 @@ namespace CoreLib
                     };
 
                     bool started = process.Start();
+                    process.BeginErrorReadLine();
 
                     // Reads just the first output line; if nothing is printed the null line makes
                     // parsing throw and the error goes to ContextException.
@@ -126,7 +128,7 @@ namespace CoreLib
                 }
                 catch (Exception ex)
                 {
-                    ContextException(ex, pckt.CollectorID);
+                    ContextException?.Invoke(ex, pckt.CollectorID);
                 }
             }
         }
