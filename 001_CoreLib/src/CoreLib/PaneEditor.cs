@@ -189,7 +189,8 @@ namespace CoreLib
             // sentinel call is still pending.
             IsRunning = true;
 
-            _scanCancellationTokenSource = new CancellationTokenSource();
+            CancellationTokenSource scanCancellationTokenSource = new CancellationTokenSource();
+            _scanCancellationTokenSource = scanCancellationTokenSource;
 
             _listener = new Symbol();
             _listener.HideDevice += OnDeviceDiscovered;
@@ -290,7 +291,7 @@ namespace CoreLib
 
             // Register runs the callback at once if the token is already cancelled, so a stop that
             // happens during the await above still cleans up.
-            _scanCancellationTokenSource.Token.Register(onCancellationStopSentinelLnd);
+            scanCancellationTokenSource.Token.Register(onCancellationStopSentinelLnd);
         }
 
         /// <summary>
