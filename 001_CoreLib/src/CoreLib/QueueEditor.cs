@@ -99,7 +99,13 @@ namespace CoreLib
 				returnedIndex1 = ~returnedIndex1;
 
 			if (returnedIndex2 < 0)
-				returnedIndex2 = ~returnedIndex2;
+				returnedIndex2 = ~returnedIndex2 - 1;
+
+			if (returnedIndex2 < 0)
+			{
+				returnedIndex1 = returnedIndex2 = -1;
+				return;
+			}
 
 			// A start past every key wraps to index 0.
 			if (returnedIndex1 == base.Count)
