@@ -135,6 +135,7 @@ namespace CoreLib
                            ConfigID          = reader.GetString(reader.GetOrdinal("ConfigID"      )),
                            TraceInterval     = reader.GetInt32(reader.GetOrdinal("TraceInterval" )),
                            RunningState      = reader.GetInt32(reader.GetOrdinal("RunningState"  )),
+                           SquadDbID         = squadId,
                         };
                         sessions.Add(session);
                      }
@@ -163,16 +164,16 @@ namespace CoreLib
                                                       "SessionID      = $SessionID,"+
                                                       "SquadRowID     = $hInstance," +
                                                       "RunningState   = $RunningState " +
-                                           "WHERE SessionID = $SessionID;";
+                                           "WHERE SessionID = $SessionID AND SquadRowID = $hInstance;";
                command.Parameters.AddWithValue("Guid"                 ,  session.ConfigID          );
                command.Parameters.AddWithValue("TraceInterval"     ,  session.TraceInterval     );
                command.Parameters.AddWithValue("SessionID"          ,  session.SessionID         );
                command.Parameters.AddWithValue("hInstance"           ,  session.SquadDbID          );
                command.Parameters.AddWithValue("RunningState"        ,  session.RunningState      );
                
-               // This works as an upsert keyed on SessionID. When the UPDATE matches no row, the
+               // This works as an upsert keyed on SessionID and squad. When the UPDATE matches no row, the
                // same bound parameters feed the INSERT, so they are cleared only after both
-               // statements. Two rows sharing a SessionID would both be rewritten.
+               // statements. Two rows sharing a SessionID and squad would both be rewritten.
                if (command.ExecuteNonQuery() == 0)
                {
                   command.CommandText =   "INSERT INTO SquadSession(ConfigID, TraceInterval, SessionID, SquadRowID, RunningState )" +
@@ -478,7 +479,7 @@ namespace CoreLib
             using (SqliteCommand command = connection.CreateCommand())
             {
                command.CommandText = "UPDATE SquadWidgetSummaryEntry SET SessionID = $SessionID, HostID = $HostID "+
-                                    "WHERE SquadRowID = $hInstance" +
+                                    "WHERE SquadRowID = (SELECT SquadRowID FROM SquadSummary WHERE rowid = $hInstance)" +
                                     "  AND SummaryRowID = $SummaryRowID";
                // The same summaryId value is bound to both $hInstance and $SummaryRowID.
                command.Parameters.AddWithValue("hInstance"         ,  summaryId                              );
