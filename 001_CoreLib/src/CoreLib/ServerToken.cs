@@ -234,19 +234,20 @@ namespace CoreLib {
             while (!cancelToken.IsCancellationRequested) {
                 try {
                     BufferBlock<IZeroconfHost> results = new BufferBlock<IZeroconfHost>();
-                    // Domain browsing waits 500 ms per attempt. A null result is thrown so this
-                    // pass ends and the loop retries one second later.
+                    // Domain browsing waits 500 ms per attempt. A null result is treated as no
+                    // domains, so this pass ends and the loop retries one second later.
                     Task<ILookup<string, string>> browseTask = ProcessQueueList.HandleExceptionAndReturnTask(Zeroconf.ZeroconfResolver.BrowseDomainsAsync(TimeSpan.FromMilliseconds(500), 1, 2000, cancellationToken: cancelToken), EnableEditor);
                     var task = await Task.WhenAny(browseTask, connectCompleted.Task);
                     if (task == connectCompleted.Task) return;
                     List<string> domains = new List<string>();
                     ILookup<string, string> lookup = await browseTask;
-                    if (lookup == null) throw new Exception("No mDNS domains found!");
+                    if (lookup == null) lookup = Enumerable.Empty<string>().ToLookup(s => s);
                     foreach (IGrouping<string, string> group in lookup) {
                         try {
                             domains.Add(group.Key);
                         } catch {
                         }
+                        results = new BufferBlock<IZeroconfHost>();
                         // ResolveAsync is started with the domains gathered so far. Its errors are
                         // swallowed, and the buffer is completed however it ends, so the read loop
                         // below can finish.
