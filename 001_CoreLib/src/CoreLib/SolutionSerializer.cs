@@ -72,11 +72,12 @@ namespace CoreLib
                             {
                                 var logPath = logFile.FilePath;
                                 var logFileName = logFile.FileName;
+                                string content;
 
                                 using (var fileStream = OpenFileStream(logPath))
                                 using (var reader = new StreamReader(fileStream, Encoding.UTF8))
                                 {
-                                    var content = reader.ReadToEnd();
+                                    content = reader.ReadToEnd();
 
                                     using (var entryStream = archive.CreateEntry(logFileName, CompressionLevel.Fastest).Open())
                                     using (var writer = new StreamWriter(entryStream))
@@ -93,6 +94,9 @@ namespace CoreLib
                                     {
                                         using (var stream = OpenFileStream(logPath, true))
                                         {
+                                            // Reports merged after the archive was read are kept.
+                                            if (new StreamReader(stream, Encoding.UTF8).ReadToEnd() != content)
+                                                return;
                                             stream.SetLength(0);
                                             stream.Flush();
                                         }
