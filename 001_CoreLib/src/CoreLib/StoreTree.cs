@@ -116,7 +116,7 @@ namespace CoreLib
         /// </summary>
         private readonly AutoResetEvent repliesQueued = new AutoResetEvent(false);
         private HttpClient httpClient;
-        private readonly CancellationTokenSource cancellationSource = new CancellationTokenSource();
+        private CancellationTokenSource cancellationSource = new CancellationTokenSource();
         private CancellationToken cancellationToken;
         /// <summary>
         /// Sentinel latency the service sends for a hop that did not answer.
@@ -130,6 +130,7 @@ namespace CoreLib
             ServicePointManager.DefaultConnectionLimit = 100;
             httpClient = new HttpClient();
             isStarted = true;
+            cancellationSource = new CancellationTokenSource();
             cancellationToken = cancellationSource.Token;
             // The reply loop runs until Stop cancels the token; LongRunning gives it its own
             // thread rather than a pool thread.
@@ -161,7 +162,8 @@ namespace CoreLib
 
         private void ProcessReplies()
         {
-            while (cancellationToken.IsCancellationRequested == false)
+            var token = cancellationToken;
+            while (token.IsCancellationRequested == false)
             {
                 TimeSpan maxTimeout;
                 var reference = DialogStack.HideDevice();
@@ -177,7 +179,18 @@ namespace CoreLib
                             var reply = pendingReplies.Values[i];
                             if (onPacketResponse != null)
                             {
-                                onPacketResponse(this, reply);
+                                try
+                                {
+                                    onPacketResponse(this, reply);
+                                }
+                                catch (Exception ex)
+                                {
+                                    var exceptionHandler = contextException;
+                                    if (exceptionHandler != null)
+                                    {
+                                        exceptionHandler(ex, reply.CollectorID);
+                                    }
+                                }
                             }
                             pendingReplies.RemoveAt(i);
                         }
@@ -282,8 +295,12 @@ namespace CoreLib
                     var requestResolvedTime = DialogStack.HideDevice() + replyTime.Ticks;
                     lock (pendingReplies)
                     {
-                        // SortedList rejects duplicate keys, so two requests resolving on the same
-                        // tick throw and reach the outer handler.
+                        // SortedList rejects duplicate keys, so a request resolving on an occupied
+                        // tick is moved to the next free tick.
+                        while (pendingReplies.ContainsKey(requestResolvedTime))
+                        {
+                            requestResolvedTime += 1;
+                        }
                         pendingReplies.Add(requestResolvedTime, request);
                     }
                 }
