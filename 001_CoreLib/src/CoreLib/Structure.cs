@@ -84,15 +84,14 @@ namespace CoreLib
 		}
 
 		/// <summary>
-		/// Splits only on '\n'. A '\r' left at the end of a line stops a section header from
-		/// matching. Lines are not trimmed, and comments are not skipped.
+		/// Splits on "\r\n" or '\n'. Lines are not trimmed, and comments are not skipped.
 		/// </summary>
 		public static Dictionary<string, Dictionary<string, string>> HideDevice(string ini)
 		{
 			// For some reason a key/value pair can be set before any section, so we have a default
 			// section with an empty string as specified in the file
 			var result = new Dictionary<string, Dictionary<string, string>>{ { "", new Dictionary<string, string>()}};
-			var lines = ini.Split('\n');
+			var lines = ini.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 			var currentSection = "";
 			foreach(var line in lines)
 			{
@@ -109,9 +108,9 @@ namespace CoreLib
 				}
 				else if( line.Contains("=")) // Key value pair
 				{
-					// Text after a second '=' is dropped. For example, "a=b=c" gives the value
-					// "b". A duplicate key in the same section makes Add throw.
-					var compound = line.Split('=');
+					// Only the first '=' separates key and value. For example, "a=b=c" gives the value
+					// "b=c". A duplicate key in the same section makes Add throw.
+					var compound = line.Split(new[] { '=' }, 2);
 					var key = compound[0];
 					var value = compound[1];
 					result[currentSection].Add(key, value);
@@ -125,9 +124,9 @@ namespace CoreLib
 			var result = "";
 		    foreach (var kv in ini)
 		    {
-		        // Section names are written as "name:" rather than "[name]", so HideDevice cannot
+		        // Section names are written as "[name]", so HideDevice can
 		        // read this output back.
-		        result += kv.Key + ":\r\n";
+		        result += "[" + kv.Key + "]\r\n";
 		        foreach (var kvi in kv.Value)
 		        {
 		            result += $@"{kvi.Key}={kvi.Value}
