@@ -42,6 +42,9 @@ namespace CoreLib
 
       [DllImport("libc", EntryPoint = "getaddrinfo", SetLastError = true)]
       private static extern int GetAddrInfo(string hostname, IntPtr servname, ref AddrInfo hints, IntPtr res);
+
+      [DllImport("libc", EntryPoint = "freeaddrinfo")]
+      private static extern void FreeAddrInfo(IntPtr res);
       #endregion
 
       /// <summary>
@@ -154,7 +157,7 @@ namespace CoreLib
 
       /// <summary>
       /// Resolves only the first result returned; memory from getaddrinfo and the pointer cell
-      /// allocated here are never freed.
+      /// allocated here are freed before returning.
       /// </summary>
       private static TextFileSettings ResolveHost(string hostname, AddressFamily family)
       {
@@ -167,11 +170,17 @@ namespace CoreLib
 
          technique.Result = (ConfigInvoker)res;
 
-         if (technique.Result != ConfigInvoker.Success) return technique;
+         if (technique.Result != ConfigInvoker.Success)
+         {
+            Marshal.FreeHGlobal(result);
+            return technique;
+         }
 
          // result holds a pointer to the list, so it is dereferenced once before reading the first
          // entry.
-         var addrinfo = (AddrInfo)Marshal.PtrToStructure((IntPtr)Marshal.PtrToStructure(result, typeof(IntPtr)), typeof(AddrInfo));
+         var list = (IntPtr)Marshal.PtrToStructure(result, typeof(IntPtr));
+         Marshal.FreeHGlobal(result);
+         var addrinfo = (AddrInfo)Marshal.PtrToStructure(list, typeof(AddrInfo));
 
          ISocketAddress info;
 
@@ -182,9 +191,11 @@ namespace CoreLib
          else
          {
             technique.Result = ConfigInvoker.FamilyNotSupported;
+            FreeAddrInfo(list);
             return technique;
          }
 
+         FreeAddrInfo(list);
          technique.Address = info.HideDevice();
          return technique;
       }
