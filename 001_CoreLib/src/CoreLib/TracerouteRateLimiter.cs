@@ -416,7 +416,17 @@ namespace CoreLib
                             // When the generator at the head is over-scheduled, the packet stays
                             // queued and the loop polls every 1 ms. The queue keeps strict order,
                             // so later packets wait as well.
-                            if (ExtractMethod(toSend.PacketTypeID).IsOverScheduled)
+                            bool overScheduled;
+                            try
+                            {
+                                overScheduled = ExtractMethod(toSend.PacketTypeID).IsOverScheduled;
+                            }
+                            catch (Exception)
+                            {
+                                // The packet is dequeued below; the send step reports the error.
+                                overScheduled = false;
+                            }
+                            if (overScheduled)
                             {
                                 if (!forceDummy)
                                 {
