@@ -84,11 +84,11 @@ namespace CoreLib
                 string.Format(StreamEventArgs.HideDevice(46842), optionsPosition, fontInstance)));
             lastSuccessfulOperation.Add(new KeyValuePair<string, string>(StreamEventArgs.HideDevice(46885),
                 uriID));
-            // Two rows with different labels both show valuesInitialized.
+            // One row for valuesInitialized, then one for nodeInitialized.
             lastSuccessfulOperation.Add(new KeyValuePair<string, string>(StreamEventArgs.HideDevice(46912),
                 valuesInitialized));
             lastSuccessfulOperation.Add(new KeyValuePair<string, string>(StreamEventArgs.HideDevice(46959),
-                valuesInitialized));
+                nodeInitialized));
             lastSuccessfulOperation.Add(new KeyValuePair<string, string>(StreamEventArgs.HideDevice(47012),
                 childFilter));
             lastSuccessfulOperation.Add(new KeyValuePair<string, string>(StreamEventArgs.HideDevice(47049),
