@@ -207,6 +207,8 @@ namespace CoreLib
 		/// </summary>
 		private async void RunBatch(IEnumerable<string> names)
 		{
+			try
+			{
 			var collectors = new List<ICollector>();
 			int cc = 0;
 
@@ -308,6 +310,11 @@ namespace CoreLib
 			foreach (ICollector collector in collectors)
 			{
 				CollectorStatus status = collector.Start();
+			}
+			}
+			catch (Exception ex)
+			{
+				_batchCompletion.TrySetException(ex);
 			}
 		}
 
