@@ -74,10 +74,10 @@ namespace MetaUI
 				{
 					if (Parent != null && Parent.ValueType == MetaSettingType.List)
 					{
-						// LastIndexOf for the left bracket but IndexOf for the right one, so with
-						// nested brackets the slice spans from the last '[' to the first ']'.
+						// LastIndexOf for the left bracket, and the right one is searched after it,
+						// so with nested brackets the slice is the last bracketed index.
 						int LeftBracket = name.LastIndexOf('[');
-						int RightBracket = name.IndexOf(']');
+						int RightBracket = name.IndexOf(']', LeftBracket + 1);
 						if (LeftBracket >= 0 && RightBracket >= 0)
 						{
 							string num = name.Substring(LeftBracket + 1, RightBracket - LeftBracket - 1);
@@ -103,7 +103,7 @@ namespace MetaUI
 					if (ValueType == MetaSettingType.List && (Parent == null || Parent.ValueType != MetaSettingType.List))
 					{
 						int LeftBracket = name.LastIndexOf('[');
-						int RightBracket = name.IndexOf(']');
+						int RightBracket = name.IndexOf(']', LeftBracket + 1);
 						if (LeftBracket >= 0 && RightBracket >= 0)
 						{
 							string num = name.Substring(LeftBracket + 1, RightBracket - LeftBracket - 1);
@@ -493,9 +493,9 @@ namespace MetaUI
 						}
 					}
 
-					// Runs for dictionaries too, but Dictionary's own public properties rarely
-					// share a child's name.
-					PropertyInfo p = properties.FirstOrDefault(x => x.Name == child.Name);
+					// Dictionaries are filled by key above, so their own public properties are
+					// not matched against a child's name.
+					PropertyInfo p = targetType == typeof(Dictionary<string, object>) ? null : properties.FirstOrDefault(x => x.Name == child.Name);
 					if (p != null)
 					{
 						//Primitive properties we can just set
@@ -521,7 +521,7 @@ namespace MetaUI
 							//Basic null checks
 							if (child.Children == null)
 							{
-								p.SetValue(target, null);
+								p.SetValue(target, child.Value);
 							}
 							else
 							{
