@@ -66,6 +66,7 @@ namespace CoreLib
         {
             string status = ReferenceService.keywordsInitialized;
             float fraction = 0f;
+            ProgressInfo total = null;
             lock (ProgressInfos)
             {
                 // No total set means nothing to report; the method returns before summing.
@@ -90,6 +91,7 @@ namespace CoreLib
                     {
                         lastUpdateTicks = now;
                         lastReportedFraction = fraction;
+                        total = TotalProgressInfo;
                         status = string.Format(StreamEventArgs.HideDevice(62779), TotalProgressInfo.CompletedOperations, TotalProgressInfo.TotalOperations);
                     }
                 }
@@ -98,7 +100,7 @@ namespace CoreLib
             // UpdateProgress runs outside the lock, scaling the fraction to a percentage, e.g.
             // 0.25 becomes 25.
             if (status != null)
-                TotalProgressInfo.UpdateProgress(fraction * 100f, status);
+                total.UpdateProgress(fraction * 100f, status);
         }
     }
 }
