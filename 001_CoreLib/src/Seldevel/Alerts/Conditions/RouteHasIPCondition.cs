@@ -60,9 +60,10 @@ namespace Seldevel.Alerts.Conditions
 
         public override void NewSample(float sample, DateTime timeStamp)
         {
-            // Parsed on every sample, so an invalid UserEnteredIP throws here each time a sample
-            // arrives.
-            var ipForAlert = IPAddress.Parse(UserEnteredIP);
+            // Parsed on every sample; an invalid UserEnteredIP leaves ipForAlert null, so only
+            // the mask can match.
+            IPAddress ipForAlert;
+            IPAddress.TryParse(UserEnteredIP, out ipForAlert);
 
             //check to see what mask is set
             // if left empty, route will pass and cause a state change
