@@ -192,6 +192,7 @@ namespace Seldevel.Alerts
             }
 
             buffer.AppendLine("<h3>Recent traces</h3>");
+            buffer.AppendLine("<table>");
             buffer.AppendLine(dataSource.TracesForDisplay.First().TracesHtmlHeader());
 
             foreach (var trace in dataSource.TracesForDisplay)
@@ -199,8 +200,8 @@ namespace Seldevel.Alerts
                 buffer.AppendLine(trace.ToHtml());
             }
 
-            // Closes the tbody that TracesHtmlHeader opened.
-            buffer.AppendLine("</tbody>");
+            // Closes the tbody that TracesHtmlHeader opened, and the table.
+            buffer.AppendLine("</tbody></table>");
         }
 
         private static void AddHtmlRouteTable(ref StringBuilder buffer, HistoryDataSet dataSource)
