@@ -254,7 +254,7 @@ namespace Seldevel.Controller
                 default:
                     // Every non-Default cargo kind sends AdvCargoValue as UTF-8 bytes;
                     // AdvCargoFilePath is not read here.
-                    return System.Text.Encoding.UTF8.GetBytes(this.AdvCargoValue);
+                    return System.Text.Encoding.UTF8.GetBytes(this.AdvCargoValue ?? String.Empty);
             }
         }
 
@@ -309,7 +309,7 @@ namespace Seldevel.Controller
             // Dropping the cached typed object makes the next PacketGenSettings read use the JSON
             // set below.
             this._packetGenSettings = null;
-            if (cSettings.PacketGenSettingsJSON != null)
+            if (cSettings._packetGenSettings == null && cSettings.PacketGenSettingsJSON != null)
             {
                 // Round-tripping through JObject.FromObject produces a separate JObject, so later
                 // edits to either side do not affect the other.
@@ -327,7 +327,10 @@ namespace Seldevel.Controller
                 // the deserialized settings start from the type's own field values.
                 this.PacketGenSettingsJSON = new JObject();
             }
+            var packetGenSettingsJSON = this.PacketGenSettingsJSON;
             base.CopyFrom(copyFrom);
+            // The base copy takes the source's JSON by reference; the copy made above is put back.
+            this.PacketGenSettingsJSON = packetGenSettingsJSON;
             // Handle special case
             if (this._firstCopy)
             {
