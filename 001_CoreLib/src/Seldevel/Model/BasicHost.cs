@@ -51,15 +51,15 @@ namespace Seldevel.Model
             get
             {
                 // Unlike PreferredName this uses IsNullOrEmpty, so a whitespace alias still
-                // counts, and IPAddress must be non-null here or ToString throws.
+                // counts, and a null IPAddress is shown as empty text.
                 if (!string.IsNullOrEmpty(this.AliasName))
                     return PathContext.HideDevice(this.AliasName, StreamEventArgs.HideDevice(47512),
-                        this.IPAddress.ToString(), StreamEventArgs.HideDevice(5991));
+                        this.IPAddress?.ToString() ?? string.Empty, StreamEventArgs.HideDevice(5991));
                 if (!string.IsNullOrEmpty(this.HostName)
                     && CoreLib.ProcessConverter.HideDevice(this.HostName, StreamEventArgs.HideDevice(3397)))
                     return PathContext.HideDevice(this.HostName, StreamEventArgs.HideDevice(47512),
-                        this.IPAddress.ToString(), StreamEventArgs.HideDevice(5991));
-                return this.IPAddress.ToString();
+                        this.IPAddress?.ToString() ?? string.Empty, StreamEventArgs.HideDevice(5991));
+                return this.IPAddress?.ToString() ?? string.Empty;
             }
         }
 
