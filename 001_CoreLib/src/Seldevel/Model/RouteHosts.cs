@@ -227,34 +227,39 @@ namespace Seldevel.Model
 
         public bool HasSameHosts(RouteHosts routeHosts)
         {
+            int otherHashCode;
+            ActionTable[] otherHosts;
+            lock (routeHosts)
+            {
+                otherHashCode = routeHosts.GetHashCode();
+                otherHosts = (ActionTable[])routeHosts._orderedHosts.Clone();
+            }
+
             lock (this)
             {
-                lock (routeHosts)
+                if (this._orderedHosts.Length != otherHosts.Length)
                 {
-                    if (this._orderedHosts.Length != routeHosts._orderedHosts.Length)
-                    {
-                        return false;
-                    }
-
-                    // Cheap hash check before comparing each slot; the slot loop still decides
-                    // equality.
-                    if (this.GetHashCode() != routeHosts.GetHashCode())
-                    {
-                        return false;
-                    }
-
-                    for (int i = 0; i < this._orderedHosts.Length; i++)
-                    {
-                        // Compares references, so equal but distinct host objects count as
-                        // different.
-                        if ((object)this._orderedHosts[i] != (object)routeHosts._orderedHosts[i])
-                        {
-                            return false;
-                        }
-                    }
-
-                    return true;
+                    return false;
                 }
+
+                // Cheap hash check before comparing each slot; the slot loop still decides
+                // equality.
+                if (this.GetHashCode() != otherHashCode)
+                {
+                    return false;
+                }
+
+                for (int i = 0; i < this._orderedHosts.Length; i++)
+                {
+                    // Compares references, so equal but distinct host objects count as
+                    // different.
+                    if ((object)this._orderedHosts[i] != (object)otherHosts[i])
+                    {
+                        return false;
+                    }
+                }
+
+                return true;
             }
         }
 
@@ -313,42 +318,44 @@ namespace Seldevel.Model
         /// </summary>
         public bool Matches(RouteHosts otherHosts)
         {
+            ActionTable[] otherOrderedHosts;
+            lock (otherHosts)
+            {
+                otherOrderedHosts = (ActionTable[])otherHosts._orderedHosts.Clone();
+            }
             lock (this)
             {
-                lock (otherHosts)
+                int maxInd = Math.Min(this._orderedHosts.Length, otherOrderedHosts.Length);
+                for (int i = 0; i < maxInd; i++)
                 {
-                    int maxInd = Math.Min(this._orderedHosts.Length, otherHosts._orderedHosts.Length);
-                    for (int i = 0; i < maxInd; i++)
+                    var host1 = this._orderedHosts[i];
+                    var host2 = otherOrderedHosts[i];
+                    if ((object)host1 != (object)host2)
                     {
-                        var host1 = this._orderedHosts[i];
-                        var host2 = otherHosts._orderedHosts[i];
-                        if ((object)host1 != (object)host2)
+                        // Empty hops, special empty hosts, and addresses rejected by the check
+                        // on either side are treated as wildcards; only two usable differing
+                        // addresses break a match.
+                        if (host1 != null)
                         {
-                            // Empty hops, special empty hosts, and addresses rejected by the check
-                            // on either side are treated as wildcards; only two usable differing
-                            // addresses break a match.
-                            if (host1 != null)
+                            if (!host1.IsSpecialEmptyHost)
                             {
-                                if (!host1.IsSpecialEmptyHost)
+                                if (!global::Utils.IpAddressExtension.IsNull(host1.IPAddress) &&
+                                    host2 != null && !host2.IsSpecialEmptyHost)
                                 {
-                                    if (!global::Utils.IpAddressExtension.IsNull(host1.IPAddress) &&
-                                        host2 != null && !host2.IsSpecialEmptyHost)
+                                    if (!global::Utils.IpAddressExtension.IsNull(host2.IPAddress))
                                     {
-                                        if (!global::Utils.IpAddressExtension.IsNull(host2.IPAddress))
+                                        if (!host1.IPAddress.Equals(host2.IPAddress))
                                         {
-                                            if (!host1.IPAddress.Equals(host2.IPAddress))
-                                            {
-                                                return false;
-                                            }
+                                            return false;
                                         }
                                     }
                                 }
                             }
                         }
                     }
-
-                    return true;
                 }
+
+                return true;
             }
         }
 
@@ -414,8 +421,7 @@ namespace Seldevel.Model
         }
 
         /// <summary>
-        /// Leaves the cached hash and count untouched, so they may describe the longer route
-        /// afterwards.
+        /// Clears the cached hash and count when the route is cut, so they are recomputed.
         /// </summary>
         public void ShortenToHop(ushort hop)
         {
@@ -424,6 +430,8 @@ namespace Seldevel.Model
                 if (this._orderedHosts.Length > hop)
                 {
                     Array.Resize(ref this._orderedHosts, (int)hop);
+                    this._hashCode = 0;
+                    this._assignedHopsCount = -1;
                 }
             }
         }
@@ -479,7 +487,7 @@ namespace Seldevel.Model
 
         /// <summary>
         /// For each pair the editor check accepts, puts the lower host ID at the earlier hop.
-        /// Cached hash and count are not cleared.
+        /// The cached hash is cleared when hosts are swapped.
         /// </summary>
         public void FixDuplicateOrdering()
         {
@@ -501,6 +509,7 @@ namespace Seldevel.Model
                             ActionTable host = this._orderedHosts[i];
                             this._orderedHosts[i] = this._orderedHosts[j];
                             this._orderedHosts[j] = host;
+                            this._hashCode = 0;
                         }
                     }
                 }
