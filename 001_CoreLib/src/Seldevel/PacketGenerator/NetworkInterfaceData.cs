@@ -14,6 +14,8 @@ namespace Seldevel.PacketGenerator
         public NetworkInterfaceData(NetworkInterface nic)
         {
             NetworkInterface = nic;
+            ID = nic.Id;
+            DisplayName = nic.Name;
             IPAddresses = NetworkInterface.GetIPProperties().UnicastAddresses.ToArray();
             SupportsIPv6 = IPAddresses.Any(addr => addr.Address.AddressFamily == AddressFamily.InterNetworkV6);
             SupportsIPv4 = IPAddresses.Any(addr => addr.Address.AddressFamily == AddressFamily.InterNetwork);
