@@ -35,7 +35,7 @@ namespace Seldevel.ScriptedDOMPage
             {
                 // The setters raise no event themselves; the matching callback fires only from the
                 // attribute mutation handled in ProcessMutation.
-                if (Min != value)
+                if (!HtmlElement.HasAttribute("min") || Min != value)
                 {
                     HtmlElement.SetAttribute("min", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
@@ -52,7 +52,7 @@ namespace Seldevel.ScriptedDOMPage
             }
             set
             {
-                if (Max != value)
+                if (!HtmlElement.HasAttribute("max") || Max != value)
                 {
                     HtmlElement.SetAttribute("max", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
@@ -69,7 +69,7 @@ namespace Seldevel.ScriptedDOMPage
             }
             set
             {
-                if (Step != value)
+                if (!HtmlElement.HasAttribute("step") || Step != value)
                 {
                     HtmlElement.SetAttribute("step", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
@@ -86,7 +86,7 @@ namespace Seldevel.ScriptedDOMPage
             }
             set
             {
-                if (Value != value)
+                if (!HtmlElement.HasAttribute("value") || Value != value)
                 {
                     HtmlElement.SetAttribute("value", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
