@@ -208,6 +208,8 @@ namespace Seldevel.ScriptedDOMPage
                             HtmlElement.Options.ElementAt(i).RemoveAttribute("selected");
                         }
                     }
+                    // The mutations of this change then raise nothing more.
+                    _lastSelectedIndexChange = SelectedOptionIndex;
                     SelectedIndexChanged?.Invoke(this);
                     RaiseChanged();
                 }
@@ -221,11 +223,11 @@ namespace Seldevel.ScriptedDOMPage
         {
             base.ProcessMutation(record);
 
-            // Mutations of the "selected" attribute return here before any check runs, so the
-            // branch below never sees "selected".
+            // Mutations of the "selected" attribute run the check here, so the branch below never
+            // sees "selected".
             if (record.AttributeName?.ToLower() == "selected")
             {
-                return;
+                CheckOptionsChanged();
             }
             else if (record.Type == MutationRecordType.ChildList || record.AttributeName == "selected" || record.AttributeName == "option")
             {
