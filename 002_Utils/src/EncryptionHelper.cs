@@ -145,8 +145,15 @@ namespace Utils
                         {
                             decryptedBytes = new byte[bytesToBeDecrypted.Length];
 
-                            var decryptedByteCount = encryptedCStream.Read(decryptedBytes, 0,
-                                decryptedBytes.Length);
+                            var decryptedByteCount = 0;
+                            int readCount;
+                            while ((readCount = encryptedCStream.Read(decryptedBytes, decryptedByteCount,
+                                decryptedBytes.Length - decryptedByteCount)) > 0)
+                            {
+                                decryptedByteCount += readCount;
+                            }
+
+                            Array.Resize(ref decryptedBytes, decryptedByteCount);
                         }
                     }
                 }
