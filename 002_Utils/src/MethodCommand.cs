@@ -38,6 +38,7 @@ namespace Utils
             var process = new Process { StartInfo = psi };
 
             process.Start();
+            process.BeginErrorReadLine();
             return process;
         }
 
