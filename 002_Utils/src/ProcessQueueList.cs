@@ -58,16 +58,16 @@ namespace Utils
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
         /// <summary>
-        /// Because of OnlyOnFaulted, the returned task is canceled when the input task succeeds or
-        /// is canceled, so awaiting it then throws.
+        /// Because of NotOnCanceled, the returned task is canceled when the input task is canceled,
+        /// so awaiting it then throws.
         /// </summary>
         public static Task LogExceptionIfFaultedAndReturnTask(this Task task, Action<Exception> onErrorAction)
         {
             return task.ContinueWith(t =>
             {
-                if (onErrorAction != null)
+                if (t.IsFaulted && onErrorAction != null)
                     onErrorAction(t.Exception.InnerException);
-            }, TaskContinuationOptions.OnlyOnFaulted);
+            }, TaskContinuationOptions.NotOnCanceled);
         }
 
         /// <summary>
