@@ -167,6 +167,8 @@ namespace Utils
 			lock (threads)
 			{
 				threads.Remove(slot);
+				if (queue.Count > 0 && !cancellation.IsCancellationRequested)
+					taskAdded.Set();
 			}
 		}
 
@@ -266,12 +268,15 @@ namespace Utils
 
 			internal void Invoke(T0 value)
 			{
-				if (busy)
+				lock (this)
 				{
-					pending = value;
-					return;
+					if (busy)
+					{
+						pending = value;
+						return;
+					}
+					busy = true;
 				}
-				busy = true;
 				action(value);
 				Task wait = Task.Delay(delay);
 				Action<Task> next = continuation;
@@ -285,13 +290,17 @@ namespace Utils
 			{
 				// busy is not set again for the deferred run, so a call arriving right after it
 				// runs immediately.
-				busy = false;
+				T0 value;
+				lock (this)
+				{
+					busy = false;
+					value = pending;
+					pending = default(T0);
+				}
 				// A pending value equal to default(T0), such as null or 0, counts as nothing
 				// pending and is dropped.
-				if (!object.Equals(pending, default(T0)))
+				if (!object.Equals(value, default(T0)))
 				{
-					T0 value = pending;
-					pending = default(T0);
 					action(value);
 				}
 			}
