@@ -10,7 +10,7 @@ namespace Utils
 
             // Rounds to digits significant figures. For example, 123.456 with 4 gives scale 1000,
             // then 1000 × 0.1235 = 123.5.
-            var scale = Math.Pow(10, Math.Floor(Math.Log10(d)) + 1);
+            var scale = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(d))) + 1);
             return scale * Math.Round(d / scale, digits);
         }
     }
