@@ -42,7 +42,7 @@ namespace Seldevel.Utils
         {
             foreach (var info in type.GetTypeInfo().GetFields(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly))
             {
-                var instance = Activator.CreateInstance(type);
+                object instance = null;
                 var locatedValue = (Enumeration)info.GetValue(instance);
 
                 yield return locatedValue;
