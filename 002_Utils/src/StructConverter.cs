@@ -24,7 +24,7 @@ namespace Utils
             
             //Allocate some unmanaged memory and copy the struct then copy bytes into byte array buffer
             var unManagedBufferPtr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(TStruct, unManagedBufferPtr, true);
+            Marshal.StructureToPtr(TStruct, unManagedBufferPtr, false);
             Marshal.Copy(unManagedBufferPtr, inBuffer, 0, size);
             Marshal.FreeHGlobal(unManagedBufferPtr);
             
