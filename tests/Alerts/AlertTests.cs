@@ -200,10 +200,21 @@ namespace Tests.Alerts
                 Log(a, "has");
             });
 
+            // An address that does not parse leaves the mask to match.
+            var unparsable = NewAlert(collector, Constants.RouteHasIPConditionTypeId, "LogToFile", (c, a) =>
+            {
+                var has = (RouteHasIPCondition)c;
+                has.UserEnteredIP = "not an address";
+                has.AlertIPMask = "192.0.2.7";
+                Log(a, "unparsable");
+            });
+
             Sample(collector, 5, new ActionTable(902, "other", IPAddress.Parse("192.0.2.9")));
             Assert.Equal(0, Fired(alert));
+            Assert.Equal(0, Fired(unparsable));
             Sample(collector, 5, new ActionTable(901, "watched", IPAddress.Parse("192.0.2.7")));
             Assert.Equal(1, Fired(alert));
+            Assert.Equal(1, Fired(unparsable));
         }
 
         [Fact]
@@ -220,7 +231,7 @@ namespace Tests.Alerts
                 var mail = (SendEmail)a;
                 mail.SendEmailTo = "ops@example.org";
                 mail.EmailSubjectTemplate = "{{AlertName}} on {{Host.PreferredName}}";
-                mail.EmailBodyTemplate = "<p>{{AlertName}} fired</p>";
+                mail.EmailBodyTemplate = "<p>{{AlertName}} fired</p>{{HistoryData}}";
                 mail.EmailTextBodyTemplate = "{{AlertName}} fired for {{Host.IPAddress}}";
             });
 
@@ -230,6 +241,10 @@ namespace Tests.Alerts
             Assert.Contains("Subject: alert _sys_plugin_send_email on " + Target(collector).PreferredName, message);
             Assert.Contains("alert _sys_plugin_send_email fired for 127.0.0.1", message);
             Assert.Contains("To: ops@example.org", message);
+            // The recent traces are rows of one table.
+            var traces = message.Substring(message.IndexOf("Recent traces"));
+            Assert.Contains("<table>", traces.Substring(0, traces.IndexOf("<thead>")));
+            Assert.Contains("</tbody></table>", traces);
         }
 
         [Fact]

@@ -47,5 +47,28 @@ namespace Tests.CoreLib
                 invoker.Dispose();
             }
         }
+
+        [Fact]
+        public void APacketOfAnUnknownGeneratorIsReportedAndLaterPacketsStillGoOut()
+        {
+            var id = "sched-" + Guid.NewGuid().ToString("N");
+            var site = new SelectionSite();
+            PluginInvoker.aai.Add(new PacketGenInfo { ID = id, CreateGenerator = i => site, CreateSettings = i => new ConditionSerializer() });
+            var invoker = new PluginInvoker(() => { }, null);
+            try
+            {
+                var errors = new BlockingCollection<Exception>();
+                invoker.HideDevice += errors.Add;
+                invoker.OrderStub(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, "no-such-generator", 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ConditionSerializer() });
+                Assert.True(errors.TryTake(out _, 5000));
+                invoker.OrderStub(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, id, 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ConditionSerializer() });
+                Assert.True(site.PacketSentSignal.WaitOne(5000));
+            }
+            finally
+            {
+                invoker.Dispose();
+                PluginInvoker.aai.RemoveAll(i => i.ID == id);
+            }
+        }
     }
 }

@@ -1,4 +1,8 @@
 using System;
+using System.Dynamic;
+using Newtonsoft.Json.Linq;
+using Seldevel.Controller;
+using Seldevel.PacketGenerator;
 using Seldevel.Settings;
 using Seldevel.Settings.Server;
 using Xunit;
@@ -41,6 +45,20 @@ namespace Tests.Settings
             var periods = new Periods();
             Assert.Equal(TimeSpan.FromMinutes(10), periods.GraphPeriod);
             Assert.Equal(TimeSpan.FromSeconds(2.5), periods.Timeout);
+        }
+
+        [Fact]
+        public void ACollectorCopyTakesEditedGeneratorSettingsAndAnUnsetCargoTextGivesNoPayload()
+        {
+            var source = new CollectorSettings { PacketGenSettingsJSON = JObject.Parse("{\"Settings\":{\"port\":1}}") };
+            dynamic edited = new ExpandoObject();
+            edited.port = 2;
+            source.PacketGenSettings = new JavascriptPacketGenSettings { Settings = edited };
+            var copy = new CollectorSettings();
+            copy.CopyFrom(source);
+            Assert.Equal(2, (int)copy.PacketGenSettingsJSON["Settings"]["port"]);
+
+            Assert.Empty(new CollectorSettings { AdvCargo = AdvancedCargo.File }.GetCargoValue());
         }
     }
 }

@@ -92,6 +92,36 @@ namespace Tests.TraceFiles
         }
 
         [Fact]
+        public void AReResolvedTargetsCommentNamesTheNewAddressThenTheOld()
+        {
+            var c = Collector();
+            c.Hosts.SetTargetHost(new ActionTable(1, "target", IPAddress.Parse("10.0.0.2")));
+            c.NavigateRegistry(IPAddress.Parse("10.0.0.3"), EditorAttribute.ExtractEditor("target"));
+            Assert.Equal(IPAddress.Parse("10.0.0.3"), c.Hosts.TargetHost.IPAddress);
+            Assert.Contains(c.GetComments(), x => x.Contents.EndsWith("resolved to 10.0.0.3 from 10.0.0.2."));
+        }
+
+        [Fact]
+        public void RoutesCutOrReorderedAfterTheirHashWasTakenEqualTheSameRoute()
+        {
+            var a = new ActionTable(3, "a", IPAddress.Parse("192.0.2.1"));
+            var b = new ActionTable(4, "b", IPAddress.Parse("192.0.2.2"));
+            var longer = new RouteHosts(new[] { a, b, new ActionTable(5, "c", IPAddress.Parse("192.0.2.3")) });
+            Assert.Equal(3, longer.AssignedHopsCount);
+            longer.GetHashCode();
+            longer.ShortenToHop(2);
+            Assert.True(longer.HasSameHosts(new RouteHosts(new[] { a, b })));
+            Assert.Equal(2, longer.AssignedHopsCount);
+
+            var first = new ActionTable(7, "dup", IPAddress.Parse("192.0.2.9"));
+            var second = new ActionTable(6, "dup", IPAddress.Parse("192.0.2.9"));
+            var route = new RouteHosts(new[] { first, second });
+            route.GetHashCode();
+            route.FixDuplicateOrdering();
+            Assert.True(route.HasSameHosts(new RouteHosts(new[] { second, first })));
+        }
+
+        [Fact]
         public void ExportsATraceToCsv()
         {
             var lines = Trace(3).GetCsvString(false, "u", DateTime.MinValue.Ticks, 0).Split(Environment.NewLine);
