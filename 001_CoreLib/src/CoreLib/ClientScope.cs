@@ -13,7 +13,7 @@ namespace CoreLib
     {
         private static readonly ConcurrentDictionary<IntPtr, Socket> sockets = new ConcurrentDictionary<IntPtr, Socket>();
 
-        public static IntPtr RebuildDockingPane(AddressFamily family, SocketType type, ProtocolType protocol)
+        public static IntPtr OpenSocket(AddressFamily family, SocketType type, ProtocolType protocol)
         {
             try
             {
@@ -27,17 +27,17 @@ namespace CoreLib
             }
         }
 
-        public static IntPtr InsertBuilder(SocketType type) => RebuildDockingPane(AddressFamily.InterNetwork, type, ProtocolType.Icmp);
+        public static IntPtr OpenIcmpSocket(SocketType type) => OpenSocket(AddressFamily.InterNetwork, type, ProtocolType.Icmp);
 
-        public static IntPtr CleanMemory(SocketType type) => RebuildDockingPane(AddressFamily.InterNetworkV6, type, ProtocolType.IcmpV6);
+        public static IntPtr OpenIcmpv6Socket(SocketType type) => OpenSocket(AddressFamily.InterNetworkV6, type, ProtocolType.IcmpV6);
 
-        public static void ReduceGroup(IntPtr handle)
+        public static void CloseSocket(IntPtr handle)
         {
             if (sockets.TryRemove(handle, out var socket))
                 socket.Close();
         }
 
-        public static int CheckAspect(IntPtr handle, byte[] packet, IPAddress address, AddressFamily family)
+        public static int SendTo(IntPtr handle, byte[] packet, IPAddress address, AddressFamily family)
         {
             try
             {
@@ -49,7 +49,7 @@ namespace CoreLib
             }
         }
 
-        public static int CopyBookmark(IntPtr handle, AddressFamily family, byte[] buffer, out IPAddress address, out int port)
+        public static int ReceiveFrom(IntPtr handle, AddressFamily family, byte[] buffer, out IPAddress address, out int port)
         {
             EndPoint from = new IPEndPoint(family == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0);
             address = null;
@@ -66,7 +66,7 @@ namespace CoreLib
             }
         }
 
-        public static int CheckDirectory(IntPtr handle, SocketOptionLevel level, SocketOptionName name, ref int value, int size)
+        public static int SetSocketOption(IntPtr handle, SocketOptionLevel level, SocketOptionName name, ref int value, int size)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace CoreLib
         /// Offset of the ICMP header that carries our identifier in a raw IPv4 datagram: after the
         /// IP header in an echo reply, after the quoted IP header in an error reply.
         /// </summary>
-        public static short SplitResource(NetworkFactory.BitmapType type) => (short)(type == NetworkFactory.BitmapType.keywordsInitialized ? 20 : 48);
+        public static short IcmpHeaderOffset(NetworkFactory.BitmapType type) => (short)(type == NetworkFactory.BitmapType.keywordsInitialized ? 20 : 48);
     }
 
     /// <summary>

@@ -114,8 +114,8 @@ namespace CoreLib
         /// </summary>
         public void Start()
         {
-            SupportsIPv4 = RebuildDockingPane(ref icmpSocket);
-            SupportsIPv6 = CheckDirectory(ref icmpv6Socket);
+            SupportsIPv4 = EnsureIcmpSocket(ref icmpSocket);
+            SupportsIPv6 = EnsureIcmpv6Socket(ref icmpv6Socket);
             requestAssignedID = (UInt16)Environment.ProcessId;
             // Stop cancelled the token and completed both queues, so a restart takes new ones.
             if (cts.IsCancellationRequested)
@@ -128,12 +128,12 @@ namespace CoreLib
             probePacket = new NetworkFactory.BookmarkSet { keywordsInitialized = NetworkFactory.BitmapType.currentData, bot = requestAssignedID, bou = new byte[0] }.HideDevice();
             probePacketV6 = new NetworkFactory.ConfigAttribute { keywordsInitialized = NetworkFactory.AssistantSettings.handlerHandle, currentData = requestAssignedID, bor = new byte[0] }.HideDevice();
             shouldRun = true;
-            UpdateAction();
-            var loops = new List<Action> { DisposeLine, EnableEditor, ReplaceDisk };
+            StartWinsock();
+            var loops = new List<Action> { RunSendLoop, RunTimeoutLoop, MatchReplies };
             if (SupportsIPv4)
-                loops.Add(ViewConfig);
+                loops.Add(RunIPv4ReceiveLoop);
             if (SupportsIPv6)
-                loops.Add(ShowConfig);
+                loops.Add(RunIPv6ReceiveLoop);
             foreach (var loop in loops)
                 System.Threading.Tasks.Task.Factory.StartNew(loop, System.Threading.Tasks.TaskCreationOptions.LongRunning);
         }
@@ -158,11 +158,11 @@ namespace CoreLib
 
             // Both native sockets are released here, which also unblocks any reader waiting on
             // them.
-            ClientScope.ReduceGroup(icmpSocket);
-            ClientScope.ReduceGroup(icmpv6Socket);
+            ClientScope.CloseSocket(icmpSocket);
+            ClientScope.CloseSocket(icmpv6Socket);
         }
 
-        private void UpdateAction()
+        private void StartWinsock()
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
@@ -223,7 +223,7 @@ namespace CoreLib
         /// Timeout loop: reports every pending request whose TimeoutTimestamp has passed, then
         /// sleeps until the earliest remaining timeout or until a new send signals sendingThread.
         /// </summary>
-        private void EnableEditor()
+        private void RunTimeoutLoop()
         {
             Utils.SetCurrentThreadName.Set($"Icmp Sender listening for responses on {keywordsInitialized}");
             ManualResetEventSlim manualReset = new ManualResetEventSlim();
@@ -293,7 +293,7 @@ namespace CoreLib
         /// IPv4 receive loop: each datagram is read into a fresh 1024-byte buffer and handed with
         /// its arrival timestamp to the reply matcher.
         /// </summary>
-        private void ExtractEditor()
+        private void ReceiveIPv4()
         {
             Utils.SetCurrentThreadName.Set($"Icmp Responses listening for responses on {keywordsInitialized}");
 
@@ -305,7 +305,7 @@ namespace CoreLib
                     byte[] icmpBuffer = ClientType.HideDevice(1024);
 
                     // Read a packet - this will block until packet is read
-                    var result = ClientScope.CopyBookmark(icmpSocket, AddressFamily.InterNetwork, icmpBuffer, out var address, out var port);
+                    var result = ClientScope.ReceiveFrom(icmpSocket, AddressFamily.InterNetwork, icmpBuffer, out var address, out var port);
 
                     // Timestamp is taken immediately after the read so queue delay is not counted
                     // in the round-trip time.
@@ -339,9 +339,9 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// IPv6 counterpart of ExtractEditor, reading from icmpv6Socket.
+        /// IPv6 counterpart of ReceiveIPv4, reading from icmpv6Socket.
         /// </summary>
-        private void OrderXmlFile()
+        private void ReceiveIPv6()
         {
             Utils.SetCurrentThreadName.Set($"Icmp Responses listening for responses on {keywordsInitialized}");
 
@@ -352,7 +352,7 @@ namespace CoreLib
                 {
                     byte[] icmpBuffer = ClientType.HideDevice(1024);
                     // Read a packet - this will block until packet is read
-                    var result = ClientScope.CopyBookmark(icmpv6Socket, AddressFamily.InterNetworkV6, icmpBuffer, out var address, out var port);
+                    var result = ClientScope.ReceiveFrom(icmpv6Socket, AddressFamily.InterNetworkV6, icmpBuffer, out var address, out var port);
 
                     long timestamp = DialogStack.HideDevice();
 
@@ -381,7 +381,7 @@ namespace CoreLib
         /// Reply matcher: reads the ICMP header at an offset chosen by the first header byte, and
         /// completes the pending request whose sequence id matches.
         /// </summary>
-        private void ReplaceDisk()
+        private void MatchReplies()
         {
             Utils.SetCurrentThreadName.Set($"Icmp Sender listening for responses on {keywordsInitialized}");
 
@@ -405,7 +405,7 @@ namespace CoreLib
                             if ((byte)byte1 != 0 && byte1 != NetworkFactory.BitmapType.lockEnabled)
                                 continue;
 
-                            ipOffset = ClientScope.SplitResource(byte1);
+                            ipOffset = ClientScope.IcmpHeaderOffset(byte1);
                         }
                         else if (address.AddressFamily == AddressFamily.InterNetworkV6)
                         {
@@ -473,13 +473,13 @@ namespace CoreLib
         /// Creates a new IPv4 ICMP datagram socket only if the current handle fails validation;
         /// returns true only when a new, valid socket was created.
         /// </summary>
-        private bool RebuildDockingPane(ref IntPtr icmpSocket)
+        private bool EnsureIcmpSocket(ref IntPtr icmpSocket)
         {
             // Only create the socket when the current one is invalid
-            if (!ReduceGroup(icmpSocket))
+            if (!IsSocketValid(icmpSocket))
             {
-                icmpSocket = ClientScope.RebuildDockingPane(AddressFamily.InterNetwork, socketType, ProtocolType.Icmp);
-                if (ReduceGroup(icmpSocket))
+                icmpSocket = ClientScope.OpenSocket(AddressFamily.InterNetwork, socketType, ProtocolType.Icmp);
+                if (IsSocketValid(icmpSocket))
                 {
                     return true;
                 }
@@ -488,13 +488,13 @@ namespace CoreLib
             return false;
         }
 
-        private bool CheckDirectory(ref IntPtr icmpv6Socket)
+        private bool EnsureIcmpv6Socket(ref IntPtr icmpv6Socket)
         {
             // Only create the socket when the current one is invalid
-            if (!ReduceGroup(icmpv6Socket))
+            if (!IsSocketValid(icmpv6Socket))
             {
-                icmpv6Socket = ClientScope.RebuildDockingPane(inetFamily, socketType, ProtocolType.IcmpV6);
-                if (ReduceGroup(icmpv6Socket))
+                icmpv6Socket = ClientScope.OpenSocket(inetFamily, socketType, ProtocolType.IcmpV6);
+                if (IsSocketValid(icmpv6Socket))
                 {
                     return true;
                 }
@@ -507,7 +507,7 @@ namespace CoreLib
         /// A handle is valid when fcntl can read its descriptor flags; a handle that fails is
         /// closed before returning false. PackageStack.HideDevice bypasses the check.
         /// </summary>
-        private bool ReduceGroup(IntPtr icmpSocket)
+        private bool IsSocketValid(IntPtr icmpSocket)
         {
             if (PackageStack.HideDevice)
                 return true;
@@ -520,7 +520,7 @@ namespace CoreLib
                 }
                 else
                 {
-                    ClientScope.ReduceGroup(icmpSocket);
+                    ClientScope.CloseSocket(icmpSocket);
                     return false;
                 }
             }
@@ -528,22 +528,22 @@ namespace CoreLib
             return false;
         }
 
-        private void ViewConfig()
+        private void RunIPv4ReceiveLoop()
         {
             ThreadPrioritySetter();
-            ExtractEditor();
+            ReceiveIPv4();
         }
 
-        private void ShowConfig()
+        private void RunIPv6ReceiveLoop()
         {
             ThreadPrioritySetter();
-            OrderXmlFile();
+            ReceiveIPv6();
         }
 
-        private void DisposeLine()
+        private void RunSendLoop()
         {
             ThreadPrioritySetter();
-            LoadPackage();
+            SendRequests();
         }
 
         private class StubSite
@@ -578,7 +578,7 @@ namespace CoreLib
         /// Sender loop: assigns each request a 16-bit sequence id, registers it, sets TTL and
         /// sends; a failed send is reported as a timeout carrying the socket error.
         /// </summary>
-        private void LoadPackage()
+        private void SendRequests()
         {
             Utils.SetCurrentThreadName.Set($"Icmp Sender processing requests on {keywordsInitialized}");
             try
@@ -606,11 +606,11 @@ namespace CoreLib
 
                     if (request.TargetAddress.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        if (socketReady = ConnectOutline(request.Hop, ref packetResult))
-                            packetSent = OrderStub(request, uniqueId, ref packetResult);
+                        if (socketReady = SetTtl(request.Hop, ref packetResult))
+                            packetSent = SendIPv4(request, uniqueId, ref packetResult);
                     }
-                    else if (socketReady = PrintIcon(request.Hop, ref packetResult))
-                        packetSent = DeployConfig(request, uniqueId, ref packetResult);
+                    else if (socketReady = SetHopLimit(request.Hop, ref packetResult))
+                        packetSent = SendIPv6(request, uniqueId, ref packetResult);
 
                     if (packetSent && socketReady)
                     {
@@ -638,7 +638,7 @@ namespace CoreLib
             }
         }
 
-        private bool OrderStub(PacketInformation request, UInt16 uniqueId, ref int hr)
+        private bool SendIPv4(PacketInformation request, UInt16 uniqueId, ref int hr)
         {
             try
             {
@@ -661,30 +661,30 @@ namespace CoreLib
                     if (request.IsTargetProbe)
                     {
                         int count = 0;
-                        ConnectOutline(1, ref count);
+                        SetTtl(1, ref count);
 
                         // Send probe packet and ignore errors
-                        ClientScope.CheckAspect(icmpSocket, probePacket, request.TargetAddress, AddressFamily.InterNetwork);
+                        ClientScope.SendTo(icmpSocket, probePacket, request.TargetAddress, AddressFamily.InterNetwork);
 
                         // A probe packet at TTL 1 goes out first, followed by a 30 ms pause before
                         // the real packet.
                         probeDelay.Wait(30);
-                        ConnectOutline(request.Hop, ref count);
+                        SetTtl(request.Hop, ref count);
                     }
                 }
 
                 // Set the ToS
                 int tosValue = request.ToS;
-                ClientScope.CheckDirectory(icmpSocket, SocketOptionLevel.IP, SocketOptionName.TypeOfService, ref tosValue, sizeof(Int32));
+                ClientScope.SetSocketOption(icmpSocket, SocketOptionLevel.IP, SocketOptionName.TypeOfService, ref tosValue, sizeof(Int32));
 
                 // Optionally disable fragmentation
                 int fragVal = request.AllowFragmentation ? 0 : 1;
-                ClientScope.CheckDirectory(icmpSocket, SocketOptionLevel.IP, SocketOptionName.DontFragment, ref fragVal, sizeof(Int32));
+                ClientScope.SetSocketOption(icmpSocket, SocketOptionLevel.IP, SocketOptionName.DontFragment, ref fragVal, sizeof(Int32));
 
                 // Sent time is recorded just before the send so the round-trip measurement
                 // excludes option setup.
                 request.SetSentAtDate(DateTime.Now, DialogStack.HideDevice());
-                if (ClientScope.CheckAspect(icmpSocket, createClass, request.TargetAddress, AddressFamily.InterNetwork) == -1)
+                if (ClientScope.SendTo(icmpSocket, createClass, request.TargetAddress, AddressFamily.InterNetwork) == -1)
                 {
                     hr = Marshal.GetLastWin32Error();
                     return false;
@@ -700,7 +700,7 @@ namespace CoreLib
             }
         }
 
-        private bool DeployConfig(PacketInformation request, UInt16 uniqueId, ref int hr)
+        private bool SendIPv6(PacketInformation request, UInt16 uniqueId, ref int hr)
         {
             try
             {
@@ -723,17 +723,17 @@ namespace CoreLib
                     if (request.IsTargetProbe)
                     {
                         int count = 0;
-                        PrintIcon(1, ref count);
+                        SetHopLimit(1, ref count);
 
                         // Send probe packet and ignore errors
-                        ClientScope.CheckAspect(icmpv6Socket, probePacketV6, request.TargetAddress, AddressFamily.InterNetworkV6);
+                        ClientScope.SendTo(icmpv6Socket, probePacketV6, request.TargetAddress, AddressFamily.InterNetworkV6);
 
                         probeDelay.Wait(30);
-                        PrintIcon(request.Hop, ref count);
+                        SetHopLimit(request.Hop, ref count);
                     }
                 }
                 request.SetSentAtDate(DateTime.Now, DialogStack.HideDevice());
-                if (ClientScope.CheckAspect(icmpv6Socket, createClass6, request.TargetAddress, AddressFamily.InterNetworkV6) == -1)
+                if (ClientScope.SendTo(icmpv6Socket, createClass6, request.TargetAddress, AddressFamily.InterNetworkV6) == -1)
                 {
                     hr = Marshal.GetLastWin32Error();
                     return false;
@@ -754,10 +754,10 @@ namespace CoreLib
         /// fails, the socket is recreated and the call retried; a retry that succeeds returns true
         /// with hr still holding the first error.
         /// </summary>
-        private bool ConnectOutline(ushort ttl, ref int hr)
+        private bool SetTtl(ushort ttl, ref int hr)
         {
             int valueAsInt = ttl;
-            if (ClientScope.CheckDirectory(icmpSocket, SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, ref valueAsInt, sizeof(Int32)) == -1)
+            if (ClientScope.SetSocketOption(icmpSocket, SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, ref valueAsInt, sizeof(Int32)) == -1)
             {
                 hr = Marshal.GetLastWin32Error();
 
@@ -768,16 +768,16 @@ namespace CoreLib
                     if (hr == (int)ActivityService.BadFileDescriptor || hr == (int)ActivityService.InvalidArgument)
                     {
                         // Socket descriptor is bad - create it again
-                        icmpSocket = ClientScope.InsertBuilder(SocketType.Raw);
+                        icmpSocket = ClientScope.OpenIcmpSocket(SocketType.Raw);
 
                         int count = 0;
-                        return ConnectOutline(ttl, ref count);
+                        return SetTtl(ttl, ref count);
                     }
-                    else if (RebuildDockingPane(ref icmpSocket))
+                    else if (EnsureIcmpSocket(ref icmpSocket))
                     {
                         // Try setting property again
                         int count = 0;
-                        return ConnectOutline(ttl, ref count);
+                        return SetTtl(ttl, ref count);
                     }
 
                     // Unable to initialize or set the needed property
@@ -792,12 +792,12 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// IPv6 counterpart of ConnectOutline, using the IPv6 option level and icmpv6Socket.
+        /// IPv6 counterpart of SetTtl, using the IPv6 option level and icmpv6Socket.
         /// </summary>
-        private bool PrintIcon(ushort ttl, ref int hr)
+        private bool SetHopLimit(ushort ttl, ref int hr)
         {
             int valueAsInt = ttl;
-            if (ClientScope.CheckDirectory(icmpv6Socket, SocketOptionLevel.IPv6, SocketOptionName.IpTimeToLive, ref valueAsInt, sizeof(Int32)) == -1)
+            if (ClientScope.SetSocketOption(icmpv6Socket, SocketOptionLevel.IPv6, SocketOptionName.IpTimeToLive, ref valueAsInt, sizeof(Int32)) == -1)
             {
                 hr = Marshal.GetLastWin32Error();
 
@@ -806,16 +806,16 @@ namespace CoreLib
                     if (hr == (int)ActivityService.BadFileDescriptor || hr == (int)ActivityService.InvalidArgument)
                     {
                         // Socket descriptor is bad - create it again
-                        icmpv6Socket = ClientScope.CleanMemory(SocketType.Raw);
+                        icmpv6Socket = ClientScope.OpenIcmpv6Socket(SocketType.Raw);
 
                         int count = 0;
-                        return PrintIcon(ttl, ref count);
+                        return SetHopLimit(ttl, ref count);
                     }
-                    else if (CheckDirectory(ref icmpv6Socket))
+                    else if (EnsureIcmpv6Socket(ref icmpv6Socket))
                     {
                         // Try setting property again
                         int count = 0;
-                        return PrintIcon(ttl, ref count);
+                        return SetHopLimit(ttl, ref count);
                     }
 
                     // Unable to initialize or set the needed property
