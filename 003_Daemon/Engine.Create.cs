@@ -21,15 +21,15 @@ namespace Daemon
 
             // Generators, ICMP first: the first one is the ping type of a configuration that names
             // none. The simulator needs its service, so it does not run here.
-            if (!PluginInvoker.aai.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
-                PluginInvoker.aai.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+            if (!PluginInvoker.GeneratorInfos.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
+                PluginInvoker.GeneratorInfos.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, Name = "ICMP", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
             // The scripted generator, when DAEMON_PACKETGEN_JS names its script.
-            if (Environment.GetEnvironmentVariable("DAEMON_PACKETGEN_JS") is string script && !PluginInvoker.aai.Any(i => i.ID == "JavaScript"))
-                PluginInvoker.aai.Add(new PacketGenInfo { ID = "JavaScript", Name = "JavaScript", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => File.ReadAllText(script) }, CreateSettings = i => new JavascriptPacketGenSettings() });
+            if (Environment.GetEnvironmentVariable("DAEMON_PACKETGEN_JS") is string script && !PluginInvoker.GeneratorInfos.Any(i => i.ID == "JavaScript"))
+                PluginInvoker.GeneratorInfos.Add(new PacketGenInfo { ID = "JavaScript", Name = "JavaScript", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => File.ReadAllText(script) }, CreateSettings = i => new JavascriptPacketGenSettings() });
             // The traceroute generator runs "traceroute" from PATH with BSD traceroute's flags
             // (stubs/traceroute stands in for it).
-            if (!PluginInvoker.aai.Any(i => i.ID == "Traceroute"))
-                PluginInvoker.aai.Add(new PacketGenInfo { ID = "Traceroute", Name = "Traceroute", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new PackageQueue(), CreateSettings = i => new VectorTree() });
+            if (!PluginInvoker.GeneratorInfos.Any(i => i.ID == "Traceroute"))
+                PluginInvoker.GeneratorInfos.Add(new PacketGenInfo { ID = "Traceroute", Name = "Traceroute", RequiredLicenseMode = LicenseStatusMode.Free, CreateGenerator = i => new PackageQueue(), CreateSettings = i => new VectorTree() });
 
             // Settings and licence: no key, no trial date; the mode that results is the one the engine runs in.
             var settings = new SettingStorage(folder, (path, required) => File.Exists(path = Path.Combine(AppContext.BaseDirectory, path)) ? File.ReadAllText(path) : required ? throw new FileNotFoundException(path) : null);

@@ -17,16 +17,16 @@ namespace Tests.CoreLib
         [Fact]
         public void ATraceStartsAtItsTimeAndItsEchoReachesTheCollector()
         {
-            if (!PluginInvoker.aai.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
-                PluginInvoker.aai.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
+            if (!PluginInvoker.GeneratorInfos.Any(i => i.ID == MenuItemConverter.keywordsInitialized))
+                PluginInvoker.GeneratorInfos.Insert(0, new PacketGenInfo { ID = MenuItemConverter.keywordsInitialized, CreateGenerator = i => new MenuItemConverter(), CreateSettings = i => new ToolboxType() });
             var invoker = new PluginInvoker(() => { }, null);
             try
             {
                 var replies = new BlockingCollection<PacketInformation>();
-                invoker.SearchStore("c1", new StoreFactory { PacketResponseCallback = replies.Add, EngineContextExceptionCallback = e => { } });
+                invoker.RegisterCollector("c1", new StoreFactory { PacketResponseCallback = replies.Add, EngineContextExceptionCallback = e => { } });
                 var due = DateTime.Now.AddMilliseconds(700);
                 var started = new BlockingCollection<DateTime>();
-                invoker.UnregisterServer(new ActivatorList
+                invoker.ScheduleTrace(new ActivatorList
                 {
                     CollectorID = "c1",
                     When = due.Ticks,
@@ -34,7 +34,7 @@ namespace Tests.CoreLib
                     Callback = (minInterval, isStart, threshold) =>
                     {
                         started.Add(DateTime.Now);
-                        invoker.OrderStub(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, MenuItemConverter.keywordsInitialized, 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ToolboxType() });
+                        invoker.QueuePackets(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, MenuItemConverter.keywordsInitialized, 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ToolboxType() });
                     }
                 });
                 Assert.True(started.TryTake(out var start, 5000));
@@ -53,21 +53,21 @@ namespace Tests.CoreLib
         {
             var id = "sched-" + Guid.NewGuid().ToString("N");
             var site = new SelectionSite();
-            PluginInvoker.aai.Add(new PacketGenInfo { ID = id, CreateGenerator = i => site, CreateSettings = i => new ConditionSerializer() });
+            PluginInvoker.GeneratorInfos.Add(new PacketGenInfo { ID = id, CreateGenerator = i => site, CreateSettings = i => new ConditionSerializer() });
             var invoker = new PluginInvoker(() => { }, null);
             try
             {
                 var errors = new BlockingCollection<Exception>();
-                invoker.HideDevice += errors.Add;
-                invoker.OrderStub(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, "no-such-generator", 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ConditionSerializer() });
+                invoker.UnhandledException += errors.Add;
+                invoker.QueuePackets(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, "no-such-generator", 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ConditionSerializer() });
                 Assert.True(errors.TryTake(out _, 5000));
-                invoker.OrderStub(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, id, 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ConditionSerializer() });
+                invoker.QueuePackets(new PacketInformation("c1", DateTime.UtcNow, IPAddress.Loopback, id, 1, 64, TimeSpan.FromSeconds(2), TimeSpan.Zero, 0, null, true, null) { GeneratorSettings = new ConditionSerializer() });
                 Assert.True(site.PacketSentSignal.WaitOne(5000));
             }
             finally
             {
                 invoker.Dispose();
-                PluginInvoker.aai.RemoveAll(i => i.ID == id);
+                PluginInvoker.GeneratorInfos.RemoveAll(i => i.ID == id);
             }
         }
     }

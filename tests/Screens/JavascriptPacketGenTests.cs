@@ -56,7 +56,7 @@ function PerformDetection(p) {
         public async Task ATraceThroughTheEngineWithTheScriptGivesHopSamples()
         {
             var info = new PacketGenInfo { ID = "js-test", Name = "JavaScript", CreateGenerator = i => new JavascriptPacketGen(i) { GetEngineJavascriptCode = () => Script }, CreateSettings = i => new JavascriptPacketGenSettings() };
-            PluginInvoker.aai.Add(info);
+            PluginInvoker.GeneratorInfos.Add(info);
             var printed = new ConcurrentQueue<JObject>();
             using var engine = new Daemon.Engine(line => printed.Enqueue(JObject.Parse(line)));
             var settings = (SettingStorage)engine.Find("settings");
@@ -70,7 +70,7 @@ function PerformDetection(p) {
             Func<bool> sampled = () => printed.Any(e => e["args"]?[0] is JObject hop && (string)hop["CollectorID"] == id && (float?)hop["Latency"] == 382.5f);
             for (int i = 0; i < 100 && !sampled(); i++)
                 await Task.Delay(100);
-            PluginInvoker.aai.Remove(info);
+            PluginInvoker.GeneratorInfos.Remove(info);
             Assert.True(sampled());
         }
     }

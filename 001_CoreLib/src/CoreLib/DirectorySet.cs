@@ -76,7 +76,7 @@ namespace CoreLib
                 this.RouteBuilder.atl += new PcitureFactory(this.DisposeLine);
                 this.RouteBuilder.EnableEditor += new IconLayout(this.ReplaceDisk);
                 this.collectorsSet = collectorsSet;
-                collectorsSet.SearchStore(this.CollectorID, new StoreFactory() { PacketResponseCallback = new Action<PacketInformation>(this.RebuildDockingPane), EngineContextExceptionCallback = new Action<Exception>(this.NavigateTreeNode) });
+                collectorsSet.RegisterCollector(this.CollectorID, new StoreFactory() { PacketResponseCallback = new Action<PacketInformation>(this.RebuildDockingPane), EngineContextExceptionCallback = new Action<Exception>(this.NavigateTreeNode) });
             }
         }
 
@@ -1179,7 +1179,7 @@ namespace CoreLib
             else
             {
                 this.Status = Seldevel.Controller.CollectorStatus.Running;
-                this.collectorsSet.UnregisterServer(this.RouteBuilder.OrderXmlFile(true));
+                this.collectorsSet.ScheduleTrace(this.RouteBuilder.OrderXmlFile(true));
             }
 
             // In Auto DNS mode the target's hostname is re-resolved in the background, but only
@@ -1319,11 +1319,11 @@ namespace CoreLib
             }
             else
             {
-                this.collectorsSet.ExtractEditor(this.CollectorID);
+                this.collectorsSet.UnscheduleTrace(this.CollectorID);
                 // Cancelling stops the route builder and any DNS retry registered on this token.
                 this.cancelTokenSource.Cancel();
                 //Not waiting for the status to be complete.
-                this.collectorsSet.QuoteNode(this.CollectorID);
+                this.collectorsSet.UnregisterCollector(this.CollectorID);
             }
 
             this.StoppedAt = DateTime.UtcNow;
@@ -1347,7 +1347,7 @@ namespace CoreLib
             }
             else
             {
-                this.collectorsSet.ExtractEditor(this.CollectorID);
+                this.collectorsSet.UnscheduleTrace(this.CollectorID);
             }
 
             if (this.Status != Seldevel.Controller.CollectorStatus.Running
@@ -1369,7 +1369,7 @@ namespace CoreLib
             }
             else
             {
-                this.collectorsSet.ExtractEditor(this.CollectorID);
+                this.collectorsSet.UnscheduleTrace(this.CollectorID);
             }
 
             if (this.Status != Seldevel.Controller.CollectorStatus.Running
@@ -1993,12 +1993,12 @@ namespace CoreLib
             if (string.IsNullOrEmpty(this.settings.PingTypeID))
             {
                 // Falls back to the first available ping type when the configuration names none.
-                this.settings.PingTypeID = PluginInvoker.aai[0].ID;
+                this.settings.PingTypeID = PluginInvoker.GeneratorInfos[0].ID;
             }
 
             if (this.Status != Seldevel.Controller.CollectorStatus.Uninitialized && this.CollectorMode == Seldevel.Controller.CollectorMode.Magneto)
             {
-                var packetType = DiskQueue.GetPacketTypeName(PluginInvoker.aai, config.Engine.PingTypeID);
+                var packetType = DiskQueue.GetPacketTypeName(PluginInvoker.GeneratorInfos, config.Engine.PingTypeID);
                 var posted = this._magnetoMessageRoute.Post(new MagHubShared.Messaging.Messages.MagnetoMessages.SetSettingsMessage { SentinelID = this.HubSentinelID, SessionID = this.OrderXmlFile, ConfigID = this.ConfigurationID, ConfigJson = config.Serialize(), GenericPacketType = packetType });
             }
 
@@ -2042,7 +2042,7 @@ namespace CoreLib
             {
                 if (this.CollectorMode != Seldevel.Controller.CollectorMode.Magneto)
                 {
-                    this.collectorsSet.UnregisterServer(this.RouteBuilder.OrderXmlFile(false));
+                    this.collectorsSet.ScheduleTrace(this.RouteBuilder.OrderXmlFile(false));
                 }
             }
         }

@@ -172,7 +172,7 @@ namespace CoreLib
 				// Packet zero becomes the target probe and carries no hop number; its reply is
 				// handled separately from hop replies in CopyPage.
 				packets[0].MakeTargetProbe();
-				invoker.OrderStub(packets);
+				invoker.QueuePackets(packets);
 
 				if (getStatus.Invoke() != CollectorStatus.Paused && !stopped
 				) // CollectorStatus can change as above method may not return for a while
@@ -182,7 +182,7 @@ namespace CoreLib
 					var startTrace = OrderXmlFile(false);
 					startTrace.MostRecentHopCount = firstHop;
 					startTrace.When += getTraceInterval.Invoke().Ticks;
-					invoker.UnregisterServer(startTrace);
+					invoker.ScheduleTrace(startTrace);
 				}
 			}
 			catch (Exception ex)
@@ -498,7 +498,7 @@ namespace CoreLib
 									{ GeneratorSettings = setting.PacketGenSettings };
 
 							data.GrowResults(hostCount);
-							invoker.OrderStub(morePackets);
+							invoker.QueuePackets(morePackets);
 						}
 						else
 						{
@@ -579,7 +579,7 @@ namespace CoreLib
 		private void ReportTargetHop(Registry entry)
 		{
 			var hop = entry.TargetPositioningHop;
-			invoker.JoinBookmark(collectorId, entry.Trace.TraceDatime, hop);
+			invoker.DropProbesBeyondHop(collectorId, entry.Trace.TraceDatime, hop);
 			entry.ResizeResults(hop);
 		}
 

@@ -690,7 +690,7 @@ namespace CoreLib
 
         public void DisableProject()
         {
-            awd.ConnectOutline();
+            awd.StopLoops();
         }
 
         /// <exception cref="ArgumentException"></exception>

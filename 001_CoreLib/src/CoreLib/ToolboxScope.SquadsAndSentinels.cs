@@ -253,7 +253,7 @@ namespace CoreLib
 
         public Task<IHostStatDef[]> GetAllHostStatDefs() => Task.FromResult(StatDefs.UnregisterServer());
 
-        public Seldevel.Settings.IMetaStuff GetPacketTypeMeta(string genName) => PluginInvoker.aai.First(i => i.ID == genName).GetSettingMeta();
+        public Seldevel.Settings.IMetaStuff GetPacketTypeMeta(string genName) => PluginInvoker.GeneratorInfos.First(i => i.ID == genName).GetSettingMeta();
 
         public MetaUI.MetaSettings GetNewServerConfig() => new MetaUI.MetaSettings(SettingStorage.CreateServerConfiguration());
 
@@ -458,7 +458,7 @@ namespace CoreLib
         {
             awk.Cancel();
             CloseCollectors();
-            awd?.ConnectOutline();
+            awd?.StopLoops();
             awb?.Dispose();
             base.Dispose();
         }

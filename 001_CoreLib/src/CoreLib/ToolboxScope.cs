@@ -818,7 +818,7 @@ namespace CoreLib
             awo = currentLicense;
             Collectors = new ConcurrentDictionary<string, DirectorySet>();
             awd = new PluginInvoker(() => { }, null);
-            awd.HideDevice += new PaneEventArgs(RebuildDockingPane);
+            awd.UnhandledException += new PaneEventArgs(RebuildDockingPane);
             axn = dnsResolver;
             awb = persistence;
             awb.JoinBookmark += new Menu(CheckSymbol);

@@ -29,7 +29,7 @@ namespace CoreLib
 
         public bool IsStartTrace { get; set; }
 
-        public void HideDevice(TimeSpan minInterval)
+        public void StartTrace(TimeSpan minInterval)
         {
             Callback(minInterval, IsStartTrace, ForcePausedTreshold);
         }
@@ -44,13 +44,13 @@ namespace CoreLib
 
     public class PluginInvoker : IDisposable
     {
-        public event PaneEventArgs HideDevice;
+        public event PaneEventArgs UnhandledException;
 
         /// <summary>
         /// Drops queued hop probes of the given trace that go beyond the hop, leaving target probes
         /// alone. The loop runs backward so RemoveAt does not skip entries.
         /// </summary>
-        public void JoinBookmark(string collector, DateTime traceDateTime, ushort hop)
+        public void DropProbesBeyondHop(string collector, DateTime traceDateTime, ushort hop)
         {
             lock (packetQueueLock)
             {
@@ -86,24 +86,24 @@ namespace CoreLib
         private readonly Action updateThreadStarted;
         /// <summary>
         /// Starts three long-running loops: sending, reply dispatch and trace scheduling. They run
-        /// until ConnectOutline cancels them.
+        /// until StopLoops cancels them.
         /// </summary>
         public PluginInvoker(Action threadPrioritySetter, Action updateThreadStarted)
         {
             this.threadPrioritySetter = threadPrioritySetter;
             this.updateThreadStarted = updateThreadStarted;
-            var updateThread = Task.Factory.StartNew(UpdateAction, TaskCreationOptions.LongRunning);
-            var packetResponseHandlerThread = Task.Factory.StartNew(CopyPage, TaskCreationOptions.LongRunning);
-            var rateLimiterThread = Task.Factory.StartNew(EnableEditor, TaskCreationOptions.LongRunning);
+            var updateThread = Task.Factory.StartNew(RunSendLoop, TaskCreationOptions.LongRunning);
+            var packetResponseHandlerThread = Task.Factory.StartNew(RunReplyDispatch, TaskCreationOptions.LongRunning);
+            var rateLimiterThread = Task.Factory.StartNew(RunScheduler, TaskCreationOptions.LongRunning);
         }
         
-        public static readonly List<PacketGenInfo> aai = new List<PacketGenInfo>();
+        public static readonly List<PacketGenInfo> GeneratorInfos = new List<PacketGenInfo>();
 
         /// <summary>
         /// Scheduler loop. It starts the earliest due trace only while the packet queue is empty,
         /// so new traces never pile onto pending sends.
         /// </summary>
-        private void EnableEditor()
+        private void RunScheduler()
         {
             Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(36575));
 
@@ -155,7 +155,7 @@ namespace CoreLib
                             // (100,000,000 ticks) over 400 hops gives 250,000 ticks, or 25 ms.
                             minIntervalTicks = Math.Max(Math.Min(mostFrequentInterval / mostRecentTargetsCount, minIntervalTicks), MinTraceIntervalTicks);
                         }
-                        tracerouteData.HideDevice(TimeSpan.FromTicks(minIntervalTicks));
+                        tracerouteData.StartTrace(TimeSpan.FromTicks(minIntervalTicks));
                     }
                 }
 
@@ -180,11 +180,11 @@ namespace CoreLib
         /// Replaces any trace already scheduled for this collector, keeps the list sorted by When,
         /// then wakes the scheduler.
         /// </summary>
-        public void UnregisterServer(ActivatorList trace)
+        public void ScheduleTrace(ActivatorList trace)
         {
             lock (schedulerLock)
             {
-                LoadPackage(trace.CollectorID);
+                RemoveScheduledTrace(trace.CollectorID);
                 scheduledTraces.Add(trace);
                 scheduledTraces.Sort((a, b) => a.When.CompareTo(b.When));
                 bool set = schedulerSignal.Set();
@@ -193,10 +193,10 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Removes only the first match; UnregisterServer keeps one entry per collector, so that is
+        /// Removes only the first match; ScheduleTrace keeps one entry per collector, so that is
         /// enough.
         /// </summary>
-        private void LoadPackage(string collectorID)
+        private void RemoveScheduledTrace(string collectorID)
         {
             lock (schedulerLock)
             {
@@ -216,21 +216,21 @@ namespace CoreLib
             }
         }
 
-        public void ExtractEditor(string collectorID)
+        public void UnscheduleTrace(string collectorID)
         {
-            LoadPackage(collectorID);
+            RemoveScheduledTrace(collectorID);
         }
 
         /// <summary>
         /// Exceptions with no collector, or whose collector has no handler registered, go to the
-        /// HideDevice event. An AggregateException holding a single inner exception is unwrapped
+        /// UnhandledException event. An AggregateException holding a single inner exception is unwrapped
         /// first.
         /// </summary>
-        private void OrderXmlFile(Exception exception, string collectorID)
+        private void ReportException(Exception exception, string collectorID)
         {
             if (collectorID == null)
             {
-                HideDevice?.Invoke(exception);
+                UnhandledException?.Invoke(exception);
                 return;
             }
             if (exception is AggregateException)
@@ -246,7 +246,7 @@ namespace CoreLib
             }
             else
             {
-                HideDevice?.Invoke(exception);
+                UnhandledException?.Invoke(exception);
             }
         }
 
@@ -254,7 +254,7 @@ namespace CoreLib
         /// Called on generator threads. It only queues the reply, so collector callbacks run on the
         /// reply-dispatch loop and not inside the generator.
         /// </summary>
-        private void HideProcess(object sender, PacketInformation packet)
+        private void QueueReply(object sender, PacketInformation packet)
         {
             lock (responseQueue)
             {
@@ -263,7 +263,7 @@ namespace CoreLib
             bool awakeResponseHandler = responseSignal.Set();
         }
 
-        private void CopyPage()
+        private void RunReplyDispatch()
         {
             Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(36624));
 
@@ -296,7 +296,7 @@ namespace CoreLib
                         }
                         catch (Exception ex)
                         {
-                            HideDevice?.Invoke(ex);
+                            UnhandledException?.Invoke(ex);
                         }
                     }
                     queueToProcess.Clear();
@@ -305,7 +305,7 @@ namespace CoreLib
             catch (OperationCanceledException) { }
         }
 
-        public void OrderStub(params PacketInformation[] packets)
+        public void QueuePackets(params PacketInformation[] packets)
         {
             lock (packetQueueLock)
             {
@@ -317,7 +317,7 @@ namespace CoreLib
         /// <summary>
         /// Puts the packets at the front so they go out ahead of everything already queued.
         /// </summary>
-        public void DeployConfig(params PacketInformation[] packets)
+        public void QueuePacketsFirst(params PacketInformation[] packets)
         {
             lock (packetQueueLock)
             {
@@ -326,7 +326,7 @@ namespace CoreLib
             }
         }
 
-        public void SearchStore(string collectorID, StoreFactory handler)
+        public void RegisterCollector(string collectorID, StoreFactory handler)
         {
             if (!collectorHandlers.TryAdd(collectorID, handler))
             {
@@ -334,7 +334,7 @@ namespace CoreLib
             }
         }
 
-        public void QuoteNode(string collectorID)
+        public void UnregisterCollector(string collectorID)
         {
             if (!collectorHandlers.TryRemove(collectorID, out var _))
             {
@@ -349,17 +349,17 @@ namespace CoreLib
         /// Creates and wires up a generator the first time a packet type is requested, then caches
         /// it. Throws when no PacketGenInfo matches the ID.
         /// </summary>
-        private IPacketGenerator ExtractMethod(string packetTypeID)
+        private IPacketGenerator GetGenerator(string packetTypeID)
         {
             if (!packetGenerators.TryGetValue(packetTypeID, out var result))
             {
-                var generatorInfo = aai.FirstOrDefault(info => info.ID == packetTypeID);
+                var generatorInfo = GeneratorInfos.FirstOrDefault(info => info.ID == packetTypeID);
                 if (generatorInfo != null)
                 {
                     result = generatorInfo.CreateGenerator(generatorInfo);
                     result.ThreadPrioritySetter = threadPrioritySetter;
-                    result.OnPacketResponse += new EventHandler<PacketInformation>(HideProcess);
-                    result.ContextException += new BookmarkSite(OrderXmlFile);
+                    result.OnPacketResponse += new EventHandler<PacketInformation>(QueueReply);
+                    result.ContextException += new BookmarkSite(ReportException);
                     packetGenerators.Add(packetTypeID, result);
                 }
             }
@@ -372,15 +372,15 @@ namespace CoreLib
             throw new ArgumentException(String.Format(StreamEventArgs.HideDevice(36835), packetTypeID));
         }
 
-        public SelectionSite ReduceFunction()
+        public SelectionSite GetSelectionSite()
         {
             if (!packetGenerators.TryGetValue(StreamEventArgs.HideDevice(36918), out var result))
             {
                 var generatorInfo = new PacketGenInfo { ID = StreamEventArgs.HideDevice(36918), Name = StreamEventArgs.HideDevice(36939), CreateGenerator = (info) => new CoreLib.SelectionSite(), CreateSettings = (info) => new CoreLib.ConditionSerializer() };
-                aai.Add(generatorInfo);
+                GeneratorInfos.Add(generatorInfo);
                 result = generatorInfo.CreateGenerator(generatorInfo);
-                result.OnPacketResponse += new EventHandler<PacketInformation>(HideProcess);
-                result.ContextException += new BookmarkSite(OrderXmlFile);
+                result.OnPacketResponse += new EventHandler<PacketInformation>(QueueReply);
+                result.ContextException += new BookmarkSite(ReportException);
                 packetGenerators.Add(StreamEventArgs.HideDevice(36918), result);
             }
             result.EnsureStarted();
@@ -391,7 +391,7 @@ namespace CoreLib
         /// Send loop. It sends at most one queued packet each time the previous packet's TimeToSend
         /// has passed.
         /// </summary>
-        private void UpdateAction()
+        private void RunSendLoop()
         {
             Utils.SetCurrentThreadName.Set(StreamEventArgs.HideDevice(36962));
 
@@ -419,7 +419,7 @@ namespace CoreLib
                             bool overScheduled;
                             try
                             {
-                                overScheduled = ExtractMethod(toSend.PacketTypeID).IsOverScheduled;
+                                overScheduled = GetGenerator(toSend.PacketTypeID).IsOverScheduled;
                             }
                             catch (Exception)
                             {
@@ -460,7 +460,7 @@ namespace CoreLib
                         {
                             throw new Exception(String.Format(StreamEventArgs.HideDevice(37019), StreamEventArgs.HideDevice(37142)));
                         }
-                        var packetGenerator = ExtractMethod(toSend.PacketTypeID);
+                        var packetGenerator = GetGenerator(toSend.PacketTypeID);
                         packetGenerator.EnsureStarted();
                         packetGenerator.SendPackets(toSend);
                         packetGenerator.PacketsSent++;
@@ -472,7 +472,7 @@ namespace CoreLib
                     }
                     catch (Exception ex)
                     {
-                        HideDevice?.Invoke(ex);
+                        UnhandledException?.Invoke(ex);
                     }
                     toSend = null;
                 }
@@ -507,7 +507,7 @@ namespace CoreLib
         /// Sets the signals so every loop wakes, sees the cancellation and exits. A generator that
         /// throws while stopping does not stop the others.
         /// </summary>
-        public void ConnectOutline()
+        public void StopLoops()
         {
             bool responseHandlerSignal = responseSignal.Set();
             cancellationSource.Cancel();
@@ -528,7 +528,7 @@ namespace CoreLib
 
         public void Dispose()
         {
-            this.ConnectOutline();
+            this.StopLoops();
         }
     }
 }

@@ -142,7 +142,7 @@ namespace ScreenService
 			args.Add(StreamEventArgs.HideDevice(1278), request.WorkingStateData);
 			args.Add(StreamEventArgs.HideDevice(1303), request.WorkingStateData);
 			args.Add(StreamEventArgs.HideDevice(1312), request.RequestParams ?? new ExpandoObject());
-			args.Add(StreamEventArgs.HideDevice(1325), PluginInvoker.aai);
+			args.Add(StreamEventArgs.HideDevice(1325), PluginInvoker.GeneratorInfos);
 
 			if (!request.ForAlerts)
             {

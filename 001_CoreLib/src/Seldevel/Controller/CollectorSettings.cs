@@ -149,20 +149,20 @@ namespace Seldevel.Controller
             // back, so later reads and serialization see a concrete type.
             if (String.IsNullOrEmpty(this.PingTypeID))
             {
-                packetGenInfo = PluginInvoker.aai[0];
+                packetGenInfo = PluginInvoker.GeneratorInfos[0];
                 this.PingTypeID = packetGenInfo.ID;
             }
             else
             {
                 // An ID that matches no registered generator yields null here and is handled by
                 // the fallback below.
-                packetGenInfo = PluginInvoker.aai.FirstOrDefault(i => i.ID == this.PingTypeID);
+                packetGenInfo = PluginInvoker.GeneratorInfos.FirstOrDefault(i => i.ID == this.PingTypeID);
             }
             if (packetGenInfo == null)
             {
                 // Unknown IDs use the first generator but PingTypeID keeps the unknown value, so
                 // the stored ID and the settings type can differ.
-                packetGenInfo = PluginInvoker.aai.First();
+                packetGenInfo = PluginInvoker.GeneratorInfos.First();
             }
             // The fresh instance supplies both the concrete settings type and the default JSON
             // when none is stored.
