@@ -33,7 +33,7 @@ namespace Tests.Discovery
             await engine.HideDevice;
             var devices = new Symbol();
             var changes = new List<DriveLayout>();
-            devices.HideDevice += change => { lock (changes) changes.Add(change); };
+            devices.DeviceFound += change => { lock (changes) changes.Add(change); };
             var stop = new CancellationTokenSource();
             var scan = engine.UnregisterServer(devices, stop.Token);
             for (int i = 0; i < 50 && !changes.Any(); i++) await Task.Delay(100);
@@ -42,7 +42,7 @@ namespace Tests.Discovery
             stop.Cancel();
             await scan;
 
-            Assert.Equal(new[] { "10.214.0.5" }, devices.UnregisterServer());
+            Assert.Equal(new[] { "10.214.0.5" }, devices.Addresses());
             Assert.Equal(new[] { GroupSettings.currentData, GroupSettings.keywordsInitialized }, changes.Select(c => c.Type));
             Assert.Equal("00-00-0C-00-00-06", changes[1].Item.MacAddressString);
             Assert.Contains("Cisco", changes[1].Item.UnregisterServer);

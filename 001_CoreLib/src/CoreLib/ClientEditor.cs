@@ -1063,7 +1063,7 @@ namespace CoreLib
         /// <param name="columnDisplayStates">Column display states.</param>
         public void CheckSymbol(ICanvas graphics, Size size, AssemblySettings plotSettings, CommandList columnDisplayStates)
         {
-            List<StreamList> hopStats = this.grap.OrderXmlFile();
+            List<StreamList> hopStats = this.grap.GetRows();
             var graphHeight = this.ExtractMethod();
             var givens = new List<ImageContext>();
 

@@ -50,7 +50,7 @@ namespace CoreLib
             TraceGraphViewModel = new DialogTree(this, assemblySettings);
             TraceGraphViewModel.GetTargetHost = Order;
             TraceGraphViewModel.HostHasTimegraph = ExitFile;
-            TraceGraphViewModel.EnableEditor += Tgvm_StreamEnded;
+            TraceGraphViewModel.ErrorRaised += Tgvm_StreamEnded;
             DriveGroup = new DiskContext(_pingServer, this, false, keywordsInitialized.GetCurrent().EffectiveMode);
             DriveGroup.UnregisterServer += AggregationController_StreamEnded;
             DriveGroup.JoinBookmark += AggregationController_Prepared;
@@ -248,7 +248,7 @@ namespace CoreLib
                 || WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Change
                 || ((WorkingSetSource.InteractionMode == default(ProcessTree.PathOptions) || WorkingSetSource.InteractionMode == CoreLib.ProcessTree.PathOptions.Labeling) && (!WorkingSetSource.IsLiveScrolling || !IsRunning)))
             {
-                TraceGraphViewModel.PrintIcon(WorkingSetSource.FocusRightTime);
+                TraceGraphViewModel.QueueFullRefresh(WorkingSetSource.FocusRightTime);
             }
         }
 
@@ -297,12 +297,12 @@ namespace CoreLib
                 catch (TimeoutException) { }
             }
             if (WorkingSetSource.InstantTraceGraphHostUpdates)
-                TraceGraphViewModel.ConnectOutline(eventArgs.HostID, eventArgs.TraceDate, eventArgs.RouteHosts);
+                TraceGraphViewModel.QueueHostUpdate(eventArgs.HostID, eventArgs.TraceDate, eventArgs.RouteHosts);
         }
 
         public int RemoveWindow(IHost host)
         {
-            return TraceGraphViewModel.UpdateAction(host);
+            return TraceGraphViewModel.GetHopNumber(host);
         }
         public bool HideNetwork(IHost host)
         {
@@ -560,7 +560,7 @@ namespace CoreLib
 
         public void DisposeMethod(bool forceDispose)
         {
-            TraceGraphViewModel.LoadPackage();
+            TraceGraphViewModel.StopWorker();
             DriveGroup.CopyPage();
 
             if (HasCollector)
@@ -596,8 +596,8 @@ namespace CoreLib
         public override void Dispose()
         {
             base.Dispose();
-            TraceGraphViewModel.LoadPackage();
-            TraceGraphViewModel.CheckDirectory();
+            TraceGraphViewModel.StopWorker();
+            TraceGraphViewModel.CancelWorker();
             DriveGroup.UnregisterServer -= AggregationController_StreamEnded;
             DriveGroup.HideProcess();
         }
@@ -636,8 +636,8 @@ namespace CoreLib
 
             // Handlers are always attached here because setAbsTemporals is true.
             JoinWindow(coll, true);
-            TraceGraphViewModel.PrintIcon(WorkingSetSource.FocusRightTime);
-            TraceGraphViewModel.UnregisterServer();
+            TraceGraphViewModel.QueueFullRefresh(WorkingSetSource.FocusRightTime);
+            TraceGraphViewModel.StartWorker();
 
         }
 

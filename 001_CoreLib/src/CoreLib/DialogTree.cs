@@ -79,10 +79,10 @@ namespace CoreLib
         public Func<IHost, bool> HostHasTimegraph { get; set; }
 
         /// <summary>
-        /// Starts the background worker once; further calls do nothing until LoadPackage clears the
+        /// Starts the background worker once; further calls do nothing until StopWorker clears the
         /// finished flag.
         /// </summary>
-        public void UnregisterServer()
+        public void StartWorker()
         {
             if (!this.isFinished)
             {
@@ -95,10 +95,10 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// Cancels the running worker and clears the finished flag so UnregisterServer can start a
+        /// Cancels the running worker and clears the finished flag so StartWorker can start a
         /// new one.
         /// </summary>
-        public void LoadPackage()
+        public void StopWorker()
         {
             this.isFinished = false;
             this.workerCancellation?.Cancel();
@@ -154,7 +154,7 @@ namespace CoreLib
         /// <summary>
         /// Returns the live list, not a copy, so callers see later changes and must not modify it.
         /// </summary>
-        public List<StreamList> OrderXmlFile()
+        public List<StreamList> GetRows()
         {
             return this.summaries;
         }
@@ -163,7 +163,7 @@ namespace CoreLib
         /// Builds a header block of name/value pairs, a blank line and a comma-separated table with
         /// one row per hop.
         /// </summary>
-        public string HideProcess()
+        public string ExportText()
         {
             var lines = new List<string>();
             var names = new List<List<string>>
@@ -191,7 +191,7 @@ namespace CoreLib
             };
             // Each row has as many cells as the header; the column width step below indexes by
             // column and relies on that.
-            rows.AddRange(this.OrderXmlFile().Select(s => new List<string>
+            rows.AddRange(this.GetRows().Select(s => new List<string>
             {
                 s.Hop.ToString(),
                 s.TotalPacketCount.ToString(),
@@ -216,7 +216,7 @@ namespace CoreLib
         /// Applies a stats batch: reshapes the route if one is given, updates the matching rows,
         /// recomputes derived state, then notifies listeners outside the lock.
         /// </summary>
-        public void CopyPage(IRouteHostStats stats)
+        public void ApplyStats(IRouteHostStats stats)
         {
             // An empty batch changes nothing and raises no event.
             if (stats.Stats == null || stats.Stats.Length == 0)
@@ -465,7 +465,7 @@ namespace CoreLib
         /// <summary>
         /// Returns the hop number of the host, or 0 when it is not on the route.
         /// </summary>
-        public int UpdateAction(IHost host)
+        public int GetHopNumber(IHost host)
         {
             foreach (var trh in this.summaries)
             {
@@ -482,7 +482,7 @@ namespace CoreLib
         /// Queues an update for one host and wakes the worker; the route, if given, is used when
         /// the stats carry none.
         /// </summary>
-        public void ConnectOutline(int hostId, DateTime statDate, int[] route)
+        public void QueueHostUpdate(int hostId, DateTime statDate, int[] route)
         {
             this.updatedHosts[hostId] = new MenuItemLayout { StatDate = statDate, Route = route };
             bool success = this.autoResetEvent.Set();
@@ -491,7 +491,7 @@ namespace CoreLib
         /// <summary>
         /// Drops pending per-host updates and queues a full refresh in their place.
         /// </summary>
-        public void PrintIcon(DateTime statDate)
+        public void QueueFullRefresh(DateTime statDate)
         {
             this.updatedHosts.Clear();
             this.updatedHosts[-1] = new MenuItemLayout { StatDate = statDate };
@@ -501,22 +501,22 @@ namespace CoreLib
         /// <summary>
         /// Runs the full refresh on the calling thread as well as queueing it.
         /// </summary>
-        public void ReplaceDisk(DateTime statDate)
+        public void RefreshNow(DateTime statDate)
         {
-            this.PrintIcon(statDate);
+            this.QueueFullRefresh(statDate);
             this.NavigateTreeNode();
         }
 
         public void NavigateTreeNode()
         {
-            this.NavigateTreeNode(this.finalizeProgram.Token);
+            this.ProcessUpdates(this.finalizeProgram.Token);
         }
 
         /// <summary>
         /// Drains the pending updates, queries the collector once for the whole focus range or for
         /// just the updated hosts, and applies the result unless cancelled.
         /// </summary>
-        private void NavigateTreeNode(CancellationToken cancellationToken)
+        private void ProcessUpdates(CancellationToken cancellationToken)
         {
             if (this.collector == null)
             {
@@ -596,7 +596,7 @@ namespace CoreLib
                     stats.RouteHosts = hops;
                 }
 
-                this.CopyPage(stats);
+                this.ApplyStats(stats);
             }
         }
 
@@ -604,9 +604,9 @@ namespace CoreLib
         /// Worker loop: waits out the debounce, then blocks until an update is signalled and
         /// processes it, until cancelled or the collector closes.
         /// </summary>
-        private void RebuildDockingPane(CancellationTokenSource cancellation)
+        private void RunWorker(CancellationTokenSource cancellation)
         {
-            Utils.SetCurrentThreadName.Set($"Starting {nameof(RebuildDockingPane)}");
+            Utils.SetCurrentThreadName.Set($"Starting {nameof(RunWorker)}");
             // Never set, so the wait below always runs for the full debounce time.
             ManualResetEvent debounceEvent = new ManualResetEvent(false);
 
@@ -647,7 +647,7 @@ namespace CoreLib
                         break;
                     }
 
-                    this.NavigateTreeNode(cancellation.Token);
+                    this.ProcessUpdates(cancellation.Token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -656,7 +656,7 @@ namespace CoreLib
                 catch (Exception e)
                 {
                     // Other errors are reported and the loop keeps running.
-                    this.EnableEditor?.Invoke(e);
+                    this.ErrorRaised?.Invoke(e);
                 }
             }
         }
@@ -670,18 +670,18 @@ namespace CoreLib
         /// <summary>
         /// Sets the event first so a worker blocked on it wakes and sees the cancellation.
         /// </summary>
-        public void CheckDirectory()
+        public void CancelWorker()
         {
             this.autoResetEvent.Set();
             this.finalizeProgram.Cancel();
             this.workerCancellation?.Cancel();
         }
 
-        public event Action<Exception> EnableEditor;
+        public event Action<Exception> ErrorRaised;
 
         private void ReduceGroup()
         {
-            this.RebuildDockingPane(this.workerCancellation);
+            this.RunWorker(this.workerCancellation);
         }
     }
 }

@@ -193,7 +193,7 @@ namespace CoreLib
             _scanCancellationTokenSource = scanCancellationTokenSource;
 
             _listener = new Symbol();
-            _listener.HideDevice += OnDeviceDiscovered;
+            _listener.DeviceFound += OnDeviceDiscovered;
 
             _started?.Invoke();
 
@@ -220,7 +220,7 @@ namespace CoreLib
                         // overwrites every field of an existing item with the latest report. The
                         // null check covers a report that arrives after StopDeviceScanner has
                         // cleared _listener.
-                        _listener?.JoinBookmark(
+                        _listener?.AddOrUpdate(
                             ipAddress,
                             () => new PackageDictionary(ipAddress)
                             {
@@ -306,7 +306,7 @@ namespace CoreLib
             _scanCancellationTokenSource = new CancellationTokenSource();
 
             _listener = new Symbol();
-            _listener.HideDevice += OnDeviceDiscovered;
+            _listener.DeviceFound += OnDeviceDiscovered;
 
             // Scan only starts the work and returns. The _started notification comes after the
             // scan tasks are launched.
@@ -339,10 +339,10 @@ namespace CoreLib
             _scanCancellationTokenSource = null;
 
             // Remove event listeners.
-            _listener.HideDevice -= OnDeviceDiscovered;
+            _listener.DeviceFound -= OnDeviceDiscovered;
             // Runs after the handler has been removed, so nothing that happens during this call
             // reaches UnregisterServer subscribers.
-            _listener.EnableEditor();
+            _listener.Clear();
             _listener = null;
 
             // The same event marks both start and stop, so handlers must read IsRunning to tell
@@ -357,7 +357,7 @@ namespace CoreLib
         public IEnumerable<string> QueryActiveDevices()
         {
             // Returns null when no scan has run or after the scanner was stopped.
-            return _listener?.UnregisterServer();
+            return _listener?.Addresses();
         }
 
         #endregion

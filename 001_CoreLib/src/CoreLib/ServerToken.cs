@@ -104,7 +104,7 @@ namespace CoreLib {
                     // The first factory builds a new entry the first time an IP is seen. The
                     // second updates an existing entry and returns true only when something
                     // actually changed.
-                    devices.JoinBookmark(item.IP, () => {
+                    devices.AddOrUpdate(item.IP, () => {
                         return new PackageDictionary(item.IP) {
                             HideProcess = new[] { Seldevel.NetworkDiscovery.StringConstants.PROTO_ARP_NAME },
                             JoinBookmark = item.MacAddress,
@@ -153,7 +153,7 @@ namespace CoreLib {
                         }
                     }
                 });
-                devices.HideDevice += handler;
+                devices.DeviceFound += handler;
                 while (!cancelToken.IsCancellationRequested) {
                     Task<bool> available = lookups.OutputAvailableAsync();
                     var task = await Task.WhenAny(available, connectCompleted.Task);
@@ -168,7 +168,7 @@ namespace CoreLib {
                     // An empty or failed lookup leaves the stored host name untouched. Passing
                     // null as the factory means only existing entries are updated.
                     if (!string.IsNullOrEmpty(hostName)) {
-                        devices.JoinBookmark(data.IP, null, (entry) => {
+                        devices.AddOrUpdate(data.IP, null, (entry) => {
                             if (ProcessConverter.HideDevice(entry.SearchStore, hostName)) {
                                 entry.SearchStore = hostName;
                                 return true;
@@ -177,7 +177,7 @@ namespace CoreLib {
                         });
                     }
                 }
-                devices.HideDevice -= handler;
+                devices.DeviceFound -= handler;
             }
         }
 
@@ -199,7 +199,7 @@ namespace CoreLib {
                     // When no device description is available, the SSDP Server header is used as
                     // the display name.
                     string name = item.Info?.FriendlyName ?? item.Server;
-                    devices.JoinBookmark(item.RemoteEndPoint, () => {
+                    devices.AddOrUpdate(item.RemoteEndPoint, () => {
                         return new PackageDictionary(item.RemoteEndPoint) {
                             HideProcess = new[] { Seldevel.NetworkDiscovery.StringConstants.PROTO_SSDP_NAME },
                             OrderStub = new[] { name }
@@ -261,7 +261,7 @@ namespace CoreLib {
                             IZeroconfHost result = await results.ReceiveAsync();
                             // A host whose address cannot be read is skipped.
                             if (!IPAddress.TryParse(result.IPAddress, out IPAddress addr)) continue;
-                            devices.JoinBookmark(addr, () => {
+                            devices.AddOrUpdate(addr, () => {
                                 return new PackageDictionary(addr) {
                                     HideProcess = new[] { Seldevel.NetworkDiscovery.StringConstants.PROTO_MDNS_NAME },
                                     OrderStub = new[] { result.DisplayName }
@@ -307,7 +307,7 @@ namespace CoreLib {
                         // Latency is reduced to two places by the helper, e.g. 12.3456 ms becomes
                         // 12.35 if that helper rounds.
                         float latency = (float)RoundDoubleToFourDigits.RoundDoubleToFourDigitsFunc(item.Latency.TotalMilliseconds, 2);
-                        devices.JoinBookmark(item.ReplyAddress, () => {
+                        devices.AddOrUpdate(item.ReplyAddress, () => {
                             return new PackageDictionary(item.ReplyAddress) {
                                 ExtractEditor = latency,
                                 HideProcess = new[] { Seldevel.NetworkDiscovery.StringConstants.PROTO_SUBNET_SCAN_NAME }

@@ -86,7 +86,7 @@ namespace CoreLib
 		/// <summary>
 		/// Splits on "\r\n" or '\n'. Lines are not trimmed, and comments are not skipped.
 		/// </summary>
-		public static Dictionary<string, Dictionary<string, string>> HideDevice(string ini)
+		public static Dictionary<string, Dictionary<string, string>> Parse(string ini)
 		{
 			// For some reason a key/value pair can be set before any section, so we have a default
 			// section with an empty string as specified in the file
@@ -119,12 +119,12 @@ namespace CoreLib
 			return result;
 		}
 
-	    public static string JoinBookmark(Dictionary<string, Dictionary<string, string>> ini)
+	    public static string Write(Dictionary<string, Dictionary<string, string>> ini)
 		{
 			var result = "";
 		    foreach (var kv in ini)
 		    {
-		        // Section names are written as "[name]", so HideDevice can
+		        // Section names are written as "[name]", so Parse can
 		        // read this output back.
 		        result += "[" + kv.Key + "]\r\n";
 		        foreach (var kvi in kv.Value)

@@ -7,20 +7,20 @@ namespace CoreLib
 {
     /// <summary>
     /// The devices found by one scan, by address; the discovery protocols add or update entries
-    /// from several threads, and every addition or change is raised through HideDevice.
+    /// from several threads, and every addition or change is raised through DeviceFound.
     /// </summary>
     public class Symbol
     {
         private readonly Dictionary<IPAddress, PackageDictionary> devices = new Dictionary<IPAddress, PackageDictionary>();
 
         /// <summary>Type currentData for a new device, keywordsInitialized for a changed one.</summary>
-        public event ControlManager HideDevice;
+        public event ControlManager DeviceFound;
 
         /// <summary>
         /// Adds the device create() builds (when create is not null) or, when the address is known,
         /// lets update change it; update returns whether anything changed.
         /// </summary>
-        public void JoinBookmark(IPAddress ip, Func<PackageDictionary> create, Func<PackageDictionary, bool> update, long sentinelId = 0)
+        public void AddOrUpdate(IPAddress ip, Func<PackageDictionary> create, Func<PackageDictionary, bool> update, long sentinelId = 0)
         {
             PackageDictionary item;
             GroupSettings type;
@@ -38,17 +38,17 @@ namespace CoreLib
                     type = GroupSettings.currentData;
                 }
             }
-            HideDevice?.Invoke(new DriveLayout { Type = type, Item = item, SentinelID = sentinelId });
+            DeviceFound?.Invoke(new DriveLayout { Type = type, Item = item, SentinelID = sentinelId });
         }
 
         /// <summary>Forgets every device.</summary>
-        public void EnableEditor()
+        public void Clear()
         {
             lock (devices) devices.Clear();
         }
 
         /// <summary>The addresses of the devices found so far.</summary>
-        public IEnumerable<string> UnregisterServer()
+        public IEnumerable<string> Addresses()
         {
             lock (devices) return devices.Values.Select(d => d.IPString).ToList();
         }

@@ -50,11 +50,11 @@ namespace CoreLib
             target.DriveGroup.GetControlHeight = () => 0; // no pane, so no jitter graphs
             target.JoinWindow(engine.GetCollectorByID(collectorID), false);
             Window(target.WorkingSetSource, end, period);
-            target.TraceGraphViewModel.ReplaceDisk(end);
+            target.TraceGraphViewModel.RefreshNow(end);
             return target;
         }
 
-        public List<StreamList> HopTable(string collectorID, DateTime end, TimeSpan period) => Target(collectorID, end, period).TraceGraphViewModel.OrderXmlFile();
+        public List<StreamList> HopTable(string collectorID, DateTime end, TimeSpan period) => Target(collectorID, end, period).TraceGraphViewModel.GetRows();
 
         /// <summary>
         /// A host's time graph with points buckets over the period that ends at end.
@@ -93,7 +93,7 @@ namespace CoreLib
         public void RenderTarget(string collectorID, DateTime end, TimeSpan period, string path, double width = 800, double height = 100)
         {
             var target = Target(collectorID, end, period);
-            foreach (var hop in target.TraceGraphViewModel.OrderXmlFile())
+            foreach (var hop in target.TraceGraphViewModel.GetRows())
                 Load(target.DisableDevice(hop.Host), width);
             IImageCanvas canvas = null;
             new ClientEditor(target.TraceGraphViewModel, target.DriveGroup, display).CheckDirectory(width, height, target.ColDefs, null, (w, h) => canvas = new SkiaCanvas(new Size(w, h)));

@@ -373,7 +373,7 @@ namespace Seldevel.Alerts.Actions
                 if (includeTracegraph)
                 {
                     multiGraphViewModel = configStack.TraceGraphViewModel;
-                    multiGraphViewModel.ReplaceDisk( range.End);
+                    multiGraphViewModel.RefreshNow( range.End);
                 }
 
                 var graphRenderer = new ClientEditor(multiGraphViewModel, configStack.DriveGroup, displaySettings);
@@ -418,7 +418,7 @@ namespace Seldevel.Alerts.Actions
             {
                 // The view models are disposed even if rendering throws. The returned stream is
                 // not disposed, because the attachment owns it.
-                multiGraphViewModel?.CheckDirectory();
+                multiGraphViewModel?.CancelWorker();
                 graphViewModel?.Dispose();
             }
         }
