@@ -54,7 +54,7 @@ namespace Daemon
             Func<PaneEditor> scanner = () => new PaneEditor(() => new IcmpEchoContext(), () => new ProcArpTable(), () => AspectSet.Instance);
             engine.ViewConfig(scanner);
             var discovery = scanner();
-            discovery.DeviceDiscoveryEngine.JoinBookmark();
+            discovery.DeviceDiscoveryEngine.LoadMacAddressMatcher();
             services["discovery"] = discovery;
             // Screens from the pages in <data>/screens; views of targets, graphs and summaries.
             services["screens"] = new ScreenService.ScreenServer(new PageFolder(Path.Combine(folder, "screens")), null);

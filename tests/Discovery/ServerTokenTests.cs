@@ -29,13 +29,13 @@ namespace Tests.Discovery
             var table = new ArpTable();
             table.Entries.AddRange(new[] { Entry("127.0.0.69", "00-00-0C-00-00-01"), Entry("127.0.0.70", "00-00-0C-00-00-02"), Entry("10.214.0.5", "00-00-0C-00-00-05") });
             var engine = new ServerToken(null, () => table, null);
-            engine.JoinBookmark();
+            engine.LoadMacAddressMatcher();
             await engine.HideDevice;
             var devices = new Symbol();
             var changes = new List<DriveLayout>();
             devices.DeviceFound += change => { lock (changes) changes.Add(change); };
             var stop = new CancellationTokenSource();
-            var scan = engine.UnregisterServer(devices, stop.Token);
+            var scan = engine.ScanArpTable(devices, stop.Token);
             for (int i = 0; i < 50 && !changes.Any(); i++) await Task.Delay(100);
             lock (table) table.Entries[2] = Entry("10.214.0.5", "00-00-0C-00-00-06");
             for (int i = 0; i < 50 && changes.Count < 2; i++) await Task.Delay(100);

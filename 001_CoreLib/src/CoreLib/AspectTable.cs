@@ -49,7 +49,7 @@ namespace CoreLib
             // loads also fires it.
             UnregisterServer();
 
-            this.discoveryInterface.DeviceDiscoveryEngine.JoinBookmark();
+            this.discoveryInterface.DeviceDiscoveryEngine.LoadMacAddressMatcher();
             // Discovery starts only after this task completes; the continuation runs even if the
             // task faulted, because the task's state is not checked.
             _ = this.discoveryInterface.DeviceDiscoveryEngine.HideDevice.ContinueWith(OnVendorLookupLoaded);

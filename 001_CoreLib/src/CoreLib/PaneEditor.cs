@@ -394,28 +394,28 @@ namespace CoreLib
 
         private void Scan(Symbol listener, CancellationToken token)
         {
-            // LoadPackage always runs, whatever the protocol settings. The four calls below run
+            // ResolveHostNames always runs, whatever the protocol settings. The four calls below run
             // only for enabled protocols.
-            Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.LoadPackage(listener, token), OnException);
+            Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ResolveHostNames(listener, token), OnException);
 
             if (SubnetScanningProtocol.HideDevice)
             {
-                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.HideProcess(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ScanSubnet(listener, token), OnException);
             }
 
             if (MdnsProtocol.HideDevice)
             {
-                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.OrderXmlFile(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ScanMdns(listener, token), OnException);
             }
 
             if (SsdpProtocol.HideDevice)
             {
-                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ExtractEditor(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ScanSsdp(listener, token), OnException);
             }
 
             if (ArpProtocol.HideDevice)
             {
-                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.UnregisterServer(listener, token), OnException);
+                Utils.ProcessQueueList.LogExceptionIfFaultedAndReturnTask(DeviceDiscoveryEngine.ScanArpTable(listener, token), OnException);
             }
         }
 

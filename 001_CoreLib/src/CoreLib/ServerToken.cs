@@ -20,7 +20,7 @@ namespace CoreLib {
         static TaskCompletionSource<AddressMatcher> macMatcherSource;
         private AddressMatcher macAddressMatcher;
         public Action<Exception> abr;
-        public async void JoinBookmark() {
+        public async void LoadMacAddressMatcher() {
             try {
                 // The vendor matcher is built once per process. The check and the assignment are
                 // not synchronised, so two calls racing here could each start a load; later calls
@@ -39,7 +39,7 @@ namespace CoreLib {
             } catch (Exception e) { macMatcherSource.TrySetException(e); abr?.Invoke(e); }
         }
 
-        private void EnableEditor(Exception exc) {
+        private void ReportException(Exception exc) {
             // Cancellation, disposal and socket errors are expected when a scan is stopped or a
             // socket closes, so only other exceptions are reported through abr.
             if (exc is OperationCanceledException || exc is ObjectDisposedException || exc is SocketException) return;
@@ -47,7 +47,7 @@ namespace CoreLib {
         }
 
         /// <summary>
-        /// This throws a NullReferenceException if read before JoinBookmark has created the shared
+        /// This throws a NullReferenceException if read before LoadMacAddressMatcher has created the shared
         /// source.
         /// </summary>
         public Task<AddressMatcher> HideDevice => macMatcherSource.Task;
@@ -69,7 +69,7 @@ namespace CoreLib {
             this.hostNameResolverFactory = hostNameResolverFactory;
         }
 
-        public async Task UnregisterServer(Symbol devices, CancellationToken cancelToken) {
+        public async Task ScanArpTable(Symbol devices, CancellationToken cancelToken) {
             TaskCompletionSource<object> connectCompleted = new TaskCompletionSource<object>();
             // Cancelling completes this source, so every WhenAny wait below wakes up at once
             // instead of waiting for the next result.
@@ -85,7 +85,7 @@ namespace CoreLib {
                         results.Post(loader);
                     }
                     results.Complete();
-                }, cancelToken), EnableEditor);
+                }, cancelToken), ReportException);
                 // Each item is awaited against cancellation. A completed empty buffer breaks out
                 // and starts a fresh pass one second later.
                 while (!cancelToken.IsCancellationRequested) {
@@ -133,7 +133,7 @@ namespace CoreLib {
             }
         }
 
-        public async Task LoadPackage(Symbol devices, CancellationToken cancelToken) {
+        public async Task ResolveHostNames(Symbol devices, CancellationToken cancelToken) {
             TaskCompletionSource<object> connectCompleted = new TaskCompletionSource<object>();
             CancellationTokenRegistration reg = cancelToken.Register(() => {
                 connectCompleted.TrySetCanceled();
@@ -181,7 +181,7 @@ namespace CoreLib {
             }
         }
 
-        public async Task ExtractEditor(Symbol devices, CancellationToken cancelToken) {
+        public async Task ScanSsdp(Symbol devices, CancellationToken cancelToken) {
             TaskCompletionSource<object> connectCompleted = new TaskCompletionSource<object>();
             CancellationTokenRegistration reg = cancelToken.Register(() => {
                 connectCompleted.TrySetCanceled();
@@ -226,7 +226,7 @@ namespace CoreLib {
             }
         }
 
-        public async Task OrderXmlFile(Symbol devices, CancellationToken cancelToken) {
+        public async Task ScanMdns(Symbol devices, CancellationToken cancelToken) {
             TaskCompletionSource<object> connectCompleted = new TaskCompletionSource<object>();
             CancellationTokenRegistration reg = cancelToken.Register(() => {
                 connectCompleted.TrySetCanceled();
@@ -236,7 +236,7 @@ namespace CoreLib {
                     BufferBlock<IZeroconfHost> results = new BufferBlock<IZeroconfHost>();
                     // Domain browsing waits 500 ms per attempt. A null result is treated as no
                     // domains, so this pass ends and the loop retries one second later.
-                    Task<ILookup<string, string>> browseTask = ProcessQueueList.HandleExceptionAndReturnTask(Zeroconf.ZeroconfResolver.BrowseDomainsAsync(TimeSpan.FromMilliseconds(500), 1, 2000, cancellationToken: cancelToken), EnableEditor);
+                    Task<ILookup<string, string>> browseTask = ProcessQueueList.HandleExceptionAndReturnTask(Zeroconf.ZeroconfResolver.BrowseDomainsAsync(TimeSpan.FromMilliseconds(500), 1, 2000, cancellationToken: cancelToken), ReportException);
                     var task = await Task.WhenAny(browseTask, connectCompleted.Task);
                     if (task == connectCompleted.Task) return;
                     List<string> domains = new List<string>();
@@ -252,7 +252,7 @@ namespace CoreLib {
                         // swallowed, and the buffer is completed however it ends, so the read loop
                         // below can finish.
                         ProcessQueueList.LogExceptionIfFaultedAndReturnTask(ProcessQueueList.HandleExceptionAndReturnTask(Zeroconf.ZeroconfResolver.ResolveAsync(domains, TimeSpan.FromSeconds(2), 1, 2000, (host) => results.Post(host), cancelToken), (e) => {
-                        }).ContinueWith(t => results.Complete()), EnableEditor);
+                        }).ContinueWith(t => results.Complete()), ReportException);
                         while (!cancelToken.IsCancellationRequested) {
                             Task<bool> available = results.OutputAvailableAsync();
                             var hostTask = await Task.WhenAny(available, connectCompleted.Task);
@@ -288,7 +288,7 @@ namespace CoreLib {
             }
         }
 
-        public async Task HideProcess(Symbol devices, CancellationToken cancelToken) {
+        public async Task ScanSubnet(Symbol devices, CancellationToken cancelToken) {
             TaskCompletionSource<object> connectCompleted = new TaskCompletionSource<object>();
             CancellationTokenRegistration reg = cancelToken.Register(() => {
                 connectCompleted.TrySetCanceled();

@@ -39,7 +39,7 @@ namespace CoreLib
 			_name = name;
 			_addressAsNum = address;
 			// BatchTask is bound to the completion source here, so callers can await it before
-			// HideProcess has been called.
+			// Start has been called.
 			BatchTask = _batchCompletion.Task;
 		}
 
@@ -194,7 +194,7 @@ namespace CoreLib
 		/// Starts the batch on its own task
 		/// </summary>
 		/// <returns>The started task</returns>
-		public Task HideProcess()
+		public Task Start()
 		{
 			// The batch method is async void, so this task ends at its first await and does not
 			// track the batch; await BatchTask for that.
