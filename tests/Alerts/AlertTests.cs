@@ -57,7 +57,7 @@ namespace Tests.Alerts
                 // The route is stored first, as the engine stores it (ReferenceScope).
                 var trace = new OutlineSerializer(true, clock, TimeSpan.FromSeconds(1), collector.Entities.Routes.DeployConfig(new ImageInfo(route), out _)) { IsComplete = true };
                 trace.HostLatencies[(ushort)route.Length] = latency;
-                collector.Entities.SampleSets.ReduceGroup(trace);
+                collector.Entities.SampleSets.AddTrace(trace);
             }
             collector.DisposeLine(new MemoryHelper(collector.CollectorID, target.HostID, clock) { HopNumber = route.Length, TraceInterval = TimeSpan.FromSeconds(1), TraceComplete = true, Latency = latency });
         }

@@ -49,7 +49,7 @@ namespace Tests.TraceFiles
                 var s = new OutlineSerializer(i == 0, T0.AddSeconds(i), TimeSpan.FromSeconds(1), route) { IsComplete = true };
                 s.HostLatencies.SetLatency(1, 3 + i);
                 s.HostLatencies.SetLatency(2, 20 + i);
-                c.Entities.SampleSets.ReduceGroup(s);
+                c.Entities.SampleSets.AddTrace(s);
             }
             c.Entities.Comments.OrderStub(T0.AddSeconds(1), "note");
             return c;

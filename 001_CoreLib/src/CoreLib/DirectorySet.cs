@@ -529,7 +529,7 @@ namespace CoreLib
                         // The search result follows the BinarySearch convention. A negative result
                         // is the complement of the insertion point, and stepping back one keeps
                         // the sample that straddles AggregationEnd.
-                        traceStartIndex = this.Entities.SampleSets.DisposeLine(_aggregationQueue.AggregationEnd);
+                        traceStartIndex = this.Entities.SampleSets.BinarySearch(_aggregationQueue.AggregationEnd);
                         if (traceStartIndex < 0)
                         {
                             traceStartIndex = ~traceStartIndex;
@@ -926,8 +926,8 @@ namespace CoreLib
         public float GetTargetHostAverageLatency(DateTime startTime, DateTime endTime)
         {
             this.EnsureSampleRangeLoaded(startTime, endTime, 2, -1);
-            var entityIndexStart = this.Entities.SampleSets.DisposeLine(startTime);
-            var entityIndexEnd = this.Entities.SampleSets.DisposeLine(endTime);
+            var entityIndexStart = this.Entities.SampleSets.BinarySearch(startTime);
+            var entityIndexEnd = this.Entities.SampleSets.BinarySearch(endTime);
             // Converts the complement returned for a missing time into an insertion point, and
             // then steps back one.
             if (entityIndexStart < 0)
@@ -1681,7 +1681,7 @@ namespace CoreLib
             {
                 lock (this.Entities)
                 {
-                    var index = this.Entities.SampleSets.DisposeLine(endDatime);
+                    var index = this.Entities.SampleSets.BinarySearch(endDatime);
                     if (index < 0)
                     {
                         index = ~index;
@@ -1806,7 +1806,7 @@ namespace CoreLib
                     {
                         lastAggTime = alrs.Last().TraceDatime; // Last incomplete sample.
 
-                        var index = this.Entities.SampleSets.DisposeLine(lastAggTime);
+                        var index = this.Entities.SampleSets.BinarySearch(lastAggTime);
                         // Uses BinarySearch-style results. An exact hit starts one past the hit,
                         // and a miss starts at the insertion point.
                         traceStartIndex = index >= 0 ? index + 1 : ~index;

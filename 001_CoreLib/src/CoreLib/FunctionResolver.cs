@@ -158,7 +158,7 @@ namespace CoreLib
 
         void CheckAspect(DatabaseManager manager, List<OutlineSerializer> samples)
         {
-            manager.SampleSets.CheckSymbol(samples);
+            manager.SampleSets.AddMissing(samples);
         }
 
         public bool NoEntitiesInserted
@@ -1256,7 +1256,7 @@ namespace CoreLib
                     // A negative result is the complement of the insertion point, and ~index - 1
                     // is the last sample before it. For example, ~3 gives 2, meaning 3 samples up
                     // to the end time. With handlerHandle 5, that forces a load.
-                    var index = keywordsInitialized.SampleSets.DisposeLine(queryHeader);
+                    var index = keywordsInitialized.SampleSets.BinarySearch(queryHeader);
                     if (index < 0)
                         index = ~index - 1;
 

@@ -573,7 +573,7 @@ namespace CoreLib
                 }
                 else
                 {
-                    session.Entities.SampleSets.CheckSymbol(samples.CleanMemory);
+                    session.Entities.SampleSets.AddMissing(samples.CleanMemory);
                     // With a limit, the oldest sample sets are trimmed so that at most sampleLimit
                     // remain; -1 means no limit.
                     if (sampleLimit != -1)

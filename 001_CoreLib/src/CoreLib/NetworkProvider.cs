@@ -24,7 +24,7 @@ namespace CoreLib
 				}
 				TimeSpan timeSpan = ImageSet.HideDevice(endTime, startTime);
 				List<Seldevel.Model.IDataPointBucket> buckets = new List<Seldevel.Model.IDataPointBucket>((int)(timeSpan.Ticks / interval));
-				int startIndex = database.SampleSets.DisposeLine(startTime);
+				int startIndex = database.SampleSets.BinarySearch(startTime);
 				// A negative result is the complement of the insertion point; stepping back one
 				// keeps the sample just before the requested time.
 				if (startIndex < 0)
@@ -35,7 +35,7 @@ namespace CoreLib
 						startIndex--;
 					}
 				}
-				int endIndex = database.SampleSets.DisposeLine(endTime);
+				int endIndex = database.SampleSets.BinarySearch(endTime);
 				if (endIndex < 0)
 				{
 					endIndex = ~endIndex;

@@ -24,7 +24,7 @@ namespace CoreLib
 			set { mostRecentlyUsedRoute = value; }
 		}
 
-		public bool ReduceGroup(OutlineSerializer queue)
+		public bool AddTrace(OutlineSerializer queue)
 		{
 			var success = true;
 			this.ReduceGroup(queue.TraceDatime, queue, (key, value) =>
@@ -32,7 +32,7 @@ namespace CoreLib
 				// On a key clash the time is moved one tick later and insertion retried until it
 				// succeeds; false reports that it was moved.
 				queue.TraceDatime = queue.TraceDatime.AddTicks(1); //make trace datetime unique
-				this.ReduceGroup(queue); //add again
+				this.AddTrace(queue); //add again
 				success = false;
 			});
 
@@ -43,7 +43,7 @@ namespace CoreLib
 		/// Binary search over the sorted keys; a miss returns the bitwise complement of the insert
 		/// position, e.g. ~2 = -3.
 		/// </summary>
-		public int DisposeLine(DateTime key)
+		public int BinarySearch(DateTime key)
 		{
 			int lower = 0;
 			int upper = base.Count - 1;
@@ -65,7 +65,7 @@ namespace CoreLib
 		/// <summary>
 		/// Returns how many traces were skipped because their time key already exists.
 		/// </summary>
-		public int CheckSymbol(IEnumerable<OutlineSerializer> queues)
+		public int AddMissing(IEnumerable<OutlineSerializer> queues)
 		{
 			int failCount = 0;
 			foreach (var queue in queues)
@@ -84,7 +84,7 @@ namespace CoreLib
 		// 2.TraceDatimeStart <= returnedIndex1
 		// 3. returnedIndex2 <= TraceDatimeEnd
 		// if TraceDatimeStart and TraceDatimeEnd is between dealiest and latest key, return the index range between TraceDatimeStart and TraceDatimeEnd
-		public void BatchBuildImage(DateTime traceDatimeStart, DateTime traceDatimeEnd, out int returnedIndex1, out int returnedIndex2)
+		public void GetIndexRange(DateTime traceDatimeStart, DateTime traceDatimeEnd, out int returnedIndex1, out int returnedIndex2)
 		{
 			// Returns -1 for both when empty or when the range starts after the latest trace.
 			if (base.Count == 0 || traceDatimeStart > InsertBuilder[base.Count - 1])
@@ -93,8 +93,8 @@ namespace CoreLib
 				return;
 			}
 
-			returnedIndex1 = DisposeLine(traceDatimeStart);
-			returnedIndex2 = DisposeLine(traceDatimeEnd);
+			returnedIndex1 = BinarySearch(traceDatimeStart);
+			returnedIndex2 = BinarySearch(traceDatimeEnd);
 			if (returnedIndex1 < 0)
 				returnedIndex1 = ~returnedIndex1;
 

@@ -260,7 +260,7 @@ namespace CoreLib
 					// The trace is added to the database's sample sets on its first reply only.
 					if (!data.AddedToEntities)
 					{
-						var added = database.SampleSets.ReduceGroup(data.Trace);
+						var added = database.SampleSets.AddTrace(data.Trace);
 						data.AddedToEntities = true;
 					}
 

@@ -285,7 +285,7 @@ namespace CoreLib
                 DatabaseConverter noteInfo = new DatabaseConverter();
                 // A negative result is treated as the bitwise complement of an insertion point, so
                 // a note between samples maps to the next sample index.
-                int sampleNum = document.Entities.SampleSets.DisposeLine(note.Date);
+                int sampleNum = document.Entities.SampleSets.BinarySearch(note.Date);
                 if (sampleNum < 0)
                     sampleNum = ~sampleNum;
                 noteInfo.SampleNum = sampleNum;

@@ -152,7 +152,7 @@ namespace CoreLib
                         // A negative result is treated as the bitwise complement of an insertion
                         // point; stepping one back from it gives the last sample before the trim
                         // time.
-                        var position = collector.Entities.SampleSets.DisposeLine(trimBefore);
+                        var position = collector.Entities.SampleSets.BinarySearch(trimBefore);
                         if (position < 0)
                         {
                             position = ~position - 1;
