@@ -55,7 +55,7 @@ namespace Tests.Alerts
             lock (collector.Entities)
             {
                 // The route is stored first, as the engine stores it (ReferenceScope).
-                var trace = new OutlineSerializer(true, clock, TimeSpan.FromSeconds(1), collector.Entities.Routes.DeployConfig(new ImageInfo(route), out _)) { IsComplete = true };
+                var trace = new OutlineSerializer(true, clock, TimeSpan.FromSeconds(1), collector.Entities.Routes.FindOrAddRoute(new ImageInfo(route), out _)) { IsComplete = true };
                 trace.HostLatencies[(ushort)route.Length] = latency;
                 collector.Entities.SampleSets.AddTrace(trace);
             }

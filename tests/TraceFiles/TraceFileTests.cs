@@ -43,7 +43,7 @@ namespace Tests.TraceFiles
             c.Hosts.AddHostWithKnownID(hop1);
             c.Hosts.SetTargetHost(target);
             var route = new ImageInfo(new[] { hop1, target });
-            c.Entities.Routes.OrderXmlFile(route);
+            c.Entities.Routes.AddNewRoute(route);
             for (int i = 0; i < samples; i++)
             {
                 var s = new OutlineSerializer(i == 0, T0.AddSeconds(i), TimeSpan.FromSeconds(1), route) { IsComplete = true };

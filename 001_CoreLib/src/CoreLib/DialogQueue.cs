@@ -67,7 +67,7 @@ namespace CoreLib
 			}
 		}
 
-		public void OrderXmlFile(ImageInfo route)
+		public void AddNewRoute(ImageInfo route)
 		{
 			// Rejects adding while the id counter still holds the -1 marker.
 			if (queueID == InitQueueID)
@@ -148,7 +148,7 @@ namespace CoreLib
 			}
 		}
 
-		public ImageInfo DeployConfig(ImageInfo route, out bool found)
+		public ImageInfo FindOrAddRoute(ImageInfo route, out bool found)
 		{
 			lock (queue)
 			{
@@ -168,8 +168,8 @@ namespace CoreLib
 					return sameRoute;
 				}
 
-				// Lock is reentrant, so calling OrderXmlFile while holding it is allowed.
-				this.OrderXmlFile(route);
+				// Lock is reentrant, so calling AddNewRoute while holding it is allowed.
+				this.AddNewRoute(route);
 				return route;
 			}
 		}

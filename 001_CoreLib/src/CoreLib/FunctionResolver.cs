@@ -537,9 +537,9 @@ namespace CoreLib
                                 else
                                 {
                                     // Links stored without a route id are registered through
-                                    // OrderXmlFile. The id the manager gives them is then written
+                                    // AddNewRoute. The id the manager gives them is then written
                                     // back by DisconnectIcon.
-                                    keywordsInitialized.Routes.OrderXmlFile(currentLink);
+                                    keywordsInitialized.Routes.AddNewRoute(currentLink);
                                     this.DisconnectIcon(handle, currentLink);
                                 }
                             }
@@ -782,7 +782,7 @@ namespace CoreLib
                         }
                         else
                         {
-                            keywordsInitialized.Routes.OrderXmlFile(link);
+                            keywordsInitialized.Routes.AddNewRoute(link);
                             this.DisconnectIcon(logID, link);
                         }
                     }
@@ -870,7 +870,7 @@ namespace CoreLib
                     // registered with its stored route id.
                     if (link.RouteID == -1)
                     {
-                        keywordsInitialized.Routes.OrderXmlFile(link);
+                        keywordsInitialized.Routes.AddNewRoute(link);
                         this.DisconnectIcon(queryHeader, link);
                     }
                     else

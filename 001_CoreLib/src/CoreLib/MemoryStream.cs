@@ -549,7 +549,7 @@ namespace CoreLib
 
                 // Every route is merged into the session, so a route already present from an
                 // earlier import or from this one is reused; otherwise it is added as new.
-                routeInfo = session.Entities.Routes.DeployConfig(routeInfo, out routeExists);
+                routeInfo = session.Entities.Routes.FindOrAddRoute(routeInfo, out routeExists);
                 if (!routeExists)
                     knownRoutes[routeInfo.GetHashCode()] = routeInfo;
 

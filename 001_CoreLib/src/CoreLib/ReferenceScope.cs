@@ -543,7 +543,7 @@ namespace CoreLib
 
 							// Stores or finds the route; CreatedNewRoute records whether it was
 							// added now.
-							var referenceRoute = database.Routes.DeployConfig(data.TraceRoute, out var routeExisted);
+							var referenceRoute = database.Routes.FindOrAddRoute(data.TraceRoute, out var routeExisted);
 							data.CreatedNewRoute = !routeExisted;
 							data.Trace.HideDevice = referenceRoute;
 							data.Trace.IsComplete = true;
