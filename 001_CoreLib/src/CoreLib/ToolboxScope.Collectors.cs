@@ -18,7 +18,7 @@ namespace CoreLib
 {
     public partial class ToolboxScope : RemotableService, Seldevel.Controller.IPingServer, IDisposable
     {
-        private void CheckAspect(string sessionID, SessionPersistenceUpdateType updateType)
+        private void RaiseSessionPersistenceUpdate(string sessionID, SessionPersistenceUpdateType updateType)
         {
             awz?.Invoke(new SessionPersistenceUpdateArgs() { UpdateType = updateType, SessionID = sessionID });
         }
@@ -55,7 +55,7 @@ namespace CoreLib
         }
 
         /// <exception cref="ArgumentException"></exception>
-        private DirectorySet InsertBuilder(CollectorMode collectorMode, string sessionID = null, long hubSessionID = 0, string magnetoEndpointHostnameOrAddress = null, string sentinelID = null, long hubSentinelID = 0)
+        private DirectorySet CreateCollector(CollectorMode collectorMode, string sessionID = null, long hubSessionID = 0, string magnetoEndpointHostnameOrAddress = null, string sentinelID = null, long hubSentinelID = 0)
         {
             // Collectors are always built with the default interval and default configuration
             // first; callers override these afterwards, so a collector never exists without a
@@ -74,8 +74,8 @@ namespace CoreLib
             traceProcess.DeployConfig += new FormOptions(EnableEditor);
             traceProcess.UpdateAction += new PaneEventArgs(RebuildDockingPane);
             traceProcess.ConnectOutline += new Action<Exception>(CheckDirectory);
-            traceProcess.ConfigurationChanged += new BitmapDesigner(CleanMemory);
-            traceProcess.TraceIntervalChanged += new IconAttribute(SplitResource);
+            traceProcess.ConfigurationChanged += new BitmapDesigner(OnConfigurationChanged);
+            traceProcess.TraceIntervalChanged += new IconAttribute(OnTraceIntervalChanged);
             SessionPersistenceUpdated += new IconQueue(traceProcess.ViewConfig);
             // Sentinel collectors live in axq and every other mode in Collectors; lookups, counts
             // and closing code must check the right dictionary, and most public counts here see
@@ -130,7 +130,7 @@ namespace CoreLib
         /// A configuration change on a collector is written straight back to the database row of
         /// its session.
         /// </summary>
-        private void CleanMemory(IConfigurationChangedArgs e)
+        private void OnConfigurationChanged(IConfigurationChangedArgs e)
         {
             DirectorySet traceProcess = PrintPartition(e.CollectorID);
             if (traceProcess != null)
@@ -142,7 +142,7 @@ namespace CoreLib
         /// <summary>
         /// A trace interval change is persisted the same way as a configuration change.
         /// </summary>
-        private void SplitResource(ITraceIntervalChangedArgs e)
+        private void OnTraceIntervalChanged(ITraceIntervalChangedArgs e)
         {
             DirectorySet traceProcess = PrintPartition(e.CollectorID);
             if (traceProcess != null)
@@ -242,7 +242,7 @@ namespace CoreLib
             // reply has somewhere to land.
             awf?.UnregisterServer(new SentinelCollectorStartState(), -1);
             var sentinel = (await Magneto.GetClusterSentinels()).FirstOrDefault(s => s.ID == sentinelID);
-            DirectorySet traceProcess = this.InsertBuilder(CollectorMode.Magneto, magnetoEndpointHostnameOrAddress: Magneto.MagnetoUniqueID, sentinelID: sentinel?.UniqueID, hubSentinelID: sentinelID);
+            DirectorySet traceProcess = this.CreateCollector(CollectorMode.Magneto, magnetoEndpointHostnameOrAddress: Magneto.MagnetoUniqueID, sentinelID: sentinel?.UniqueID, hubSentinelID: sentinelID);
             // The sentinel creates the session and answers with the session ID it generates.
             var request = new MagHubShared.Messaging.Messages.MagnetoMessages.NewSessionRequestMessage { SentinelID = sentinelID, MagnetoUniqueID = Magneto.MagnetoUniqueID, RequestGuid = Guid.NewGuid().ToString(), Target = targetDescription, ConfigID = configID, TraceInterval = (uint)traceInterval.TotalMilliseconds };
             _ = Magneto.SendMessageWithExpectedResponse<MagHubShared.Messaging.Messages.SentinelMessages.NewSessionCreatedMessage>(new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10)).Token, request, r => r.RequestGuid == request.RequestGuid)
@@ -313,7 +313,7 @@ namespace CoreLib
                 DeleteSession(newSessionID);
             }
 
-            DirectorySet traceProcess = this.InsertBuilder(collectorMode, newSessionID, hubSessionId, magnetoEndpointHostnameOrAddress, sentinelID, hubSentinelID);
+            DirectorySet traceProcess = this.CreateCollector(collectorMode, newSessionID, hubSessionId, magnetoEndpointHostnameOrAddress, sentinelID, hubSentinelID);
             if (configID != null)
             {
                 traceProcess.SetConfiguration(configID);
@@ -392,7 +392,7 @@ namespace CoreLib
 
         public string LoadSession(string sessionID)
         {
-            DirectorySet instance = SearchTemplate(sessionID); ;
+            DirectorySet instance = GetOrLoadCollector(sessionID); ;
             if (instance != null)
             {
                 return instance.CollectorID;
@@ -404,7 +404,7 @@ namespace CoreLib
         /// Returns a collector already loaded for this session when there is one, so a session is
         /// never loaded twice.
         /// </summary>
-        private DirectorySet SearchTemplate(string sessionID, bool startNewTrace = true)
+        private DirectorySet GetOrLoadCollector(string sessionID, bool startNewTrace = true)
         {
             if (!IsPersistenceInitialized())
             {
@@ -440,7 +440,7 @@ namespace CoreLib
                         return null; //wrong connected magneto.
                 }
 
-                DirectorySet traceProcess = InsertBuilder(info.CollectorMode, info.SessionID, info.HubSessionID, info.MagnetoID, info.SentinelID, info.HubSentinelID);
+                DirectorySet traceProcess = CreateCollector(info.CollectorMode, info.SessionID, info.HubSessionID, info.MagnetoID, info.SentinelID, info.HubSentinelID);
                 traceProcess.AggregateRequests = awb.AggregateSampleRequests;
 
                 traceProcess.DisconnectBuilder(info);
@@ -619,7 +619,7 @@ namespace CoreLib
 
         public ISessionSnapshot[] GetAllStoredSessions()
         {
-            return AllocateFile();
+            return GetStoredSessionSnapshots();
         }
 
         public Task<ISessionSnapshot[]> GetAllStoredSessionsAsync()
@@ -629,7 +629,7 @@ namespace CoreLib
 
         /// <exception cref="ArgumentException"></exception>
         /// <exception cref="IOException"></exception>
-        private ISessionSnapshot[] AllocateFile()
+        private ISessionSnapshot[] GetStoredSessionSnapshots()
         {
             if (!IsPersistenceInitialized())
             {
@@ -766,10 +766,10 @@ namespace CoreLib
             settings.Save(serverSettings);
             SettingStorage.SaveServerSettings(serverSettings);
 
-            NavigateRegistry();
+            ReapplyConfigurations();
         }
 
-        private void NavigateRegistry()
+        private void ReapplyConfigurations()
         {
             ServerConfiguration serverConfiguration = SettingStorage.GetServerConfiguration(ReferenceService.keywordsInitialized);
             DefaultConfigurationID = serverConfiguration.ID;

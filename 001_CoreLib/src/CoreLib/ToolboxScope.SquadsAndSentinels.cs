@@ -28,7 +28,7 @@ namespace CoreLib
 
             try
             {
-                var sample = InsertBuilder(Seldevel.Controller.CollectorMode.Local, data, 0, null, null, 0);
+                var sample = CreateCollector(Seldevel.Controller.CollectorMode.Local, data, 0, null, null, 0);
 
                 using (var stream = new System.IO.MemoryStream(collectorSample, 0, collectorSample.Length))
                 {
@@ -103,7 +103,7 @@ namespace CoreLib
                     // is the reopened instance rather than the one built for the import.
                     sample.Close(false);
                     sample = null;
-                    sample = await Task.Run(() => SearchTemplate(sessionID, true));
+                    sample = await Task.Run(() => GetOrLoadCollector(sessionID, true));
                 }
                 else
                 {

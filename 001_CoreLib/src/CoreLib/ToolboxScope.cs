@@ -821,31 +821,31 @@ namespace CoreLib
             awd.UnhandledException += new PaneEventArgs(RebuildDockingPane);
             axn = dnsResolver;
             awb = persistence;
-            awb.JoinBookmark += new Menu(CheckSymbol);
-            awb.EnableEditor += new Menu(BatchBuildImage);
-            awb.UnregisterServer += new OptionsFactory(CopyBookmark);
+            awb.JoinBookmark += new Menu(OnNewSessionPersisted);
+            awb.EnableEditor += new Menu(OnSessionDeleted);
+            awb.UnregisterServer += new OptionsFactory(CloseListedCollectors);
             awb.HideDevice += new Action<Exception>(RebuildDockingPane);
             awc = new MagHubService(settings, axw, () => axu!(), (m, hubSessionID) => FreeEmulator(m.Target, axn.JoinBookmark(m.Target, System.Net.Sockets.AddressFamily.Unspecified).First(), null, m.ConfigID, TimeSpan.FromMilliseconds(m.TraceInterval), null, hubSessionID, CollectorMode.Sentinel, null, awc.SentinelClient.SentinelUniqueID, awc.SentinelClient.SentinelID, true));
             awc.SentinelLndDeviceDataReceived += args => axj?.Invoke(args);
-            NavigateRegistry();
+            ReapplyConfigurations();
             axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => awn(), () => Collectors.Values.ToArray());
         }
 
-        private void RebuildDockingPane(Exception keywordsInitialized)
+        private void RebuildDockingPane(Exception exception)
         {
             // Reads the field once through the null-conditional call, so a concurrent unsubscribe
             // between check and call cannot cause a null invocation.
-            this.awv?.Invoke(keywordsInitialized);
+            this.awv?.Invoke(exception);
         }
 
-        private void CheckDirectory(Exception keywordsInitialized)
+        private void CheckDirectory(Exception exception)
         {
             // Copies the handler into a local before testing it so the null check and the call see
             // the same list even if another thread unsubscribes in between.
             Action<Exception> action = awx;
             if (action != null)
             {
-                action(keywordsInitialized);
+                action(exception);
             }
         }
 
@@ -988,23 +988,23 @@ namespace CoreLib
             return result;
         }
 
-        private void CheckSymbol(string keywordsInitialized)
+        private void OnNewSessionPersisted(string sessionID)
         {
-            // Forwards to CheckAspect with the reason set to a newly persisted session; the string
-            // is passed through unchanged.
-            CheckAspect(keywordsInitialized, SessionPersistenceUpdateType.NewSessionPersisted);
+            // Forwards to RaiseSessionPersistenceUpdate with the reason set to a newly persisted
+            // session; the string is passed through unchanged.
+            RaiseSessionPersistenceUpdate(sessionID, SessionPersistenceUpdateType.NewSessionPersisted);
         }
 
-        private void BatchBuildImage(string keywordsInitialized)
+        private void OnSessionDeleted(string sessionID)
         {
-            // Same forwarding as CheckSymbol, but marks the session as deleted.
-            CheckAspect(keywordsInitialized, SessionPersistenceUpdateType.SessionDeleted);
+            // Same forwarding as OnNewSessionPersisted, but marks the session as deleted.
+            RaiseSessionPersistenceUpdate(sessionID, SessionPersistenceUpdateType.SessionDeleted);
         }
 
-        private void CopyBookmark(List<string> keywordsInitialized)
+        private void CloseListedCollectors(List<string> collectorIDs)
         {
             // Closes every collector named in the list one by one; an empty list does nothing.
-            foreach (string item in keywordsInitialized)
+            foreach (string item in collectorIDs)
             {
                 DirectorySet directorySet = ReplaceDockingPane(item);
                 // Names that ReplaceDockingPane does not resolve to a collector are skipped, so
