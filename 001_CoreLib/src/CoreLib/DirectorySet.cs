@@ -64,19 +64,19 @@ namespace CoreLib
             }
             this.controller = controller;
             this.CollectorID = this.ContractID;
-            this.Hosts.HostNameChanged += new AssemblyType(this.ShowConfig);
+            this.Hosts.HostNameChanged += new AssemblyType(this.OnHostNameResolved);
             this.Hosts.HostCreated += new Action<ActionTable>(this.ReduceGroup);
-            this.Hosts.HostUpdated += new ViewService(this.AddStub);
+            this.Hosts.HostUpdated += new ViewService(this.PersistHost);
             if (collectorMode != Seldevel.Controller.CollectorMode.Magneto)
             {
                 this.RouteBuilder = new ReferenceScope(this.Entities, this.Hosts, this.LoadedSamples, collectorsSet, this.CollectorID, this.HideProcess, new Func<TimeSpan>(this.GetTraceInterval), new Func<Seldevel.Controller.CollectorStatus>(this.GetStatus), new Func<CollectorSettings>(this.ViewVector), this.cancelTokenSource.Token);
                 this.RouteBuilder.JoinBookmark += new EventHandler<OutlineSerializer>(this.SplitResource);
                 this.RouteBuilder.HideDevice += new Action<Exception>(this.CloneMenu);
-                this.RouteBuilder.atk += new MenuScope(this.ClearDialog);
+                this.RouteBuilder.atk += new MenuScope(this.OnNextTraceStarted);
                 this.RouteBuilder.atl += new PcitureFactory(this.DisposeLine);
                 this.RouteBuilder.EnableEditor += new IconLayout(this.ReplaceDisk);
                 this.collectorsSet = collectorsSet;
-                collectorsSet.RegisterCollector(this.CollectorID, new StoreFactory() { PacketResponseCallback = new Action<PacketInformation>(this.RebuildDockingPane), EngineContextExceptionCallback = new Action<Exception>(this.NavigateTreeNode) });
+                collectorsSet.RegisterCollector(this.CollectorID, new StoreFactory() { PacketResponseCallback = new Action<PacketInformation>(this.RebuildDockingPane), EngineContextExceptionCallback = new Action<Exception>(this.ShowNotice) });
             }
         }
 
@@ -170,7 +170,7 @@ namespace CoreLib
         public Seldevel.Controller.CollectorMode GetCollectorMode() => CollectorMode;
 
 
-        private void NavigateTreeNode(Exception ex)
+        private void ShowNotice(Exception ex)
         {
             if (this.UINotice == null) return;
             this.UINotice(ex.Message);
@@ -211,7 +211,7 @@ namespace CoreLib
         /// <summary>
         /// Hosts with DbID 0 are not persisted yet, so only persisted hosts are written back.
         /// </summary>
-        private void AddStub(ActionTable host, Int64 parameterType)
+        private void PersistHost(ActionTable host, Int64 parameterType)
         {
             if (host.DbID > 0)
             {
@@ -289,7 +289,7 @@ namespace CoreLib
             return events;
         }
 
-        private void ShowConfig(Seldevel.Model.IHostNameResolutionArgs notice)
+        private void OnHostNameResolved(Seldevel.Model.IHostNameResolutionArgs notice)
         {
             var osh = (ActionTable)this.GetHost(notice.HostID);
             if (osh.DbID > 0)
@@ -346,7 +346,7 @@ namespace CoreLib
         /// running average, min and max latency, and jitter. Min and max start at -1, meaning no
         /// valid latency seen yet.
         /// </summary>
-        private QueueService CopyBookmark(IEnumerable<OutlineSerializer> entities, ActionTable host, DateTime timestamp)
+        private QueueService BuildAggregate(IEnumerable<OutlineSerializer> entities, ActionTable host, DateTime timestamp)
         {
             var at = new QueueService(timestamp) { HostDbID = host.DbID };
 
@@ -665,7 +665,7 @@ namespace CoreLib
                         List<QueueService> batch = new List<QueueService>();
                         foreach (var host in ats)
                         {
-                            var ag = CopyBookmark(jitterSamples, host, time);
+                            var ag = BuildAggregate(jitterSamples, host, time);
                             batch.Add(ag);
                         }
 
@@ -1192,7 +1192,7 @@ namespace CoreLib
                 }
             }
 
-            DetachToolbox(Seldevel.Controller.CollectorAction.Started, firstStarted);
+            RaiseStatusChanged(Seldevel.Controller.CollectorAction.Started, firstStarted);
 
             return this.Status;
         }
@@ -1208,7 +1208,7 @@ namespace CoreLib
         /// Re-resolves the target's hostname and switches its IP only when none of the resolved
         /// addresses matches the current one, then schedules a single check 5 minutes later.
         /// </summary>
-        private void ConnectEmulator(bool sendCheckLocationPacket)
+        private void ReResolveTarget(bool sendCheckLocationPacket)
         {
             var knh = EditorAttribute.ExtractEditor(this.OriginalTarget);
 
@@ -1242,7 +1242,7 @@ namespace CoreLib
 
                 if (ips.Any())
                 {
-                    if (!ips.Any(ChangeAssembly))
+                    if (!ips.Any(IsTargetAddress))
                     {
                         ip = ips.First();
                     }
@@ -1259,11 +1259,11 @@ namespace CoreLib
             {
                 this.OpenStoreRetryTimer.Dispose();
             }
-            // One-shot timer: period Infinite. IncreaseClient re-arms it through ConnectEmulator
+            // One-shot timer: period Infinite. OnRetryTimer re-arms it through ReResolveTarget
             // for as long as the collector runs in Auto mode.
-            this.OpenStoreRetryTimer = new System.Threading.Timer(new TimerCallback(IncreaseClient), null, (long)timerDelay.TotalMilliseconds, System.Threading.Timeout.Infinite);
+            this.OpenStoreRetryTimer = new System.Threading.Timer(new TimerCallback(OnRetryTimer), null, (long)timerDelay.TotalMilliseconds, System.Threading.Timeout.Infinite);
 
-            cancelTokenSource.Token.Register(new Action(PrintEmulator));
+            cancelTokenSource.Token.Register(new Action(DisposeRetryTimer));
         }
         public void NavigateRegistry(IPAddress ip, EditorAttribute host)
         {
@@ -1329,7 +1329,7 @@ namespace CoreLib
             this.StoppedAt = DateTime.UtcNow;
             this.Status = Seldevel.Controller.CollectorStatus.Closed;
             this.UnregisterServer?.ExtractEditor();
-            this.DetachToolbox(Seldevel.Controller.CollectorAction.Closed, false);
+            this.RaiseStatusChanged(Seldevel.Controller.CollectorAction.Closed, false);
             this.QuoteNode?.Invoke(this);
             this.Dispose();
             return this.Status;
@@ -1358,7 +1358,7 @@ namespace CoreLib
 
             this.StoppedAt = DateTime.UtcNow;
             this.Status = Seldevel.Controller.CollectorStatus.Paused;
-            this.DetachToolbox(Seldevel.Controller.CollectorAction.Paused, false);
+            this.RaiseStatusChanged(Seldevel.Controller.CollectorAction.Paused, false);
             return this.Status;
         }
         public async Task<Seldevel.Controller.CollectorStatus> PauseAsync()
@@ -1380,7 +1380,7 @@ namespace CoreLib
 
             this.StoppedAt = DateTime.UtcNow;
             this.Status = Seldevel.Controller.CollectorStatus.Paused;
-            this.DetachToolbox(Seldevel.Controller.CollectorAction.Paused, false);
+            this.RaiseStatusChanged(Seldevel.Controller.CollectorAction.Paused, false);
             return this.Status;
         }
         /// <summary>
@@ -1594,7 +1594,7 @@ namespace CoreLib
             this.EnsureSampleRangeLoaded(this.FirstStartedAt, DateTime.UtcNow, 2, searchLimit);
             return this.Entities.SampleSets.CleanMemory.Where(e => e.IsComplete);
         }
-        private void DetachToolbox(Seldevel.Controller.CollectorAction action, bool firstTimeStarted)
+        private void RaiseStatusChanged(Seldevel.Controller.CollectorAction action, bool firstTimeStarted)
         {
             var ea = new Seldevel.Controller.CollectorStatusEventArgs() { Action = action, CollectorID = this.CollectorID, NewStatus = this.Status, FirstTimeStarted = firstTimeStarted };
             this.SearchStore?.Invoke(ea, this);
@@ -1709,7 +1709,7 @@ namespace CoreLib
             return r;
         }
 
-        private Seldevel.Settings.ServerConfiguration ReduceControl()
+        private Seldevel.Settings.ServerConfiguration GetServerConfiguration()
         {
             if (this.CollectorMode == Seldevel.Controller.CollectorMode.Sentinel)
             {
@@ -1742,7 +1742,7 @@ namespace CoreLib
             string cfgName = null;
             if (sd.ConfigName != null)
             {
-                cfgName = this.ReduceControl().Name;
+                cfgName = this.GetServerConfiguration().Name;
             }
             var tc = new DatabaseManager();
 
@@ -1770,7 +1770,7 @@ namespace CoreLib
 
                         if (jitterSamples.Any())
                         {
-                            jagg = this.CopyBookmark(jitterSamples, host, startTime);
+                            jagg = this.BuildAggregate(jitterSamples, host, startTime);
                         }
                     }
                     else //Get the latest data from raw samples
@@ -1833,7 +1833,7 @@ namespace CoreLib
                 QueueService binAggregate = null;
                 if (alrs.Any())
                 {
-                    binAggregate = this.CopyBookmark(alrs, host, aggEnd);
+                    binAggregate = this.BuildAggregate(alrs, host, aggEnd);
                     egs.Add(binAggregate);
                 }
                 if (jagg != null)
@@ -1987,7 +1987,7 @@ namespace CoreLib
             // ConfigurationChanged.
             var changed = this.ConfigurationID != configID;
             this.ConfigurationID = configID;
-            var config = this.ReduceControl();
+            var config = this.GetServerConfiguration();
             this.settings.CopyFrom(config.Engine);
             this.settings.ConfigurationID = config.ID;
             if (string.IsNullOrEmpty(this.settings.PingTypeID))
@@ -2004,7 +2004,7 @@ namespace CoreLib
 
             if (changed)
             {
-                this.FormatDeployment();
+                this.PushRouteBuilderSettings();
                 this.ConfigurationChanged?.Invoke(new Seldevel.Controller.ConfigurationChangedArgs() { CollectorID = this.CollectorID, ConfigurationID = this.ConfigurationID, ConfigurationName = this.GetConfigurationName() });
             }
         }
@@ -2025,7 +2025,7 @@ namespace CoreLib
                     }
                     else
                     {
-                        this.FormatDeployment();
+                        this.PushRouteBuilderSettings();
                     }
                     this.TraceIntervalChanged?.Invoke(new Seldevel.Controller.TraceIntervalChangedArgs() { Interval = interval, CollectorID = this.CollectorID });
                 }
@@ -2036,7 +2036,7 @@ namespace CoreLib
         /// The new route builder settings are pushed only while running. Otherwise they are picked
         /// up at the next Start().
         /// </summary>
-        private void FormatDeployment()
+        private void PushRouteBuilderSettings()
         {
             if (this.CopyPage)
             {
@@ -2169,7 +2169,7 @@ namespace CoreLib
 
             lock (mhcs)
             {
-                return mhcs.SentinelInfos?.FirstOrDefault(RemoveForm)?.Name ?? ConnectString.keywordsInitialized;
+                return mhcs.SentinelInfos?.FirstOrDefault(IsThisSentinel)?.Name ?? ConnectString.keywordsInitialized;
             }
         }
 
@@ -2178,7 +2178,7 @@ namespace CoreLib
             return System.Threading.Tasks.Task.FromResult(this.GetSentinelName());
         }
 
-        private bool RemoveForm(ClientSentinelInfo cs)
+        private bool IsThisSentinel(ClientSentinelInfo cs)
         {
             return cs.UniqueID == SentinelID;
         }
@@ -2197,7 +2197,7 @@ namespace CoreLib
 
         public System.String GetConfigurationName()
         {
-            return this.ReduceControl().Name;
+            return this.GetServerConfiguration().Name;
         }
 
         public System.Threading.Tasks.Task<System.String> GetConfigurationNameAsync()
@@ -2337,13 +2337,13 @@ namespace CoreLib
             this.UpdateAction(ex);
         }
 
-        private void ClearDialog(Seldevel.Model.INextTraceStartedEventArgs args)
+        private void OnNextTraceStarted(Seldevel.Model.INextTraceStartedEventArgs args)
         {
             args.CollectorID = this.CollectorID;
             this.ReduceFunction?.Invoke(args);
         }
 
-        private void PrintEmulator()
+        private void DisposeRetryTimer()
         {
             if (this.OpenStoreRetryTimer != null)
             {
@@ -2353,14 +2353,14 @@ namespace CoreLib
 
         private void OpenStore()
         {
-            this.ConnectEmulator(true);
+            this.ReResolveTarget(true);
         }
 
         /// <summary>
         /// Each timer tick disposes its own timer and stops once the collector is cancelled, no
         /// longer running or no longer in Auto DNS mode.
         /// </summary>
-        private void IncreaseClient(object state)
+        private void OnRetryTimer(object state)
         {
             this.OpenStoreRetryTimer?.Dispose();
             if (this.cancelTokenSource.IsCancellationRequested)
@@ -2378,15 +2378,15 @@ namespace CoreLib
                 return;
             }
 
-            this.ConnectEmulator(true);
+            this.ReResolveTarget(true);
         }
 
         private void UpdateBitmap()
         {
-            this.ConnectEmulator(true);
+            this.ReResolveTarget(true);
         }
 
-        private bool ChangeAssembly(IPAddress pa)
+        private bool IsTargetAddress(IPAddress pa)
         {
             return pa.Equals(this.OrderStub.IPAddress);
         }
