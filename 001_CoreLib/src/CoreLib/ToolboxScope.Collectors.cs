@@ -60,7 +60,7 @@ namespace CoreLib
             // Collectors are always built with the default interval and default configuration
             // first; callers override these afterwards, so a collector never exists without a
             // configuration.
-            DirectorySet traceProcess = new DirectorySet(this, awd, base.Transport, collectorMode, sessionID, hubSessionID);
+            DirectorySet traceProcess = new DirectorySet(this, packetScheduler, base.Transport, collectorMode, sessionID, hubSessionID);
 
             //Configuration
             traceProcess.TraceInterval = DefaultTraceInterval;
@@ -77,12 +77,12 @@ namespace CoreLib
             traceProcess.ConfigurationChanged += new BitmapDesigner(OnConfigurationChanged);
             traceProcess.TraceIntervalChanged += new IconAttribute(OnTraceIntervalChanged);
             SessionPersistenceUpdated += new IconQueue(traceProcess.ViewConfig);
-            // Sentinel collectors live in axq and every other mode in Collectors; lookups, counts
-            // and closing code must check the right dictionary, and most public counts here see
-            // only Collectors.
+            // Sentinel collectors live in sentinelCollectors and every other mode in Collectors;
+            // lookups, counts and closing code must check the right dictionary, and most public
+            // counts here see only Collectors.
             if (collectorMode == CollectorMode.Sentinel)
             {
-                axq.TryAdd(traceProcess.CollectorID, traceProcess);
+                sentinelCollectors.TryAdd(traceProcess.CollectorID, traceProcess);
             }
             else
             {
@@ -113,7 +113,7 @@ namespace CoreLib
                 traceProcess.SentinelID = sentinelID;
                 traceProcess.HubSentinelID = hubSentinelID;
                 traceProcess.MagnetoID = magnetoEndpointHostnameOrAddress;
-                awc.SetupCollectorAsMagneto(traceProcess);
+                magHub.SetupCollectorAsMagneto(traceProcess);
             }
             else if (collectorMode == CollectorMode.Sentinel)
             {
@@ -121,7 +121,7 @@ namespace CoreLib
                     throw new Exception(StreamEventArgs.HideDevice(67760));
                 traceProcess.SentinelID = sentinelID;
                 traceProcess.HubSentinelID = hubSentinelID;
-                awc.SetupCollectorAsSentinel(traceProcess);
+                magHub.SetupCollectorAsSentinel(traceProcess);
             }
             return traceProcess;
         }
@@ -182,16 +182,17 @@ namespace CoreLib
 
         /// <summary>
         /// Writes the collector's current state into the squad storage row; sentinel collectors use
-        /// awh's database ID, others use awg's.
+        /// sentinelSquad's database ID, others use runningSquad's.
         /// </summary>
         public void ConnectStream(DirectorySet traceCollector)
         {
-            // Collectors are skipped silently while their squad (awh for sentinel collectors, awg
-            // for others) is null, so nothing is persisted before the database is set up.
-            if ((traceCollector.CollectorMode == CollectorMode.Sentinel ? awh : awg) == null)
+            // Collectors are skipped silently while their squad (sentinelSquad for sentinel
+            // collectors, runningSquad for others) is null, so nothing is persisted before the
+            // database is set up.
+            if ((traceCollector.CollectorMode == CollectorMode.Sentinel ? sentinelSquad : runningSquad) == null)
                 return; //db not initialized
 
-            int dbid = traceCollector.CollectorMode == CollectorMode.Sentinel ? awh.DbID : awg.DbID;
+            int dbid = traceCollector.CollectorMode == CollectorMode.Sentinel ? sentinelSquad.DbID : runningSquad.DbID;
             SquadSession s = new SquadSession
             {
                 ConfigID = traceCollector.ConfigurationID ?? Guid.Empty.ToString(), //Existing natively from the database as null instead of empty string would cause issues with upgradability
@@ -207,7 +208,7 @@ namespace CoreLib
                 s.RunningState = 2;
             }
 
-            awb.SquadStorage.LoadPackage(s);
+            persistence.SquadStorage.LoadPackage(s);
         }
 
         public ICollector GetCollectorByID(string collectorID)
@@ -278,7 +279,7 @@ namespace CoreLib
                         };
                         traceProcess.FirstTraceComplete += firstTraceAlreadyComplete;
                         await firstTraceCompletionSource.Task;
-                        awc.RemoveSessionIDBeingStarted(targetDescription);
+                        magHub.RemoveSessionIDBeingStarted(targetDescription);
                     }
                     return traceProcess.CollectorID;
                 }
@@ -288,7 +289,7 @@ namespace CoreLib
                 }
             }
             //10 seconds have elapsed without any results (note: older sentinels will still send 1 or 2 traces prior to sending back the generated session ID), throw an error
-            awc.RemoveSessionIDBeingStarted(targetDescription);
+            magHub.RemoveSessionIDBeingStarted(targetDescription);
             throw new Exception(StreamEventArgs.HideDevice(67942));
         }
 
@@ -339,7 +340,7 @@ namespace CoreLib
                 //Setup database persistence
 
                 //This reserves an ID in the database for us
-                info = awb.ExtractMethod(traceProcess.SessionID, targetDescription, magnetoEndpointHostnameOrAddress, sentinelID, hubSentinelID, hubSessionId, collectorMode);
+                info = persistence.ExtractMethod(traceProcess.SessionID, targetDescription, magnetoEndpointHostnameOrAddress, sentinelID, hubSentinelID, hubSessionId, collectorMode);
                 info.OriginalTarget = targetDescription;
 
                 // Sentinel and magneto sessions are always kept locally; local sessions follow the
@@ -357,7 +358,7 @@ namespace CoreLib
                 DynamicDnsMode updateType = (DynamicDnsMode)SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
                 info.AddStub(updateType);
 
-                traceProcess.AggregateRequests = awb.AggregateSampleRequests;
+                traceProcess.AggregateRequests = persistence.AggregateSampleRequests;
             }
 
             traceProcess.LoadPackage(info);
@@ -411,7 +412,7 @@ namespace CoreLib
                 throw new Exception(StreamEventArgs.HideDevice(67944));
             }
 
-            foreach (var instance in Collectors.Concat(axq))
+            foreach (var instance in Collectors.Concat(sentinelCollectors))
             {
                 if (MemoryAttribute.HideDevice(instance.Value.SessionID, sessionID))
                 {
@@ -419,14 +420,14 @@ namespace CoreLib
                 }
             }
 
-            ToolboxQueue info = awb.ReduceFunction(sessionID, false);
+            ToolboxQueue info = persistence.ReduceFunction(sessionID, false);
             if (info != null)
             {
                 // Remote sessions load only while the same sentinel or magneto is connected;
                 // otherwise null is returned and nothing is created.
                 if (info.CollectorMode == CollectorMode.Sentinel)
                 {
-                    var sentinelClient = awc?.SentinelClient;
+                    var sentinelClient = magHub?.SentinelClient;
                     string connectedSentinelID = sentinelClient != null ? sentinelClient.SentinelUniqueID : ReferenceService.keywordsInitialized;
                     if (ProcessConverter.HideDevice(info.SentinelID, connectedSentinelID))
                         return null; //wrong connected sentinel.
@@ -434,14 +435,14 @@ namespace CoreLib
 
                 if (info.CollectorMode == CollectorMode.Magneto)
                 {
-                    var magnetoClient = awc?.MagnetoClient;
+                    var magnetoClient = magHub?.MagnetoClient;
                     string connectedMagnetoID = magnetoClient != null ? magnetoClient.MagnetoUniqueID : ReferenceService.keywordsInitialized;
                     if (ProcessConverter.HideDevice(info.MagnetoID, connectedMagnetoID))
                         return null; //wrong connected magneto.
                 }
 
                 DirectorySet traceProcess = CreateCollector(info.CollectorMode, info.SessionID, info.HubSessionID, info.MagnetoID, info.SentinelID, info.HubSentinelID);
-                traceProcess.AggregateRequests = awb.AggregateSampleRequests;
+                traceProcess.AggregateRequests = persistence.AggregateSampleRequests;
 
                 traceProcess.DisconnectBuilder(info);
 
@@ -452,7 +453,7 @@ namespace CoreLib
 
                 // A forward DNS entry stored in the database is used first; reverse resolution is
                 // tried only in standalone mode when no stored entry exists.
-                MenuItemQueue fwdDNSFromDB = awb.AggregateSampleRequests.EnableEditor(traceProcess.UnregisterServer.DbID);
+                MenuItemQueue fwdDNSFromDB = persistence.AggregateSampleRequests.EnableEditor(traceProcess.UnregisterServer.DbID);
                 if (fwdDNSFromDB != null)
                 {
                     traceProcess.CheckAspect(fwdDNSFromDB);
@@ -481,15 +482,15 @@ namespace CoreLib
                 {
                     // For local and magneto collectors the squad row is removed only when the
                     // collector was really in Collectors and the database is set up.
-                    if (Collectors.TryRemove(status.CollectorID, out collector) && awg != null)
+                    if (Collectors.TryRemove(status.CollectorID, out collector) && runningSquad != null)
                     {
-                        awb.SquadStorage.OrderXmlFile(traceCollector.SessionID, awg.DbID);
+                        persistence.SquadStorage.OrderXmlFile(traceCollector.SessionID, runningSquad.DbID);
                     }
                 }
                 else
                 {
-                    if (axq.TryRemove(status.CollectorID, out collector) && awh != null)
-                        awb.SquadStorage.OrderXmlFile(traceCollector.SessionID, awh.DbID);
+                    if (sentinelCollectors.TryRemove(status.CollectorID, out collector) && sentinelSquad != null)
+                        persistence.SquadStorage.OrderXmlFile(traceCollector.SessionID, sentinelSquad.DbID);
                 }
             }
             else
@@ -527,18 +528,18 @@ namespace CoreLib
         }
 
         /// <summary>
-        /// The progress entry is removed from axv either when its operations complete or when it is
-        /// cancelled, so finished loaders do not pile up.
+        /// The progress entry is removed from importProgress either when its operations complete
+        /// or when it is cancelled, so finished loaders do not pile up.
         /// </summary>
         public IProgressInfo CreateProgressInfo()
         {
             ProgressInfo progress = new ProgressInfo(base.Transport);
 
-            axv.Add(progress.LoaderID, progress);
+            importProgress.Add(progress.LoaderID, progress);
 
-            progress.CurrentOperationsCompleted += () => { axv.Remove(progress.LoaderID); };
+            progress.CurrentOperationsCompleted += () => { importProgress.Remove(progress.LoaderID); };
 
-            var token = progress.CancelTokenSource.Token.Register(() => { axv.Remove(progress.LoaderID); });
+            var token = progress.CancelTokenSource.Token.Register(() => { importProgress.Remove(progress.LoaderID); });
 
             return progress;
         }
@@ -546,7 +547,7 @@ namespace CoreLib
         public ProgressInfo DisconnectBuilder(string loaderID)
         {
             ProgressInfo progress;
-            axv.TryGetValue(loaderID, out progress);
+            importProgress.TryGetValue(loaderID, out progress);
             return progress;
         }
 
@@ -581,7 +582,7 @@ namespace CoreLib
             Collectors.TryGetValue(collectorID, out traceProcess);
             if (traceProcess == null)
             {
-                axq.TryGetValue(collectorID, out traceProcess);
+                sentinelCollectors.TryGetValue(collectorID, out traceProcess);
             }
 
             return traceProcess;
@@ -602,9 +603,9 @@ namespace CoreLib
             {
                 Collectors[collectorID].Close(false);
             }
-            else if (axq.ContainsKey(collectorID))
+            else if (sentinelCollectors.ContainsKey(collectorID))
             {
-                CollectorStatus status = axq[collectorID].Close(false);
+                CollectorStatus status = sentinelCollectors[collectorID].Close(false);
             }
             else if (checkIfActive)
             {
@@ -614,7 +615,7 @@ namespace CoreLib
 
         public long GetSampleCountForSession(string sessionID)
         {
-            return awb.OrderStub(sessionID);
+            return persistence.OrderStub(sessionID);
         }
 
         public ISessionSnapshot[] GetAllStoredSessions()
@@ -636,10 +637,10 @@ namespace CoreLib
                 throw new Exception(StreamEventArgs.HideDevice(68116));
             }
 
-            ISessionSnapshot[] storedSessions = awb.CopyPage();
+            ISessionSnapshot[] storedSessions = persistence.CopyPage();
             // Keyed by session ID; two loaded collectors with the same session ID would make
             // ToDictionary throw.
-            var runningSessions = Collectors.Values.Concat(axq.Values).ToDictionary(c => c.SessionID, c => c);
+            var runningSessions = Collectors.Values.Concat(sentinelCollectors.Values).ToDictionary(c => c.SessionID, c => c);
 
             foreach (var store in storedSessions)
             {
@@ -667,7 +668,7 @@ namespace CoreLib
 
         public bool HasStoredSessions()
         {
-            return awb.HideProcess();
+            return persistence.HideProcess();
         }
 
         public void IncrementAdHocLoadCycles(int deleteThreshold, bool blocking = true)
@@ -678,19 +679,19 @@ namespace CoreLib
             }
             if (blocking)
             {
-                awb.UpdateAction(deleteThreshold);
+                persistence.UpdateAction(deleteThreshold);
             }
             else
             {
                 // In non-blocking mode the work runs in the background and any exception from it
                 // is not seen by the caller.
-                _ = Task.Run(() => { awb.UpdateAction(deleteThreshold); });
+                _ = Task.Run(() => { persistence.UpdateAction(deleteThreshold); });
             }
         }
 
         public void DisableProject()
         {
-            awd.StopLoops();
+            packetScheduler.StopLoops();
         }
 
         /// <exception cref="ArgumentException"></exception>
@@ -748,7 +749,7 @@ namespace CoreLib
             {
                 UpdateServer(collector.CollectorID);
             }
-            return awb.QuoteNode(sessionID);
+            return persistence.QuoteNode(sessionID);
         }
 
         public Seldevel.Settings.IMetaStuff GetSettingMetaUI(string metaUIType)
@@ -790,7 +791,7 @@ namespace CoreLib
 
             // Connected hub clients are updated last, after local defaults and listeners already
             // see the new settings.
-            awc.UpdateMagHubClients(true);
+            magHub.UpdateMagHubClients(true);
         }
     public IBaseConfiguration[] GetConfigurations()
         {
@@ -801,9 +802,9 @@ namespace CoreLib
         {
             return Task.FromResult(new SentinelConnectionInfo
             {
-                ConnectionState = awc?.SentinelClient?.ConnectionState ?? MagHubClientConnectionState.Disconnected,
-                LastConnectionErrorMessage = awc?.SentinelClient?.LastConnectionErrorMessage ?? string.Empty,
-                OpenSentinelSessions = this.axq.Count
+                ConnectionState = magHub?.SentinelClient?.ConnectionState ?? MagHubClientConnectionState.Disconnected,
+                LastConnectionErrorMessage = magHub?.SentinelClient?.LastConnectionErrorMessage ?? string.Empty,
+                OpenSentinelSessions = this.sentinelCollectors.Count
             } as ISentinelConnectionInfo);
         }
     }

@@ -21,7 +21,7 @@ namespace CoreLib
             // progress; otherwise a fresh one is created.
             ProgressInfo progressInfo = null;
             if (csvPeerId != null)
-                this.axv.TryGetValue(csvPeerId, out progressInfo);
+                this.importProgress.TryGetValue(csvPeerId, out progressInfo);
 
             if (progressInfo == null)
                 progressInfo = new ProgressInfo(Transport);
@@ -33,7 +33,7 @@ namespace CoreLib
                 using (var stream = new System.IO.MemoryStream(collectorSample, 0, collectorSample.Length))
                 {
                     progressInfo.UpdateProgress(0, StreamEventArgs.HideDevice(112843));
-                    await MemoryStream.CopyPage(sample, stream, progressInfo, SolutionScope.HideDevice(EffectiveMode()) ? this.awm?.EnableEditor : String.Empty, csvKeyID);
+                    await MemoryStream.CopyPage(sample, stream, progressInfo, SolutionScope.HideDevice(EffectiveMode()) ? this.productInfo?.EnableEditor : String.Empty, csvKeyID);
                 }
 
                 // With no log ID given, the host name is used when it passes the check, otherwise
@@ -49,7 +49,7 @@ namespace CoreLib
                 sample.UnregisterServer.OriginalTarget = logID;
                 if (IsPersistenceInitialized())
                 {
-                    var sampleDetails = this.awb.ExtractMethod(sample.ExtractEditor(), sample.OriginalTarget, String.Empty, String.Empty, 0, 0, Seldevel.Controller.CollectorMode.Local);
+                    var sampleDetails = this.persistence.ExtractMethod(sample.ExtractEditor(), sample.OriginalTarget, String.Empty, String.Empty, 0, 0, Seldevel.Controller.CollectorMode.Local);
                     sampleDetails.OriginalTarget = logID;
                     // The persistence mode follows the server's ad hoc setting: hub storage when
                     // new sessions start in ad hoc mode, local otherwise.
@@ -60,7 +60,7 @@ namespace CoreLib
                     var mac = this.SettingStorage.GetServerSettings().DynamicDnsSettings.UpdateMode;
                     sampleDetails.AddStub((DynamicDnsMode)mac);
                     sample.LoadPackage(sampleDetails);
-                    sample.AggregateRequests = this.awb.AggregateSampleRequests;
+                    sample.AggregateRequests = this.persistence.AggregateSampleRequests;
                 }
 
                 var alias = EditorAttribute.ExtractEditor(logID).Alias;
@@ -142,7 +142,7 @@ namespace CoreLib
             // Hub mode is enabled only for an entitled license in good standing; any other case
             // returns the failure text.
             var licence = this.GetCurrentLicense == null ? null : this.GetCurrentLicense();
-            if (licence != null && licence.Entitled && licence.IsOK && await awc.EnableMagnetoFromLicense(licence.LicenseKeyCode, collectorId, awm.EnableEditor))
+            if (licence != null && licence.Entitled && licence.IsOK && await magHub.EnableMagnetoFromLicense(licence.LicenseKeyCode, collectorId, productInfo.EnableEditor))
                 return StreamEventArgs.HideDevice(112955);
 
             return StreamEventArgs.HideDevice(113012);
@@ -150,23 +150,23 @@ namespace CoreLib
 
         public async Task DisableLocalAgent()
         {
-            var sentinelGuid = awc?.SentinelClient?.SentinelUniqueID;
+            var sentinelGuid = magHub?.SentinelClient?.SentinelUniqueID;
             // Open records are closed and agent settings cleared only when a sentinel ID is known;
             // the hub clients are switched off in every case.
             if (!string.IsNullOrEmpty(sentinelGuid))
             {
                 // Close all records for this sentinel
-                foreach (var entry in this.axq.Values.ToList())
+                foreach (var entry in this.sentinelCollectors.Values.ToList())
                 {
                     entry.Close(false);
                 }
                 this.SettingStorage.ClearAgentSettings();
             }
 
-            if (awc.MagnetoClient != null)
+            if (magHub.MagnetoClient != null)
                 await DeleteSentinel(sentinelGuid);
 
-            awc.UpdateMagHubClients(false);
+            magHub.UpdateMagHubClients(false);
         }
 
         public async Task<IEnumerable<ClientSentinelInfo>> GetSentinels()
@@ -176,7 +176,7 @@ namespace CoreLib
             if (DisposeLine())
                 return null;
 
-            var localClient = awc?.MagnetoClient;
+            var localClient = magHub?.MagnetoClient;
             if (localClient == null)
                 return null;
 
@@ -202,7 +202,7 @@ namespace CoreLib
 
         public async Task<bool> StartLndOnSentinel(long destinationSentinelId, string pingRequestGuid, bool enableArp, bool enableSsdp, bool enableSubnetScan, bool enableZeroconf)
         {
-            var localClient = awc?.MagnetoClient;
+            var localClient = magHub?.MagnetoClient;
             if (localClient == null)
                 throw new Exception(StreamEventArgs.HideDevice(113178));
 
@@ -226,13 +226,13 @@ namespace CoreLib
 
         public event PluginManager AggregationProcessStateChanged { add { axy += value; } remove { axy -= value; } }
 
-        public IProgressInfo GetAggregationProcessInfo() => axx.TotalProgressInfo;
+        public IProgressInfo GetAggregationProcessInfo() => aggregationProgress.TotalProgressInfo;
 
         public void CloseCollector(string collectorID) => UpdateServer(collectorID, true);
 
         public void CloseCollectors()
         {
-            foreach (var collector in Collectors.Values.Concat(axq.Values).ToList())
+            foreach (var collector in Collectors.Values.Concat(sentinelCollectors.Values).ToList())
                 collector.Close(false);
         }
 
@@ -244,12 +244,12 @@ namespace CoreLib
 
         public ICollectorSessionData[] GetCollectorSessionData() => Collectors.Values.Select(c => new CollectorSessionData { CollectorID = c.CollectorID, SessionID = c.SessionID }).ToArray();
 
-        public string[] GetDatabaseIntegrity() => awb.OrderXmlFile();
+        public string[] GetDatabaseIntegrity() => persistence.OrderXmlFile();
 
         /// <summary>
         /// False when the sessions are kept in memory only.
         /// </summary>
-        public bool IsPersistenceInitialized() => awb != null && !(awb is ResourceEditor);
+        public bool IsPersistenceInitialized() => persistence != null && !(persistence is ResourceEditor);
 
         public Task<IHostStatDef[]> GetAllHostStatDefs() => Task.FromResult(StatDefs.UnregisterServer());
 
@@ -257,7 +257,7 @@ namespace CoreLib
 
         public MetaUI.MetaSettings GetNewServerConfig() => new MetaUI.MetaSettings(SettingStorage.CreateServerConfiguration());
 
-        public string GetServerVersion() => awm.AboutInfo.Version.ToString();
+        public string GetServerVersion() => productInfo.AboutInfo.Version.ToString();
 
         public Seldevel.Settings.ServerConfiguration DisconnectIcon(string configID) => SettingStorage.GetServerConfiguration(configID);
 
@@ -265,20 +265,20 @@ namespace CoreLib
 
         public void RebuildIcon(DirectorySet collector) => collector.ReResolveDnsName(((ICollector)collector).TargetHost.HostID);
 
-        public ISquad GetRunningSquad() => awg;
+        public ISquad GetRunningSquad() => runningSquad;
 
-        public ISquad[] GetAllStoredSquads() => awb.SquadStorage.HideDevice();
+        public ISquad[] GetAllStoredSquads() => persistence.SquadStorage.HideDevice();
 
         public Task<ISquad[]> GetAllStoredSquadsAsync() => Task.FromResult(GetAllStoredSquads());
 
-        public Task<bool> IsMagnetoEnabledAsync() => Task.FromResult(awc?.MagnetoClient != null);
+        public Task<bool> IsMagnetoEnabledAsync() => Task.FromResult(magHub?.MagnetoClient != null);
 
-        public Task<bool> IsSentinelEnabled() => Task.FromResult(awc?.SentinelClient != null);
+        public Task<bool> IsSentinelEnabled() => Task.FromResult(magHub?.SentinelClient != null);
 
         /// <summary>
         /// The Magneto's hub link; without one the hub members fail with the engine's error.
         /// </summary>
-        private MagnetoClient Magneto => awc?.MagnetoClient ?? throw new Exception(StreamEventArgs.HideDevice(113178));
+        private MagnetoClient Magneto => magHub?.MagnetoClient ?? throw new Exception(StreamEventArgs.HideDevice(113178));
 
         public async Task<ClientSentinelInfo> CreateSentinel(string sentinelName) => ClientSentinelInfo.FromSentinelInfo(await Magneto.CreateSentinel(sentinelName));
 
@@ -300,14 +300,14 @@ namespace CoreLib
 
         public Task<IMagnetoConnectionInfo> GetMagnetoConnectionInfo() => Task.FromResult<IMagnetoConnectionInfo>(new MagnetoConnectionInfo
         {
-            ConnectionState = awc?.MagnetoClient?.ConnectionState ?? MagHubClientConnectionState.Disconnected,
-            LastConnectionErrorMessage = awc?.MagnetoClient?.LastConnectionErrorMessage ?? string.Empty,
+            ConnectionState = magHub?.MagnetoClient?.ConnectionState ?? MagHubClientConnectionState.Disconnected,
+            LastConnectionErrorMessage = magHub?.MagnetoClient?.LastConnectionErrorMessage ?? string.Empty,
             OpenMagnetoSessions = Collectors.Values.Count(c => c.CollectorMode == CollectorMode.Magneto)
         });
 
         public Task<bool> StopLndOnSentinel(long sentinelID, string requestGuid)
         {
-            awc.StopDiscovery(sentinelID, requestGuid);
+            magHub.StopDiscovery(sentinelID, requestGuid);
             return Task.FromResult(true);
         }
 
@@ -321,28 +321,28 @@ namespace CoreLib
         public ISquad StartNewSquad(string description)
         {
             var squad = new Squad { Guid = Guid.NewGuid(), Description = description, CreatedTimestamp = DateTime.UtcNow };
-            awb.SquadStorage.EnableEditor(squad);
+            persistence.SquadStorage.EnableEditor(squad);
             CloseDownSquad();
-            awg = squad;
+            runningSquad = squad;
             axa?.Invoke();
-            axb?.Invoke(awg);
+            axb?.Invoke(runningSquad);
             return squad;
         }
 
         public void RenameSquad(string description)
         {
-            var store = awb.SquadStorage;
-            awg.Description = description;
-            store.EnableEditor(awg);
+            var store = persistence.SquadStorage;
+            runningSquad.Description = description;
+            store.EnableEditor(runningSquad);
             axa?.Invoke();
         }
 
         public void RenameOtherSquad(string squadGuid, string description)
         {
-            var squad = awb.SquadStorage.ExtractEditor(squadGuid);
+            var squad = persistence.SquadStorage.ExtractEditor(squadGuid);
             squad.Description = description;
-            awb.SquadStorage.EnableEditor(squad);
-            if (awg?.Guid == squad.Guid) awg.Description = description;
+            persistence.SquadStorage.EnableEditor(squad);
+            if (runningSquad?.Guid == squad.Guid) runningSquad.Description = description;
             axa?.Invoke();
         }
 
@@ -351,30 +351,30 @@ namespace CoreLib
         /// </summary>
         public OpenSquadResult OpenSquad(string squadGuid)
         {
-            var squad = awb.SquadStorage.ExtractEditor(squadGuid);
-            var sessions = awb.SquadStorage.UnregisterServer(squad.DbID);
+            var squad = persistence.SquadStorage.ExtractEditor(squadGuid);
+            var sessions = persistence.SquadStorage.UnregisterServer(squad.DbID);
             CloseDownSquad();
-            awg = squad;
+            runningSquad = squad;
             foreach (var session in sessions)
                 LoadSession(session.SessionID);
-            axb?.Invoke(awg);
+            axb?.Invoke(runningSquad);
             return new OpenSquadResult();
         }
 
         public void DeleteSquad(string squadGuid)
         {
-            var squad = awb.SquadStorage.ExtractEditor(squadGuid);
-            awb.SquadStorage.JoinBookmark(squad.DbID);
+            var squad = persistence.SquadStorage.ExtractEditor(squadGuid);
+            persistence.SquadStorage.JoinBookmark(squad.DbID);
             axa?.Invoke();
         }
 
         /// <summary>
-        /// Closes the local and Magneto collectors; awg is cleared first so that closing them
+        /// Closes the local and Magneto collectors; runningSquad is cleared first so that closing them
         /// keeps the squad's session rows (see UncheckDevice).
         /// </summary>
         public void CloseDownSquad()
         {
-            awg = null;
+            runningSquad = null;
             foreach (var collector in Collectors.Values.ToList())
                 collector.Close(false);
         }
@@ -387,8 +387,8 @@ namespace CoreLib
         public ISummary CreateNewSummary(string description)
         {
             var row = new SquadSummary { Guid = Guid.NewGuid(), Description = description };
-            var store = awb.SquadStorage;
-            row.SquadDbID = awg.DbID;
+            var store = persistence.SquadStorage;
+            row.SquadDbID = runningSquad.DbID;
             store.HideProcess(row);
             axc?.Invoke();
             return new Summary(this, row);
@@ -401,8 +401,8 @@ namespace CoreLib
 
         private ISquadSummary[] StoredSummaries()
         {
-            var store = awb.SquadStorage;
-            return store.CopyPage(awg.DbID);
+            var store = persistence.SquadStorage;
+            return store.CopyPage(runningSquad.DbID);
         }
 
         /// <summary>
@@ -429,21 +429,21 @@ namespace CoreLib
         public void DeleteSummary(string summaryUniqueID)
         {
             var row = StoredSummaries().First(s => s.Guid.ToString() == summaryUniqueID);
-            awb.SquadStorage.OrderStub(row.DbID);
+            persistence.SquadStorage.OrderStub(row.DbID);
             axc?.Invoke();
         }
 
         public void DeleteAllSummaries()
         {
             foreach (var row in StoredSummaries())
-                awb.SquadStorage.OrderStub(row.DbID);
+                persistence.SquadStorage.OrderStub(row.DbID);
             axc?.Invoke();
         }
 
         public void DisableController()
         {
             SettingStorage.ClearControllerSettings();
-            awc.UpdateMagHubClients(false);
+            magHub.UpdateMagHubClients(false);
         }
 
         /// <summary>
@@ -458,8 +458,8 @@ namespace CoreLib
         {
             awk.Cancel();
             CloseCollectors();
-            awd?.StopLoops();
-            awb?.Dispose();
+            packetScheduler?.StopLoops();
+            persistence?.Dispose();
             base.Dispose();
         }
     }

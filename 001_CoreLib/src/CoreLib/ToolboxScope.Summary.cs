@@ -13,7 +13,7 @@ namespace CoreLib
         /// <summary>
         /// The engine's live summary over one SquadSummary row. The all-targets summary holds
         /// every loaded collector's target and is never stored; a named one holds the row's
-        /// entries whose session is loaded, and writes its changes through awb.SquadStorage.
+        /// entries whose session is loaded, and writes its changes through persistence.SquadStorage.
         /// </summary>
         private sealed class Summary : ISummary
         {
@@ -45,7 +45,7 @@ namespace CoreLib
                 set
                 {
                     row.Description = value;
-                    if (!IsAllTargets) owner.awb.SquadStorage.HideProcess(row);
+                    if (!IsAllTargets) owner.persistence.SquadStorage.HideProcess(row);
                     SummaryRenamed?.Invoke(UniqueID, value);
                 }
             }
@@ -68,7 +68,7 @@ namespace CoreLib
             {
                 if (IsAllTargets || !owner.Collectors.TryGetValue(collectorID, out var collector)) return;
                 var entry = new SquadSummaryEntry { SummaryDbID = row.DbID, SquadDbID = row.SquadDbID, SessionID = collector.SessionID, HostID = hostID };
-                owner.awb.SquadStorage.DeployConfig(entry);
+                owner.persistence.SquadStorage.DeployConfig(entry);
                 row.Entries.Add(entry);
             }
 
@@ -87,7 +87,7 @@ namespace CoreLib
             private void Remove(Predicate<ISquadSummaryEntry> match)
             {
                 if (IsAllTargets || row.Entries.RemoveAll(match) == 0) return;
-                var store = owner.awb.SquadStorage;
+                var store = owner.persistence.SquadStorage;
                 store.OrderStub(row.DbID);
                 row.DbID = 0;
                 store.HideProcess(row);

@@ -31,33 +31,33 @@ namespace CoreLib
 
         public const int logID = 500000;
 
-        private string avz;
+        private string defaultConfigurationID;
 
-        private TimeSpan awa;
+        private TimeSpan defaultTraceInterval;
 
-        private readonly BitmapHelper awb;
+        private readonly BitmapHelper persistence;
 
-        private MagHubService awc;
+        private MagHubService magHub;
 
-        private PluginInvoker awd;
+        private PluginInvoker packetScheduler;
 
         private List<BookmarkDictionary> awe;
 
         private BookmarkDictionary awf;
 
-        private ISquad awg;
+        private ISquad runningSquad;
 
-        private ISquad awh;
+        private ISquad sentinelSquad;
 
         public NodeHelper awi;
 
         public NodeHelper awj;
 
-        private readonly PartitionStack awm;
+        private readonly PartitionStack productInfo;
 
-        private Func<LicenseStatusMode> awn;
+        private Func<LicenseStatusMode> effectiveMode;
 
-        private Func<IconList>? awo;
+        private Func<IconList>? getCurrentLicense;
 
         private readonly bool awp = true;
 
@@ -109,17 +109,17 @@ namespace CoreLib
 
         private DockingPaneContext? axl;
 
-        private SettingStorage axm;
+        private SettingStorage settingStorage;
 
-        private ConcurrentDictionary<string, DirectorySet> axp;
+        private ConcurrentDictionary<string, DirectorySet> collectors;
 
         /// <summary>
-        /// Holds the collectors returned by ShowConfig; it is separate from Collectors (axp), which
+        /// Holds the collectors returned by ShowConfig; it is separate from Collectors (collectors), which
         /// stays unset until assigned.
         /// </summary>
-        private readonly ConcurrentDictionary<string, DirectorySet> axq = new ConcurrentDictionary<string, DirectorySet>();
+        private readonly ConcurrentDictionary<string, DirectorySet> sentinelCollectors = new ConcurrentDictionary<string, DirectorySet>();
 
-        private readonly StoreSite axr = new StoreSite(initializeDefaults: true);
+        private readonly StoreSite statDefs = new StoreSite(initializeDefaults: true);
 
         private readonly SettingStorage axs;
 
@@ -127,15 +127,15 @@ namespace CoreLib
 
         private Func<PaneEditor>? axu;
 
-        private Dictionary<string, ProgressInfo> axv = new Dictionary<string, ProgressInfo>();
+        private Dictionary<string, ProgressInfo> importProgress = new Dictionary<string, ProgressInfo>();
 
         private Dictionary<string, AspectTable> axw = new Dictionary<string, AspectTable>();
 
-        private QueueTree axx = new QueueTree();
+        private QueueTree aggregationProgress = new QueueTree();
 
-        private ToolbarList? axn;
+        private ToolbarList? dnsResolver;
 
-        private LineEventArgs? axo;
+        private LineEventArgs? setExceptionBundleSystemStates;
 
         private List<DirectorySet> axz = new List<DirectorySet>();
 
@@ -147,13 +147,13 @@ namespace CoreLib
 
         private PluginManager? axy;
 
-        public string? DefaultConfigurationID { get => avz; private set => avz = value; }
+        public string? DefaultConfigurationID { get => defaultConfigurationID; private set => defaultConfigurationID = value; }
 
-        public TimeSpan DefaultTraceInterval { get => awa; private set => awa = value; }
+        public TimeSpan DefaultTraceInterval { get => defaultTraceInterval; private set => defaultTraceInterval = value; }
 
-        public MagHubService DeployConfig => awc;
+        public MagHubService DeployConfig => magHub;
 
-        public PluginInvoker QuoteNode => awd;
+        public PluginInvoker QuoteNode => packetScheduler;
 
         public event PcitureFactory ExtractMethod
         {
@@ -783,23 +783,23 @@ namespace CoreLib
         /// Has a private setter and starts unset, so it stays null until set inside this class;
         /// UseMagHubConfigUrl and DisposeLine read it.
         /// </summary>
-        public SettingStorage SettingStorage { get => axm; private set => axm = value; }
+        public SettingStorage SettingStorage { get => settingStorage; private set => settingStorage = value; }
 
         /// <summary>
         /// Supplies the license mode when asked rather than holding a fixed value, so callers see
         /// the current mode at call time.
         /// </summary>
-        public Func<LicenseStatusMode> EffectiveMode { get => awn; set => awn = value; }
+        public Func<LicenseStatusMode> EffectiveMode { get => effectiveMode; set => effectiveMode = value; }
 
-        public Func<IconList>? GetCurrentLicense { get => awo; set => awo = value; }
+        public Func<IconList>? GetCurrentLicense { get => getCurrentLicense; set => getCurrentLicense = value; }
 
-        public ToolbarList? DnsResolver { get => axn; set => axn = value; }
+        public ToolbarList? DnsResolver { get => dnsResolver; set => dnsResolver = value; }
 
         /// <summary>
         /// Optional hook called by CreateSupportTicketExceptionBundle to fill in system state; null
         /// means bundles leave that state out.
         /// </summary>
-        public LineEventArgs? SetExceptionBundleSystemStates { get => axo; set => axo = value; }
+        public LineEventArgs? SetExceptionBundleSystemStates { get => setExceptionBundleSystemStates; set => setExceptionBundleSystemStates = value; }
 
         /// <summary>
         /// Starts with no server transport; the cancellation source and the non-signalled reset
@@ -812,23 +812,23 @@ namespace CoreLib
         {
             awk = new CancellationTokenSource();
             awl = new AutoResetEvent(initialState: false);
-            axm = axs = settings;
-            awm = EmulatorSite.ProductInfo;
-            awn = effectiveMode;
-            awo = currentLicense;
+            settingStorage = axs = settings;
+            productInfo = EmulatorSite.ProductInfo;
+            this.effectiveMode = effectiveMode;
+            getCurrentLicense = currentLicense;
             Collectors = new ConcurrentDictionary<string, DirectorySet>();
-            awd = new PluginInvoker(() => { }, null);
-            awd.UnhandledException += new PaneEventArgs(RebuildDockingPane);
-            axn = dnsResolver;
-            awb = persistence;
-            awb.JoinBookmark += new Menu(OnNewSessionPersisted);
-            awb.EnableEditor += new Menu(OnSessionDeleted);
-            awb.UnregisterServer += new OptionsFactory(CloseListedCollectors);
-            awb.HideDevice += new Action<Exception>(RebuildDockingPane);
-            awc = new MagHubService(settings, axw, () => axu!(), (m, hubSessionID) => FreeEmulator(m.Target, axn.JoinBookmark(m.Target, System.Net.Sockets.AddressFamily.Unspecified).First(), null, m.ConfigID, TimeSpan.FromMilliseconds(m.TraceInterval), null, hubSessionID, CollectorMode.Sentinel, null, awc.SentinelClient.SentinelUniqueID, awc.SentinelClient.SentinelID, true));
-            awc.SentinelLndDeviceDataReceived += args => axj?.Invoke(args);
+            packetScheduler = new PluginInvoker(() => { }, null);
+            packetScheduler.UnhandledException += new PaneEventArgs(RebuildDockingPane);
+            this.dnsResolver = dnsResolver;
+            this.persistence = persistence;
+            this.persistence.JoinBookmark += new Menu(OnNewSessionPersisted);
+            this.persistence.EnableEditor += new Menu(OnSessionDeleted);
+            this.persistence.UnregisterServer += new OptionsFactory(CloseListedCollectors);
+            this.persistence.HideDevice += new Action<Exception>(RebuildDockingPane);
+            magHub = new MagHubService(settings, axw, () => axu!(), (m, hubSessionID) => FreeEmulator(m.Target, dnsResolver.JoinBookmark(m.Target, System.Net.Sockets.AddressFamily.Unspecified).First(), null, m.ConfigID, TimeSpan.FromMilliseconds(m.TraceInterval), null, hubSessionID, CollectorMode.Sentinel, null, magHub.SentinelClient.SentinelUniqueID, magHub.SentinelClient.SentinelID, true));
+            magHub.SentinelLndDeviceDataReceived += args => axj?.Invoke(args);
             ReapplyConfigurations();
-            axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => awn(), () => Collectors.Values.ToArray());
+            axt = new ToolboxDictionary(awk, awl, RebuildDockingPane, () => this.effectiveMode(), () => Collectors.Values.ToArray());
         }
 
         private void RebuildDockingPane(Exception exception)
@@ -893,15 +893,15 @@ namespace CoreLib
         {
             get
             {
-                return axp;
+                return collectors;
             }
             private set
             {
-                axp = value;
+                collectors = value;
             }
         }
 
-        public StoreSite StatDefs => axr;
+        public StoreSite StatDefs => statDefs;
 
         /// <summary>
         /// Folder path under the product's application data folder; it is built again on every read
@@ -922,7 +922,7 @@ namespace CoreLib
         {
             // Returns the dictionary's value collection; for a ConcurrentDictionary that is a
             // snapshot, so later adds or removes do not show in it.
-            return this.axq.Values;
+            return this.sentinelCollectors.Values;
         }
 
         public void UseMagHubConfigUrl(string urlConfig, bool selfConfig)
@@ -934,7 +934,7 @@ namespace CoreLib
                 SettingStorage.UseMagHubConfigUrl(urlConfig);
                 // forceUpdate makes the clients update even when they might otherwise count as
                 // current, so a changed address takes effect right away.
-                this.awc.UpdateMagHubClients(forceUpdate: true);
+                this.magHub.UpdateMagHubClients(forceUpdate: true);
                 // MagHubProtocolConfigured is raised only when both steps above succeed; a failure
                 // skips it and goes to the catch.
                 ConditionSite conditionSite = this.axk;
