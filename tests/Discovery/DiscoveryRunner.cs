@@ -9,19 +9,22 @@ namespace Tests.Discovery
 {
     /// <summary>
     /// The test assembly's entry point, which DiscoveryTests runs inside the test host's network
-    /// namespace: "mdns &lt;name&gt; &lt;address&gt;" answers mDNS as an _ipp._tcp service, "ssdp &lt;name&gt;
-    /// &lt;address&gt;" answers SSDP searches with a device description of that friendly name, until
-    /// its input closes.
+    /// namespace: "mdns &lt;name&gt; &lt;address&gt; [&lt;name&gt;]" answers mDNS as an _ipp._tcp service
+    /// (and as an _http._tcp one of the second name), "ssdp &lt;name&gt; &lt;address&gt;" answers SSDP
+    /// searches with a device description of that friendly name, until its input closes.
     /// </summary>
     public static class DiscoveryRunner
     {
         public static async Task<int> Main(string[] args)
         {
-            if (args.Length == 3 && args[0] == "mdns")
+            if ((args.Length == 3 || args.Length == 4) && args[0] == "mdns")
             {
                 using (var discovery = new ServiceDiscovery())
                 {
                     discovery.Advertise(new ServiceProfile(args[1], "_ipp._tcp", 631, new[] { IPAddress.Parse(args[2]) }));
+                    // A fourth argument names a second service, of another type, on the same host.
+                    if (args.Length == 4)
+                        discovery.Advertise(new ServiceProfile(args[3], "_http._tcp", 80, new[] { IPAddress.Parse(args[2]) }));
                     Console.WriteLine("ready");
                     Console.In.ReadToEnd();
                 }

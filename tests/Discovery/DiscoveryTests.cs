@@ -144,7 +144,13 @@ namespace Tests.Discovery
         }
 
         [Fact]
-        public void DeviceAnsweringMdnsIsListedWithItsName() => AssertFound(Scan(6, hostCommand: "mdns TestPrinter " + Host).devices, "mDNS", "TestPrinter");
+        public void DeviceAnsweringMdnsIsListedWithItsName()
+        {
+            // The host answers for two service types: the names of both are found.
+            var devices = Scan(6, hostCommand: "mdns TestPrinter " + Host + " TestWeb").devices;
+            AssertFound(devices, "mDNS", "TestPrinter");
+            AssertFound(devices, "mDNS", "TestWeb");
+        }
 
         [Fact]
         public void DeviceAnsweringSsdpIsListedWithItsName() => AssertFound(Scan(7, hostCommand: "ssdp MediaBox " + Host).devices, "SSDP", "MediaBox");
