@@ -220,10 +220,22 @@ namespace Tests.Alerts
         [Fact]
         public void EmailActionDeliversTheRenderedTemplateToTheSmtpServer()
         {
+            // A send that fails after its alert was stopped mid-send leaves the queue sending.
+            var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            SaveEmailSettings(((IPEndPoint)silent.LocalEndpoint).Port);
+            var stopped = NewCollector();
+            var stoppedAlert = NewAlert(stopped, Constants.LatencyOverTimeConditionTypeId, "_sys_plugin_send_email", (c, a) => { Over100(c); ((SendEmail)a).SendEmailTo = "ops@example.org"; });
+            Sample(stopped, 5);
+            Sample(stopped, 500);
+            var sending = silent.AcceptTcpClientAsync();
+            Assert.True(sending.Wait(TimeSpan.FromSeconds(20)));
+            alerts.DeleteAlertByID(stoppedAlert.AlertID);
+            sending.Result.Close();
+            silent.Stop();
+
             using var smtp = new SmtpSink();
-            var settings = new MetaSettings(new EmailSettings { SmtpServer = "127.0.0.1", ServerPort = smtp.Port, UseStartTls = false, UseSmtpAuth = false, ReturnAddress = "alerts@example.org" });
-            Assert.Equal("{\"result\":null}", Daemon.Program.Call(engine, "alerts SaveEmailSettings [" + settings.Serialize(false) + "]").Result);
-            Assert.Equal(smtp.Port, alerts.EmailSettings.ServerPort);
+            SaveEmailSettings(smtp.Port);
             var collector = NewCollector();
             NewAlert(collector, Constants.LatencyOverTimeConditionTypeId, "_sys_plugin_send_email", (c, a) =>
             {
@@ -245,6 +257,13 @@ namespace Tests.Alerts
             var traces = message.Substring(message.IndexOf("Recent traces"));
             Assert.Contains("<table>", traces.Substring(0, traces.IndexOf("<thead>")));
             Assert.Contains("</tbody></table>", traces);
+        }
+
+        void SaveEmailSettings(int port)
+        {
+            var settings = new MetaSettings(new EmailSettings { SmtpServer = "127.0.0.1", ServerPort = port, UseStartTls = false, UseSmtpAuth = false, ReturnAddress = "alerts@example.org" });
+            Assert.Equal("{\"result\":null}", Daemon.Program.Call(engine, "alerts SaveEmailSettings [" + settings.Serialize(false) + "]").Result);
+            Assert.Equal(port, alerts.EmailSettings.ServerPort);
         }
 
         [Fact]
@@ -329,11 +348,11 @@ namespace Tests.Alerts
             scripted.Engine.CopyPage("function PerformTestAlert(alert, collector, host) { return Name + ' ' + RenderTemplate('{{Host.IPAddress}}'); }");
             var target = new AlertTarget { SessionID = collector.SessionID, HostID = Target(collector).HostID };
 
-            Assert.Single(Events("alerts.PlaySound"));
+            // Starting the alert plays nothing; its failure plays the sound.
+            Assert.Empty(Events("alerts.PlaySound"));
             Sample(collector, 5);
             Sample(collector, 500);
-            Assert.Equal(2, Events("alerts.PlaySound").Count);
-            Assert.Equal("bell.wav", (string)Events("alerts.PlaySound")[1][0]);
+            Assert.Equal("bell.wav", (string)Events("alerts.PlaySound").Single()[0]);
             Assert.Equal(new object[] { true }, Events("alerts.TrayIconChange").Single().Select(t => (object)(bool)t));
             Assert.Equal("Slow 127.0.0.1", (string)Events("alerts.TrayNotification").Single()[1]);
             Assert.Equal(2, Events("alerts.ClientAlertActionFired").Count);
@@ -382,6 +401,8 @@ namespace Tests.Alerts
             var mail = (SendEmail)alerts.CreateNewAlert("_sys_plugin_send_email", Constants.LatencyOverTimeConditionTypeId).Actions[0];
             mail.Host = collector.GetTargetHost();
             Assert.Equal("Host 127.0.0.1 (n)", mail.RenderTemplate("Host {{Host.IPAddress}} ({{AlertName}}n)"));
+            // The action has no collector yet: a null value renders as nothing in a file path too.
+            Assert.Equal("log-.txt", mail.RenderTemplateFilePath("log-{{Collector}}.txt"));
             var variables = JObject.Parse(mail.GetTemplateVariables());
             Assert.Equal("{{Host.PreferredName}}", (string)variables["Host.PreferredName"]);
             Assert.Equal("{{Collector.TargetHost.PreferredName}}", (string)variables["Collector.TargetHost.PreferredName"]);

@@ -53,11 +53,11 @@ namespace CoreLib
 
 							if (emailCount > 0)
 							{
+								SendEmail sendEmail = null;
 								try
 								{
 									Task t = null;
 
-									SendEmail sendEmail = null;
 									lock (emailQueue)
 									{
 										// The head is only read here, not removed, so the queue
@@ -90,7 +90,11 @@ namespace CoreLib
 									Log_v1.LogException(e);
 
 									// just remove the one that failed; hope the others go through
-									emailQueue.RemoveAt(0);
+									lock (emailQueue)
+									{
+										sendEmail?.OnQueueComplete();
+										emailQueue.Remove(sendEmail);
+									}
 								}
 							}
 						} while (emailCount > 0); // keep sending as long as we have some

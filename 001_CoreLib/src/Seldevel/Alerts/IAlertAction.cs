@@ -238,10 +238,10 @@ namespace Seldevel.Alerts {
 
             var template_function = formatter.Compile(template);
             // The handler is attached after compiling and before rendering, so it sees every key
-            // found during this render only. Each substitute is converted with ToString, so it
-            // must be non-null.
+            // found during this render only. A null substitute renders as empty text, as in
+            // RenderTemplate.
             template_function.KeyFound += (s, e) => {
-                e.Substitute = global::Utils.FileNameExtensions.ReplaceInvalidFileNameChars(e.Substitute.ToString());
+                e.Substitute = global::Utils.FileNameExtensions.ReplaceInvalidFileNameChars(e.Substitute?.ToString() ?? string.Empty);
             };
 
             string result = template_function.Render(dataSource);

@@ -35,14 +35,12 @@ namespace Seldevel.Alerts.Actions
 		}
 
 		/// <summary>
-		/// Playing the sound on start checks that the handler is set. A missing handler fails start
-		/// rather than waiting for the first alert.
+		/// Start only checks that the handler is set. A missing handler fails start rather than
+		/// waiting for the first alert.
 		/// </summary>
 		protected override void PerformStart()
 		{
 			CheckHandlerSet();
-
-			HandleSoundCallback(SoundFile);
 		}
 
 		public override void PerformAction(CoreLib.DockingPaneDesigner state, bool didChange, ITraceEventArgs traceEventArgs)

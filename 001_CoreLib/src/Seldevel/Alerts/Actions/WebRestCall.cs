@@ -268,20 +268,23 @@ namespace Seldevel.Alerts.Actions {
       return new StringContent(body, Encoding.UTF8, type);
     }
 
-    private void RestCallServicer() {
+    private void RestCallServicer(CancellationToken cancelToken) {
       while (true) {
         // Blocks until work is queued or stop is signalled. The queue is checked only after
         // cancellation has been tested.
         this._waitEvent.WaitOne();
 
-        if (this._cancelToken.IsCancellationRequested)
+        if (cancelToken.IsCancellationRequested)
           return;
 
         RestRequestIem restRequestItem;
         // When the queue is empty, the event is reset so the loop sleeps instead of spinning. An
-        // item set between TryPeek and Reset can wait until the next Set.
-        if (!this._restRequestQueue.TryPeek(out restRequestItem))
+        // item queued between TryPeek and Reset sets the event again.
+        if (!this._restRequestQueue.TryPeek(out restRequestItem)) {
           this._waitEvent.Reset();
+          if (!this._restRequestQueue.IsEmpty)
+            this._waitEvent.Set();
+        }
         else {
           try {
             // The item is peeked and removed only after it has been sent, so a failed call stays
@@ -320,7 +323,9 @@ namespace Seldevel.Alerts.Actions {
     protected override void PerformStart() {
       this._restRequestQueue = new ConcurrentQueue<RestRequestIem>();
       this._cancelToken = new CancellationTokenSource();
-      var senderThread = Task.Factory.StartNew(new Action(this.RestCallServicer), TaskCreationOptions.LongRunning);
+      // The servicer keeps the token it was started with, so one stopped before a restart ends.
+      var cancelToken = this._cancelToken.Token;
+      var senderThread = Task.Factory.StartNew(() => this.RestCallServicer(cancelToken), TaskCreationOptions.LongRunning);
     }
 
     protected override void PerformStop() {
