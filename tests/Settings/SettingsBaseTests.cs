@@ -18,6 +18,20 @@ namespace Tests.Settings
 
             [Setting(typeof(TimeSpan), "0:00:00:02.5")]
             public TimeSpan Timeout { get; set; }
+
+            [Setting(typeof(DateTime), "2020-01-02T03:04:05.0000000")]
+            public DateTime Since { get; set; }
+
+            [Setting(null)]
+            public System.Collections.Generic.List<string> Names { get; set; }
+        }
+
+        public class LongPeriods : Periods
+        {
+            public LongPeriods()
+            {
+                UpdatePropDefault(nameof(GraphPeriod), TimeSpan.FromHours(1));
+            }
         }
 
         [Fact]
@@ -40,11 +54,25 @@ namespace Tests.Settings
         }
 
         [Fact]
-        public void TimeSpanDefaultsInDaysColonFormParse()
+        public void TextDefaultsParseAndListItemsRoundTrip()
         {
             var periods = new Periods();
             Assert.Equal(TimeSpan.FromMinutes(10), periods.GraphPeriod);
             Assert.Equal(TimeSpan.FromSeconds(2.5), periods.Timeout);
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), periods.Since);
+
+            periods.Names = new System.Collections.Generic.List<string> { "x", null };
+            Assert.Equal(new[] { "x", null }, SettingsBase.Deserialize<Periods>(periods.Serialize()).Names);
+        }
+
+        [Fact]
+        public void AnUpdatedDefaultHoldsForLaterInstancesAndIsNotWritten()
+        {
+            var first = new LongPeriods();
+            first.GraphPeriod = TimeSpan.FromHours(1);
+            Assert.DoesNotContain("GraphPeriod", first.Serialize());
+            Assert.Equal(TimeSpan.FromHours(1), new LongPeriods().GraphPeriod);
+            Assert.Equal(TimeSpan.FromMinutes(10), new Periods().GraphPeriod);
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Seldevel.Settings
         }
 
         /// <summary>
-        /// TimeSpan text is parsed invariantly with format "g" (d:hh:mm:ss.f), DateTime text with "c", and a
+        /// TimeSpan text is parsed invariantly with format "g" (d:hh:mm:ss.f), DateTime text with "o" (round trip), and a
         /// List&lt;string&gt; default is split on commas, so these types can appear in attribute
         /// arguments.
         /// </summary>
@@ -38,7 +38,7 @@ namespace Seldevel.Settings
             }
             else if (type == typeof (DateTime))
             {
-                this.DefaultValue = DateTime.ParseExact(defaultValue, "c", (IFormatProvider) CultureInfo.InvariantCulture);
+                this.DefaultValue = DateTime.ParseExact(defaultValue, "o", (IFormatProvider) CultureInfo.InvariantCulture);
             }
             else if (type == typeof (List<string>))
                 this.DefaultValue = (object) new List<string>((IEnumerable<string>) defaultValue.Split(','));

@@ -37,6 +37,8 @@ namespace Seldevel.Settings
 		private object GetPropertyDefault(PropertyInfo property)
 		{
 			object propDefaultValue = null;
+			if (updatedDefaults.TryGetValue((property.ReflectedType, property.Name), out propDefaultValue))
+				return propDefaultValue;
 			object[] attributes = property.GetCustomAttributes(typeof(SettingAttribute), false);
 			for (int attributeIndex = 0; attributeIndex < attributes.Length; attributeIndex++)
 			{
@@ -55,14 +57,18 @@ namespace Seldevel.Settings
 		}
 
 		/// <summary>
-		/// Changes the attribute instance returned by reflection; later default lookups see the new
-		/// value only if reflection hands back that same instance.
+		/// Reflection hands back a new attribute instance on every call, so changed defaults are
+		/// kept here, by settings type and property name, and win over the attributes' defaults.
+		/// </summary>
+		private static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), object> updatedDefaults = new System.Collections.Concurrent.ConcurrentDictionary<(Type, string), object>();
+
+		/// <summary>
+		/// Changes the property's default for this settings type: later instances start with it
+		/// and serializing leaves out values equal to it.
 		/// </summary>
 		protected void UpdatePropDefault(string propName, object defaultValue)
 		{
-			var property = GetType().GetProperty(propName);
-			var settingAttr = property.GetCustomAttribute<SettingAttribute>();
-			settingAttr.DefaultValue = defaultValue;
+			updatedDefaults[(GetType(), propName)] = defaultValue;
 		}
 
 		public virtual void Initialize()
@@ -140,8 +146,14 @@ namespace Seldevel.Settings
 						while (enumerator.MoveNext())
 						{
 							var item = enumerator.Current;
+							// Null and plain items (strings, numbers) are written as values.
+							if (item == null || IsPrimitive(item.GetType()))
+							{
+								valArray.Add(new JValue(item));
+								continue;
+							}
 							JObject valObject = new JObject();
-							// Each list item is written as a nested object through the same
+							// Every other item is written as a nested object through the same
 							// default-skipping walk.
 							LoadJObject(item.GetType(), item, valObject);
 							valArray.Add(valObject);
