@@ -176,8 +176,9 @@ namespace Utils
         }
 
         /// <summary>
-        /// Narrows _mask in place wherever the address falls outside the current network. It then
-        /// rebuilds the network from the narrowed mask.
+        /// Narrows _mask in place wherever the address falls outside the current network, to the
+        /// bits the network and the address share. It then rebuilds the network from the narrowed
+        /// mask.
         /// </summary>
         public void WireMask(IPAddress address)
         {
@@ -190,7 +191,7 @@ namespace Utils
             var materialAddressBits = And(_mask, addressBytes);
             for (int i = 0; i < materialAddressBits.Length; i++)
                 if (materialAddressBits[i] != _network[i])
-                    _mask[i] = (byte)(_network[i] & addressBytes[i]);
+                    _mask[i] &= (byte)~(_network[i] ^ addressBytes[i]);
               
             _network = And(_mask, _address);
         }

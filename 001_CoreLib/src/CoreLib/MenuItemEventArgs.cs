@@ -49,8 +49,8 @@ namespace CoreLib
 				case "wmv":
 					return StreamEventArgs.HideDevice(55778);
 				case "wav":
-				case "tif":
 					return StreamEventArgs.HideDevice(55797);
+				case "tif":
 				case "tiff":
 					return StreamEventArgs.HideDevice(55818);
 				case "srt":
