@@ -967,7 +967,7 @@ namespace CoreLib
             else
             {
                 // change start ranges that preceed loaded ranges to span the region that alreadys exists..
-                var minExisting = keywordsInitialized.SampleSets.CleanMemory.Where(cv => cv.DbID > 0).Max(cv => cv.DbID);
+                var minExisting = keywordsInitialized.SampleSets.CleanMemory.Where(cv => cv.DbID > 0).Select(cv => cv.DbID).DefaultIfEmpty(0).Min();
                 if (minExisting > logID)
                 {
                     intervals.Add(Tuple.Create(logID, minExisting - 1L));

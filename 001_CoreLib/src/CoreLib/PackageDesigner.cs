@@ -813,7 +813,7 @@ namespace CoreLib
 							// the rest. For example, rows with rowid 4, 9 and 12 sharing the same
 							// sessionid leave only rowid 12. This clears duplicates before unique
 							// indexes are built on these columns.
-							var excludeFilter = $"WHERE ({columnList}) NOT IN (SELECT {columnList} FROM (SELECT {columnList}, MAX(rowid) FROM {pic.Table} GROUP BY {columnList}));";
+							var excludeFilter = $"WHERE rowid NOT IN (SELECT MAX(rowid) FROM {pic.Table} GROUP BY {columnList});";
 							cmd.CommandText = $@"DELETE FROM {pic.Table} {excludeFilter}";
 							var unused = cmd.ExecuteNonQuery();
 						}
@@ -822,7 +822,7 @@ namespace CoreLib
 						foreach(var pic in NonUniquePictures)
 						{
 							var columnList = string.Join(",", pic.Columns);
-							var excludeFilter = $"WHERE ({columnList}) NOT IN (SELECT {columnList} FROM (SELECT {columnList}, MAX(rowid) FROM {pic.Table} GROUP BY {columnList}));";
+							var excludeFilter = $"WHERE rowid NOT IN (SELECT MAX(rowid) FROM {pic.Table} GROUP BY {columnList});";
 							cmd.CommandText = $@"DELETE FROM {pic.Table} {excludeFilter}";
 							var unused = cmd.ExecuteNonQuery();
 						}
@@ -1369,7 +1369,7 @@ namespace CoreLib
 					var count = cmd.ExecuteNonQuery();
 					cmd.CommandText = $@"DELETE FROM Samplings WHERE SessionID = {sessionId};";
 					cmd.ExecuteNonQuery();	//This will actually delete the child rows Samplings
-					cmd.CommandText = $@"DELETE FROM Sessions WHERE PublicID = {sessionId};";
+					cmd.CommandText = $@"DELETE FROM Sessions WHERE SessionID = {sessionId};";
 					cmd.ExecuteNonQuery();
 					cmd.CommandText = string.Format(StreamEventArgs.HideDevice(107980), sessionId);
 					cmd.ExecuteNonQuery();
@@ -1419,7 +1419,7 @@ namespace CoreLib
 			{
 				using(var cmd = conn.CreateCommand())
 				{
-					cmd.CommandText = $@"SELECT ConnectionCount FROM Sessions WHERE PublicID = @PublicID;";
+					cmd.CommandText = $@"SELECT SessionID FROM Sessions WHERE PublicID = @PublicID;";
 					var p1 = cmd.Parameters.AddWithValue("@PublicID", slotSessionId);
 					using(var dataReader = cmd.ExecuteReader())
 					{
