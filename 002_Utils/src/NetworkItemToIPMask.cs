@@ -290,9 +290,9 @@ namespace Utils
             }
 
             string[] split = address.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            // Input without a slash gets a 32-bit prefix, which is a single host for IPv4.
+            // Input without a slash gets a single-host prefix: 32 bits for IPv4, 128 for IPv6.
             if (split.Length < 2)
-                split = new string[] { split[0], "32" };
+                split = new string[] { split[0], split[0].Contains(':') ? "128" : "32" };
 
             IPAddress ipAddress = default(IPAddress);
             if (!IPAddress.TryParse(split[0].Trim(), out ipAddress))

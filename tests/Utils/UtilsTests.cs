@@ -56,6 +56,7 @@ namespace Tests.Utils
             Assert.True(IpMask.Parse("LocalHost").Compare(IPAddress.Parse("8.8.8.8")));
             Assert.True(IpMask.Parse("10.0.0.5").Compare(IPAddress.Parse("10.0.0.5")));
             Assert.False(IpMask.Parse("10.0.0.5").Compare(IPAddress.Parse("10.0.0.6")));
+            Assert.False(IpMask.Parse("fd00::5").Compare(IPAddress.Parse("fd00::6")));
 
             // Widened by 10.0.0.11, 10.0.0.10 keeps the bits the two share: 10.0.0.10/31.
             var widened = IpMask.Parse("10.0.0.10");
