@@ -120,6 +120,11 @@ namespace Tests.Alerts
             Sample(collector, 480.25f);
             Assert.Contains("480.25", File.ReadAllText(file));
             Assert.Equal(ConditionTriggeredState.FailChanged, alerts.GetAlertLogEntries().Single(e => e.AlertID == alert.AlertID).ConditionState);
+
+            // A finish that fails on its targets leaves alerts made later in their own start state.
+            var broken = alerts.CreateNewAlert("LogToFile", Constants.LatencyOverTimeConditionTypeId);
+            Assert.Throws<InvalidCastException>(() => alerts.FinishAlert(broken, "no target list"));
+            Assert.Equal(global::CoreLib.DockingPaneDesigner.keywordsInitialized, alerts.GetAlertByID(broken.AlertID).Condition.CurrentConditionState);
         }
 
         /// <summary>
@@ -403,6 +408,8 @@ namespace Tests.Alerts
             Assert.Equal("Host 127.0.0.1 (n)", mail.RenderTemplate("Host {{Host.IPAddress}} ({{AlertName}}n)"));
             // The action has no collector yet: a null value renders as nothing in a file path too.
             Assert.Equal("log-.txt", mail.RenderTemplateFilePath("log-{{Collector}}.txt"));
+            // In HTML an image tag gives its content-ID reference, and attach_data no text.
+            Assert.Equal("<img src=\"cid:\" />;", mail.RenderTemplate("<img src=\"{{#attach_timegraph '{}'}}\" />{{#attach_data '{}'}};", collector.SessionID, Target(collector).HostID, true, false));
             var variables = JObject.Parse(mail.GetTemplateVariables());
             Assert.Equal("{{Host.PreferredName}}", (string)variables["Host.PreferredName"]);
             Assert.Equal("{{Collector.TargetHost.PreferredName}}", (string)variables["Collector.TargetHost.PreferredName"]);

@@ -781,30 +781,37 @@ namespace Seldevel.Alerts
         {
             // Makes alerts created during this call start in the currentData state. See
             // CreateAlertFromConfig.
+            // The flag is cleared in finally, so a failed upsert or host add does not leave it set
+            // for later alerts.
             _addingNewAlertFlag = true;
-            AlertComponentConfigBundle configBundle = alert.GetComponentConfigBundle();
-
-            UpsertAlertComponentConfigBundle(configBundle);
-
-            // The upsert assigns the config ID. Copying it back lets the caller's alert object
-            // refer to the stored config.
-            alert.AlertID = configBundle.AlertConfig.ID;
-
-            if (rawTargets != null)
+            try
             {
-                IEnumerable<AlertTarget> targets = ((IEnumerable<object>)rawTargets)
-                .Cast<object>()
-                .Select(o => ConvertExpando<AlertTarget>(o));
+                AlertComponentConfigBundle configBundle = alert.GetComponentConfigBundle();
 
-                // Any() converts at least one target. AddHostsToAlert converts the raw targets
-                // again on its own.
-                if (targets.Any())
+                UpsertAlertComponentConfigBundle(configBundle);
+
+                // The upsert assigns the config ID. Copying it back lets the caller's alert object
+                // refer to the stored config.
+                alert.AlertID = configBundle.AlertConfig.ID;
+
+                if (rawTargets != null)
                 {
-                    AddHostsToAlert(configBundle.AlertConfig.ID, rawTargets);
+                    IEnumerable<AlertTarget> targets = ((IEnumerable<object>)rawTargets)
+                    .Cast<object>()
+                    .Select(o => ConvertExpando<AlertTarget>(o));
+
+                    // Any() converts at least one target. AddHostsToAlert converts the raw targets
+                    // again on its own.
+                    if (targets.Any())
+                    {
+                        AddHostsToAlert(configBundle.AlertConfig.ID, rawTargets);
+                    }
                 }
             }
-
-            _addingNewAlertFlag = false;
+            finally
+            {
+                _addingNewAlertFlag = false;
+            }
         }
 
         public void SaveAlertConfigs(IEnumerable<AlertComponentConfigBundle> configBundles)

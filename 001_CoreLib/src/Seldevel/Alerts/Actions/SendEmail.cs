@@ -150,15 +150,15 @@ namespace Seldevel.Alerts.Actions
                 new AttachTagDefinition("attach_screenshot", attachmentTokenFound),
                 new AttachTagDefinition("attach_tracegraph", attachmentTokenFound),
                 new AttachTagDefinition("attach_timegraph", attachmentTokenFound) }.ToList();
-            // In HTML only attach_data gets replacement text, a CID-prefixed reference to its
-            // attachment file name. Image tags render empty and rely on the surrounding template
-            // markup.
+            // In HTML the image tags get replacement text, a CID-prefixed reference to their
+            // attachment file name for an img source. attach_data renders empty: its file is
+            // only attached.
             if (isHtml)
             {
-                foreach (var attachDef in attachDefs.Where(a => a.TagName == "attach_data"))
+                foreach (var attachDef in attachDefs.Where(a => a.TagName != "attach_data"))
                 {
                     var fileName = AlertAction.GetAttachmentFilename(Collector, attachDef.TagName);
-                    attachDef.ReplacementString = $"[{Common.CID_PREFIX}{fileName.EnableEditor()}";
+                    attachDef.ReplacementString = $"{Common.CID_PREFIX}{fileName.EnableEditor()}";
                 }
             }
 
