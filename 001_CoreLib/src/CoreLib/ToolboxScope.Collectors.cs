@@ -57,6 +57,14 @@ namespace CoreLib
         /// <exception cref="ArgumentException"></exception>
         private DirectorySet CreateCollector(CollectorMode collectorMode, string sessionID = null, long hubSessionID = 0, string magnetoEndpointHostnameOrAddress = null, string sentinelID = null, long hubSentinelID = 0)
         {
+            // Magneto collectors need both a sentinel ID and an endpoint, sentinel collectors a
+            // sentinel ID; a missing value throws before the collector is built or registered.
+            if (collectorMode == CollectorMode.Magneto && string.IsNullOrEmpty(sentinelID))
+                throw new Exception(StreamEventArgs.HideDevice(67512));
+            if (collectorMode == CollectorMode.Magneto && string.IsNullOrEmpty(magnetoEndpointHostnameOrAddress))
+                throw new Exception(StreamEventArgs.HideDevice(67637));
+            if (collectorMode == CollectorMode.Sentinel && string.IsNullOrEmpty(sentinelID))
+                throw new Exception(StreamEventArgs.HideDevice(67760));
             // Collectors are always built with the default interval and default configuration
             // first; callers override these afterwards, so a collector never exists without a
             // configuration.
@@ -98,18 +106,10 @@ namespace CoreLib
             {
                 traceProcess.Entities.Routes.SetQueueID(0);
             }
-            // Listeners are notified before the mode-specific checks, so a collector that then
-            // fails validation has already been added and announced.
             awy?.Invoke(traceProcess);
 
-            // Magneto collectors need both a sentinel ID and an endpoint; a missing value throws
-            // after the collector is already registered.
             if (collectorMode == CollectorMode.Magneto)
             {
-                if (string.IsNullOrEmpty(sentinelID))
-                    throw new Exception(StreamEventArgs.HideDevice(67512));
-                if (string.IsNullOrEmpty(magnetoEndpointHostnameOrAddress))
-                    throw new Exception(StreamEventArgs.HideDevice(67637));
                 traceProcess.SentinelID = sentinelID;
                 traceProcess.HubSentinelID = hubSentinelID;
                 traceProcess.MagnetoID = magnetoEndpointHostnameOrAddress;
@@ -117,8 +117,6 @@ namespace CoreLib
             }
             else if (collectorMode == CollectorMode.Sentinel)
             {
-                if (string.IsNullOrEmpty(sentinelID))
-                    throw new Exception(StreamEventArgs.HideDevice(67760));
                 traceProcess.SentinelID = sentinelID;
                 traceProcess.HubSentinelID = hubSentinelID;
                 magHub.SetupCollectorAsSentinel(traceProcess);
@@ -744,7 +742,7 @@ namespace CoreLib
 
             // A loaded collector of the session is closed before its data is deleted, so it cannot
             // keep writing to rows being removed.
-            DirectorySet collector = Collectors.Values.FirstOrDefault(c => MemoryAttribute.HideDevice(c.SessionID, sessionID));
+            DirectorySet collector = Collectors.Values.Concat(sentinelCollectors.Values).FirstOrDefault(c => MemoryAttribute.HideDevice(c.SessionID, sessionID));
             if (collector != null) //verify if the running cycle is persisted, if it was - kill it as we're about to delete it
             {
                 UpdateServer(collector.CollectorID);
