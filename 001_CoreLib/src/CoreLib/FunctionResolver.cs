@@ -279,9 +279,13 @@ namespace CoreLib
                         var delParam = command.ExecuteNonQuery();
                         command.Parameters.Clear();
 
-                        // From here on DbID is the key of the session row, and every following
-                        // statement filters on it. It must be set before the UPDATE that binds
-                        // @id.
+                        // The session row is inserted first. From here on DbID is its key, and
+                        // every following statement filters on it. It must be set before the
+                        // UPDATE that binds @id.
+                        command.CommandText = "INSERT INTO Session (SessionID) VALUES (@sessionID);";
+                        command.Parameters.AddWithValue("@sessionID", this.SessionID.ToString());
+                        command.ExecuteNonQuery();
+                        command.Parameters.Clear();
                         this.DbID = LineAttribute.HideDevice(logID);
 
                         command.CommandText = "UPDATE Session SET SessionID = @sessionID, CollectorMode = @CollectorMode, Persistence = @persistenceMode, DynamicDnsMode = @dynamicDnsMode, OriginalTarget = @orignalTarget WHERE ID = @id;";

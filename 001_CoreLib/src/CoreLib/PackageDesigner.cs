@@ -60,12 +60,12 @@ namespace CoreLib
 				var res2 = cmd.ExecuteNonQuery();
 			}
 		}
-		void SetUserVersion(SqliteConnection conn)
+		void SetUserVersion(SqliteConnection conn, int version = DbVersion)
 		{
 			using(var cmd = conn.CreateCommand())
 			{
 				//These pragmas are per-connection settings.
-				cmd.CommandText = $"PRAGMA user_version = {DbVersion};";
+				cmd.CommandText = $"PRAGMA user_version = {version};";
 				var res = cmd.ExecuteNonQuery();
 			}
 		}
@@ -419,9 +419,9 @@ namespace CoreLib
 				//Set this, if we should manually checkpoint the wal file
 				mustCheckpoint = fromVersion < PackageDesigner.DbVersion;
 				
-				// Each step commits in its own transaction and advances fromVersion only after its
-				// commit. user_version is written only in the last step or at the end, so a run
-				// that fails partway starts again from the stored version next time.
+				// Each step commits in its own transaction, then advances fromVersion and stores it
+				// as user_version, so a run that fails partway starts again after the last
+				// committed step next time.
 				if(fromVersion < 2)
 				{
 					using(var xact = conn.BeginTransaction())
@@ -442,6 +442,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 2;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -489,6 +490,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 3;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -531,7 +533,7 @@ namespace CoreLib
 						cmd.CommandText = @"ALTER TABLE Routers RENAME TO RoutersOld;";
 						cmd.ExecuteNonQuery();
 
-						cmd.CommandText = @"CREATE TABLE ""Routers"" (""RouterID"" INTEGER CONSTRAINT ""DS_PK_Routers"" PRIMARY KEY AUTOINCREMENT NOT NULL, ""SessionID"" INTEGER NOT NULL, ""RouterState"" INTEGER NOT NULL, ""EndPoint"" TEXT NOT NULL, ""IpVersion"" INTEGER NOT NULL, ""TraceDataDayCode"" INTEGER NOT NULL, ""TraceDataTimeOfDay"" INTEGER NOT NULL, ""ProtocolType"" TEXT NOT NULL, ""Port"" INTEGER NOT NULL, ""SoftwareType"" TEXT NOT NULL, ""PackageData"" BLOB NULL, CONSTRAINT ""DS_FK_RouteData_Routers_RouterID"" FOREIGN KEY (""RouterID"") REFERENCES ""Sessions"" (""SessionID"") ON DELETE RESTRICT);";
+						cmd.CommandText = @"CREATE TABLE ""Routers"" (""RouterID"" INTEGER CONSTRAINT ""DS_PK_Routers"" PRIMARY KEY AUTOINCREMENT NOT NULL, ""SessionID"" INTEGER NOT NULL, ""RouterState"" INTEGER NOT NULL, ""EndPoint"" TEXT NOT NULL, ""IpVersion"" INTEGER NOT NULL, ""TraceDataDayCode"" INTEGER NOT NULL, ""TraceDataTimeOfDay"" INTEGER NOT NULL, ""ProtocolType"" TEXT NOT NULL, ""Port"" INTEGER NOT NULL, ""SoftwareType"" TEXT NOT NULL, ""PackageData"" BLOB NULL, CONSTRAINT ""DS_FK_RouteData_Routers_RouterID"" FOREIGN KEY (""SessionID"") REFERENCES ""Sessions"" (""SessionID"") ON DELETE RESTRICT);";
 						cmd.ExecuteNonQuery();
 
 						cmd.CommandText = @"INSERT INTO Routers(RouterID, SessionID, RouterState, EndPoint, IpVersion, TraceDataDayCode, TraceDataTimeOfDay, ProtocolType, Port, SoftwareType, PackageData) SELECT RouterID, SessionID, RouterState, EndPoint, IpVersion, TraceDataDayCode, TraceDataTimeOfDay, ProtocolType, Port, SoftwareType, PackageData FROM RoutersOld;";
@@ -556,6 +558,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 5;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -572,6 +575,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 6;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -592,6 +596,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 7;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -605,11 +610,14 @@ namespace CoreLib
 						cmd.CommandText = @"PRAGMA encoding = ""UTF-8"";";
 						cmd.ExecuteNonQuery();
 
+						xact?.Commit();
+						//VACUUM cannot run inside a transaction: it runs after the commit
+						cmd.Transaction = null;
 						cmd.CommandText = @"VACUUM;";
 						cmd.ExecuteNonQuery();
 
-						xact?.Commit();
 						fromVersion = 8;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -768,6 +776,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 9;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -776,11 +785,14 @@ namespace CoreLib
 					using(var xact = conn.BeginTransaction())
 					using(var cmd = conn.CreateCommand())
 					{
+						xact?.Commit();
+						//VACUUM cannot run inside a transaction: it runs after the commit
+						cmd.Transaction = null;
 						cmd.CommandText = @"VACUUM;";
 						cmd.ExecuteNonQuery();
 
-						xact?.Commit();
 						fromVersion = 10;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -798,6 +810,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 11;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -829,6 +842,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 12;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -846,6 +860,7 @@ namespace CoreLib
 						
 						xact?.Commit();
 						fromVersion = 13;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -872,6 +887,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 14;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -908,7 +924,7 @@ namespace CoreLib
 							while(dataReader.Read())
 							{
 								var routerID = dataReader.GetInt32(0);
-								var hops = dataReader.GetString(1);
+								var hops = dataReader.IsDBNull(1) ? "" : dataReader.GetString(1);
 
 								var hopCount = hops.Count() - hops.Replace(".", "").Count();
 
@@ -925,6 +941,7 @@ namespace CoreLib
 
 						xact?.Commit();
 						fromVersion = 15;
+						SetUserVersion(conn, fromVersion);
 					}
 				}
 
@@ -1298,7 +1315,7 @@ namespace CoreLib
 							{
 								if(HideDevice != null)
 								{
-									HideDevice(ex);
+									HideDevice?.Invoke(ex);
 								}
 							}
 						}
@@ -1345,7 +1362,7 @@ namespace CoreLib
 							{
 								if(HideDevice != null)
 								{
-									HideDevice(ex);
+									HideDevice?.Invoke(ex);
 								}
 							}
 						}
@@ -1535,15 +1552,15 @@ namespace CoreLib
 		}
 		void Gzip(Exception ex)
 		{
-			HideDevice(ex);
+			HideDevice?.Invoke(ex);
 		}
 		void PushQuadrant(Exception ex)
 		{
-			HideDevice(ex);
+			HideDevice?.Invoke(ex);
 		}
 		void SearchOriginalDevice(Exception ex)
 		{
-			HideDevice(ex);
+			HideDevice?.Invoke(ex);
 		}
 		/// <summary>
 		/// Describes one index: its table, its columns in priority order, and whether it is unique.
@@ -1627,7 +1644,7 @@ namespace CoreLib
 								}
 								catch(Exception ex)
 								{
-									HideDevice(ex);
+									HideDevice?.Invoke(ex);
 								}
 							}
 
@@ -1652,7 +1669,7 @@ namespace CoreLib
 						}
 						catch(Exception ex)
 						{
-							HideDevice(ex);
+							HideDevice?.Invoke(ex);
 						}
 					}
 
@@ -1666,7 +1683,7 @@ namespace CoreLib
 						}
 						catch(Exception ex)
 						{
-							HideDevice(ex);
+							HideDevice?.Invoke(ex);
 						}
 					}
 
@@ -1683,7 +1700,7 @@ namespace CoreLib
 				}
 				catch(Exception ex)
 				{
-					HideDevice(ex);
+					HideDevice?.Invoke(ex);
 				}
 			}
 		}
@@ -1710,7 +1727,7 @@ namespace CoreLib
 						{
 							if(HideDevice != null)
 							{
-								HideDevice(ex);
+								HideDevice?.Invoke(ex);
 							}
 						}
 					}
@@ -1743,7 +1760,7 @@ namespace CoreLib
 						{
 							if(HideDevice != null)
 							{
-								HideDevice(ex);
+								HideDevice?.Invoke(ex);
 							}
 						}
 					}
