@@ -1315,7 +1315,7 @@ namespace CoreLib
 							{
 								if(HideDevice != null)
 								{
-									HideDevice?.Invoke(ex);
+									HideDevice(ex);
 								}
 							}
 						}
@@ -1362,7 +1362,7 @@ namespace CoreLib
 							{
 								if(HideDevice != null)
 								{
-									HideDevice?.Invoke(ex);
+									HideDevice(ex);
 								}
 							}
 						}
@@ -1727,7 +1727,7 @@ namespace CoreLib
 						{
 							if(HideDevice != null)
 							{
-								HideDevice?.Invoke(ex);
+								HideDevice(ex);
 							}
 						}
 					}
@@ -1760,7 +1760,7 @@ namespace CoreLib
 						{
 							if(HideDevice != null)
 							{
-								HideDevice?.Invoke(ex);
+								HideDevice(ex);
 							}
 						}
 					}
